@@ -1,0 +1,17 @@
+using ObteRo.Domain.Instance;
+
+namespace ObteRo.Domain.Support;
+
+/// <summary>
+/// A support kind with no data or behaviour beyond SupportEntity.
+/// </summary>
+public sealed class SeismicSupportWithStayBoltEntity : SupportEntity
+{
+    public SeismicSupportWithStayBoltEntity(
+        ElementIdValueObject id,
+        PositionValueObject position,
+        RgbColorValueObject color)
+        : base(id, position, color)
+    {
+    }
+}

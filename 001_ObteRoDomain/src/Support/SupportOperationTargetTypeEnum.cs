@@ -1,0 +1,11 @@
+namespace ObteRo.Domain.Support;
+
+/// <summary>
+/// None means no target is set.
+/// </summary>
+public enum SupportOperationTargetTypeEnum
+{
+    None,
+    Hanger,
+    SeismicCeiling,
+}

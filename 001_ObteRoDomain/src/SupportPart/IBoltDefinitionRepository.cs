@@ -1,0 +1,9 @@
+namespace ObteRo.Domain.SupportPart;
+
+/// <summary>
+/// Loads the bolt definition.
+/// </summary>
+public interface IBoltDefinitionRepository
+{
+    BoltDefinitionValueObject Load();
+}

@@ -1,0 +1,12 @@
+namespace ObteRo.Domain.SupportPart;
+
+/// <summary>
+/// Default value is Ducter.
+/// </summary>
+public enum SteelTypeEnum
+{
+    Ducter,
+    Angle,
+    Channel,
+    Post,
+}
