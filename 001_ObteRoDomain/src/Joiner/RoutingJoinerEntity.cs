@@ -15,7 +15,7 @@ public abstract class RoutingJoinerEntity : ConnectorComponentEntityBase, IRouti
     public const double HljMinLengthMm = 150.0;
     public const double VljMinLengthMm = 150.0;
     public JoinerTypeEnum JoinerType { get; }
-    public ComponentModel Model { get; }
+    public override ComponentModel Model { get; }
     public ComponentType Type => ComponentType.Joiner;
     public string TypeName { get; }
 
@@ -23,7 +23,7 @@ public abstract class RoutingJoinerEntity : ConnectorComponentEntityBase, IRouti
     public MaterialValueObject Material { get; }
     public RatedCurrentValueObject RatedCurrent { get; }
     public RatedVoltageValueObject RatedVoltage { get; }
-    public ComponentShape Shape { get; }
+    public override ComponentShape Shape { get; }
 
     public ConnectorEntity SelectedConnector => SecondaryConnector;
 

@@ -8,4 +8,7 @@ public enum SeismicParameterValueSourceEnum
     None,
     Project,
     Default,
+    // Same values under the names other parts use.
+    Ui = None,
+    Invalid = Default,
 }

@@ -18,5 +18,7 @@ public enum FillTypeEnum
     TwoBendTwisted,
 
     // 充填不可能
-    Impossible
+    Impossible,
+    // Same values under the names other parts use.
+    None = Impossible,
 }

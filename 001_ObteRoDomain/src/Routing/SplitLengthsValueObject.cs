@@ -92,13 +92,13 @@ public sealed class SplitLengthsValueObject : IEquatable<SplitLengthsValueObject
             if (remainingLength <= segLength)
             {
                 // 残りがこの割付寸法以下 → 最後のセグメント
-                results.Add(new BusductSegmentValueObject(current, end, requiresSplit: !isStartSegment));
+                results.Add(new BusductSegmentValueObject(current, end, requiresPJ: !isStartSegment));
                 break;
             }
 
             // このセグメントを切出し
             var segEnd = current.MoveInDirection(direction, segLength);
-            results.Add(new BusductSegmentValueObject(current, segEnd, requiresSplit: !isStartSegment));
+            results.Add(new BusductSegmentValueObject(current, segEnd, requiresPJ: !isStartSegment));
 
             current = segEnd;
             remainingLength -= segLength;
@@ -160,13 +160,13 @@ public sealed class SplitLengthsValueObject : IEquatable<SplitLengthsValueObject
         {
             // This moves from start, not current, because each entry is an absolute distance.
             var next = start.MoveInDirection(direction, len);
-            results.Add(new BusductSegmentValueObject(current, next, requiresSplit: !isStart));
+            results.Add(new BusductSegmentValueObject(current, next, requiresPJ: !isStart));
             current = next;
             isStart = false;
         }
 
         // 残りの端数
-        results.Add(new BusductSegmentValueObject(current, end, requiresSplit: !isStart));
+        results.Add(new BusductSegmentValueObject(current, end, requiresPJ: !isStart));
 
         return results;
     }

@@ -9,4 +9,9 @@ public enum SeismicOutOfScopeReasonEnum
     VerticalLayout,
     NotInSelectedSystem,
     OutsideDirectionChangeJoiner,
+    // Same values under the names other parts use.
+    PiercingFloorExceeded = OutsideFirstSlabContact,
+    VerticalBusductExcluded = VerticalLayout,
+    OtherSystem = NotInSelectedSystem,
+    OppositeLayoutEncountered = OutsideDirectionChangeJoiner,
 }

@@ -80,14 +80,14 @@ public sealed class SeismicTargetScopeEvaluationDomainService
     }
 
     /// <summary>
-    /// A component outside color scope gets DirectionOrVerticalChange if the direction filter
+    /// A component outside color scope gets OutsideDirectionChangeJoiner if the direction filter
     /// excluded it, otherwise OutsideFirstSlabContact.
     /// </summary>
     private static SeismicTargetScopeUsageDecisionValueObject BuildPlacementDecision(bool isInColorScope, bool isDirectionChangeExcluded)
     {
         if (isInColorScope == false)
         {
-            SeismicOutOfScopeReasonEnum reason = isDirectionChangeExcluded ? SeismicOutOfScopeReasonEnum.DirectionOrVerticalChange : SeismicOutOfScopeReasonEnum.OutsideFirstSlabContact;
+            SeismicOutOfScopeReasonEnum reason = isDirectionChangeExcluded ? SeismicOutOfScopeReasonEnum.OutsideDirectionChangeJoiner : SeismicOutOfScopeReasonEnum.OutsideFirstSlabContact;
             return new SeismicTargetScopeUsageDecisionValueObject(false, reason);
         }
 

@@ -8,7 +8,7 @@ public sealed record SeismicTargetScopeUsageDecisionValueObject
     /// Exactly one pairing is valid: in scope with no reason, or out of scope with a reason. Any
     /// other pairing throws.
     /// </summary>
-    public SeismicTargetScopeUsageDecisionValueObject(bool isInScope, SeismicOutOfScopeReasonEnum? outOfScopeReason)
+    public SeismicTargetScopeUsageDecisionValueObject(bool isInScope, SeismicOutOfScopeReasonEnum? outOfScopeReason = null)
     {
         if (isInScope && outOfScopeReason is not null)
         {

@@ -10,5 +10,21 @@ public enum ComponentType
     Joiner,
     Unit,
     Undefined,
-    Accessory
+    Accessory,
+    Busduct,
+    BusductSst,
+    Coupling1,
+    Coupling2,
+    ElectricalDevice,
+    InnerRootEnd,
+    InnerRootEndPart,
+    OuterCornerEnd,
+    SpecialStraight,
+    Straight,
+    Type0,
+    Uncategorized,
+    // Same values under the names other parts use.
+    Null = None,
+    Unknown = Undefined,
+    Invalid = Undefined,
 }

@@ -26,8 +26,8 @@ public interface ISeismicSupportVerticalSteelAdjustmentRepository
         IReadOnlyCollection<ElementIdValueObject> supportIds);
 
     /// <summary>
-    /// Lengths are in millimetres; returns the ids of the supports that were set.
+    /// Lengths are in feet; returns the ids of the supports that were set.
     /// </summary>
     IReadOnlyList<ElementIdValueObject> SetVerticalSteelLengths(
-        IReadOnlyList<(ElementIdValueObject SupportId, double LengthMillimeters)> adjustments);
+        IReadOnlyList<(ElementIdValueObject SupportId, double LengthFt)> adjustments);
 }

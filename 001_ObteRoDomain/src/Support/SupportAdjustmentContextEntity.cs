@@ -84,8 +84,8 @@ public sealed class SupportAdjustmentContextEntity
         return HorizontalSteelBoundingBox.IntersectsPerpendicularProjection(
             targetBoundingBox,
             HorizontalSteelDirection,
-            toleranceMillimeters: 0.000001,
-            targetCenterCrossSectionSizeMillimeters: 50.0 / 304.8);
+            widthTolerance: 0.000001,
+            heightTolerance: 50.0 / 304.8);
     }
 
     /// <summary>

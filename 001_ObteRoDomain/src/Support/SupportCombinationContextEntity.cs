@@ -36,8 +36,8 @@ public sealed class SupportCombinationContextEntity
         return HorizontalSteelBoundingBox.IntersectsPerpendicularProjection(
             other.HorizontalSteelBoundingBox,
             HorizontalSteelDirection,
-            toleranceMillimeters: 0.000001,
-            targetCenterCrossSectionSizeMillimeters: 50.0 / 304.8);
+            widthTolerance: 0.000001,
+            heightTolerance: 50.0 / 304.8);
     }
 
     /// <summary>

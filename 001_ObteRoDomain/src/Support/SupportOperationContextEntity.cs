@@ -29,6 +29,15 @@ public abstract class SupportOperationContextEntity : IEquatable<SupportOperatio
     public DirectionValueObject HorizontalSteelDirection { get; }
 
     /// <summary>
+    /// 横長スチールの配置方向の種別（Type A: 右方向から左方向、Type C: 通常方向）を取得します。
+    /// </summary>
+    public SupportHorizontalDirectionEnum HorizontalDirection =>
+        HorizontalSteelDirection.X < -1e-9
+        || (Math.Abs(HorizontalSteelDirection.X) <= 1e-9 && HorizontalSteelDirection.Y < -1e-9)
+            ? SupportHorizontalDirectionEnum.Type_A_右方向から左方向
+            : SupportHorizontalDirectionEnum.Type_C_通常方向;
+
+    /// <summary>
     /// 横長スチールの位置座標を取得します。
     /// </summary>
     public PositionValueObject Position { get; }

@@ -8,4 +8,11 @@ public enum SupportOperationTargetTypeEnum
     None,
     Hanger,
     SeismicCeiling,
+    SuspendedPipe,
+    FloorStandingPipe,
+    // Same values under the names other parts use.
+    HangerSupport = Hanger,
+    SeismicCeilingSupport = SeismicCeiling,
+    CeilingSeismic = SeismicCeiling,
+    Unknown = None,
 }

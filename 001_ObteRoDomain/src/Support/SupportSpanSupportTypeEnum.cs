@@ -7,4 +7,5 @@ public enum SupportSpanSupportTypeEnum
 {
     Hanger,
     Seismic,
+    Pipe,
 }

@@ -43,8 +43,8 @@ public sealed record SupportSpanUsageResultValueObject
     {
         // Both sides are marked as having no support, so callers can tell this result apart from
         // one that has real supports.
-        var upstream = new SupportSpanSideResultValueObject(0, 0, hasSupport: false);
-        var downstream = new SupportSpanSideResultValueObject(0, 0, hasSupport: false);
+        var upstream = new SupportSpanSideResultValueObject(0, 0, hasNeighbor: false);
+        var downstream = new SupportSpanSideResultValueObject(0, 0, hasNeighbor: false);
 
         // 支持材を持たない場合も結果値オブジェクトを作成し、呼び出し側で 0mm として扱える形にします
         return new SupportSpanUsageResultValueObject(upstream, downstream, 0);

@@ -7,5 +7,9 @@ public enum MemberRole
 {
     Horizontal = 1,
     Vertical,
-    Diagonal
+    Diagonal,
+    // Same values under the names other parts use.
+    TransverseSteel = Horizontal,
+    TransverseMember = Vertical,
+    JointMember = Diagonal,
 }

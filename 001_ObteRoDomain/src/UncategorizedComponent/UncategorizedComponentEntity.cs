@@ -8,7 +8,7 @@ namespace ObteRo.Domain.UncategorizedComponent;
 /// <summary>
 /// 種別未分類 構成部材エンティティ
 /// </summary>
-public class UncategorizedComponentEntity : StructuralComponentEntityBase, ISingleConnectorComponent
+public class UncategorizedComponentEntity : StructuralComponentEntityBase, ISingleConnectorComponent, IRoutingComponent
 {
     /// <summary>
     /// 座標（配置位置）

@@ -20,7 +20,7 @@ public abstract class RoutingUnitEntity : ConnectorComponentEntityBase, IRouting
     /// <summary>
     /// 型式（EBD/SST/SHV）
     /// </summary>
-    public ComponentModel Model { get; }
+    public override ComponentModel Model { get; }
 
     /// <summary>
     /// 種別（ユニット）
@@ -55,7 +55,7 @@ public abstract class RoutingUnitEntity : ConnectorComponentEntityBase, IRouting
     /// <summary>
     /// ユニット形状
     /// </summary>
-    public ComponentShape Shape { get; }
+    public override ComponentShape Shape { get; }
 
     /// <summary>
     /// 選択すべき接続子（secondary）

@@ -14,7 +14,7 @@ public class UnitCreationFallbackException : InvalidOperationException
 
     public UnitCreationFallbackException(
         string message,
-        Exception innerException) : base(message, innerException)
+        System.Exception innerException) : base(message, innerException)
     {
     }
 }

@@ -65,15 +65,15 @@ public class GuidelineCreateRouteApplicationService : CreateRouteApplicationServ
         // In direct mode the end point follows the picked point along the guideline direction.
         // Otherwise the route length in millimetres sets how far the end point lies from the
         // start.
-        var mode = UseDirectEndPoint ? GuidelineEndPointMode.ByGuidelineDirection : GuidelineEndPointMode.ByGuidelineDirectionAndSpecifiedLength;
+        var mode = UseDirectEndPoint ? GuidelineEndPointMode.SelectedPosition : GuidelineEndPointMode.SpecifiedLength;
         var normalizedEndPoint = mode switch
         {
-            GuidelineEndPointMode.ByGuidelineDirection =>
+            GuidelineEndPointMode.SelectedPosition =>
                 _guidelineEndPointDomainService.CalculateByGuidelineDirection(
                     startPoint,
                     actualEndPoint,
                     selectedGuideline.Direction),
-            GuidelineEndPointMode.ByGuidelineDirectionAndSpecifiedLength =>
+            GuidelineEndPointMode.SpecifiedLength =>
                 _guidelineEndPointDomainService.CalculateByGuidelineDirectionAndSpecifiedLength(
                     startPoint,
                     actualEndPoint,

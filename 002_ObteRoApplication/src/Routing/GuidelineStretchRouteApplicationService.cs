@@ -7,7 +7,6 @@ using ObteRo.Domain.Busduct;
 using ObteRo.Domain.Connector;
 using ObteRo.Domain.Guideline;
 using ObteRo.Domain.Instance;
-using ObteRo.Domain.Routing.ControlPoint;
 using ObteRo.Domain.Routing;
 using ObteRo.Domain.ConnectorComponent;
 using ObteRo.Domain.StretchRouting;

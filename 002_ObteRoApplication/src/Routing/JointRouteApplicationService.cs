@@ -190,11 +190,11 @@ public class JointRouteApplicationService
         // An unrecognised shape pair returns null without deleting anything.
         return pattern switch
         {
-            JointMergePatternEnum.HeadToHead =>
+            JointMergePatternEnum.HdHd =>
                 ExecuteHdHd(joiner, primaryComponent, secondaryComponent),
-            JointMergePatternEnum.ElbowToHead =>
+            JointMergePatternEnum.ElbowHd =>
                 ExecuteElbowHd(joiner, primaryComponent, secondaryComponent),
-            JointMergePatternEnum.ElbowToElbow =>
+            JointMergePatternEnum.ElbowElbow =>
                 ExecuteElbowElbow(joiner, primaryComponent, secondaryComponent),
             _ => null
         };

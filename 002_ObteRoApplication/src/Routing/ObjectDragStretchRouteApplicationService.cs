@@ -275,8 +275,8 @@ public class ObjectDragStretchRouteApplicationService : StretchRouteApplicationS
             return false;
         }
 
-        upstreamComponents = GetEffectiveConnectorComponentsForStretch(upstreamDuct, usePrimaryConnector: true);
-        downstreamComponents = GetEffectiveConnectorComponentsForStretch(downstreamDuct, usePrimaryConnector: false);
+        upstreamComponents = GetEffectiveConnectorComponentsForStretch(upstreamDuct, isUpstream: true);
+        downstreamComponents = GetEffectiveConnectorComponentsForStretch(downstreamDuct, isUpstream: false);
         // Both ends need at least two connector components, because the preview source is taken
         // from the last upstream component, and the connected-duct collection below skips the last
         // one.

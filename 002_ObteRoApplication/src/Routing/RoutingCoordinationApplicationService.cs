@@ -216,7 +216,7 @@ public class RoutingCoordinationApplicationService
                     upstreamJoint => _busductApplicationService.AdjustLength(startDuct, upstreamJoint.PrimaryConnector.Origin), 
                     lastLength,
                     startDuct as RoutingBusductEntity,
-                    allowShortRouteConversion: true,
+                    allowUnitConversion: true,
                     IsRouteAllocationEnabled,
                     IsRouteAllocationEnabled ? ResolveCurrentBusductHdLengthRule() : null);
 
@@ -397,7 +397,7 @@ public class RoutingCoordinationApplicationService
                         },
                         lastLength,
                         connectedDuct as RoutingBusductEntity,
-                        allowShortRouteConversion: !isStartUnitConversionDisabled,
+                        allowUnitConversion: !isStartUnitConversionDisabled,
                         IsRouteAllocationEnabled,
                         busductRule);
 
@@ -489,7 +489,7 @@ public class RoutingCoordinationApplicationService
                     },
                     lastLength,
                     previousBusduct,
-                    allowShortRouteConversion: !isInstanceOriginBusduct,
+                    allowUnitConversion: !isInstanceOriginBusduct,
                     IsRouteAllocationEnabled,
                     IsRouteAllocationEnabled ? ResolveCurrentBusductHdLengthRule() : null);
 
@@ -705,7 +705,7 @@ public class RoutingCoordinationApplicationService
                 nextStart = joiner2.SecondaryConnector;
             }
 
-            var busduct = _busductApplicationService.CreateForPreview(nextStart, segment.End);
+            var busduct = _busductApplicationService.CreateForPreview(nextStart, segment.End, "HD");
             if (busduct is not null)
             {
                 busducts.Add(busduct);
@@ -922,7 +922,7 @@ public class RoutingCoordinationApplicationService
 
             // When the service returns null, no busduct is added. The next PJ segment then reads
             // the null from this variable.
-            previousBusduct = _busductApplicationService.Create(currentSource, segment.End);
+            previousBusduct = _busductApplicationService.Create(currentSource, segment.End, "HD");
             if (previousBusduct is not null)
             {
                 _routeComponents.Add(previousBusduct);

@@ -64,9 +64,9 @@ public class ShvElbowRouteApplicationService
         var pair = _connectorRepository.GetPrimaryAndSecondaryConnectors(directConnectedConnector.OwnerId);
         if (pair.HasValue)
         {
-            var oppositeConnector = pair.Value.Primary.Index == directConnectedConnector.Index
-                ? pair.Value.Secondary
-                : pair.Value.Primary;
+            var oppositeConnector = pair.Value.primary.Index == directConnectedConnector.Index
+                ? pair.Value.secondary
+                : pair.Value.primary;
             var oppositeConnectedConnector = _connectorRepository.GetConnectedConnector(oppositeConnector);
             // This skips the opposite side when it leads back to the start connector's own owner.
             // Otherwise the route would loop back onto its source.
@@ -138,7 +138,7 @@ public class ShvElbowRouteApplicationService
             joinerSourcePoint,
             joinerTargetPoint,
             JoinerTypeEnum.Elbow,
-            requiresPreserveRoll: true);
+            preserveRoll: true);
         routeComponents.Add(joiner);
 
         // The second joiner starts one leg length past the first elbow's secondary connector,
@@ -272,7 +272,7 @@ public class ShvElbowRouteApplicationService
             trailingSourceConnector.Origin,
             trailingStart,
             JoinerTypeEnum.Elbow,
-            requiresPreserveRoll: true);
+            preserveRoll: true);
         routeComponents.Add(trailingJoiner);
         var trailingSourceConnectorAfterPJ = trailingJoiner.SecondaryConnector;
         // This throws only when segmentation yields no segments at all. The check below can still
@@ -332,7 +332,7 @@ public class ShvElbowRouteApplicationService
             trailingSourceConnector.Origin,
             trailingStart,
             JoinerTypeEnum.Elbow,
-            requiresPreserveRoll: true);
+            preserveRoll: true);
         routeComponents.Add(trailingJoiner);
         var trailingSourceConnectorAfterPJ = trailingJoiner.SecondaryConnector;
         EnsureTrailingBusductSegmentExistsOrThrow(
@@ -391,7 +391,7 @@ public class ShvElbowRouteApplicationService
             trailingSourceConnector.Origin,
             trailingStart,
             JoinerTypeEnum.Elbow,
-            requiresPreserveRoll: true);
+            preserveRoll: true);
         routeComponents.Add(trailingJoiner);
         var trailingSourceConnectorAfterPJ = trailingJoiner.SecondaryConnector;
         EnsureTrailingBusductSegmentExistsOrThrow(
@@ -583,7 +583,7 @@ public class ShvElbowRouteApplicationService
                     segment.Start,
                     segment.End,
                     pjType,
-                    requiresPreserveRoll: pjRequiresPreserveRoll);
+                    preserveRoll: pjRequiresPreserveRoll);
                 currentSource = pj.SecondaryConnector;
                 routeComponents.Add(pj);
             }

@@ -635,7 +635,7 @@ public abstract class StretchRouteApplicationServiceBase
     /// <summary>
     /// バスダクトの局所座標系を取得
     /// </summary>
-    protected static (DirectionValueObject xAxis, DirectionValueObject yAxis, DirectionValueObject zAxis)
+    protected static (DirectionValueObject XDirection, DirectionValueObject YDirection, DirectionValueObject ZDirection)
         GetDuctLocalCoordinateSystem(RoutingBusductEntity duct)
     {
         ConnectorEntity primaryConnector = duct.PrimaryConnector;

@@ -76,7 +76,7 @@ public class SurfaceCreateRouteApplicationService : CreateRouteApplicationServic
         // offset from the plane by RouteLengthMm.
         var mode = UseDirectEndPoint
             ? ReferencePlaneEndPointMode.AlignToSurface
-            : ReferencePlaneEndPointMode.OffsetOnSurface;
+            : ReferencePlaneEndPointMode.Offset;
 
         var globalPoint = mode switch
         {
@@ -86,7 +86,7 @@ public class SurfaceCreateRouteApplicationService : CreateRouteApplicationServic
                     connector,
                     selectedPlane,
                     connectionPoints),
-            ReferencePlaneEndPointMode.OffsetOnSurface =>
+            ReferencePlaneEndPointMode.Offset =>
                 SelectOffsetEndPointWithLatestAllocationSetting(
                     startPoint,
                     connector,

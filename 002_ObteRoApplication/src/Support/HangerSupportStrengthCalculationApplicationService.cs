@@ -14,7 +14,7 @@ public sealed class HangerSupportStrengthCalculationApplicationService : ISuppor
 {
     private readonly IHangerSupportStrengthParameterRepository _repository;
 
-    public SupportStrengthCalculationTypeEnum CalculationType => SupportStrengthCalculationTypeEnum.Hanger;
+    public SupportStrengthCalculationTypeEnum CalculationType => SupportStrengthCalculationTypeEnum.HangerSupport;
 
     public HangerSupportStrengthCalculationApplicationService(IHangerSupportStrengthParameterRepository repository)
     {
@@ -47,7 +47,7 @@ public sealed class HangerSupportStrengthCalculationApplicationService : ISuppor
     {
         ArgumentNullException.ThrowIfNull(supportElementId);
 
-        SupportPartSteelSizeDefinitionValueObject steelSizeDefinition = _repository
+        SteelSizeDefinitionValueObject steelSizeDefinition = _repository
             .GetHangerSteelSizeDefinitionForStrengthCalculation(supportElementId);
 
         return SupportPartSectionModulusValueObject.CreateForHorizontalMember(steelSizeDefinition);
@@ -226,8 +226,8 @@ public sealed class HangerSupportStrengthCalculationApplicationService : ISuppor
     /// Overload that takes the span and element id from a prepared calculation target; the
     /// horizontal coefficient is only checked by the target and not used in the member checks.
     /// </summary>
-    public (SupportStrengthDecisionValueObject BendingStressDecision,
-        SupportStrengthDecisionValueObject HangingBoltTensileStressDecision)
+    public (SupportStrengthDecisionValueObject HorizontalMemberDecision,
+        SupportStrengthDecisionValueObject VerticalMemberDecision)
         EvaluateMemberStrengthDecisionsForColoring(
             SupportStrengthCalculationTargetValueObject calculationTarget,
             SeismicBusductEntity busduct,

@@ -17,7 +17,7 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
     /// <summary>
     /// 強度検討タイプを取得します。
     /// </summary>
-    public SupportStrengthCalculationTypeEnum CalculationType => SupportStrengthCalculationTypeEnum.耐震天井吊り支持部材;
+    public SupportStrengthCalculationTypeEnum CalculationType => SupportStrengthCalculationTypeEnum.SeismicCeilingSupport;
 
     public SeismicCeilingSupportStrengthCalculationApplicationService(ISeismicCeilingSupportStrengthParameterRepository repository)
     {
@@ -229,8 +229,8 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
 
         // Section modulus is taken about both the major and the minor axis; the stress object gets
         // both so it can adopt the larger stress.
-        SupportPartSectionModulusValueObject sectionModulusX = SupportPartSectionModulusValueObject.CreateFromSteelSizeDefinition(verticalSteelSize, SupportPartSectionDirectionEnum.主軸方向);
-        SupportPartSectionModulusValueObject sectionModulusY = SupportPartSectionModulusValueObject.CreateFromSteelSizeDefinition(verticalSteelSize, SupportPartSectionDirectionEnum.弱軸方向);
+        SupportPartSectionModulusValueObject sectionModulusX = SupportPartSectionModulusValueObject.CreateFromSteelSizeDefinition(verticalSteelSize, SupportPartSectionDirectionEnum.X);
+        SupportPartSectionModulusValueObject sectionModulusY = SupportPartSectionModulusValueObject.CreateFromSteelSizeDefinition(verticalSteelSize, SupportPartSectionDirectionEnum.Y);
 
         return new VerticalMemberBendingStressValueObject(bendingMoment, sectionModulusX, sectionModulusY);
     }
@@ -332,7 +332,7 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
         {
             // The vertical member always uses the combined normal-and-seismic term, whatever the
             // seismic coefficient is.
-            const AllowableStressTermEnum allowableStressTerm = AllowableStressTermEnum.常時および地震時;
+            const AllowableStressTermEnum allowableStressTerm = AllowableStressTermEnum.ShortTerm;
             SteelMaterialValueObject supportStrengthMaterial = SteelMaterialValueObject.ResolveForSupportStrengthCalculation();
 
             AllowableBendingStressValueObject allowableBendingStress = _repository.GetAllowableBendingStressForStrengthCalculation(supportElementId, supportStrengthMaterial, allowableStressTerm);

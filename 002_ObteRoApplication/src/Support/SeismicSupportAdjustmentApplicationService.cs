@@ -93,7 +93,7 @@ public sealed class SeismicSupportAdjustmentApplicationService
                 if (intersects.Any(context.IsWithinHorizontalSteelSpan))
                 {
                     // Type A では横鋼材端点として扱い、通常方向の Type C は構成部材の内部位置を正とする。
-                    if (context.HorizontalSteelDirection == SupportHorizontalDirectionEnum.Type_A_右方向から左方向)
+                    if (context.HorizontalDirection == SupportHorizontalDirectionEnum.Type_A_右方向から左方向)
                     {
                         context = new SupportAdjustmentContextEntity(
                             context.ElementId,

@@ -182,7 +182,7 @@ public sealed class SeismicSupportFreePlacementApplicationService
             var adjustmentResult = _verticalSteelAdjustmentService.ExecuteAdjustmentForSupports(
                 [placedSupportId]);
 
-            adjustedVerticalSteelIds.AddRange(adjustmentResult.AdjustedVerticalSteelIds);
+            adjustedVerticalSteelIds.AddRange(adjustmentResult.AppliedIds);
 
             onStepCompleted?.Invoke();
         }

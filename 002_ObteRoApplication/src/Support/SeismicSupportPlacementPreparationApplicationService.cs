@@ -44,7 +44,7 @@ public sealed class SeismicSupportPlacementPreparationApplicationService
 
         // The path is built for the whole selected duct. Only the placement-scope components are
         // then split into segments.
-        SupportPlacementPathEntity path = _pathRepository.GetSupportPlacementPath(selectedBusductId);
+        SupportPlacementPathValueObject path = _pathRepository.GetSupportPlacementPath(selectedBusductId);
 
         // Segments are split where height changes beyond zTolerance. The interval argument is
         // checked but only used later, in ExecuteIntervalPlacement.

@@ -132,8 +132,8 @@ public class SeismicBusductRepository : ISeismicBusductRepository
         return new SeismicBusductEntity(
             id: id,
             elevation: elevation,
-            level: null,
-            length: length,
+            upperLevel: null,
+            totalLength: length,
             layoutDirection: layoutDirection,
             model: model,
             wiring: wiring,

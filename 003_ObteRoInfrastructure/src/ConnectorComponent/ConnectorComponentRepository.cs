@@ -16,6 +16,7 @@ using RoutingJoinerEntity = ObteRo.Domain.Joiner.RoutingJoinerEntity;
 using ConnectorComponentEntityBase = ObteRo.Domain.ConnectorComponent.ConnectorComponentEntityBase;
 
 namespace ObteRo.Infrastructure.ConnectorComponent;
+using Connector = Autodesk.Revit.DB.Connector;
 
 public class ConnectorComponentRepository : IConnectorComponentRepository
 {

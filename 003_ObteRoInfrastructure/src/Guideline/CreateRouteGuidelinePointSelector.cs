@@ -25,7 +25,7 @@ var result = SelectPointWithGuideline(guidelines);
 return result?.Point;
 }
 
-public (PositionValueObject Point, GuidelineEntity Guideline)? SelectPointWithGuideline(IReadOnlyList<GuidelineEntity> guidelines)
+public (PositionValueObject Point, GuidelineEntity TargetGuideline)? SelectPointWithGuideline(IReadOnlyList<GuidelineEntity> guidelines)
 {
 ArgumentNullException.ThrowIfNull(guidelines);
 

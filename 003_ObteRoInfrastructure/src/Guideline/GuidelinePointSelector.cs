@@ -3,12 +3,12 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using DomainGuidelineEntity = ObteRo.Domain.Guideline.GuidelineEntity;
 using ObteRo.Domain.Guideline;
-using Instance = ObteRo.Domain.Instance;
 using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 using ObteRo.Infrastructure.Converters;
 using ObteRo.Infrastructure.Geometry;
 
 namespace ObteRo.Infrastructure.Guideline;
+using Instance = ObteRo.Domain.Instance;
 
 public class GuidelinePointSelector : IGuidelinePointSelector
 {
@@ -39,7 +39,7 @@ public class GuidelinePointSelector : IGuidelinePointSelector
         }
     }
 
-    public (Instance.PositionValueObject Position, DomainGuidelineEntity Guideline)? SelectPointWithGuideline(IReadOnlyList<DomainGuidelineEntity> guidelines)
+    public (Instance.PositionValueObject Point, DomainGuidelineEntity TargetGuideline)? SelectPointWithGuideline(IReadOnlyList<DomainGuidelineEntity> guidelines)
     {
         ArgumentNullException.ThrowIfNull(guidelines);
 

@@ -290,7 +290,7 @@ namespace ObteRo.Infrastructure.Routing
         /// </summary>
         private static Transform GetWorldTransform(Element element)
         {
-            return element is Instance instance
+            return element is Autodesk.Revit.DB.Instance instance
                 ? instance.GetTransform()
                 : Transform.Identity;
         }

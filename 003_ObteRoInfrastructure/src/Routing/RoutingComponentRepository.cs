@@ -113,7 +113,7 @@ public class RoutingComponentRepository : IRoutingComponentRepository
     /// Unlike SelectRoutingComponent, this accepts parts whose connectors are already connected and
     /// always uses the secondary connector, returning the clicked point as the source position.
     /// </summary>
-    public (IRoutingComponent? Component, PositionValueObject? SourcePosition) SelectRoutingComponentRegardlessOfConnector()
+    public (IRoutingComponent? Component, PositionValueObject? PickedPosition) SelectRoutingComponentRegardlessOfConnector()
     {
         while (true)
         {

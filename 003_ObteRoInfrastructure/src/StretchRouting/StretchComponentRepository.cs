@@ -13,6 +13,7 @@ using Autodesk.Revit.DB;
 
 namespace ObteRo.Infrastructure.StretchRouting
 {
+    using Connector = Autodesk.Revit.DB.Connector;
     /// <summary>
     /// ストレッチ用の構成部品リポジトリ実装
     /// </summary>

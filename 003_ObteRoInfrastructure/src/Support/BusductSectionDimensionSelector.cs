@@ -93,8 +93,8 @@ public sealed class BusductSectionDimensionSelector : IBusductSectionDimensionSe
         DirectionValueObject secondAxis = lineOriginValueObject.CrossProduct(firstAxis);
 
         return BusductLayoutDirectionValueObject.Determine(
-            firstAxis: firstAxis,
-            secondAxis: secondAxis);
+            basisX: firstAxis,
+            basisY: secondAxis);
     }
 
     /// <summary>

@@ -240,9 +240,9 @@ public sealed class HangerSupportStrengthParameterRepository : IHangerSupportStr
 
         // The display colour is always black when created here.
         return new HangingBoltEntity(
-            supportElementId: supportElementId,
-            displayColor: new RgbColorValueObject(0, 0, 0),
-            boltSpec: boltSpec);
+            id: supportElementId,
+            color: new RgbColorValueObject(0, 0, 0),
+            spec: boltSpec);
     }
 
     /// <summary>

@@ -104,14 +104,12 @@ public sealed class SeismicSupportAdjustmentSelector : ISupportOperationSelector
         var supportedComps = SupportOperationContextHelper.FindCurrentSupportedComponentBoundingBoxes(
             _document, currentBoundingBox, centerPosition, supportDirection, currentLengthFt);
 
-        // Only the support is picked here, so the target box starts as null.
         return new SupportAdjustmentContextEntity(
             elementId: RevitTypeConverter.ToElementIdValueObject(instance.Id),
             operationType: operationType,
-            supportDirection: supportDirection,
-            centerPosition: centerPosition,
-            currentBoundingBox: currentBoundingBox,
-            supportedComponentBoundingBoxes: supportedComps,
-            targetComponentBoundingBox: null);
+            horizontalSteelDirection: supportDirection,
+            position: centerPosition,
+            horizontalSteelBoundingBox: currentBoundingBox,
+            currentSupportedComponentBoundingBoxes: supportedComps);
     }
 }

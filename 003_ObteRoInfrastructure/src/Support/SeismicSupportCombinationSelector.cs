@@ -98,9 +98,9 @@ public sealed class SeismicSupportCombinationSelector : ISupportCombinationSelec
         return new SupportCombinationContextEntity(
             elementId: RevitTypeConverter.ToElementIdValueObject(instance.Id),
             operationType: operationType,
-            supportDirection: supportDirection,
-            centerPosition: centerPosition,
-            currentBoundingBox: currentBoundingBox,
-            supportedComponentBoundingBoxes: supportedComps);
+            horizontalSteelDirection: supportDirection,
+            position: centerPosition,
+            horizontalSteelBoundingBox: currentBoundingBox,
+            currentSupportedComponentBoundingBoxes: supportedComps);
     }
 }

@@ -33,7 +33,7 @@ public sealed class SeismicSupportPlacementPathRepository : ISupportPlacementPat
         ArgumentNullException.ThrowIfNull(selectedBusductId);
         // Components are passed on in the order the collector returns, and that order defines the
         // placement path.
-        IReadOnlyList<SeismicSystemComponentEntity> orderedComponents =
+        IReadOnlyList<SupportSpanSystemComponentValueObject> orderedComponents =
             _componentCollector.CollectOrderedComponentsForPlacement(selectedBusductId);
         return new SupportPlacementPathValueObject(orderedComponents);
     }

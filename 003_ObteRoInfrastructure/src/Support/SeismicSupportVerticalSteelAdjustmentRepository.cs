@@ -38,7 +38,7 @@ namespace ObteRo.Infrastructure.Support
         /// </summary>
         public IReadOnlyList<(
             ElementIdValueObject SupportId,
-            PositionValueObject Position)
+            PositionValueObject CenterPosition)
         >
             GetAdjustmentTargetSupports(
                 IReadOnlyCollection<ElementIdValueObject>
@@ -69,7 +69,7 @@ namespace ObteRo.Infrastructure.Support
         /// </summary>
         public IReadOnlyList<(
             ElementIdValueObject SupportId,
-            PositionValueObject Position)
+            PositionValueObject CenterPosition)
         >
             GetAdjustmentTargetSupportsByIds(
                 IReadOnlyCollection<ElementIdValueObject>

@@ -17,7 +17,7 @@ namespace ObteRo.Commands
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [CommandAuthorization(UserRank.PremiumUser | UserRank.Leader)]
-    class EPSAutoModelingCommand : AuthorizedExternalCommandBase
+    public class EPSAutoModelingCommand : AuthorizedExternalCommandBase
     {
         /// <summary>
         /// Builds the dialog's services and shows it modally inside one transaction group. Commit

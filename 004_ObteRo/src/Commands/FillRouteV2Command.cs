@@ -10,7 +10,6 @@ using ObteRo.Infrastructure.Routing;
 using ObteRo.Selectors;
 using ObteRo.Services.Routing.Settings;
 using ObteRo.Utils;
-using ObteRo.ViewModel.RoutePane;
 using ObteRo.Application.Busduct;
 using ObteRo.Application.ConnectorComponent;
 using ObteRo.Application.Logging;
@@ -180,8 +179,8 @@ namespace ObteRo.Commands
                             commandID,
                             CommandName,
                             commonLogContext,
-                            combinedFamilyName: $"{startFamilyName}, {endFamilyName}",
-                            combinedTypeName: $"{startTypeName}, {endTypeName}");
+                            familyName: $"{startFamilyName}, {endFamilyName}",
+                            typeName: $"{startTypeName}, {endTypeName}");
                         return Result.Succeeded;
                     }
                     catch (Exception ex)

@@ -42,7 +42,7 @@ namespace ObteRo.Commands
                     referenceA = uidoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, "1点目のルート端部を選んでください");
                     element1 = uidoc.Document.GetElement(referenceA);
 
-                    connectorSetA = BDcommand.GetCons(element1, includeRouting: false);
+                    connectorSetA = BDcommand.GetCons(element1, all: false);
                     if (connectorSetA.Size == 0)
                     {
                         TaskDialog.Show("Catch!!!", "フリーのコネクタがないエレメントです！");
@@ -59,7 +59,7 @@ namespace ObteRo.Commands
                     referenceB = uidoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Element, "2点目のルート端部を選んでください");
                     element2 = uidoc.Document.GetElement(referenceB);
 
-                    connectorSetB = BDcommand.GetCons(element2, includeRouting: false);
+                    connectorSetB = BDcommand.GetCons(element2, all: false);
                     if (connectorSetB.Size == 0)
                     {
                         TaskDialog.Show("Catch!!!", "フリーのコネクタがないエレメントです！");

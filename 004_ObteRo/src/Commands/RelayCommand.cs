@@ -27,3 +27,24 @@ public class RelayCommand : ICommand
         remove => CommandManager.RequerySuggested -= value;
     }
 }
+
+public class RelayCommand<T> : ICommand
+{
+    private readonly Action<T> _execute;
+
+    public RelayCommand(Action<T> execute)
+    {
+        this._execute = execute ?? throw new ArgumentNullException(nameof(execute));
+    }
+
+    /// <summary>
+    /// Always enabled. The parameter is passed on to the action as T.
+    /// </summary>
+    public bool CanExecute(object parameter) => true;
+    public void Execute(object parameter) => this._execute((T)parameter);
+    public event EventHandler CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
+}

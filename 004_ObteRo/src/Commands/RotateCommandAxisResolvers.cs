@@ -50,7 +50,7 @@ internal static class RotateCommandAxisResolvers
 
         // A 90° turn returns no ids, so the executor rotates the whole connected network about
         // this axis.
-        if (angleKind == RotateAngleKind.Ninety)
+        if (angleKind == RotateAngleKind.Deg90)
         {
             // Refused when the pivot connector is connected, since the turn would break the shape
             // at that joint.
@@ -64,7 +64,7 @@ internal static class RotateCommandAxisResolvers
             return new RotationAxisResolution(axis, null);
         }
 
-        // 45°回転では連結部材ネットワークを一括回転する。
+        // 180°回転では連結部材ネットワークを一括回転する。
         ICollection<ElementId> elementIds = ConnectedElementNetworkCollector.CollectConnectedElementIdsExcludingConnector(bd, elem, connector);
         return new RotationAxisResolution(axis, null, elementIds);
     }

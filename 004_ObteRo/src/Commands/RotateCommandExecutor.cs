@@ -105,7 +105,7 @@ internal static class RotateCommandExecutor
             }
 
             // Begin 未送信の場合のみ pending でつつみ、送信成功時はクリアする
-            _ = sessionLogService.RecordPendingBeginOnError(sessionID, context);
+            sessionLogService.RecordPendingBeginOnError(sessionID, context);
             // The session end is logged before the error so the parts rotated so far are still
             // recorded on failure.
             RotateCommandLogging.EndCommandWithRotatedComponents(sessionLogService, sessionID, commandName, context, rotatedComponents);

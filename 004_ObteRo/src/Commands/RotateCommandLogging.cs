@@ -24,7 +24,7 @@ internal static class RotateCommandLogging
         string? typeUsed = rotatedComponents.Count > 0
             ? string.Join(", ", rotatedComponents.Select(c => c.typeName))
             : null;
-        _ = sessionLogService.EndCommand(sessionID, commandName, context, familyUsed, typeUsed);
+        sessionLogService.EndCommand(sessionID, commandName, context, familyUsed, typeUsed);
     }
 
     public static void SendErrorLog(

@@ -12,7 +12,7 @@ namespace ObteRo.Commands;
 /// </summary>
 [Transaction(TransactionMode.Manual)]
 [CommandAuthorization(UserRank.Contractor)]
-internal class VoltageDropCalculationCommand : AuthorizedExternalCommandBase
+public class VoltageDropCalculationCommand : AuthorizedExternalCommandBase
 {
     /// <summary>
     ///     実行

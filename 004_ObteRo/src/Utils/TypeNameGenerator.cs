@@ -1,4 +1,4 @@
-using ObteRo.Models.VoltageDropCalculation.TerminalPartModel;
+using static ObteRo.Models.VoltageDropCalculation.TerminalPartModel;
 using System;
 
 namespace ObteRo.Utils

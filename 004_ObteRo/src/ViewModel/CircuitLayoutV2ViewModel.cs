@@ -10,7 +10,7 @@ using ObteRo.ExternalEvents;
 using ObteRo.Models.Routing.Settings;
 using ObteRo.Services.Routing.Settings;
 using ObteRo.Utils;
-using ObteRo.Utils.RevitApi;
+using static ObteRo.Utils.RevitApi;
 using ObteRo.Application.Circuit;
 using ObteRo.Application.Logging;
 using ObteRo.Application.Notification;
@@ -449,7 +449,7 @@ public class CircuitLayoutV2ViewModel : INotifyPropertyChanged
             // is not observed. Any exception from Wait is swallowed below.
             Task.Run(() => _sessionLogService.RecordAndFlushErrorAsync(
                     _currentSessionID, _currentContext, ex, "CircuitLayoutV2実行中",
-                    diagnosticInfo: diagnosticInfo, coordinates: null, ratio: null))
+                    diagnosticInfo: diagnosticInfo))
                 .Wait(TimeSpan.FromSeconds(3));
         }
         catch

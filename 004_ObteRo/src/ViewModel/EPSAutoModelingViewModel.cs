@@ -460,7 +460,7 @@ namespace ObteRo.ViewModel
                 return true;
             }
             string selectedSystemName = ((!TryGetSelectedColumn(out EPSAutoModelingColumnModel? selectedColumn) || selectedColumn == null) ? string.Empty : selectedColumn.Name);
-            return _tableOperationService.ConfirmDeleteSystem(deleteTargetHasContent: true, selectedSystemName, RequestConfirm);
+            return _tableOperationService.ConfirmDeleteSystem(hasAnyContent: true, selectedSystemName, RequestConfirm);
         }
 
         public void CopySelectedBranchCell(EPSAutoModelingRowModel row)
@@ -599,7 +599,7 @@ namespace ObteRo.ViewModel
             {
                 EPSAutoModelingRowModel row = currentRows[rowIndex];
                 bool nextRowSameFloor = rowIndex + 1 < currentRows.Count && string.Equals(row.Floor, currentRows[rowIndex + 1].Floor, StringComparison.Ordinal);
-                row.SetFloorGroupDisplayState(suppressLabelText: nextRowSameFloor, showBottomBoundary: !nextRowSameFloor);
+                row.SetFloorGroupDisplayState(hasNextSameFloor: nextRowSameFloor, showFixedColumnValues: !nextRowSameFloor);
             }
         }
 

@@ -222,7 +222,7 @@ namespace ObteRo.ViewModel
         private void CloseWindow(bool result)
         {
             // Only the first LoadEditDialog found is closed. If none is open, nothing happens.
-            foreach (Window w in Application.Current.Windows)
+            foreach (Window w in System.Windows.Application.Current.Windows)
             {
                 if (w is LoadEditDialog dialog)
                 {

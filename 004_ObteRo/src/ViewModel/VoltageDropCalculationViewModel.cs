@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
+using ObteRo.Commands;
 using ObteRo.Models.VoltageDropCalculation;
-using ObteRo.Models.VoltageDropCalculation.CableModels;
+using static ObteRo.Models.VoltageDropCalculation.CableModels;
 using ObteRo.OpeningFromButton.Utils;
 using ObteRo.Services.VoltageDropCalculation;
 using ObteRo.Services.VoltageDropCalculation.Interfaces;

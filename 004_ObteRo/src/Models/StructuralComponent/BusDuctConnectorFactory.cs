@@ -67,9 +67,9 @@ namespace ObteRo.Models.StructuralComponent
             var segments = BusductSegmentationDomainService.CalculateSegments(
                 start,
                 end,
-                maxLengthMeters: isRouteAllocationEnabled ? (double?)BusDuctFactory.MaxLength : null,
-                isRouteAllocationEnabled: isRouteAllocationEnabled,
-                hdLengthRule: isRouteAllocationEnabled ? HdLengthRule : null);
+                maxLengthFt: isRouteAllocationEnabled ? (double?)BusDuctFactory.MaxLength : null,
+                splitEnabled: isRouteAllocationEnabled,
+                lengthRule: isRouteAllocationEnabled ? HdLengthRule : null);
 
             var i = 0;
             foreach (var e in segments)

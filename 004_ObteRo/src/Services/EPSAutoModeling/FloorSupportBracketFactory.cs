@@ -72,9 +72,9 @@ public sealed class FloorSupportBracketFactory
                 continue;
             }
             // Every kind except MidSupportMaterial is raised by 100 mm, unless the steel type is
-            // なし. Example: a floor Z of 3000 mm becomes 3100 mm above the base elevation.
+            // FixedSp. Example: a floor Z of 3000 mm becomes 3100 mm above the base elevation.
             if (request.MarkerKind != EPSAutoModelingFloorBottomMarkerKind.MidSupportMaterial &&
-                request.SupportSteelType != EPSAutoModelingSupportSteelType.なし)
+                request.SupportSteelType != EpsAutoModelingSupportSteelType.FixedSp)
             {
                 // Internal units are feet, so 100 mm adds about 0.328.
                 var zOffsetInternal = UnitUtils.ConvertToInternalUnits(_zOffsetMmWhenNotFixedSp, UnitTypeId.Millimeters);

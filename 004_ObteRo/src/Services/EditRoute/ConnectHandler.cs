@@ -34,42 +34,6 @@ namespace ObteRo.Services.EditRoute
         }
 
         /// <summary>
-        /// startElemからコネクタ接続を幅優先で辿り、到達可能な要素ID集合を返す。
-        /// </summary>
-        private static ICollection<ElementId> CollectConnectedElementIds(BD bd, Element startElem)
-        {
-            // The start element is seeded into the set, so later links that point back to it are
-            // never enqueued.
-            HashSet<ElementId> collectedIds = new HashSet<ElementId> { startElem.Id };
-            Queue<Element> queue = new Queue<Element>();
-            queue.Enqueue(startElem);
-            while (queue.Count > 0)
-            {
-                Element elem = queue.Dequeue();
-                ConnectorManager connMgr = bd.BD_get_connectormanager(elem);
-                // An element without a connector manager adds no edges, but it stays in the
-                // result.
-                if (connMgr == null) continue;
-                foreach (Connector conn in connMgr.Connectors)
-                {
-                    if (!conn.IsConnected) continue;
-                    foreach (Connector neighbor in conn.AllRefs)
-                    {
-                        Element neighborElem = neighbor.Owner;
-                        // HashSet.Add returns false for an element already seen. This way each
-                        // element is enqueued at most once and loops in the connector graph still
-                        // end.
-                        if (collectedIds.Add(neighborElem.Id))
-                        {
-                            queue.Enqueue(neighborElem);
-                        }
-                    }
-                }
-            }
-            return collectedIds;
-        }
-
-        /// <summary>
         /// pivot周りに、moverDirection と anchorDirection が向かい合う(180度)ように、
         /// 移動対象の要素集合全体を回転させる。
         /// </summary>
@@ -161,7 +125,7 @@ namespace ObteRo.Services.EditRoute
                         string fname = (elem1 as FamilyInstance)?.Symbol.Name;
 
                         // 1つ目の部材に接続済みの要素。2つ目の選択フィルタに渡す。
-                        ICollection<ElementId> mobileElementIds = CollectConnectedElementIds(bd, elem1);
+                        ICollection<ElementId> mobileElementIds = ConnectedElementNetworkCollector.CollectConnectedElementIds(bd, elem1);
 
                         Reference pickedRef2 = uidoc.Selection.PickObject(
                             ObjectType.Element,
@@ -207,7 +171,7 @@ namespace ObteRo.Services.EditRoute
 
                             // Every element reachable from elem2 moves as one rigid body, so
                             // existing joints on that side are kept.
-                            ICollection<ElementId> rigidElementIds = CollectConnectedElementIds(bd, startElem);
+                            ICollection<ElementId> rigidElementIds = ConnectedElementNetworkCollector.CollectConnectedElementIds(bd, startElem);
 
                             // First rotation: make the Z axes opposed. BasisY is perpendicular to
                             // BasisZ, so the half-turn fallback flips Z when the axes start out

@@ -19,7 +19,7 @@ public class RotateHandler : IExternalEventHandler
             // The angle is always a quarter turn (π/2 ≈ 1.5708 rad) about the world axis chosen by
             // SelectedAxis.
             RotateCommandExecutor.Execute(
-                app: app,
+                uiapp: app,
                 commandName: CommandName,
                 resolveAngleRadians: () => Math.PI / 2.0,
                 resolveAxis: ResolveAxis);

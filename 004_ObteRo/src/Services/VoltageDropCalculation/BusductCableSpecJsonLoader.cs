@@ -1,6 +1,6 @@
 using System.IO;
 using System.Text.Json;
-using ObteRo.Models.VoltageDropCalculation.CableModels;
+using static ObteRo.Models.VoltageDropCalculation.CableModels;
 using ObteRo.Infrastructure.Json;
 
 namespace ObteRo.Services.VoltageDropCalculation;

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using ObteRo.Models.VoltageDropCalculation.Import;
-using ObteRo.Models.VoltageDropCalculation.LoadModel;
+using static ObteRo.Models.VoltageDropCalculation.LoadModel;
 using ObteRo.Services.VoltageDropCalculation.Interfaces;
 using Microsoft.VisualBasic.FileIO;
 

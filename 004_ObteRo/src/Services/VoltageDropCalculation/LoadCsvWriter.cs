@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ObteRo.Models.VoltageDropCalculation.Export;
-using ObteRo.Models.VoltageDropCalculation.LoadModel;
+using static ObteRo.Models.VoltageDropCalculation.LoadModel;
 using ObteRo.Services.VoltageDropCalculation.Interfaces;
 using ObteRo.Utils;
 

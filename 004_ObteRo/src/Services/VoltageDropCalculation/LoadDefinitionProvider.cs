@@ -392,17 +392,17 @@ namespace ObteRo.Services.VoltageDropCalculation
             // The defaults are index -1, capacity 100 and demand factor 100, with no start part,
             // so no current can be computed until one is assigned.
             var emptyLoad = new LoadModel(
-                index: -1,
+                id: -1,
                 elementId: GenerateTemporaryElementId(),
-                floor: new FloorModel { FloorName = string.Empty, Elevation = 0.0 },
+                floorModel: new FloorModel { FloorName = string.Empty, Elevation = 0.0 },
                 loadName: string.Empty,
                 capacity: 100.0,
-                powerCapacity: 0.0,
-                loadCurrent: double.NaN,
+                connectorElevation: 0.0,
+                length: double.NaN,
                 demandFactor: 100.0,
-                terminalPart: null,
+                terminalPartModel: null,
                 capacityType: LoadModel.PowerCapacityType.VoltAmpare,
-                afValue: double.NaN
+                pbCapacityAf: double.NaN
             );
             return emptyLoad;
         }

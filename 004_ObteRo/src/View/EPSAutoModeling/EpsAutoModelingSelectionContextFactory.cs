@@ -36,9 +36,9 @@ public sealed class EpsAutoModelingSelectionContextFactory
         if (selectedCell == null)
         {
             return new EpsAutoModelingSelectionContext(
-                selectedColumnKey: null,
-                selectedRow: null,
-                visibleSystemCount: visibleSystemCount);
+                SelectedColumnKey: null,
+                SelectedRow: null,
+                VisibleSystemCount: visibleSystemCount);
         }
 
         DataGridColumn column = selectedCell.Value.Column;

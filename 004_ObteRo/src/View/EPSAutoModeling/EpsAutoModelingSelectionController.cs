@@ -72,9 +72,9 @@ internal sealed class EpsAutoModelingSelectionController
             // Without the expected view model there is no selection, but the visible count is
             // still reported.
             return new EpsAutoModelingSelectionContext(
-                selectedColumnKey: null,
-                selectedRow: null,
-                visibleSystemCount: gridCoordinator?.GetVisibleSystemColumns().Count ?? 0);
+                SelectedColumnKey: null,
+                SelectedRow: null,
+                VisibleSystemCount: gridCoordinator?.GetVisibleSystemColumns().Count ?? 0);
         }
 
         // Ordinal matching agrees with the ordinal column lookup in the grid coordinator.

@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using Autodesk.Revit.UI.Selection;
 using ObteRo.DockablePanes;
-using ObteRo.Models.Rotate;
 using ObteRo.ViewModel;
 
 namespace ObteRo.View.Rotate

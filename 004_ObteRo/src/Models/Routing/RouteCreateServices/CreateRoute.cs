@@ -9,7 +9,7 @@ using ObteRo.Models.StructuralComponent;
 using ObteRo.Models.StructuralComponent.Interfaces;
 using ObteRo.Services.Routing.Settings;
 using ObteRo.Utils;
-using ObteRo.Utils.RevitApi;
+using static ObteRo.Utils.RevitApi;
 using ObteRo.Domain.Busduct;
 using ObteRo.Domain.StructuralComponent;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using ObteRo.Models.StructuralComponent;
-using ObteRo.Utils.RevitApi;
+using static ObteRo.Utils.RevitApi;
 
 namespace ObteRo.Models.Routing.RouteCreateServices
 {

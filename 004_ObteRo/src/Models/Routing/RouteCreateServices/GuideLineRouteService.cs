@@ -6,7 +6,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using ObteRo.Models.Guideline;
 using ObteRo.Models.StructuralComponent;
-using ObteRo.Utils.RevitApi;
+using static ObteRo.Utils.RevitApi;
 
 namespace ObteRo.Models.Routing.RouteCreateServices
 {

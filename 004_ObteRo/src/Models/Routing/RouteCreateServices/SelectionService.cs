@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using ZalsaRoAddin.ViewModels;
 
 namespace ObteRo.Models.Routing.RouteCreateServices
 {

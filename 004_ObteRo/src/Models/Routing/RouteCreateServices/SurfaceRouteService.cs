@@ -2,7 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ObteRo.Models.Guideline;
 using ObteRo.Models.StructuralComponent;
-using ObteRo.Utils.RevitApi;
+using static ObteRo.Utils.RevitApi;
 
 namespace ObteRo.Models.Routing.RouteCreateServices;
 

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI.Selection;
+using ZalsaRoAddin.ViewModels;
 using ObteRo.Models.StructuralComponent;
 using ObteRo.Utils;
 using System;

@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Infrastructure;
 using ObteRo.Models.Geometry;
 using ObteRo.Models.StructuralComponent;
 using ObteRo.SelectFilter;
@@ -43,10 +42,10 @@ namespace ObteRo.Models.Routing.Stretch
             // These tolerances are shared by the focus and preview services and by the corridor
             // delete.
             _parameters = new StretchParameters(
-                lengthFt: 1.0 / 25.4 * 10,
-                elbowOffsetFt: 1.0 / 25.4 * 2.5,
-                dupCleanupTolFt: 2.0 / 304.8,
-                tol: 0.999
+                previewFocusTolFt: 1.0 / 25.4 * 10,
+                dupCleanupTolFt: 1.0 / 25.4 * 2.5,
+                deltaChangedTolFt: 2.0 / 304.8,
+                colinearCosTol: 0.999
             );
 
             _geometryService = new StretchGeometry();

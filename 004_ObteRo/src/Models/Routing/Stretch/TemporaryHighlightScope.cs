@@ -13,14 +13,14 @@ namespace ObteRo.Models.Routing.Stretch;
 public sealed class TemporaryHighlightScope : IDisposable
 {
     private readonly Document _doc;
-    private readonly View _view;
+    private readonly Autodesk.Revit.DB.View _view;
     private readonly IList<ElementId> _targets;
     private readonly Dictionary<ElementId, OverrideGraphicSettings> _backup = new();
     private bool _disposed;
 
     public TemporaryHighlightScope(
         Document doc,
-        View view,
+        Autodesk.Revit.DB.View view,
         IEnumerable<ElementId> targetIds,
         OverrideGraphicSettings graphicSetting)
     {

@@ -1,4 +1,4 @@
-using LoadModel;
+using static ObteRo.Models.VoltageDropCalculation.LoadModel;
 
 namespace ObteRo.Models.VoltageDropCalculation.Export;
 

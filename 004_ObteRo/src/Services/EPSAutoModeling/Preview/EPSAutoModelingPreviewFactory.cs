@@ -465,14 +465,14 @@ public sealed class EPSAutoModelingPreviewFactory
                             {
                                 var placedSystems = _busDuctRiserFactory!.PlaceBusDucts(
                                     context: _modelingContext,
-                                    centerXY: center,
+                                    previewCenterXY: center,
                                     rotationStep: _rotationStep,
                                     warnings: warnings,
                                     createdElementIds: createdElementIds);
 
                                 _branchBoxPlacementService!.PlaceBranchBoxes(
                                     context: _modelingContext,
-                                    placedSystems: placedSystems,
+                                    placedPjs: placedSystems,
                                     rotationStep: _rotationStep,
                                     warnings: warnings,
                                     createdElementIds: createdElementIds);
@@ -486,7 +486,7 @@ public sealed class EPSAutoModelingPreviewFactory
                             {
                                 _floorSupportBracketFactory!.PlaceFloorSupportBrackets(
                                     context: _modelingContext,
-                                    centerXY: center,
+                                    previewCenterXY: center,
                                     rotationStep: _rotationStep,
                                     warnings: warnings,
                                     createdElementIds: createdElementIds);
@@ -500,7 +500,7 @@ public sealed class EPSAutoModelingPreviewFactory
                             {
                                 _floorSupportFactory!.PlaceFloorSupports(
                                     context: _modelingContext,
-                                    centerXY: center,
+                                    previewCenterXY: center,
                                     rotationStep: _rotationStep,
                                     warnings: warnings,
                                     createdElementIds: createdElementIds);
@@ -762,8 +762,8 @@ public sealed class EPSAutoModelingPreviewFactory
                 topLevel: topLevel,
                 minXY: createMinXY,
                 maxXY: createMaxXY,
-                bottomExtensionMm: bottomSlZInternal,
-                topExtensionMm: topSlZInternal,
+                bottomOffsetInternal: bottomSlZInternal,
+                topOffsetInternal: topSlZInternal,
                 warnings: warnings);
             createdElementIds?.Add(createdOpening.Id);
 

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using ObteRo.Models.Routing.Settings;
-using ObteRo.Services.Routing.Contracts.Settings;
 
 namespace ObteRo.Services.Routing.Settings;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using ObteRo.Infrastructure.Json;
 using ObteRo.Models.Routing.Settings;
-using ObteRo.Services.Routing.Contracts.Settings;
 
 namespace ObteRo.Services.Routing.Settings;
 

@@ -42,11 +42,11 @@ namespace ObteRo.Services.VoltageDropCalculation.Interfaces
             ObservableCollection<SystemDiagramRowModel> mainRows,
             List<ParentColumnGroup> parentGroups,
             VoltageDropCalculationViewModel.DisplayMode mode,
-            HashSet<(string TrName, string SystemName)> bottomMostTrGroupKeys);
+            HashSet<(string trName, string trId)> bottomMostTrGroupKeys);
 
         /// <summary>
         /// 最下段にいるTRのグループキーを取得します。
         /// </summary>
-        HashSet<(string TrName, string SystemName)> FindBottomMostTrGroupKeys();
+        HashSet<(string trName, string trId)> FindBottomMostTrGroupKeys();
     }
 }

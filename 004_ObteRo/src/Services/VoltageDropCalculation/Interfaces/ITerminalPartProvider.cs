@@ -79,6 +79,6 @@ namespace ObteRo.Services.VoltageDropCalculation.Interfaces
         /// ダクト諸元リストからインピーダンスを設定する。
         /// </summary>
         /// <param name="busductDict">バスダクト種別ごとの抵抗・リアクタンス</param>
-        void RefreshImpedanceFromDict(Dictionary<string, (double BusR, double BusX)> busductDict);
+        void RefreshImpedanceFromDict(Dictionary<string, (double Resistance, double Reactance)> busductDict);
     }
 }

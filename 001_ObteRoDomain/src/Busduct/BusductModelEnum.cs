@@ -1,0 +1,11 @@
+namespace ObteRo.Domain.Busduct;
+
+/// <summary>
+/// Busduct model series.
+/// </summary>
+public enum BusductModelEnum
+{
+    EBD,
+    SST,
+    SHV,
+}

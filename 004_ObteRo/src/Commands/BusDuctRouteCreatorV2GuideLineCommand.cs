@@ -1,0 +1,17 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ObteRo.Domain.Auth;
+
+namespace ObteRo.Commands;
+
+/// <summary>
+/// ルート作成（ガイドライン）。ペインを表示し、ガイドライン上へのルート作成を開始する。
+/// </summary>
+[Transaction(TransactionMode.Manual)]
+[CommandAuthorization(UserRank.PremiumUser | UserRank.Leader)]
+public class BusDuctRouteCreatorV2GuideLineCommand : AuthorizedExternalCommandBase
+{
+    protected override Result ExecuteAuthorized(ExternalCommandData commandData, ref string message, ElementSet elements)
+        => RoutePaneCommand.Show(routePaneManager => routePaneManager.ShowForCreateRouteV2GuideLine());
+}

@@ -1,0 +1,17 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ObteRo.Domain.Auth;
+
+namespace ObteRo.Commands;
+
+/// <summary>
+/// ルート移動（ドラッグ指定）。ペインを表示し、操作点のドラッグ量によるルート移動を開始する。
+/// </summary>
+[Transaction(TransactionMode.Manual)]
+[CommandAuthorization(UserRank.PremiumUser | UserRank.Leader)]
+public class BusDuctRouteStretchV2ObjectCommand : AuthorizedExternalCommandBase
+{
+    protected override Result ExecuteAuthorized(ExternalCommandData commandData, ref string message, ElementSet elements)
+        => RoutePaneCommand.Show(routePaneManager => routePaneManager.ShowForStretchRouteV2Object());
+}

@@ -1,0 +1,27 @@
+using System.Diagnostics;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ObteRo.Application.Auth;
+using ObteRo.Infrastructure.Auth;
+
+namespace ObteRo.Commands;
+
+[Transaction(TransactionMode.Manual)]
+public class OpenPrivacyPolicyCommand : IExternalCommand
+{
+    public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+    {
+        var service = new AgreementUrlsApplicationService(new AgreementUrlsGateway());
+        // Task.Run moves the async fetch off the Revit UI context, as in OpenVideoManualCommand.
+        var urls = System.Threading.Tasks.Task.Run(() => service.GetAgreementUrlsAsync()).GetAwaiter().GetResult();
+
+        Process.Start(new ProcessStartInfo
+        {
+            FileName = urls.PrivacyPolicy,
+            UseShellExecute = true
+        });
+
+        return Result.Succeeded;
+    }
+}
