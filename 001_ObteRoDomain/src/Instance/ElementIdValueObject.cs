@@ -12,6 +12,4 @@ public sealed record ElementIdValueObject
     {
         Value = value;
     }
-
-    public override string ToString() => Value.ToString();
 }

@@ -58,7 +58,7 @@ public sealed class SupportSpanColoringDomainService
                 continue;
             }
 
-            if (result.SupportType == SupportSpanSupportTypeEnum.Pipe)
+            if (result.SupportType == SupportSpanSupportTypeEnum.Hanger)
             {
                 supportPositionX.Add(position);
             }

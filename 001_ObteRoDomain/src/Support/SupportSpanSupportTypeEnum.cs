@@ -7,5 +7,4 @@ public enum SupportSpanSupportTypeEnum
 {
     Hanger,
     Seismic,
-    Pipe,
 }

@@ -68,7 +68,8 @@ public sealed class SeismicSupportFreePlacementApplicationService
     /// </summary>
     public (
         IReadOnlyList<ElementIdValueObject> PlacedSupportIds,
-        IReadOnlyList<ElementIdValueObject> AdjustedVerticalSteelIds) ExecutePlacementLoop(
+        IReadOnlyList<ElementIdValueObject> AdjustedVerticalSteelIds,
+        IReadOnlyList<ElementIdValueObject> MissingCeilingSupportIds) ExecutePlacementLoop(
         IReadOnlyList<SeismicSystemComponentEntity> scopeComponents,
         SupportStructureSelectionValueObject initialSelection,
         Func<SupportStructureDefinitionValueObject> supportDefinitionProvider,
@@ -100,6 +101,7 @@ public sealed class SeismicSupportFreePlacementApplicationService
             initialSelectedFieldOptions);
         var placedSupportIds = new List<ElementIdValueObject>();
         var adjustedVerticalSteelIds = new List<ElementIdValueObject>();
+        var missingCeilingSupportIds = new List<ElementIdValueObject>();
 
         while (true)
         {
@@ -183,12 +185,13 @@ public sealed class SeismicSupportFreePlacementApplicationService
                 [placedSupportId]);
 
             adjustedVerticalSteelIds.AddRange(adjustmentResult.AppliedIds);
+            missingCeilingSupportIds.AddRange(adjustmentResult.UnappliedIds);
 
             onStepCompleted?.Invoke();
         }
 
-        // Both lists hold every id from the loop in order. They are empty if the user cancels
+        // The lists hold every id from the loop in order. They are empty if the user cancels
         // before the first placement.
-        return (placedSupportIds, adjustedVerticalSteelIds);
+        return (placedSupportIds, adjustedVerticalSteelIds, missingCeilingSupportIds);
     }
 }

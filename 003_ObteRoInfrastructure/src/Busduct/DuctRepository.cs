@@ -249,7 +249,7 @@ public class DuctRepository : IDuctRepository
             _document.Regenerate();
 
             // ベース機器のコネクタ方向を基準に回転
-            RotateToAlignConnectorBasisZ(familyInstance, rotationSourceConnector, connectors.Value.PrimaryConnectorEntity);
+            RotateToAlignConnectorBasisZ(familyInstance, rotationSourceConnector, connectors.Value.primary);
         }
 
         _document.Regenerate();
@@ -562,14 +562,14 @@ public class DuctRepository : IDuctRepository
         var type = familyInstance.Symbol.Name;
         // This is the same feet-to-millimetre conversion as in FindById, so both ways of building
         // an entity report length in the same unit.
-        var length = connectors.Value.PrimaryConnectorEntity.Origin.DistanceTo(connectors.Value.SecondaryConnectorEntity.Origin) * 304.8;
+        var length = connectors.Value.primary.Origin.DistanceTo(connectors.Value.secondary.Origin) * 304.8;
         var ratedVoltage = GetRatedVoltage(familyInstance);
 
         return CreateRoutingBusductEntity(
             familyInstance,
             entityId,
-            connectors.Value.PrimaryConnectorEntity,
-            connectors.Value.SecondaryConnectorEntity,
+            connectors.Value.primary,
+            connectors.Value.secondary,
             model,
             ComponentShape.Straight,
             type,
@@ -710,7 +710,7 @@ public class DuctRepository : IDuctRepository
 
         // If the rotation left the secondary connector facing against the run, the segment is
         // flipped end-for-end about an axis perpendicular to the run.
-        if (primaryConnectors != null && primaryConnectors.Value.SecondaryConnectorEntity.Direction.ToXYZ().DotProduct(targetDirection) < 0)
+        if (primaryConnectors != null && primaryConnectors.Value.secondary.Direction.ToXYZ().DotProduct(targetDirection) < 0)
         {
 
             // 回転軸を計算（targetDirectionと垂直な軸を作る）
@@ -733,7 +733,7 @@ public class DuctRepository : IDuctRepository
         }
 
         // 新しく作成したバスダクトのコネクタ 回転ベースとなる座標軸はプライマリコネクタの座標軸
-        RotateToAlignConnectorBasisZ(familyInstance, newestSecondaryConnector, connectors.Value.PrimaryConnectorEntity);
+        RotateToAlignConnectorBasisZ(familyInstance, newestSecondaryConnector, connectors.Value.primary);
     }
 
     /// <summary>

@@ -13,13 +13,13 @@ public static class RevitTypeConverter
     /// The id is carried as its long Value in both directions, so a round trip gives back an id
     /// with the same value.
     /// </summary>
-    public static ElementIdValueObject ToElementIdValueObject(ElementId elementId)
+    public static ElementIdValueObject ToElementIdValueObject(this ElementId elementId)
     {
         ArgumentNullException.ThrowIfNull(elementId);
         return new ElementIdValueObject(elementId.Value);
     }
 
-    public static ElementId ToElementId(ElementIdValueObject elementIdValueObject)
+    public static ElementId ToElementId(this ElementIdValueObject elementIdValueObject)
     {
         ArgumentNullException.ThrowIfNull(elementIdValueObject);
         return new ElementId(elementIdValueObject.Value);

@@ -13,7 +13,7 @@ public static class GeometryConverter
    /// </summary>
    /// <param name="position">変換元の位置値オブジェクト</param>
    /// <returns>変換された Revit XYZ オブジェクト</returns>
-   public static XYZ ToXYZ(PositionValueObject position)
+   public static XYZ ToXYZ(this PositionValueObject position)
    {
       ArgumentNullException.ThrowIfNull(position);
       // Only the components are copied; no unit conversion is done, so domain values must already
@@ -26,7 +26,7 @@ public static class GeometryConverter
    /// </summary>
    /// <param name="direction">変換元の方向値オブジェクト</param>
    /// <returns>変換された Revit XYZ オブジェクト</returns>
-   public static XYZ ToXYZ(DirectionValueObject direction)
+   public static XYZ ToXYZ(this DirectionValueObject direction)
    {
       ArgumentNullException.ThrowIfNull(direction);
       return new XYZ(direction.X, direction.Y, direction.Z);
@@ -37,7 +37,7 @@ public static class GeometryConverter
    /// </summary>
    /// <param name="xyz">変換元の Revit XYZ オブジェクト</param>
    /// <returns>変換された位置値オブジェクト</returns>
-   public static PositionValueObject ToPositionValueObject(XYZ xyz)
+   public static PositionValueObject ToPositionValueObject(this XYZ xyz)
    {
       ArgumentNullException.ThrowIfNull(xyz);
       return new PositionValueObject(xyz.X, xyz.Y, xyz.Z);
@@ -49,7 +49,7 @@ public static class GeometryConverter
    /// </summary>
    /// <param name="xyz">変換元の Revit XYZ オブジェクト</param>
    /// <returns>変換された方向値オブジェクト</returns>
-   public static DirectionValueObject ToDirectionValueObject(XYZ xyz)
+   public static DirectionValueObject ToDirectionValueObject(this XYZ xyz)
    {
       ArgumentNullException.ThrowIfNull(xyz);
       // Zero or non-unit input is passed straight to the DirectionValueObject constructor, so

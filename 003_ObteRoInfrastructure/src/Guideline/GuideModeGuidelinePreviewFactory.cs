@@ -70,8 +70,8 @@ internal sealed class GuideModeGuidelinePreviewFactory : GuidelineDirectShapeFac
             referenceDirection?.ToDirectionValueObject(),
             referencePlaneNormal?.ToDirectionValueObject());
 
-        var width = axes.WidthDirection.ToXYZ();
-        var thickness = axes.ThicknessDirection.ToXYZ();
+        var width = axes.Right.ToXYZ();
+        var thickness = axes.Up.ToXYZ();
 
         // Sizes are given in millimetres and converted to feet before halving; a 100 mm width
         // gives halfW ≈ 0.164 ft.

@@ -4,7 +4,7 @@ namespace ObteRo.Infrastructure.Instance;
 
 public static class RevitParameterReader
 {
-public static Parameter? GetInstanceParameter(Element element, string parameterName)
+public static Parameter? GetInstanceParameter(this Element element, string parameterName)
 {
 ArgumentNullException.ThrowIfNull(element);
 ArgumentNullException.ThrowIfNull(parameterName);
@@ -12,7 +12,7 @@ ArgumentNullException.ThrowIfNull(parameterName);
 return element.LookupParameter(parameterName);
 }
 
-public static Parameter? GetTypeParameter(FamilyInstance familyInstance, string parameterName)
+public static Parameter? GetTypeParameter(this FamilyInstance familyInstance, string parameterName)
 {
 ArgumentNullException.ThrowIfNull(familyInstance);
 ArgumentNullException.ThrowIfNull(parameterName);
@@ -20,7 +20,7 @@ ArgumentNullException.ThrowIfNull(parameterName);
 return GetTypeParameter(familyInstance.Symbol, parameterName);
 }
 
-public static Parameter? GetTypeParameter(FamilySymbol? symbol, string parameterName)
+public static Parameter? GetTypeParameter(this FamilySymbol? symbol, string parameterName)
 {
 ArgumentNullException.ThrowIfNull(parameterName);
 
@@ -50,13 +50,13 @@ return string.IsNullOrWhiteSpace(text)
 public static string? GetInstanceParameterText(Element element, string parameterName)
 => GetParameterText(GetInstanceParameter(element, parameterName));
 
-public static string? GetTypeParameterText(FamilyInstance familyInstance, string parameterName)
+public static string? GetTypeParameterText(this FamilyInstance familyInstance, string parameterName)
 => GetParameterText(GetTypeParameter(familyInstance, parameterName));
 
 public static string? GetTypeParameterText(FamilySymbol? symbol, string parameterName)
 => GetParameterText(GetTypeParameter(symbol, parameterName));
 
-public static double GetParameterNumber(Parameter parameter, string parameterName)
+public static double GetParameterNumber(this Parameter parameter, string parameterName)
 {
 ArgumentNullException.ThrowIfNull(parameter);
 ArgumentNullException.ThrowIfNull(parameterName);
@@ -74,7 +74,7 @@ _ => throw new InvalidOperationException($"パラメータ「{parameterName}」�
 /// Unlike the text readers, this throws rather than returning null when the parameter is missing,
 /// unset or not a double.
 /// </summary>
-public static double GetLengthParameterMm(Element element, string parameterName)
+public static double GetLengthParameterMm(this Element element, string parameterName)
 {
 var parameter = GetInstanceParameter(element, parameterName);
 if (parameter is null)

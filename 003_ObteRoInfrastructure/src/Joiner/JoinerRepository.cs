@@ -281,8 +281,8 @@ namespace ObteRo.Infrastructure.Joiner
                 return null;
             }
 
-            var targetConnector = familyInstance
-                .GetValidConnectors()
+            var targetConnector = ConnectorRepository
+                .GetValidConnectors(familyInstance)
                 .FirstOrDefault(c => c.Id == targetConnectorIndex);
             if (targetConnector == null)
             {

@@ -117,7 +117,7 @@ public class JoinerSelector : IJoinerSelector
                 // pair is not used here.
                 var joinerEntity = _joinerRepository.FindById(
                     elementId,
-                    connectorPair.Value.SecondaryConnector.Index,
+                    connectorPair.Value.secondary.Index,
                     wiringSystem,
                     material,
                     ratedCurrent);

@@ -144,7 +144,7 @@ public class RoutingComponentRepository : IRoutingComponentRepository
                 var component = GetRoutingComponent(
                     type,
                     elementId,
-                    connectors.Value.Secondary.Index,
+                    connectors.Value.secondary.Index,
                     wiringSystem,
                     material,
                     ratedCurrent);
@@ -189,7 +189,7 @@ public class RoutingComponentRepository : IRoutingComponentRepository
                         var routingComponent = GetRoutingComponent(
                             type,
                             elementId,
-                            connectors.Value.Secondary.Index,
+                            connectors.Value.secondary.Index,
                             wiringSystem,
                             material,
                             ratedCurrent);
@@ -239,7 +239,7 @@ public class RoutingComponentRepository : IRoutingComponentRepository
         return GetRoutingComponent(
             type,
             elementId,
-            connectors.Value.Secondary.Index,
+            connectors.Value.secondary.Index,
             wiringSystem,
             material,
             ratedCurrent);

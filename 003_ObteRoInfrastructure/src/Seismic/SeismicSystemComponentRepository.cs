@@ -139,13 +139,13 @@ public sealed class SeismicSystemComponentRepository : ISeismicSystemComponentRe
                 throw new InvalidOperationException("構成部材の主コネクタまたは副コネクタを取得できませんでした。");
             }
 
-            var firstConnector = _connectorRepository.GetRevitConnectorFromEntity(connectorPair.Value.PrimaryConnector);
+            var firstConnector = _connectorRepository.GetRevitConnectorFromEntity(connectorPair.Value.primary);
             if (firstConnector == null)
             {
                 throw new InvalidOperationException("主コネクタが見つかりませんでした。");
             }
 
-            var secondConnector = _connectorRepository.GetRevitConnectorFromEntity(connectorPair.Value.SecondaryConnector);
+            var secondConnector = _connectorRepository.GetRevitConnectorFromEntity(connectorPair.Value.secondary);
             if (secondConnector == null)
             {
                 throw new InvalidOperationException("副コネクタが見つかりませんでした。");

@@ -1,7 +1,6 @@
 namespace ObteRo.Infrastructure.Support;
 using Autodesk.Revit.DB;
 using ObteRo.Infrastructure.Connector;
-using ObteRo.Domain.Lookup;
 using ObteRo.Domain.Instance;
 using ObteRo.Domain.Connector;
 using ObteRo.Domain.SystemComponent;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using ObteRo.Domain.Assemblies;
 using ObteRo.Domain.Geometry;
 using ObteRo.Domain.Instance;
 using ObteRo.Domain.Support;

@@ -516,7 +516,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             newestPosition,
             GeometryConverter.ToXYZ(selectedPoint),
             primaryConnectorDirectionForSymmetry,
-            alignSecondaryConnectorToUpstreamPrimary: _model != ComponentModel.ShvBusduct);
+            applyAxisSnap: _model != ComponentModel.ShvBusduct);
 
         // 5.1 SHV-UNITの始端・後端アーム長を回転後に最終確定する
         if (_model == ComponentModel.ShvBusduct)
@@ -638,8 +638,8 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             primaryConnector,
             secondaryConnector,
             primaryConnectorDirectionForSymmetry,
-            alignSecondaryConnectorToUpstreamPrimary: _model != ComponentModel.ShvBusduct,
-            preferMirroredPrimaryConnectorDirection: isPreviousVertical || isVerticalUnitType);
+            applyAxisSnap: _model != ComponentModel.ShvBusduct,
+            negateRollTarget: isPreviousVertical || isVerticalUnitType);
 
         // 8.2 SHV-UNIT: 始端・後端アーム長を回転後に最終確定する
         if (_model == ComponentModel.ShvBusduct)

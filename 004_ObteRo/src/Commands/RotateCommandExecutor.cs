@@ -77,7 +77,7 @@ internal static class RotateCommandExecutor
                 // When the resolver gives no ids, the whole network connected to the picked
                 // element is rotated together.
                 ICollection<ElementId> elementsToRotate = resolution.ElementIds ?? ConnectedElementNetworkCollector.CollectConnectedElementIds(bd, elem);
-                _ = ElementTransformUtils.RotateElements(doc, elementsToRotate, axis, resolveAngleRadians());
+                ElementTransformUtils.RotateElements(doc, elementsToRotate, axis, resolveAngleRadians());
 
                 // ファミリ名とタイプ名を記録
                 _ = RevitElementNameResolver.TryResolveFamilyAndTypeName(doc, elem.Id, out string familyName, out string typeName);

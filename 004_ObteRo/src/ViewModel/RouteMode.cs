@@ -9,6 +9,7 @@ namespace ObteRo.ViewModel
 		/// Route shape defined by a guide line.
 		/// </summary>
 		GuideLine,
-		Surface
+		Surface,
+		Straight
 	}
 }

@@ -50,6 +50,41 @@ namespace ObteRo.ViewModel
         private readonly Dictionary<ElementId, IDetailTableBuilder> _builderBySystem = [];
         #endregion
 
+        public VoltageDropCalculationViewModel(VoltageDropDependencies deps)
+        {
+            SystemDiagramBuilder = deps.DiagramBuilder;
+            _overlayHeaderService = deps.HeaderService;
+            DetailTableBuilder = deps.DetailBuilder;
+            TrDefinitionProvider = deps.TrProvider;
+            FloorService = deps.FloorService;
+            LoadProvider = deps.LoadProvider;
+            TerminalPartProvider = deps.TerminalPartProvider;
+            CacheProvider = deps.CacheProvider;
+            LengthCalculatorService = deps.LengthCalculatorService;
+            PbConnectionValidator = deps.PbConnectionValidator;
+            PbPjMappingService = deps.PbPjMappingService;
+            PluginJoinerProvider = deps.PluginJoinerProvider;
+            PbPjMappingBuilder = deps.PbPjMappingBuilder;
+            PbCapacityAfOptimizationService = deps.PbCapacityAfOptimizationService;
+            BusSizeOptimizationService = deps.BusSizeOptimizationService;
+            ModelApplyService = deps.ModelApplyService;
+            PbTypeApplyService = deps.PbTypeApplyService;
+            PjAvailabilityService = deps.PjAvailabilityService;
+            LoadCsvReader = deps.LoadCsvReader;
+            LoadCsvWriter = deps.LoadCsvWriter;
+            PbTypeRatingsProvider = deps.PbTypeRatingsProvider;
+            _parameterRepository = deps.ParameterRepository;
+            _voltageDropCsvExportService = deps.VoltageDropCsvExportService;
+
+            // The stored frequency decides which impedance rows LoadSettings picks up.
+            _parameterRepository.EnsureSharedParameterBound();
+            _parameterRepository.InitializeDefaultFrequency();
+            _selectedFrequency = _parameterRepository.LoadFrequency() ?? FrequencyList[0];
+
+            LoadSettings();
+            InitializeAfRatings();
+        }
+
         #region プロパティ
 
         // メイン行モデルコレクション
@@ -1635,7 +1670,9 @@ namespace ObteRo.ViewModel
         public enum DisplayMode
         {
             TR,
-            EPS
+            EPS,
+            SpanTree,
+            SameTrLinked
         }
     }
 }

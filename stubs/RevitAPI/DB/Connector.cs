@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB
 {
     public enum Domain { DomainUndefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
     public enum ConnectorType { Invalid, End, Curve, Physical, Logical }
-    public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
 
     public interface IConnector
     {
@@ -16,7 +15,6 @@ namespace Autodesk.Revit.DB
     {
         internal MEPConnectorInfo(bool isPrimary) { IsPrimary = isPrimary; }
         public bool IsPrimary { get; }
-        public bool IsSecondary => !IsPrimary;
     }
 
     /// <summary>
@@ -39,10 +37,8 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; internal set; }
         public Domain Domain { get; set; } = Domain.DomainCableTrayConduit;
         public ConnectorType ConnectorType { get; set; } = ConnectorType.End;
-        public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Rectangular;
         public double Width { get; set; }
         public double Height { get; set; }
-        public double Radius { get; set; }
         public string Description { get; set; }
         /// <summary>Host side: answered by GetMEPConnectorInfo().IsPrimary.</summary>
         public bool IsPrimary { get; set; }
@@ -76,8 +72,8 @@ namespace Autodesk.Revit.DB
 
         internal Connector CopyFor(Element owner) => new Connector(Id, Local)
         {
-            Owner = owner, Domain = Domain, ConnectorType = ConnectorType, Shape = Shape,
-            Width = Width, Height = Height, Radius = Radius, Description = Description, IsPrimary = IsPrimary, MEPSystem = MEPSystem,
+            Owner = owner, Domain = Domain, ConnectorType = ConnectorType,
+            Width = Width, Height = Height, Description = Description, IsPrimary = IsPrimary, MEPSystem = MEPSystem,
         };
     }
 
@@ -88,10 +84,7 @@ namespace Autodesk.Revit.DB
         internal ConnectorSet(IEnumerable<Connector> connectors) { _connectors = connectors.ToList(); }
 
         public int Size => _connectors.Count;
-        public bool IsEmpty => _connectors.Count == 0;
-        public bool Contains(Connector connector) => _connectors.Contains(connector);
         public bool Insert(Connector connector) { if (_connectors.Contains(connector)) return false; _connectors.Add(connector); return true; }
-        public bool Erase(Connector connector) => _connectors.Remove(connector);
         public System.Collections.IEnumerator GetEnumerator() => _connectors.GetEnumerator();
     }
 
@@ -101,7 +94,6 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
         public ConnectorSet Connectors => new ConnectorSet(Owner._connectors);
         public ConnectorSet UnusedConnectors => new ConnectorSet(Owner._connectors.Where(c => !c.IsConnected));
-        public Connector Lookup(int index) => Owner._connectors.FirstOrDefault(c => c.Id == index);
     }
 
     public class MEPModel : APIObject

@@ -23,12 +23,10 @@ namespace Autodesk.Revit.DB
             ProjectInformation = new ProjectInfo(this);
         }
 
-        /// <summary>Host side: family files LoadFamily can load, by path; each builds its family (and symbols) in the document.</summary>
+        /// <summary>Host side: family files LoadFamily can load, by full path or by file name; each builds its family (and symbols) in the document.</summary>
         public static Dictionary<string, Func<Document, Family>> FamilyFiles { get; } = new(StringComparer.OrdinalIgnoreCase);
 
         public string Title { get; set; }
-        public string PathName { get; set; } = string.Empty;
-        public bool IsFamilyDocument => false;
         public View ActiveView { get; set; }
         public Autodesk.Revit.Creation.Document Create { get; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new();
@@ -54,7 +52,6 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) => id != null && _byId.TryGetValue(id.Value, out var e) ? e : null;
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
-        public Element GetElement(string uniqueId) => _elements.FirstOrDefault(e => e.UniqueId == uniqueId);
 
         public ICollection<ElementId> Delete(ElementId elementId) => Delete(new List<ElementId> { elementId });
 
@@ -91,9 +88,9 @@ namespace Autodesk.Revit.DB
         {
             CheckModifiable();
             family = null;
-            var name = Path.GetFileNameWithoutExtension(filename);
+            var name = System.IO.Path.GetFileNameWithoutExtension(filename);
             if (_elements.OfType<Family>().Any(f => f.Name == name)) return false;
-            if (!FamilyFiles.TryGetValue(filename, out var build))
+            if (!FamilyFiles.TryGetValue(filename, out var build) && !FamilyFiles.TryGetValue(System.IO.Path.GetFileName(filename), out build))
                 throw new Autodesk.Revit.Exceptions.ApplicationException($"Could not load family file {filename}.");
             family = build(this);
             return true;
@@ -119,11 +116,18 @@ namespace Autodesk.Revit.DB
     /// <summary>Field-by-field copy of an object, collections copied one level deep.</summary>
     internal static class StateCopy
     {
-        private static IEnumerable<FieldInfo> Fields(Type type)
+        private static readonly Dictionary<Type, FieldInfo[]> FieldsByType = new();
+
+        private static FieldInfo[] Fields(Type type)
         {
-            for (var t = type; t != null && t != typeof(object); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    yield return f;
+            lock (FieldsByType)
+            {
+                if (FieldsByType.TryGetValue(type, out var fields)) return fields;
+                var all = new List<FieldInfo>();
+                for (var t = type; t != null && t != typeof(object); t = t.BaseType)
+                    all.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+                return FieldsByType[type] = all.ToArray();
+            }
         }
 
         private static object Copy(object value) =>
@@ -131,9 +135,9 @@ namespace Autodesk.Revit.DB
 
         public static Action Capture(object target)
         {
-            var fields = Fields(target.GetType()).ToList();
-            var values = fields.Select(f => Copy(f.GetValue(target))).ToList();
-            return () => { for (int i = 0; i < fields.Count; i++) fields[i].SetValue(target, Copy(values[i])); };
+            var fields = Fields(target.GetType());
+            var values = fields.Select(f => Copy(f.GetValue(target))).ToArray();
+            return () => { for (int i = 0; i < fields.Length; i++) fields[i].SetValue(target, Copy(values[i])); };
         }
     }
 
@@ -155,25 +159,19 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; set; }
-        public UV UVPoint => (GeometryObject as PlanarFace) is { } f && GlobalPoint != null ? f.Project(GlobalPoint)?.UVPoint : null;
         public ElementReferenceType ElementReferenceType { get; set; }
         internal GeometryObject GeometryObject { get; }
 
         public string ConvertToStableRepresentation(Document document) =>
-            GeometryObject is Face f ? $"{ElementId}:SURFACE:{f.GetHashCode()}" : ElementId.ToString();
+            GeometryObject is Face f ? $"{ElementId}:{f.Tag}:SURFACE" : ElementId.ToString();
     }
 
     public class ElementSet : System.Collections.IEnumerable
     {
         private readonly List<Element> _elements = new();
         public int Size => _elements.Count;
-        public bool IsEmpty => _elements.Count == 0;
         public bool Insert(Element element) { if (_elements.Contains(element)) return false; _elements.Add(element); return true; }
-        public bool Contains(Element element) => _elements.Contains(element);
-        public bool Erase(Element element) => _elements.Remove(element);
-        public void Clear() => _elements.Clear();
         public System.Collections.IEnumerator GetEnumerator() => _elements.GetEnumerator();
     }
 
@@ -246,10 +244,11 @@ namespace Autodesk.Revit.Creation
             return fi;
         }
 
-        /// <summary>Face-based placement: local Z along the face normal, local X along <paramref name="referenceDirection"/>.</summary>
-        public FamilyInstance NewFamilyInstance(Face face, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
+        /// <summary>Face-based placement on a planar face: local Z along the face normal, local X along <paramref name="referenceDirection"/>.</summary>
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
         {
-            var z = face.ComputeNormal(UV.Zero).Normalize();
+            var face = reference.GeometryObject as PlanarFace ?? throw new ArgumentException("The reference is not a planar face.", nameof(reference));
+            var z = face.FaceNormal;
             var x = (referenceDirection - z * referenceDirection.DotProduct(z)).Normalize();
             var t = Transform.Identity;
             t.Origin = location; t.BasisX = x; t.BasisY = z.CrossProduct(x); t.BasisZ = z;
@@ -258,13 +257,10 @@ namespace Autodesk.Revit.Creation
             return fi;
         }
 
-        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
-            NewFamilyInstance(reference.GeometryObject as Face ?? throw new ArgumentException("The reference is not a face.", nameof(reference)), location, referenceDirection, symbol);
-
         public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
         {
             _document.CheckModifiable();
-            return new ModelCurve(_document, geometryCurve, sketchPlane);
+            return new ModelCurve(_document, geometryCurve);
         }
 
         public Group NewGroup(ICollection<ElementId> elementIds)
@@ -277,7 +273,7 @@ namespace Autodesk.Revit.Creation
         public Opening NewOpening(Level bottomLevel, Level topLevel, CurveArray profile)
         {
             _document.CheckModifiable();
-            return new Opening(_document, bottomLevel, topLevel, profile);
+            return new Opening(_document, bottomLevel, topLevel);
         }
     }
 
@@ -301,9 +297,9 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string Username { get; set; } = "user";
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string SharedParametersFilename { get; set; } = string.Empty;
         public Autodesk.Revit.Creation.Application Create { get; } = new();
+        internal Dictionary<Guid, Autodesk.Revit.UI.DockablePane> DockablePanes { get; } = new();
 
         /// <summary>The shared parameter file named by SharedParametersFilename (kept in memory); null when none is set.</summary>
         public DefinitionFile OpenSharedParameterFile()
@@ -321,6 +317,5 @@ namespace Autodesk.Revit.ApplicationServices
         internal ControlledApplication(Application application) { Application = application; }
         internal Application Application { get; }
         public string VersionNumber => Application.VersionNumber;
-        public string VersionName => Application.VersionName;
     }
 }

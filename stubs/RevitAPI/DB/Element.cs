@@ -1,6 +1,8 @@
 // Stand-in for Revit's API, written from this project's callers (not from Autodesk's API): elements.
 // Every element keeps its geometry, curve and connectors in local coordinates placed by one
 // transform (_frame); moving, rotating or mirroring an element changes only that transform.
+using Autodesk.Revit.DB.Structure;
+
 namespace Autodesk.Revit.DB
 {
     public abstract class APIObject { }
@@ -13,7 +15,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
 
         public long Value { get; }
-        public int IntegerValue => (int)Value;
         public static ElementId InvalidElementId => new ElementId(-1L);
 
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
@@ -22,8 +23,6 @@ namespace Autodesk.Revit.DB
         public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.CompareTo(b) < 0;
-        public static bool operator >(ElementId a, ElementId b) => a.CompareTo(b) > 0;
         public override string ToString() => Value.ToString();
     }
 
@@ -97,7 +96,6 @@ namespace Autodesk.Revit.DB
 
         public Document Document { get; }
         public ElementId Id { get; internal set; }
-        public string UniqueId => $"stand-in-{Id.Value}";
         public virtual string Name { get => _name; set => _name = value; }
         public Category Category { get; set; }
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
@@ -124,7 +122,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
-        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
         public ParameterSet Parameters => new ParameterSet(_parameters);
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
@@ -134,8 +131,8 @@ namespace Autodesk.Revit.DB
             return _parameters.FirstOrDefault(p => p.BuiltInParameter == parameterId && parameterId != BuiltInParameter.INVALID);
         }
 
-        public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.Definition is ExternalDefinition d && d.GUID == guid);
-        public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition);
+        public Parameter get_Parameter(Definition definition) =>
+            _parameters.FirstOrDefault(p => p.Definition == definition || (p.Definition.Name == definition.Name && p.Definition.GetType() == definition.GetType()));
 
         /// <summary>Host side: the element's own geometry, in local coordinates.</summary>
         public IList<GeometryObject> Geometry => _geometry;
@@ -327,7 +324,6 @@ namespace Autodesk.Revit.DB
         public override Location Location => new LocationPoint(this);
         public XYZ HandOrientation => _frame.BasisX;
         public XYZ FacingOrientation => _frame.BasisY;
-        public bool Mirrored => _frame.HasReflection;
 
         public ICollection<ElementId> GetSubComponentIds() =>
             Document.Elements.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
@@ -365,7 +361,6 @@ namespace Autodesk.Revit.DB
         }
 
         public double Elevation { get; set; }
-        public double ProjectElevation => Elevation;
     }
 
     public class Grid : Element
@@ -394,7 +389,7 @@ namespace Autodesk.Revit.DB
         }
 
         public override Location Location => new LocationPoint(this);
-        public IList<ElementId> GetMemberIds() => _memberIds.Where(id => Document.GetElement(id) != null).ToList();
+        internal IList<ElementId> GetMemberIds() => _memberIds.Where(id => Document.GetElement(id) != null).ToList();
 
         internal override void ApplyTransform(Transform t)
         {
@@ -408,7 +403,6 @@ namespace Autodesk.Revit.DB
         private DirectShape(Document document, ElementId categoryId) : base(document, "DirectShape", new Category((BuiltInCategory)categoryId.Value)) { }
 
         public string ApplicationId { get; set; }
-        public string ApplicationDataId { get; set; }
 
         public static DirectShape CreateElement(Document document, ElementId categoryId)
         {
@@ -425,35 +419,29 @@ namespace Autodesk.Revit.DB
 
     public class SketchPlane : Element
     {
-        private readonly Plane _plane;
-        private SketchPlane(Document document, Plane plane) : base(document, "SketchPlane") { _plane = plane; }
+        private SketchPlane(Document document) : base(document, "SketchPlane") { }
 
         public static SketchPlane Create(Document document, Plane plane)
         {
             document.CheckModifiable();
-            return new SketchPlane(document, plane);
+            return new SketchPlane(document);
         }
-
-        public Plane GetPlane() => _plane;
     }
 
     public class CurveElement : Element
     {
-        internal CurveElement(Document document, Curve curve, SketchPlane sketchPlane) : base(document, "Model Lines", new Category(BuiltInCategory.OST_Lines))
+        internal CurveElement(Document document, Curve curve) : base(document, "Model Lines", new Category(BuiltInCategory.OST_Lines))
         {
             _curve = curve;
-            SketchPlane = sketchPlane;
         }
 
-        public SketchPlane SketchPlane { get; }
-        public Curve GeometryCurve => _curve.CreateTransformed(_frame);
         public override Location Location => new LocationCurve(this);
         public override GeometryElement get_Geometry(Options options) => new GeometryElement(new[] { _curve.Transformed(_frame, this) });
     }
 
     public class ModelCurve : CurveElement
     {
-        internal ModelCurve(Document document, Curve curve, SketchPlane sketchPlane) : base(document, curve, sketchPlane) { }
+        internal ModelCurve(Document document, Curve curve) : base(document, curve) { }
     }
 
     public class View : Element
@@ -462,7 +450,9 @@ namespace Autodesk.Revit.DB
 
         public View(Document document, string name) : base(document, name, new Category(BuiltInCategory.OST_Views)) { }
 
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        /// <summary>Host side: the screen's right and up directions in model coordinates.</summary>
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
 
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             new OverrideGraphicSettings(_overrides.TryGetValue(elementId.Value, out var o) ? o : new OverrideGraphicSettings());
@@ -479,19 +469,18 @@ namespace Autodesk.Revit.DB
         public View3D(Document document, string name) : base(document, name) { }
 
         /// <summary>Host side: where the camera is.</summary>
-        public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(new XYZ(100, -100, 100), new XYZ(-1, 1, 2).Normalize(), new XYZ(-1, 1, -1).Normalize());
+        public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(new XYZ(-1, 1, 2).Normalize(), new XYZ(-1, 1, -1).Normalize());
 
         public ViewOrientation3D GetOrientation() => Orientation;
     }
 
     public class ViewOrientation3D
     {
-        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
+        public ViewOrientation3D(XYZ upDirection, XYZ forwardDirection)
         {
-            EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection;
+            UpDirection = upDirection; ForwardDirection = forwardDirection;
         }
 
-        public XYZ EyePosition { get; }
         public XYZ UpDirection { get; }
         public XYZ ForwardDirection { get; }
     }
@@ -500,11 +489,8 @@ namespace Autodesk.Revit.DB
     {
         public ViewPlan(Document document, string name, Level level) : base(document, name)
         {
-            GenLevel = level;
             LevelId = level?.Id ?? ElementId.InvalidElementId;
         }
-
-        public Level GenLevel { get; }
     }
 
     public class Color
@@ -551,7 +537,7 @@ namespace Autodesk.Revit.DB
     public class FillPattern
     {
         public FillPattern(string name, bool isSolidFill) { Name = name; IsSolidFill = isSolidFill; }
-        public string Name { get; }
+        internal string Name { get; }
         public bool IsSolidFill { get; }
     }
 
@@ -564,7 +550,12 @@ namespace Autodesk.Revit.DB
 
     public class GraphicsStyle : Element
     {
-        public GraphicsStyle(Document document, string name) : base(document, name) { }
+        public GraphicsStyle(Document document, string name, Category graphicsStyleCategory) : base(document, name)
+        {
+            GraphicsStyleCategory = graphicsStyleCategory;
+        }
+
+        public Category GraphicsStyleCategory { get; }
     }
 
     public class Material : Element
@@ -624,44 +615,30 @@ namespace Autodesk.Revit.DB
         public CompoundStructure GetCompoundStructure() => Structure;
     }
 
+    /// <summary>Host side: the layers of a floor type, here only their total width.</summary>
     public class CompoundStructure
     {
-        private readonly List<CompoundStructureLayer> _layers;
-        public CompoundStructure(IEnumerable<CompoundStructureLayer> layers) { _layers = layers.ToList(); }
-        public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
-        public double GetWidth() => _layers.Sum(l => l.Width);
-    }
-
-    public class CompoundStructureLayer
-    {
-        public CompoundStructureLayer(double width, ElementId materialId) { Width = width; MaterialId = materialId; }
-        public double Width { get; set; }
-        public ElementId MaterialId { get; set; }
+        private readonly double _width;
+        public CompoundStructure(double width) { _width = width; }
+        public double GetWidth() => _width;
     }
 
     public class Opening : Element
     {
-        internal Opening(Document document, Level bottom, Level top, CurveArray profile) : base(document, "Shaft Opening", new Category(BuiltInCategory.OST_ShaftOpening))
+        internal Opening(Document document, Level bottom, Level top) : base(document, "Shaft Opening", new Category(BuiltInCategory.OST_ShaftOpening))
         {
             LevelId = bottom.Id;
-            BoundaryCurves = profile;
             AddParameter("Base Constraint", bottom.Id);
             AddParameter("Top Constraint", top.Id);
         }
-
-        public CurveArray BoundaryCurves { get; }
     }
 
     public class RevitLinkInstance : Instance
     {
-        public RevitLinkInstance(Document document, string name, Document linkDocument, Transform placement) : base(document, name)
+        public RevitLinkInstance(Document document, string name, Transform placement) : base(document, name)
         {
-            LinkDocument = linkDocument;
             _frame = new Transform(placement);
         }
-
-        internal Document LinkDocument { get; }
-        public Document GetLinkDocument() => LinkDocument;
     }
 
     /// <summary>The project information element every document has.</summary>

@@ -4,30 +4,16 @@ namespace Autodesk.Revit.DB
 {
     public abstract class ElementFilter
     {
-        public abstract bool PassesFilter(Element element);
+        internal abstract bool PassesFilter(Element element);
     }
 
     public abstract class ElementQuickFilter : ElementFilter { }
-
-    public class ElementClassFilter : ElementQuickFilter
-    {
-        private readonly Type _type;
-        public ElementClassFilter(Type type) { _type = type; }
-        public override bool PassesFilter(Element element) => _type.IsInstanceOfType(element);
-    }
-
-    public class ElementCategoryFilter : ElementQuickFilter
-    {
-        private readonly BuiltInCategory _category;
-        public ElementCategoryFilter(BuiltInCategory category) { _category = category; }
-        public override bool PassesFilter(Element element) => element.Category?.BuiltInCategory == _category;
-    }
 
     public class ElementMulticategoryFilter : ElementQuickFilter
     {
         private readonly HashSet<BuiltInCategory> _categories;
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { _categories = new HashSet<BuiltInCategory>(categories); }
-        public override bool PassesFilter(Element element) => element.Category != null && _categories.Contains(element.Category.BuiltInCategory);
+        internal override bool PassesFilter(Element element) => element.Category != null && _categories.Contains(element.Category.BuiltInCategory);
     }
 
     /// <summary>Passes elements whose bounding box meets the outline.</summary>
@@ -36,7 +22,7 @@ namespace Autodesk.Revit.DB
         private readonly Outline _outline;
         public BoundingBoxIntersectsFilter(Outline outline) { _outline = outline; }
 
-        public override bool PassesFilter(Element element)
+        internal override bool PassesFilter(Element element)
         {
             var box = element.get_BoundingBox(null);
             return box != null && _outline.Intersects(new Outline(box.Min, box.Max), 0);
@@ -63,23 +49,15 @@ namespace Autodesk.Revit.DB
 
         private FilteredElementCollector Where(Func<Element, bool> filter) { _filters.Add(filter); return this; }
 
-        public FilteredElementCollector OfClass(Type type) => Where(new ElementClassFilter(type).PassesFilter);
-        public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(new ElementCategoryFilter(category).PassesFilter);
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
+        /// <summary>Elements of the class or of a class derived from it.</summary>
+        public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
+        public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
         public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-        {
-            var ids = new HashSet<ElementId>(idsToExclude);
-            return Where(e => !ids.Contains(e.Id));
-        }
 
         public IList<Element> ToElements() => this.ToList();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-        public Element FirstElement() => this.FirstOrDefault();
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => this.Count();
 
         public IEnumerator<Element> GetEnumerator() =>
             _document.Elements.ToList().Where(e => _filters.All(f => f(e))).GetEnumerator();

@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int index] => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
 
         public static XYZ Zero => new XYZ(0, 0, 0);
         public static XYZ BasisX => new XYZ(1, 0, 0);
@@ -27,15 +26,12 @@ namespace Autodesk.Revit.DB
         public XYZ Add(XYZ other) => this + other;
         public XYZ Subtract(XYZ other) => this - other;
         public XYZ Multiply(double s) => this * s;
-        public XYZ Divide(double s) => this / s;
         public XYZ Negate() => -this;
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public XYZ Normalize() { var l = GetLength(); return l < 1e-15 ? Zero : this / l; }
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-        public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) =>
@@ -67,11 +63,8 @@ namespace Autodesk.Revit.DB
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
-        public static UV Zero => new UV(0, 0);
         public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
-        public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
         public static UV operator *(UV a, double s) => new UV(a.U * s, a.V * s);
-        public static UV operator /(UV a, double s) => new UV(a.U / s, a.V / s);
         public override string ToString() => $"({U:0.000000000}, {V:0.000000000})";
     }
 
@@ -91,9 +84,8 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; }
 
         public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public double Determinant => BasisX.TripleProduct(BasisY, BasisZ);
-        public bool HasReflection => Determinant < 0;
+        internal double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
+        internal bool HasReflection => Determinant < 0;
 
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
@@ -108,7 +100,7 @@ namespace Autodesk.Revit.DB
             return t;
         }
 
-        public static Transform CreateReflection(Plane plane)
+        internal static Transform CreateReflection(Plane plane)
         {
             var n = plane.Normal.Normalize();
             XYZ Reflect(XYZ v) => v - n * (2 * v.DotProduct(n));
@@ -123,8 +115,6 @@ namespace Autodesk.Revit.DB
         /// <summary>this * right: applies right first, then this.</summary>
         public Transform Multiply(Transform right) =>
             new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
-
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
         public Transform Inverse
         {
@@ -147,46 +137,20 @@ namespace Autodesk.Revit.DB
 
     public class Plane
     {
-        private Plane(XYZ normal, XYZ origin, XYZ xVec)
-        {
-            Normal = normal.Normalize();
-            Origin = origin;
-            XVec = (xVec - Normal * xVec.DotProduct(Normal)).Normalize();
-            YVec = Normal.CrossProduct(XVec);
-        }
+        private Plane(XYZ normal, XYZ origin) { Normal = normal.Normalize(); Origin = origin; }
 
         public XYZ Normal { get; }
         public XYZ Origin { get; }
-        public XYZ XVec { get; }
-        public XYZ YVec { get; }
 
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
-        {
-            var n = normal.Normalize();
-            var helper = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(n) : XYZ.BasisX;
-            return new Plane(n, origin, helper.IsZeroLength() ? XYZ.BasisX : helper);
-        }
-
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) =>
-            new Plane(basisX.CrossProduct(basisY), origin, basisX);
-
-        public static Plane CreateByThreePoints(XYZ p1, XYZ p2, XYZ p3) =>
-            new Plane((p2 - p1).CrossProduct(p3 - p1), p1, p2 - p1);
-
-        public void Project(XYZ point, out UV uv, out double distance)
-        {
-            var d = point - Origin;
-            uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
-            distance = Math.Abs(d.DotProduct(Normal));
-        }
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane(normal, origin);
     }
 
     public class BoundingBoxXYZ
     {
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
+        /// <summary>Places Min and Max (box coordinates) in the model; the stand-in's boxes are axis-aligned, so identity.</summary>
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class BoundingBoxUV
@@ -200,16 +164,10 @@ namespace Autodesk.Revit.DB
     public class Outline
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
-        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
+        internal XYZ MinimumPoint { get; }
+        internal XYZ MaximumPoint { get; }
 
-        public bool Contains(XYZ p, double tolerance) =>
-            p.X >= MinimumPoint.X - tolerance && p.X <= MaximumPoint.X + tolerance &&
-            p.Y >= MinimumPoint.Y - tolerance && p.Y <= MaximumPoint.Y + tolerance &&
-            p.Z >= MinimumPoint.Z - tolerance && p.Z <= MaximumPoint.Z + tolerance;
-
-        public bool Intersects(Outline o, double tolerance) =>
+        internal bool Intersects(Outline o, double tolerance) =>
             MinimumPoint.X <= o.MaximumPoint.X + tolerance && o.MinimumPoint.X <= MaximumPoint.X + tolerance &&
             MinimumPoint.Y <= o.MaximumPoint.Y + tolerance && o.MinimumPoint.Y <= MaximumPoint.Y + tolerance &&
             MinimumPoint.Z <= o.MaximumPoint.Z + tolerance && o.MinimumPoint.Z <= MaximumPoint.Z + tolerance;
@@ -228,7 +186,6 @@ namespace Autodesk.Revit.DB
         public bool ComputeReferences { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool IncludeNonVisibleObjects { get; set; }
-        public View View { get; set; }
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
@@ -243,20 +200,18 @@ namespace Autodesk.Revit.DB
         internal abstract IEnumerable<XYZ> Points();
     }
 
+    /// <summary>A point geometry object; the callers only name the type (in a using alias).</summary>
     public class Point : GeometryObject
     {
-        private Point(XYZ coord) { Coord = coord; }
-        public XYZ Coord { get; }
-        public static Point Create(XYZ coord) => new Point(coord);
-        internal override GeometryObject Transformed(Transform t, Element owner) => new Point(t.OfPoint(Coord)) { GraphicsStyleId = GraphicsStyleId };
-        internal override IEnumerable<XYZ> Points() { yield return Coord; }
+        private Point() { }
+        internal override GeometryObject Transformed(Transform t, Element owner) => this;
+        internal override IEnumerable<XYZ> Points() => Array.Empty<XYZ>();
     }
 
     public abstract class Curve : GeometryObject
     {
-        public abstract bool IsBound { get; }
+        internal abstract bool IsBound { get; }
         public abstract double Length { get; }
-        public Reference Reference { get; internal set; }
 
         /// <summary>Raw parameters of the two ends.</summary>
         protected abstract double Start { get; }
@@ -264,7 +219,7 @@ namespace Autodesk.Revit.DB
         protected abstract XYZ PointAt(double raw);
         protected abstract XYZ DerivativeAt(double raw, int order);
 
-        public double GetEndParameter(int index) => index == 0 ? Start : End;
+        internal double GetEndParameter(int index) => index == 0 ? Start : End;
 
         public XYZ GetEndPoint(int index)
         {
@@ -290,19 +245,13 @@ namespace Autodesk.Revit.DB
         }
 
         public abstract Curve CreateTransformed(Transform transform);
-        public abstract Curve CreateReversed();
-        public Curve Clone() => CreateTransformed(Transform.Identity);
-
         public abstract IntersectionResult Project(XYZ point);
-        public double Distance(XYZ point) => Project(point).Distance;
-
-        public abstract IList<XYZ> Tessellate();
+        internal abstract IList<XYZ> Tessellate();
 
         internal override GeometryObject Transformed(Transform t, Element owner)
         {
             var c = CreateTransformed(t);
             c.GraphicsStyleId = GraphicsStyleId;
-            if (owner != null) c.Reference = new Reference(owner, null, c);
             return c;
         }
 
@@ -322,7 +271,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Start point of a bound line; the given origin of an unbound one.</summary>
         public XYZ Origin { get; }
         public XYZ Direction { get; }
-        public override bool IsBound => _bound;
+        internal override bool IsBound => _bound;
         public override double Length => _bound ? _length : double.PositiveInfinity;
         protected override double Start => 0;
         protected override double End => _bound ? _length : double.PositiveInfinity;
@@ -330,13 +279,13 @@ namespace Autodesk.Revit.DB
         public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
         {
             var length = endpoint1.DistanceTo(endpoint2);
-            if (length < 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("The points are too close to each other.");
+            if (length < 1e-9) throw new ArgumentException("The points are too close to each other.");
             return new Line(endpoint1, endpoint2 - endpoint1, length, true);
         }
 
         public static Line CreateUnbound(XYZ origin, XYZ direction)
         {
-            if (direction.IsZeroLength()) throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("The direction is zero length.");
+            if (direction.IsZeroLength()) throw new ArgumentException("The direction is zero length.");
             return new Line(origin, direction, 0, false);
         }
 
@@ -346,9 +295,6 @@ namespace Autodesk.Revit.DB
         public override Curve CreateTransformed(Transform t) =>
             _bound ? CreateBound(t.OfPoint(Origin), t.OfPoint(PointAt(_length))) : CreateUnbound(t.OfPoint(Origin), t.OfVector(Direction));
 
-        public override Curve CreateReversed() =>
-            _bound ? CreateBound(PointAt(_length), Origin) : CreateUnbound(Origin, -Direction);
-
         public override IntersectionResult Project(XYZ point)
         {
             var raw = (point - Origin).DotProduct(Direction);
@@ -357,7 +303,7 @@ namespace Autodesk.Revit.DB
             return new IntersectionResult { XYZPoint = p, Parameter = raw, Distance = p.DistanceTo(point) };
         }
 
-        public override IList<XYZ> Tessellate() => new List<XYZ> { Origin, PointAt(_length) };
+        internal override IList<XYZ> Tessellate() => new List<XYZ> { Origin, PointAt(_length) };
     }
 
     public class Arc : Curve
@@ -369,34 +315,19 @@ namespace Autodesk.Revit.DB
             Center = center; Radius = radius; _start = start; _end = end;
             XDirection = xAxis.Normalize();
             YDirection = yAxis.Normalize();
-            Normal = XDirection.CrossProduct(YDirection).Normalize();
         }
 
         public XYZ Center { get; }
-        public double Radius { get; }
-        public XYZ Normal { get; }
-        public XYZ XDirection { get; }
-        public XYZ YDirection { get; }
-        public override bool IsBound => true;
+        private double Radius { get; }
+        private XYZ XDirection { get; }
+        private XYZ YDirection { get; }
+        internal override bool IsBound => true;
         public override double Length => Radius * (_end - _start);
         protected override double Start => _start;
         protected override double End => _end;
 
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
             new Arc(center, radius, startAngle, endAngle, xAxis, yAxis);
-
-        /// <summary>Arc through three points, from <paramref name="end0"/> to <paramref name="end1"/>.</summary>
-        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
-        {
-            var a = end0 - pointOnArc; var b = end1 - pointOnArc;
-            var n = a.CrossProduct(b);
-            var center = pointOnArc + (b * a.DotProduct(a) - a * b.DotProduct(b)).CrossProduct(n) / (2 * n.DotProduct(n));
-            var x = (end0 - center).Normalize();
-            // Counter-clockwise about this normal, end0 reaches pointOnArc before end1.
-            var normal = (pointOnArc - end0).CrossProduct(end1 - end0).Normalize();
-            var arc = new Arc(center, center.DistanceTo(end0), 0, 0, x, normal.CrossProduct(x));
-            return new Arc(center, arc.Radius, 0, arc.AngleOf(end1), arc.XDirection, arc.YDirection);
-        }
 
         private double AngleOf(XYZ p)
         {
@@ -417,8 +348,6 @@ namespace Autodesk.Revit.DB
         public override Curve CreateTransformed(Transform t) =>
             new Arc(t.OfPoint(Center), Radius, _start, _end, t.OfVector(XDirection), t.OfVector(YDirection));
 
-        public override Curve CreateReversed() => new Arc(Center, Radius, -_end, -_start, XDirection, -YDirection);
-
         public override IntersectionResult Project(XYZ point)
         {
             var a = AngleOf(point);
@@ -432,7 +361,7 @@ namespace Autodesk.Revit.DB
             return new IntersectionResult { XYZPoint = p, Parameter = a, Distance = p.DistanceTo(point) };
         }
 
-        public override IList<XYZ> Tessellate()
+        internal override IList<XYZ> Tessellate()
         {
             var n = Math.Max(2, (int)Math.Ceiling((_end - _start) / (Math.PI / 18)));
             return Enumerable.Range(0, n + 1).Select(i => PointAt(_start + (_end - _start) * i / n)).ToList();
@@ -451,9 +380,6 @@ namespace Autodesk.Revit.DB
         }
 
         public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
-        public bool IsOpen() => _curves.Count == 0 || !_curves[^1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
-        public double GetExactLength() => _curves.Sum(c => c.Length);
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -462,9 +388,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> _curves = new();
         public int Size => _curves.Count;
-        public bool IsEmpty => _curves.Count == 0;
         public void Append(Curve curve) => _curves.Add(curve);
-        public Curve get_Item(int index) => _curves[index];
         public System.Collections.IEnumerator GetEnumerator() => _curves.GetEnumerator();
     }
 
@@ -473,7 +397,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _objects;
         internal GeometryElement(IEnumerable<GeometryObject> objects) { _objects = objects.ToList(); }
 
-        public GeometryElement GetTransformed(Transform t) => new GeometryElement(_objects.Select(o => o.Transformed(t, null)));
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -494,9 +417,7 @@ namespace Autodesk.Revit.DB
 
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => new GeometryElement(_symbolGeometry.Select(o => o.Transformed(Transform.Identity, _owner)));
-        public GeometryElement GetSymbolGeometry(Transform t) => new GeometryElement(_symbolGeometry.Select(o => o.Transformed(t, _owner)));
         public GeometryElement GetInstanceGeometry() => new GeometryElement(_symbolGeometry.Select(o => o.Transformed(Transform, _owner)));
-        public GeometryElement GetInstanceGeometry(Transform t) => new GeometryElement(_symbolGeometry.Select(o => o.Transformed(t.Multiply(Transform), _owner)));
 
         internal override GeometryObject Transformed(Transform t, Element owner) => new GeometryInstance(_symbolGeometry, t.Multiply(Transform), owner ?? _owner);
         internal override IEnumerable<XYZ> Points() => _symbolGeometry.SelectMany(o => o.Points()).Select(Transform.OfPoint);
@@ -512,13 +433,6 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces { get; }
         public EdgeArray Edges { get; }
         public double Volume { get; }
-        public double SurfaceArea => Faces.Cast<Face>().Sum(f => f.Area);
-
-        public XYZ ComputeCentroid()
-        {
-            var pts = Points().ToList();
-            return pts.Count == 0 ? XYZ.Zero : pts.Aggregate(XYZ.Zero, (a, p) => a + p) / pts.Count;
-        }
 
         internal override GeometryObject Transformed(Transform t, Element owner) =>
             new Solid(Faces.Cast<Face>().Select(f => (Face)f.Transformed(t, owner)), Edges.Cast<Edge>().Select(e => (Edge)e.Transformed(t, owner)), Volume * Math.Abs(t.Determinant))
@@ -532,8 +446,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _faces;
         internal FaceArray(IEnumerable<Face> faces) { _faces = faces.ToList(); }
         public int Size => _faces.Count;
-        public bool IsEmpty => _faces.Count == 0;
-        public Face get_Item(int index) => _faces[index];
         public System.Collections.IEnumerator GetEnumerator() => _faces.GetEnumerator();
     }
 
@@ -542,8 +454,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Edge> _edges;
         internal EdgeArray(IEnumerable<Edge> edges) { _edges = edges.ToList(); }
         public int Size => _edges.Count;
-        public bool IsEmpty => _edges.Count == 0;
-        public Edge get_Item(int index) => _edges[index];
         public System.Collections.IEnumerator GetEnumerator() => _edges.GetEnumerator();
     }
 
@@ -551,24 +461,23 @@ namespace Autodesk.Revit.DB
     {
         private readonly Curve _curve;
         public Edge(Curve curve) { _curve = curve; }
-        public double ApproximateLength => _curve.Length;
-        public Curve AsCurve() => _curve.Clone();
-        public XYZ Evaluate(double parameter) => _curve.Evaluate(parameter, true);
-        public IList<XYZ> Tessellate() => _curve.Tessellate();
+        public Curve AsCurve() => _curve.CreateTransformed(Transform.Identity);
         internal override GeometryObject Transformed(Transform t, Element owner) => new Edge(_curve.CreateTransformed(t)) { GraphicsStyleId = GraphicsStyleId };
         internal override IEnumerable<XYZ> Points() => _curve.Tessellate();
     }
 
     public abstract class Face : GeometryObject
     {
+        private static int _lastTag;
+
+        /// <summary>Same for a face and every moved copy of it, so references to it compare equal.</summary>
+        internal int Tag { get; set; } = Interlocked.Increment(ref _lastTag);
         internal Element Owner { get; set; }
         public Reference Reference => Owner == null ? null : new Reference(Owner, null, this) { ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_SURFACE };
-        public abstract double Area { get; }
         public abstract XYZ Evaluate(UV point);
         public abstract BoundingBoxUV GetBoundingBox();
         public abstract bool IsInside(UV point);
         public abstract IntersectionResult Project(XYZ point);
-        public abstract XYZ ComputeNormal(UV point);
     }
 
     /// <summary>A flat polygonal face; UV coordinates run along XVector and YVector from Origin.</summary>
@@ -589,24 +498,12 @@ namespace Autodesk.Revit.DB
 
         public XYZ Origin { get; }
         public XYZ FaceNormal { get; }
-        public XYZ XVector { get; }
-        public XYZ YVector { get; }
+        private XYZ XVector { get; }
+        private XYZ YVector { get; }
 
         private UV ToUV(XYZ p) { var d = p - Origin; return new UV(d.DotProduct(XVector), d.DotProduct(YVector)); }
 
-        public override double Area
-        {
-            get
-            {
-                var uv = _outline.Select(ToUV).ToList();
-                double a = 0;
-                for (int i = 0; i < uv.Count; i++) { var p = uv[i]; var q = uv[(i + 1) % uv.Count]; a += p.U * q.V - q.U * p.V; }
-                return Math.Abs(a) / 2;
-            }
-        }
-
         public override XYZ Evaluate(UV point) => Origin + XVector * point.U + YVector * point.V;
-        public override XYZ ComputeNormal(UV point) => FaceNormal;
 
         public override BoundingBoxUV GetBoundingBox()
         {
@@ -644,11 +541,9 @@ namespace Autodesk.Revit.DB
             return new IntersectionResult { XYZPoint = p, UVPoint = uv, Distance = p.DistanceTo(point) };
         }
 
-        public IList<XYZ> GetOutline() => _outline.ToList();
-
         internal override GeometryObject Transformed(Transform t, Element owner)
         {
-            return new PlanarFace(_outline.Select(t.OfPoint), t.OfVector(FaceNormal)) { Owner = owner ?? Owner, GraphicsStyleId = GraphicsStyleId };
+            return new PlanarFace(_outline.Select(t.OfPoint), t.OfVector(FaceNormal)) { Owner = owner ?? Owner, GraphicsStyleId = GraphicsStyleId, Tag = Tag };
         }
 
         internal override IEnumerable<XYZ> Points() => _outline;
@@ -656,9 +551,8 @@ namespace Autodesk.Revit.DB
 
     public class SolidOptions
     {
-        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; GraphicsStyleId = graphicsStyleId; }
-        public ElementId MaterialId { get; set; }
-        public ElementId GraphicsStyleId { get; set; }
+        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { GraphicsStyleId = graphicsStyleId; }
+        internal ElementId GraphicsStyleId { get; }
     }
 
     public static class GeometryCreationUtilities

@@ -77,8 +77,6 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public ElementId Id => BuiltInParameter != BuiltInParameter.INVALID ? new ElementId(BuiltInParameter) : new ElementId(Definition.Name.GetHashCode());
         public bool HasValue => Value != null;
-        public bool IsShared => Definition is ExternalDefinition;
-        public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? throw new InvalidOperationException("The parameter is not shared.");
 
         /// <summary>Host side: read-only parameters refuse Set.</summary>
         public bool IsReadOnly { get; set; }
@@ -141,7 +139,6 @@ namespace Autodesk.Revit.DB
     public class DefinitionGroups : IEnumerable<DefinitionGroup>
     {
         private readonly List<DefinitionGroup> _groups = new();
-        public DefinitionGroup get_Item(string name) => _groups.FirstOrDefault(g => g.Name == name);
 
         public DefinitionGroup Create(string name)
         {
@@ -164,7 +161,6 @@ namespace Autodesk.Revit.DB
     public class Definitions : IEnumerable<Definition>
     {
         private readonly List<Definition> _definitions = new();
-        public Definition get_Item(string name) => _definitions.FirstOrDefault(d => d.Name == name);
 
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
@@ -180,9 +176,8 @@ namespace Autodesk.Revit.DB
     public class CategorySet : System.Collections.IEnumerable
     {
         private readonly List<Category> _categories = new();
-        public int Size => _categories.Count;
         public bool Insert(Category category) { _categories.Add(category); return true; }
-        public bool Contains(Category category) => _categories.Any(c => c.BuiltInCategory == category.BuiltInCategory);
+        internal bool Contains(Category category) => _categories.Any(c => c.BuiltInCategory == category.BuiltInCategory);
         public System.Collections.IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
@@ -191,7 +186,7 @@ namespace Autodesk.Revit.DB
     public abstract class ElementBinding : Binding
     {
         protected ElementBinding(CategorySet categories) { Categories = categories; }
-        public CategorySet Categories { get; }
+        internal CategorySet Categories { get; }
     }
 
     public class InstanceBinding : ElementBinding
@@ -206,16 +201,13 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<Definition, Binding> _bindings = new();
         internal BindingMap(Document document) { _document = document; }
 
-        public int Size => _bindings.Count;
-        public bool Contains(Definition definition) => _bindings.ContainsKey(definition);
-
         public bool Insert(Definition definition, Binding binding)
         {
             _document.CheckModifiable();
             if (_bindings.ContainsKey(definition) || binding is not ElementBinding eb) return false;
             _bindings[definition] = binding;
             var type = definition.GetDataType();
-            var storage = type == SpecTypeId.String.Text ? StorageType.String : StorageType.Double;
+            var storage = type == SpecTypeId.String.Text ? StorageType.String : type == SpecTypeId.Int.Integer ? StorageType.Integer : StorageType.Double;
             foreach (var element in _document.Elements.Where(e => e.Category != null && eb.Categories.Contains(e.Category)).ToList())
                 element._parameters.Add(new Parameter(definition, storage) { Element = element });
             return true;

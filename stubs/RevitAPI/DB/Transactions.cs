@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name) { _document = document; Name = name; }
 
         private string Name { get; set; }
-        public string GetName() => Name;
-        public void SetName(string name) => Name = name;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
@@ -147,7 +145,6 @@ namespace Autodesk.Revit.DB
     {
         internal IFailuresPreprocessor Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) => this;
     }
 
     /// <summary>The failures posted during a transaction; the stand-in posts none.</summary>
@@ -157,7 +154,6 @@ namespace Autodesk.Revit.DB
         internal FailuresAccessor() { }
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.ToList();
         public void DeleteWarning(FailureMessageAccessor failure) => _messages.Remove(failure);
-        public void DeleteAllWarnings() => _messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
     }
 
     public class FailureMessageAccessor

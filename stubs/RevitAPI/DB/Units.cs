@@ -35,6 +35,11 @@ namespace Autodesk.Revit.DB
         {
             public static ForgeTypeId Text { get; } = new("spec:text");
         }
+
+        public static class Int
+        {
+            public static ForgeTypeId Integer { get; } = new("spec:integer");
+        }
     }
 
     public static class UnitUtils

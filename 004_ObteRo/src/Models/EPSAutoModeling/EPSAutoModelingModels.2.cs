@@ -24,7 +24,8 @@ public enum EpsAutoModelingBusDuctEndPartKind
     None,
     Ded,
     Fejd,
-    Fejs
+    Fejs,
+    Dej
 }
 
 /// <summary>

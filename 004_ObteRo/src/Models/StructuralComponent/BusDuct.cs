@@ -13,6 +13,15 @@ namespace ObteRo.Models.StructuralComponent
         public Connector PrimaryConnector { get; private set; }
         public Connector SecondaryConnector { get; private set; }
 
+        public BusDuct(XYZ start, XYZ end, FamilyInstance familyInstance, Connector primaryConnector, Connector secondaryConnector)
+        {
+            Start = start;
+            End = end;
+            FamilyInstance = familyInstance;
+            PrimaryConnector = primaryConnector;
+            SecondaryConnector = secondaryConnector;
+        }
+
         public void SetEnd(XYZ newEnd)
         {
             End = newEnd ?? throw new ArgumentNullException(nameof(newEnd));

@@ -14,7 +14,7 @@ namespace ObteRo.Models.StructuralComponent
         /// </summary>
         internal enum ConnectorBaseType
         {
-            HL, VL, PJ, VZ, HZ, HLVLR, HLVLL, TERMINAL, OTHER, UNDEFINED
+            HL, VL, PJ, VZ, HZ, HLVLR, HLVLL, TERMINAL, OTHER, UNDEFINED, DLD, DBND, ABND, DOFFSET, PJSZ
         };
         public XYZ Position { get; private set; }              // コネクタ配置のXYZ座標
         public FamilyInstance FamilyInstance { get; private set; } // 対象のファミリインスタンス

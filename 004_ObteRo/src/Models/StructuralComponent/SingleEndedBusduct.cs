@@ -14,6 +14,15 @@ namespace ObteRo.Models.StructuralComponent
         public Connector PrimaryConnector => null;
         public Connector SecondaryConnector { get; private set; }
 
+        // The single connector is both ends until SetEnd moves End.
+        public SingleEndedBusduct(XYZ position, FamilyInstance familyInstance, Connector connector)
+        {
+            Start = position;
+            End = position;
+            FamilyInstance = familyInstance;
+            SecondaryConnector = connector;
+        }
+
         public void SetEnd(XYZ newEnd)
         {
             End = newEnd ?? throw new ArgumentNullException(nameof(newEnd));

@@ -49,7 +49,7 @@ internal sealed class UnitConversionService : IUnitConversionService
     /// </summary>
     public bool IsConvertible(UnitConversionContext context)
     {
-        if (context.PreviousJoiner.JoinerType != Joiner.Type.HLVL &&
+        if (context.PreviousJoiner.JoinerType != Joiner.Type.HL &&
             context.PreviousJoiner.JoinerType != Joiner.Type.VL)
             return false;
 

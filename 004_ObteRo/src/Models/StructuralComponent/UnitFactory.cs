@@ -50,11 +50,11 @@ internal class UnitFactory
         if (previousType == Joiner.Type.VL && newestType == Joiner.Type.VL)
             return Unit.Type.VZ;
 
-        if (previousType == Joiner.Type.HLVL && newestType == Joiner.Type.HLVL)
+        if (previousType == Joiner.Type.HL && newestType == Joiner.Type.HL)
             return Unit.Type.HZ;
 
-        if ((previousType == Joiner.Type.HLVL && newestType == Joiner.Type.VL) ||
-            (previousType == Joiner.Type.VL && newestType == Joiner.Type.HLVL))
+        if ((previousType == Joiner.Type.HL && newestType == Joiner.Type.VL) ||
+            (previousType == Joiner.Type.VL && newestType == Joiner.Type.HL))
             return Unit.Type.HLVLL;
 
         throw new InvalidOperationException("ユニットタイプが特定できません");

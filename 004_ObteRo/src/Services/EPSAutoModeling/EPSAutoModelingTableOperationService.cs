@@ -47,10 +47,10 @@ public sealed class EPSAutoModelingTableOperationService
             .Any(values =>
                 EPSAutoModelingFeederType.IsConfigured(values.FeederType)
                 && (!string.IsNullOrWhiteSpace(values.FeederType)
-                    || !string.IsNullOrWhiteSpace(values.ConductorNoOrBusductInfo)
-                    || !string.IsNullOrWhiteSpace(values.ContactorType)
-                    || !string.IsNullOrWhiteSpace(values.ControlPower)
-                    || !string.IsNullOrWhiteSpace(values.RelatedMcc)));
+                    || !string.IsNullOrWhiteSpace(values.BranchCapacity)
+                    || !string.IsNullOrWhiteSpace(values.DemandFactor)
+                    || !string.IsNullOrWhiteSpace(values.PowerFactor)
+                    || !string.IsNullOrWhiteSpace(values.CableFeedInWireSize)));
     }
 
     public void CopySystem(

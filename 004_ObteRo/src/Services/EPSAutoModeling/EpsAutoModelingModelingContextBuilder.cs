@@ -168,8 +168,8 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
             {
                 var column = columns[columnIndex];
                 var values = row.GetDetailValues(column.KeyName);
-                var feederType = values.feeder;
-                var refAf = values.refAf;
+                var feederType = values.FeederType;
+                var refAf = values.BranchCapacity;
 
                 if (!EPSAutoModelingFeederType.IsBranch(feederType))
                 {
@@ -193,7 +193,7 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
                     column.BusductType,
                     branchOrder,
                     af,
-                    values.remark,
+                    values.DemandFactor,
                     useReverseBottomUnit));
             }
 
@@ -355,12 +355,12 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
         }
 
         var values = row.GetDetailValues(columnKey);
-        if (!EPSAutoModelingFeederType.IsCableFeedIn(values.feeder))
+        if (!EPSAutoModelingFeederType.IsCableFeedIn(values.FeederType))
         {
             return string.Empty;
         }
 
-        return values.cableSize?.Trim() ?? string.Empty;
+        return values.CableFeedInWireSize?.Trim() ?? string.Empty;
     }
 
     private string ResolveTerminalPowerFactor(
@@ -399,12 +399,12 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
         }
 
         var values = row.GetDetailValues(columnKey);
-        if (!EPSAutoModelingFeederType.IsCableFeedIn(values.feeder))
+        if (!EPSAutoModelingFeederType.IsCableFeedIn(values.FeederType))
         {
             return string.Empty;
         }
 
-        return values.cosphi?.Trim() ?? string.Empty;
+        return values.PowerFactor?.Trim() ?? string.Empty;
     }
 
     private (Dictionary<(string FloorLabel, int ColumnIndex), int> TopFloorBranchCountByFloorAndColumn, bool Has400AfOrMoreBranchGlobally)
@@ -435,8 +435,8 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
             {
                 var column = columns[columnIndex];
                 var values = row.GetDetailValues(column.KeyName);
-                var feederType = values.feeder;
-                var refAf = values.refAf;
+                var feederType = values.FeederType;
+                var refAf = values.BranchCapacity;
 
                 if (!EPSAutoModelingFeederType.IsBranch(feederType))
                 {

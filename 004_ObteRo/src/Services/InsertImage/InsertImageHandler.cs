@@ -723,10 +723,10 @@ public class InsertImageHandler : IExternalEventHandler
                 return true;
             }
 
-            if (fi.GetComponentModelFromFamilyInstance() != _getSelectModel())
+            if (ComponentModelReader.GetComponentModelFromFamilyInstance(fi) != _getSelectModel())
                 return false;
 
-            ComponentType type = fi.GetComponentTypeFromFamilyInstance();
+            ComponentType type = ComponentTypeReader.GetComponentTypeFromFamilyInstance(fi);
 
             bool typeMatch =
                 _filterDED.Contains(selectFamily)

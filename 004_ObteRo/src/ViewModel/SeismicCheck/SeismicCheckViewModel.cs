@@ -2101,7 +2101,7 @@ namespace ObteRo.ViewModel.SeismicCheck
                         // Newly placed supports get their vertical steel fitted to the ceiling.
                         // Supports with no ceiling above are only counted in the warning.
                         var adjustedAggregate = _supportVerticalSteelAdjustmentService.ExecuteAdjustmentForSupports(placedSupportIds);
-                        var missingCeilingSupportIds = adjustedAggregate.MissingCeilingSupportIds;
+                        var missingCeilingSupportIds = adjustedAggregate.UnappliedIds;
                         if (missingCeilingSupportIds.Count > 0)
                         {
                             RequestNotify?.Invoke(
@@ -2382,9 +2382,9 @@ namespace ObteRo.ViewModel.SeismicCheck
                 {
                     var aggregate = _supportVerticalSteelAdjustmentService.ExecuteAdjustment(
                         scopeComponentIds);
-                    var adjustedIds = aggregate.AdjustedSupportIds;
-                    var missingCeilingSupportIds = aggregate.MissingCeilingSupportIds;
-                    var totalTargetCount = aggregate.TotalSupportCount;
+                    var adjustedIds = aggregate.AppliedIds;
+                    var missingCeilingSupportIds = aggregate.UnappliedIds;
+                    var totalTargetCount = aggregate.AdjustmentTargetSupportCount;
 
                     if (missingCeilingSupportIds.Count > 0)
                     {

@@ -107,7 +107,7 @@ namespace ObteRo.Models.Routing.RouteCreateServices
         /// that are not positive. Example: 1000 and 200 give 800 and 1200. A zero offset gives two
         /// equal points, and one is dropped.
         /// </summary>
-        public List<(double temporaryLength, XYZ candidate)> BuildCandidates(
+        public List<(double distEpsSigned, XYZ pt)> BuildCandidates(
             XYZ start,
             XYZ dir,
             double temporaryLength,
@@ -125,7 +125,7 @@ namespace ObteRo.Models.Routing.RouteCreateServices
                 list.Add((lenPlus, start + dir * lenPlus));
 
             if (list.Count == 2 &&
-                (list[0].candidate - list[1].candidate).GetLength() < 1e-9)
+                (list[0].Item2 - list[1].Item2).GetLength() < 1e-9)
             {
                 list.RemoveAt(1);
             }

@@ -100,7 +100,7 @@ namespace ObteRo.Models.Routing.RouteCreateServices
             HashSet<ElementId> idsShort,
             HashSet<ElementId> idsLong,
             string prompt,
-            out (ElementId gid, XYZ pt) pick)
+            out (ElementId picked, XYZ pt) pick)
         {
             pick = (ElementId.InvalidElementId, XYZ.Zero);
 

@@ -80,6 +80,20 @@ namespace ObteRo.Services.Routing.Stretch
         private bool _lastEscape;
         private long _lastUpdateMs;
 
+        public ObjectDragStretchDirectionSelector(
+            UIApplication application,
+            CreatePreviewDelegate createDragPreview,
+            CreatePreviewDelegate createCommittedPreview,
+            IStretchPreviewSourceSetter previewSourceSetter)
+        {
+            _application = application;
+            _createDragPreview = createDragPreview;
+            _createCommittedPreview = createCommittedPreview;
+            _previewSourceSetter = previewSourceSetter;
+            _input = new NativeInput();
+            _stopwatch = new Stopwatch();
+        }
+
         public bool IsRunning { get; private set; }
         public event Action? SessionCanceled;
         public DirectionValueObject CurrentDirection { get; private set; } = new DirectionValueObject(0, 0, 0);
