@@ -1,6 +1,7 @@
 using System;
 using ObteRo.Domain.Connector;
 using ObteRo.Domain.Instance;
+using ObteRo.Domain.Routing;
 using ObteRo.Domain.StructuralComponent;
 
 namespace ObteRo.Domain.ConnectorComponent;
@@ -8,7 +9,7 @@ namespace ObteRo.Domain.ConnectorComponent;
 /// <summary>
 /// プライマリ・セカンダリの2つのコネクタを持つ接続部材（ジョイナ、ユニット）の基底クラス
 /// </summary>
-public abstract class ConnectorComponentEntityBase : StructuralComponentEntityBase
+public abstract class ConnectorComponentEntityBase : StructuralComponentEntityBase, IDualConnectorComponent
 {
     /// <summary>部材の配置位置（フィート）</summary>
     public PositionValueObject Position { get; }

@@ -11,8 +11,6 @@ public enum ComponentType
     Unit,
     Undefined,
     Accessory,
-    Busduct,
-    BusductSst,
     Coupling1,
     Coupling2,
     ElectricalDevice,
@@ -24,6 +22,8 @@ public enum ComponentType
     Type0,
     Uncategorized,
     // Same values under the names other parts use.
+    Busduct = Duct,
+    BusductSst = Duct,
     Null = None,
     Unknown = Undefined,
     Invalid = Undefined,

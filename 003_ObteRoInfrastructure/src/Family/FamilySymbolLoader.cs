@@ -16,6 +16,7 @@ public static class FamilySymbolLoader
    /// </summary>
    private static readonly ComponentModel[] _targetModels =
    {
+       ComponentModel.EBD, ComponentModel.SST, ComponentModel.SHV,
        ComponentModel.D_400BBW,
        ComponentModel.D_600BBW,
        ComponentModel.D_400BBL,
@@ -104,11 +105,12 @@ public static class FamilySymbolLoader
       // locale; the other values use the default ToString.
       var key = (model, type, shape, wiringSystem?.Value.ToString(), material?.Value.ToString(), ratedCurrent?.Value.ToString(), ratedVoltage?.Value.ToString(CultureInfo.InvariantCulture));
 
-      // A cached symbol is reused only while it is still valid in the model; deleted or reloaded
-      // types fall through to a fresh search.
+      // A cached symbol is reused only while it is still valid in this document's model; deleted
+      // or reloaded types, and types of another open document, fall through to a fresh search.
       if (_familySymbolCache.TryGetValue(key, out var cachedSymbol) && 
           cachedSymbol is not null && 
-          cachedSymbol.IsValidObject)
+          cachedSymbol.IsValidObject &&
+          cachedSymbol.Document.Equals(document))
       {
          return cachedSymbol;
       }

@@ -435,6 +435,8 @@ namespace ObteRo.Infrastructure.Joiner
         /// </summary>
         private static JoinerTypeEnum? ConvertShapeToJoinerType(ComponentShape shape) => shape switch
         {
+            ComponentShape.PJ => JoinerTypeEnum.PJ,
+            ComponentShape.JOINT => JoinerTypeEnum.Joint,
             ComponentShape.CrossJoiner => JoinerTypeEnum.Branch,
             ComponentShape.EbdSstTurnJoiner => JoinerTypeEnum.Elbow,
             ComponentShape.ShvLShape => JoinerTypeEnum.Elbow,
@@ -533,6 +535,8 @@ namespace ObteRo.Infrastructure.Joiner
             // must have set _model before this runs.
             return joinerType switch
             {
+                JoinerTypeEnum.PJ => ComponentShape.PJ,
+                JoinerTypeEnum.Joint => ComponentShape.JOINT,
                 JoinerTypeEnum.Branch => ComponentShape.CrossJoiner,
                 JoinerTypeEnum.ElbowJoiner => ComponentShape.ElbowJoiner,
                 JoinerTypeEnum.Elbow => _model == ComponentModel.Busduct

@@ -32,7 +32,10 @@ namespace Autodesk.Revit.DB
             Local = new Transform(local);
         }
 
-        internal Transform Local { get; set; }
+        private Transform _local;
+        internal Transform Local { get => LocalFromOwner != null && Owner != null ? LocalFromOwner(Owner) : _local; set => _local = value; }
+        /// <summary>Host side: a family-driven connector; its local system is computed from the owner (e.g. from its Length1) whenever read.</summary>
+        public Func<Element, Transform> LocalFromOwner { get; set; }
         public int Id { get; }
         public Element Owner { get; internal set; }
         public Domain Domain { get; set; } = Domain.DomainCableTrayConduit;
@@ -70,9 +73,9 @@ namespace Autodesk.Revit.DB
             other._refs.Remove(this);
         }
 
-        internal Connector CopyFor(Element owner) => new Connector(Id, Local)
+        internal Connector CopyFor(Element owner) => new Connector(Id, _local)
         {
-            Owner = owner, Domain = Domain, ConnectorType = ConnectorType,
+            LocalFromOwner = LocalFromOwner, Owner = owner, Domain = Domain, ConnectorType = ConnectorType,
             Width = Width, Height = Height, Description = Description, IsPrimary = IsPrimary, MEPSystem = MEPSystem,
         };
     }

@@ -25,7 +25,8 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus Start()
         {
-            if (_status != TransactionStatus.Uninitialized) throw new InvalidOperationException("The transaction has already been started.");
+            // A finished transaction may be started again (PhaseSequenceCheck restarts one per pick).
+            if (_status == TransactionStatus.Started) throw new InvalidOperationException("The transaction has already been started.");
             if (_document.OpenTransaction != null) throw new InvalidOperationException("Starting a new transaction is not permitted. Another transaction is open.");
             _undo = _document.Snapshot();
             _document.OpenTransaction = this;

@@ -1,0 +1,191 @@
+using Autodesk.Revit.DB;
+using ObteRo.Models.VoltageDropCalculation;
+using ObteRo.OpeningFromButton.Utils;
+using ObteRo.Services.VoltageDropCalculation;
+using Xunit;
+using Phase = ObteRo.Models.VoltageDropCalculation.TerminalPartModel.PhaseType;
+
+namespace ObteRo.Tests.Addin;
+
+public class VoltageDropTests
+{
+    private static readonly ElementId Column = new(7);
+    private readonly Document _document = new();
+
+    // The detail table of one system, built and computed in the view model's order: marked
+    // loads at 10, 30 and 45 m drawing 10, 20 and 5 A on a three-phase busway (R 100, X 50,
+    // power factor 0.8) fed at 200 V.
+    [Fact]
+    public void DetailTableGivesSectionAndCumulativeDrops()
+    {
+        var terminal = Terminal(Phase.Three);
+        var rows = Compute(terminal, [Marked(terminal, 10, 3.464), Marked(terminal, 30, 6.928), Marked(terminal, 45, 1.732)]);
+
+        Assert.Equal([10, 20, 15], rows.Select(r => r.Length));
+        Assert.Equal([35, 25, 5], rows.Select(r => r.BusLoadCurrent), new Tolerance());
+        Assert.Equal([0.066682, 0.09526, 0.014289], rows.Select(r => r.VoltageDrop), new Tolerance());
+        Assert.Equal([0.066682, 0.161942, 0.176231], rows.Select(r => r.VoltageDropTotal), new Tolerance());
+        Assert.Equal([0.033341, 0.080971, 0.0881155], rows.Select(r => r.VoltageDropRate), new Tolerance());
+        Assert.All(rows, r => Assert.Equal(2.0, r.AllowableVoltageDropRate));
+    }
+
+    // A cable feed-in row runs the route's whole length, carries the main breaker's cumulative
+    // current at the terminal's demand factor, and uses the cable's R and X shared over its
+    // parallel count.
+    [Fact]
+    public void FeedInCableRowUsesTheCableAndTheWholeLoad()
+    {
+        var terminal = Terminal(Phase.Three, isCable: true);
+        terminal.SetLength(50);
+        var feedIn = new SystemDiagramRowModel();
+        feedIn.Cells[Column.ToString()] = new SystemDiagramCellModel { IsFeedInBoxVisible = true };
+
+        var rows = Compute(terminal, [feedIn, Marked(terminal, 10, 3.464)]);
+
+        Assert.Equal([40, 10], rows.Select(r => r.Length));
+        Assert.Equal([8, 10], rows.Select(r => r.BusLoadCurrent), new Tolerance());
+        Assert.Equal([0.0609664, 0.019052], rows.Select(r => r.VoltageDrop), new Tolerance());
+        Assert.Equal(0.0800184, rows[0].VoltageDropTotal, 6);
+    }
+
+    // Single phase counts the drop once, three phase √3 (1.732) times; any other phase leaves
+    // the drop, its total and its rate empty.
+    [Theory]
+    [InlineData(Phase.Single, 0.0011)]
+    [InlineData(Phase.Three, 0.0019052)]
+    [InlineData(Phase.Unknown, double.NaN)]
+    public void PhaseSetsTheDropFactor(Phase phase, double expected)
+    {
+        var row = new VoltageDropRowModel { TerminalPart = Terminal(phase), Tr = Tr(), Length = 10, BusLoadCurrent = 1 };
+
+        VoltageDropRowModel.CalculateAllVoltageDropValues([row]);
+
+        Assert.Equal(expected, row.VoltageDrop, 6);
+        Assert.Equal(expected, row.VoltageDropTotal, 6);
+        Assert.Equal(expected / 2, row.VoltageDropRate, 6);
+    }
+
+    // Up to 60 m the configured rate applies; beyond it the standard limits 5 % (120 m),
+    // 6 % (200 m) and 7 %.
+    [Theory]
+    [InlineData(60, 2.0)]
+    [InlineData(120, 5.0)]
+    [InlineData(200, 6.0)]
+    [InlineData(200.5, 7.0)]
+    public void AllowableRateFollowsTheCircuitLength(double length, double expected)
+    {
+        var terminal = Terminal(Phase.Three);
+        var rows = new List<VoltageDropRowModel> { new(), new() { Load = Load(terminal, length / 2, 1) }, new() { Load = Load(terminal, length, 1) } };
+
+        Assert.Equal(expected, VoltageDropEvaluator.ApplyAllowableVoltageDropRate(rows, 2.0));
+    }
+
+    // A PJ's PB connector linked to a PB's PB connector pairs the two, and the PB joins the
+    // system whose start part has the PB's 系統No. Components that are not PJs are not mapped.
+    [Fact]
+    public void PbPjMappingPairsLinkedPbConnectors()
+    {
+        var pj = Instance("E-BD_PJ", null, "PB");
+        var notPj = Instance("E-BD_PJ", "PB");
+        var pb = Instance("PB", "PB");
+        var otherPb = Instance("PB", "PB");
+        pb.AddParameter("系統No", "S1");
+        using (var transaction = new Transaction(_document, "link"))
+        {
+            transaction.Start();
+            Connectors(pj)[1].ConnectTo(Connectors(pb)[0]);
+            Connectors(notPj)[0].ConnectTo(Connectors(otherPb)[0]);
+            transaction.Commit();
+        }
+        var terminal = Terminal(Phase.Three, systemNumber: "S1");
+        var service = new PbPjMappingService();
+
+        new PbPjMappingBuilder(service).BuildFromComponents(
+            new() { ["system"] = [Component(pj, true), Component(notPj, false)] }, [Terminal(Phase.Three, systemNumber: "S2"), terminal]);
+
+        Assert.Equal(pb.Id, service.GetPb(pj.Id));
+        Assert.Equal(pj.Id, service.GetPjByPb(pb.Id));
+        Assert.Equal(terminal.ElementId, service.GetSystemIdByPb(pb.Id));
+        Assert.False(service.HasPb(notPj.Id));
+        Assert.Null(service.GetPjByPb(otherPb.Id));
+    }
+
+    // A PB recreated under a new id keeps its PJ and system, and a replaced start part's
+    // systems follow it to the new instance.
+    [Fact]
+    public void PbPjMappingFollowsRecreatedElements()
+    {
+        var (pj, oldPb, newPb, oldSystem) = (new ElementId(1), new ElementId(-5), new ElementId(2), new ElementId(3));
+        var newStart = Instance("E-BD_FEJD");
+        var service = new PbPjMappingService();
+        service.SetMapping(pj, oldPb);
+        service.SetSystemMapping(oldPb, oldSystem);
+
+        service.UpdatePbId(oldPb, newPb);
+        service.UpdateSystemIds(new() { [oldSystem] = newStart });
+
+        Assert.Equal(newPb, service.GetPb(pj));
+        Assert.Equal(pj, service.GetPjByPb(newPb));
+        Assert.Null(service.GetPjByPb(oldPb));
+        Assert.Equal(newStart.Id, service.GetSystemIdByPb(newPb));
+    }
+
+    private List<VoltageDropRowModel> Compute(TerminalPartModel terminal, List<SystemDiagramRowModel> mainRows)
+    {
+        var builder = new DetailTableBuilder(terminal.TrDefinition!, terminal);
+        var rows = mainRows.Select(main =>
+        {
+            var row = builder.BuildRowFromMain(main);
+            row.IsFeedInBox = main.Cells[Column.ToString()].IsFeedInBoxVisible;
+            return row;
+        }).ToList();
+        VoltageDropRowModel.CalculateMarkedLengthTotal(rows);
+        VoltageDropRowModel.CalculateLoadCurrentTotal(rows, mainRows, Column);
+        VoltageDropRowModel.CalculateBusLoadCurrent(rows);
+        VoltageDropRowModel.CalculateAllVoltageDropValues(rows);
+        var dropRate = VoltageDropEvaluator.ApplyAllowableVoltageDropRate(rows, 2.0);
+        foreach (var r in rows) r.AllowableVoltageDropRate = dropRate;
+        return rows;
+    }
+
+    private SystemDiagramRowModel Marked(TerminalPartModel terminal, double length, double kva)
+    {
+        var row = new SystemDiagramRowModel { Load = Load(terminal, length, kva), MarkColumnElementId = Column };
+        row.Cells[Column.ToString()] = new SystemDiagramCellModel { IsMarkVisible = true };
+        return row;
+    }
+
+    private static LoadModel Load(TerminalPartModel terminal, double length, double kva)
+    {
+        var load = new LoadModel(1, new ElementId(100), new FloorModel(), "load", kva, 0, length, 100, terminal, LoadModel.PowerCapacityType.VoltAmpare, 100);
+        load.CalculateLoadCurrent(200, terminal.Phase, terminal.PowerFactor);
+        return load;
+    }
+
+    private static TrDefinition Tr() => new(new ElementId(1), "TR-1", "TR", "1F", 0, 200, XYZ.Zero);
+
+    private TerminalPartModel Terminal(Phase phase, bool isCable = false, string systemNumber = "S1")
+    {
+        var instance = Instance("E-BD_FEJD");
+        return new TerminalPartModel(new FloorModel(), systemNumber, "CEP", XYZ.Zero, instance.Id, Tr(), true, null, 0.8, 80,
+            "EBD", "1000", 100, 50, instance, null, phase, isCable, "CV 100sq", "CV", 100, 2, 200, 100);
+    }
+
+    private FamilyInstance Instance(string familyName, params string?[] connectorDescriptions)
+    {
+        var symbol = new FamilySymbol(new Family(_document, familyName, new Category(BuiltInCategory.OST_CableTrayFitting)), "type");
+        foreach (var description in connectorDescriptions) symbol.AddInstanceConnector(Transform.Identity, false, description);
+        return new FamilyInstance(symbol, Transform.Identity);
+    }
+
+    private static ComponentModel Component(FamilyInstance instance, bool isPj) => new(instance, 0, isPj, null!, null!, 0);
+
+    private static Connector[] Connectors(FamilyInstance instance) =>
+        instance.MEPModel.ConnectorManager.Connectors.Cast<Connector>().OrderBy(c => c.Id).ToArray();
+
+    private sealed class Tolerance : IEqualityComparer<double>
+    {
+        public bool Equals(double x, double y) => Math.Abs(x - y) < 1e-6;
+        public int GetHashCode(double obj) => 0;
+    }
+}

@@ -1,0 +1,96 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ObteRo.Utils;
+
+namespace ObteRo.Tests.TestSupport;
+
+/// <summary>
+/// Stand-in documents with busduct-like families: the type parameters the routing readers look
+/// for, and run ends that follow the instance's Length1 (primary at the start facing back, the
+/// secondary at the end facing on; BasisX up).
+/// </summary>
+internal static class RevitModel
+{
+    /// <summary>A document shown in a UIApplication that RevitApi and the commands use.</summary>
+    public static UIApplication Host(Document document)
+    {
+        var uiapp = new UIApplication(document);
+        RevitApi.Uiapp = uiapp;
+        TaskDialog.Shown.Clear();
+        TaskDialog.Answers.Clear();
+        return uiapp;
+    }
+
+    /// <summary>A type of the family <paramref name="familyName"/> (型式 EBD, 3φ3W, Al-Fe, 1000 A, 600 V).</summary>
+    public static FamilySymbol Symbol(Document document, string familyName, string type, string shape)
+    {
+        var symbol = new FamilySymbol(new Family(document, familyName, new Category(BuiltInCategory.OST_CableTrayFitting)), "600V 3φ3W 1000A (Al-Fe)");
+        symbol.AddParameter("型式", "EBD");
+        symbol.AddParameter("タイプ", type);
+        symbol.AddParameter("形状", shape);
+        symbol.AddParameter("配電方式", "3φ3W");
+        symbol.AddParameter("材質", "Al-Fe");
+        symbol.AddParameter("定格電流", "1000");
+        symbol.AddParameter("定格電圧", "600");
+        return symbol;
+    }
+
+    /// <summary>A straight run type (HD) whose two ends sit at ±Length1/2 on local X.</summary>
+    public static FamilySymbol BusductSymbol(Document document)
+    {
+        var symbol = Symbol(document, "E-BD_HD", "Duct", "HD");
+        symbol.AddInstanceParameter("Length1", 1.0, SpecTypeId.Length);
+        End(symbol, -1, true);
+        End(symbol, 1, false);
+        return symbol;
+    }
+
+    /// <summary>A joiner type (PJ) with two ends facing ∓X at its origin.</summary>
+    public static FamilySymbol JoinerSymbol(Document document)
+    {
+        var symbol = Symbol(document, "E-BD_PJ", "Joiner", "PJ");
+        symbol.AddInstanceConnector(Frame(XYZ.Zero, -1), true);
+        symbol.AddInstanceConnector(Frame(XYZ.Zero, 1), false);
+        return symbol;
+    }
+
+    /// <summary>A run of <paramref name="symbol"/> from <paramref name="start"/> along +X.</summary>
+    public static FamilyInstance Busduct(FamilySymbol symbol, XYZ start, double length)
+    {
+        var busduct = new FamilyInstance(symbol, Transform.CreateTranslation(start + new XYZ(length / 2, 0, 0)));
+        using var transaction = new Transaction(symbol.Document, "Length1");
+        transaction.Start();
+        busduct.LookupParameter("Length1").Set(length);
+        transaction.Commit();
+        return busduct;
+    }
+
+    /// <summary>The document's family instances in creation order as "shape fromX-toX" (shape = family name after "E-BD_").</summary>
+    public static string[] Route(Document document) =>
+        Parts(document).Select(p => $"{p.Symbol.Family.Name[5..]} {Ends(p)[0].X:0.###}-{Ends(p)[^1].X:0.###}").ToArray();
+
+    /// <summary>Connectors of the document's family instances that are connected to nothing.</summary>
+    public static int FreeEnds(Document document) =>
+        Parts(document).Sum(p => p.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Count(c => !c.IsConnected));
+
+    private static IEnumerable<FamilyInstance> Parts(Document document) =>
+        new FilteredElementCollector(document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>();
+
+    /// <summary>World origins of an element's connectors, by connector id.</summary>
+    public static XYZ[] Ends(Element element) =>
+        ((FamilyInstance)element).MEPModel.ConnectorManager.Connectors.Cast<Connector>().OrderBy(c => c.Id).Select(c => c.Origin).ToArray();
+
+    private static void End(FamilySymbol symbol, int side, bool primary) =>
+        symbol.AddInstanceConnector(Frame(XYZ.Zero, side), primary).LocalFromOwner =
+            owner => Frame(new XYZ(side * owner.LookupParameter("Length1").AsDouble() / 2, 0, 0), side);
+
+    private static Transform Frame(XYZ origin, int side)
+    {
+        var t = Transform.Identity;
+        t.Origin = origin;
+        t.BasisX = XYZ.BasisZ;
+        t.BasisZ = new XYZ(side, 0, 0);
+        t.BasisY = t.BasisZ.CrossProduct(t.BasisX);
+        return t;
+    }
+}
