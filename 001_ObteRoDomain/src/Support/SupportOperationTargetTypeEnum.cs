@@ -8,8 +8,6 @@ public enum SupportOperationTargetTypeEnum
     None,
     Hanger,
     SeismicCeiling,
-    SuspendedPipe,
-    FloorStandingPipe,
     // Same values under the names other parts use.
     HangerSupport = Hanger,
     SeismicCeilingSupport = SeismicCeiling,

@@ -17,8 +17,6 @@ namespace ObteRo.Domain.Unit
         VL,
         HLD,
         VLD,
-        HSU,
-        VSU,
         TerminalFrontSide,
         TerminalBackSide,
         TransformerFrontSide,
@@ -31,5 +29,8 @@ namespace ObteRo.Domain.Unit
         ShvToEbdRoutingUnit,
         ShvToShvRoutingUnit,
         ShvRoutingUnit,
+        // Same values under the names other parts use.
+        HSU = HZU,
+        VSU = VZU,
     }
 }

@@ -16,7 +16,7 @@ public class ConnectorComponentApplicationService
     private readonly IUnitRepository _unitRepository;
     /// <summary>
     /// Stays at its default until SetStructuralParameters runs; EnsureModelConfigured treats
-    /// Joint100 and Unknown as not set.
+    /// None and Unknown as not set.
     /// </summary>
     private ComponentModel _currentModel;
 
@@ -356,7 +356,7 @@ public class ConnectorComponentApplicationService
     /// </summary>
     private void EnsureModelConfigured()
     {
-        if (_currentModel == ComponentModel.Joint100 || _currentModel == ComponentModel.Unknown)
+        if (_currentModel == ComponentModel.None || _currentModel == ComponentModel.Unknown)
             throw new InvalidOperationException("型式が設定されていません。先にSetStructuralParametersを実行してください。");
     }
 }

@@ -230,9 +230,9 @@ public class RoutingCoordinationApplicationService
                 return true;
             }
 
-            // For E1_D6 a caller-supplied direction is always ignored, and the joiner type is
+            // For SHV a caller-supplied direction is always ignored, and the joiner type is
             // computed from geometry alone. The same rule is applied in every route method.
-            var effectiveKnownDirection = _currentModel == ComponentModel.E1_D6 ? null : knownDirection;
+            var effectiveKnownDirection = _currentModel == ComponentModel.SHV ? null : knownDirection;
             var joinerType = JoinerTypeDeterminationService.DetermineJoinerType(startConnector, endPoint, _currentModel, effectiveKnownDirection);
             var leftLift = _connectorComponentApplicationService.CreateJoinerWithType(
                 startConnector, sourcePosition, endPoint, joinerType,
@@ -328,7 +328,7 @@ public class RoutingCoordinationApplicationService
             // 配線ルートを決定するためのリストに終点の座標を追加
             _connectionPoints.Add(endPoint);
 
-            var effectiveKnownDirection = _currentModel == ComponentModel.E1_D6 ? null : knownDirection;
+            var effectiveKnownDirection = _currentModel == ComponentModel.SHV ? null : knownDirection;
             var createTrailingSegment = ShouldCreateTrailingBusductSegment(sourceConnector, endPoint, effectiveKnownDirection);
             if (!createTrailingSegment)
             {
@@ -373,8 +373,8 @@ public class RoutingCoordinationApplicationService
                 _routeComponents.Count > 0 &&
                 SHVUnitConversionDomainService.IsUnitConversionDisabledForStart(_currentModel, _routeComponents[0].Shape);
 
-            // Only E1_D6 tries the elbow route here. Other models go straight to joiner creation.
-            if (_currentModel == ComponentModel.E1_D6)
+            // Only SHV tries the elbow route here. Other models go straight to joiner creation.
+            if (_currentModel == ComponentModel.SHV)
             {
                 var connectedDuct = _shvElbowRouteService.ResolveConnectedDuctForConnectorStart(startConnector);
                 var lastLength = (connectedDuct as RoutingBusductEntity)?.GetLengthMm();
@@ -410,7 +410,7 @@ public class RoutingCoordinationApplicationService
             }
 
             // joinerTypeの解決
-            var effectiveKnownDirection = _currentModel == ComponentModel.E1_D6 ? null : knownDirection;
+            var effectiveKnownDirection = _currentModel == ComponentModel.SHV ? null : knownDirection;
             var joinerType = JoinerTypeDeterminationService.DetermineJoinerType(startConnector, endPoint, _currentModel, effectiveKnownDirection);
 
             // LeftLiftを作成 - PreserveRollの判定に新しいJoinerTypeDeterminationServiceを使用
@@ -501,7 +501,7 @@ public class RoutingCoordinationApplicationService
             }
             
             // knownDirectionが指定された場合はそれを使用、指定されていない場合のみDirection計算
-            var effectiveKnownDirection = _currentModel == ComponentModel.E1_D6 ? null : knownDirection;
+            var effectiveKnownDirection = _currentModel == ComponentModel.SHV ? null : knownDirection;
             var joinerType = JoinerTypeDeterminationService.DetermineJoinerType(sourceConnector, endPoint, _currentModel, effectiveKnownDirection);
             
             // PreserveRollの判定に新しいJoinerTypeDeterminationServiceを使用
@@ -529,7 +529,7 @@ public class RoutingCoordinationApplicationService
             // 2回目以降のニーズルート変換:
             // Joinerを削除して2つのバスダクトに分割
             if (!isInstanceOriginBusduct &&
-                _currentModel == ComponentModel.E1_D6 &&
+                _currentModel == ComponentModel.SHV &&
                 previousBusduct is not null &&
                 _shvHdStartUnitConversionService.TryConvertHdStart(
                     _routeComponents,
@@ -566,7 +566,7 @@ public class RoutingCoordinationApplicationService
                 return !createUnitTrailingSegment || PlaceBusductSegments(routeUnitConnector, endPoint, effectiveKnownDirection);
             }
 
-            // E1_D6はフレキ接続以外でのユニット変換を行わない
+            // SHVはフレキ接続以外でのユニット変換を行わない
             var convertedRegularUnit =
                 !isInstanceOriginBusduct &&
                 _unitConversionService.TryConvert(endPoint);
@@ -579,7 +579,7 @@ public class RoutingCoordinationApplicationService
 
                 // リストに追加
                 // RemoveLastComponentsForUnitConversionで削除したコンポーネント分を補完するためにコンポーネントリストに追加
-                var converted = _currentModel == ComponentModel.E1_D6
+                var converted = _currentModel == ComponentModel.SHV
                     ? _unitConversionService.LastCreatedUnit.NormalizeDownstreamConnector(endPoint)
                     : _unitConversionService.LastCreatedUnit.NormalizeDownstreamConnectorByFacingDirection(endPoint);
                 _routeComponents.Add(converted);
@@ -593,7 +593,7 @@ public class RoutingCoordinationApplicationService
             }
             else
             {
-                // ユニット変換なしまたはE1_D6はユニット変換しない場合
+                // ユニット変換なしまたはSHVはユニット変換しない場合
                 _routeComponents.Add(joiner); //左用ジョイナをコンポーネント、ルートコンポーネントリストに登録
             }
 
@@ -645,7 +645,7 @@ public class RoutingCoordinationApplicationService
         _routeComponents.Clear();
         _currentRatedVoltage = RatedVoltageValueObject.Default600V;
         _isStructuralParametersConfigured = false;
-        _currentModel = ComponentModel.E1_D2;
+        _currentModel = ComponentModel.None;
         IsRouteAllocationEnabled = true; // Reset時に有効状態に戻す
         _connectorStartInitialBusductId = null;
 
@@ -889,7 +889,7 @@ public class RoutingCoordinationApplicationService
         PositionValueObject endPoint,
         DirectionValueObject? knownDirection = null)
     {
-        var effectiveKnownDirection = _currentModel == ComponentModel.E1_D6 ? null : knownDirection;
+        var effectiveKnownDirection = _currentModel == ComponentModel.SHV ? null : knownDirection;
         var busductSegments = BusductSegmentationDomainService.CalculateSegments(
             sourceConnector.Origin,
             endPoint,

@@ -79,11 +79,11 @@ public class ShvElbowRouteApplicationService
             }
         }
 
-        // Linear busducts win over every other candidate, and the shortest one is picked. If there
+        // HD busducts win over every other candidate, and the shortest one is picked. If there
         // is none, the first candidate in insertion order is returned.
         var preferredLinearBusduct = ductCandidates
             .OfType<RoutingBusductEntity>()
-            .Where(candidate => candidate.Shape == ComponentShape.Linear)
+            .Where(candidate => candidate.Shape == ComponentShape.HD)
             .OrderBy(candidate => candidate.GetLength())
             .FirstOrDefault();
         return preferredLinearBusduct ?? ductCandidates.FirstOrDefault();

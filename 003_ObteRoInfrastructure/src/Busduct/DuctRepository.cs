@@ -600,9 +600,9 @@ public class DuctRepository : IDuctRepository
         if (wiringSystem is null || material is null || ratedCurrent is null)
             throw new InvalidOperationException("配線方式・材質・定格電流のいずれかが設定されていません。");
 
-        // BasEco models need width and height from the type. They throw if either is missing,
+        // SHV models need width and height from the type. They throw if either is missing,
         // instead of producing a partial entity.
-        if (model == ComponentModel.BasEco)
+        if (model == ComponentModel.SHV)
         {
             var widthMm = ResolveRequiredWidthMm(familyInstance);
             var heightMm = ResolveRequiredHeightMm(familyInstance);

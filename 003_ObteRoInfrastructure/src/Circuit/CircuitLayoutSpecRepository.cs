@@ -77,9 +77,9 @@ public sealed class CircuitLayoutSpecRepository : ObteRo.Domain.Circuit.ICircuit
         // for the same model.
         return modelTypeName.ToUpperInvariant() switch
         {
-            "EBD" => ComponentModel.Ebd,
-            "SST" => ComponentModel.Sst,
-            "SHV" => ComponentModel.Shv,
+            "EBD" => ComponentModel.EBD,
+            "SST" => ComponentModel.SST,
+            "SHV" => ComponentModel.SHV,
             _ => ComponentModel.Unknown
         };
     }

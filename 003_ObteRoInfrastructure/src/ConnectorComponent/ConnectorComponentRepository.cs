@@ -350,7 +350,7 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
                     primaryEntity, secondaryEntity, shape, typeName, wiringSystem, material,
                     ratedCurrent, ratedVoltage, familyInstance),
 
-            ComponentShape.TfJoiner =>
+            ComponentShape.TF =>
                 CreateTfJoinerEntity(
                     elementId,
                     positionValue,
@@ -362,7 +362,7 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
                     material,
                     ratedCurrent,
                     ratedVoltage,
-                    () => CreateShvJoinerEntity(elementId, JoinerTypeEnum.TfJoiner, positionValue,
+                    () => CreateShvJoinerEntity(elementId, JoinerTypeEnum.TF, positionValue,
                         primaryEntity, secondaryEntity, shape, typeName, wiringSystem, material,
                         ratedCurrent, ratedVoltage, familyInstance)),
 
@@ -444,10 +444,10 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
         // 型式をRoutingJoinerEntityに変換
         return model switch
         {
-            ComponentModel.SH => createShvEntity(),
-            ComponentModel.ALET or ComponentModel.ALCT =>
-                new EbdSstRoutingJoinerEntity(elementId, JoinerTypeEnum.TfJoiner, position,
-                    primaryEntity, secondaryEntity, model, ComponentShape.TfJoiner, typeName,
+            ComponentModel.SHV => createShvEntity(),
+            ComponentModel.EBD or ComponentModel.SST =>
+                new EbdSstRoutingJoinerEntity(elementId, JoinerTypeEnum.TF, position,
+                    primaryEntity, secondaryEntity, model, ComponentShape.TF, typeName,
                     wiringSystem, material, ratedCurrent, ratedVoltage),
             _ => throw new InvalidOperationException($"TF継手に対応していない型式です: {model}")
         };

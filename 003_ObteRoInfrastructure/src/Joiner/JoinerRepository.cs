@@ -483,9 +483,9 @@ namespace ObteRo.Infrastructure.Joiner
             var typeName = familyInstance.Symbol.Name;
             var ratedVoltage = GetRatedVoltage(familyInstance);
 
-            // Busduct joiners become SHV entities with size and arm lengths. Every other model is
+            // SHV joiners become SHV entities with size and arm lengths. Every other model is
             // treated as EBD or SST.
-            if (model == ComponentModel.Busduct)
+            if (model == ComponentModel.SHV)
             {
                 var width = BusductDimensionReader.GetWidthMm(familyInstance)
                     ?? throw new InvalidOperationException("SHVジョイナのタイプパラメータ「幅」が取得できません。");
@@ -539,10 +539,10 @@ namespace ObteRo.Infrastructure.Joiner
                 JoinerTypeEnum.Joint => ComponentShape.JOINT,
                 JoinerTypeEnum.Branch => ComponentShape.CrossJoiner,
                 JoinerTypeEnum.ElbowJoiner => ComponentShape.ElbowJoiner,
-                JoinerTypeEnum.Elbow => _model == ComponentModel.Busduct
+                JoinerTypeEnum.Elbow => _model == ComponentModel.SHV
                     ? ComponentShape.ShvLShape
                     : ComponentShape.EbdSstTurnJoiner,
-                JoinerTypeEnum.ReverseElbow => _model == ComponentModel.Busduct
+                JoinerTypeEnum.ReverseElbow => _model == ComponentModel.SHV
                     ? ComponentShape.ShvUShape
                     : ComponentShape.TurnJoiner,
                 JoinerTypeEnum.VerticalElbow => ComponentShape.ShvVerticalTurnJoiner,
@@ -556,7 +556,7 @@ namespace ObteRo.Infrastructure.Joiner
         /// </summary>
         private void ApplyFixedLengthForShvJoinerIfNeeded(FamilyInstance familyInstance, JoinerTypeEnum joinerType)
         {
-            if (_model != ComponentModel.Busduct)
+            if (_model != ComponentModel.SHV)
             {
                 return;
             }

@@ -450,7 +450,7 @@ namespace ObteRo.Infrastructure.StretchRouting
 
             // Only the SHV model needs width and height; both must be readable or construction
             // throws.
-            if (componentModel == ComponentModel.Shv)
+            if (componentModel == ComponentModel.SHV)
             {
                 var width = BusductDimensionReader.GetWidthMm(familyInstance)
                     ?? throw new InvalidOperationException("バスダクトのタイプパラメータ「幅」が取得できません。");

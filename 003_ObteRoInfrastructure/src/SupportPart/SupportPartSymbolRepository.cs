@@ -23,8 +23,8 @@ internal sealed class SupportPartSymbolRepository
     }
 
     /// <summary>
-    /// The operation type fixes both family names and which sizes are needed: suspended pipes need
-    /// a horizontal steel and a hanging bolt, floor-standing pipes need horizontal and vertical
+    /// The operation type fixes both family names and which sizes are needed: hanger supports need
+    /// a horizontal steel and a hanging bolt, seismic ceiling supports need horizontal and vertical
     /// steel.
     /// </summary>
     public (string HorizontalUnitFamilyName, string HangerFamilyName, FamilySymbol HorizontalSteelSymbol, FamilySymbol HangerPartSymbol) Get(
@@ -34,13 +34,13 @@ internal sealed class SupportPartSymbolRepository
 
         switch (selection.SupportShape.OperationType)
         {
-            case SupportOperationTargetTypeEnum.SuspendedPipe:
+            case SupportOperationTargetTypeEnum.Hanger:
                 return (
                     "Support_Htype",
                     "Support_Btype",
                     GetRequiredSteelSymbol(selection.HorizontalSteelSize, "横鋼材"),
                     GetRequiredBoltSymbol(selection.HangingBoltSize, "吊りボルト"));
-            case SupportOperationTargetTypeEnum.FloorStandingPipe:
+            case SupportOperationTargetTypeEnum.SeismicCeiling:
                 return (
                     "Support_Htype",
                     "Support_Vtype",

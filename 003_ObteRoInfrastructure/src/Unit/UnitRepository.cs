@@ -194,8 +194,8 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
 
         // SHV-UNITかEBD/SST_UNITか（モデルで判定）
         RoutingUnitEntity unit;
-        // Any model other than ShvBusduct is treated as EBD/SST.
-        if (model == ComponentModel.ShvBusduct)
+        // Any model other than SHV is treated as EBD/SST.
+        if (model == ComponentModel.SHV)
         {
             // SHVユニットの場合は幅・高さとLengthパラメータを取得
             var width = GetRequiredWidthMm(familyInstance, "SHVユニット");
@@ -366,7 +366,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
     {
         // This depends on _model, which SetStructuralParameters sets. The model of the instance
         // itself is not checked.
-        if (_model != ComponentModel.ShvBusduct)
+        if (_model != ComponentModel.SHV)
         {
             return;
         }
@@ -506,7 +506,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         ApplyArmLengthsForShvVzHzIfNeeded(familyInstance, previousJoiner, newestJoiner, isVertical: isVertical);
 
         // 5. 回転処理（SHV以外は最新ジョイナーの副コネクタ方向を軸方向へ吸着して渡す）
-        var primaryConnectorDirectionForSymmetry = _model == ComponentModel.ShvBusduct
+        var primaryConnectorDirectionForSymmetry = _model == ComponentModel.SHV
             ? (XYZ?)null
             : GetNewestJoinerSecondaryDirection(newestJoiner);
         _rotationService.RotateVZHZ(
@@ -516,10 +516,10 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             newestPosition,
             GeometryConverter.ToXYZ(selectedPoint),
             primaryConnectorDirectionForSymmetry,
-            applyAxisSnap: _model != ComponentModel.ShvBusduct);
+            applyAxisSnap: _model != ComponentModel.SHV);
 
         // 5.1 SHV-UNITの始端・後端アーム長を回転後に最終確定する
-        if (_model == ComponentModel.ShvBusduct)
+        if (_model == ComponentModel.SHV)
         {
             // ジョイナーからアーム長が得られない場合の既定値
             var fallbackArmLengthMm = GetDefaultShvArmLengthMm(familyInstance, isVertical: isVertical);
@@ -543,7 +543,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         }
 
         // 5.2 SHV以外は主コネクタを直前ジョイナーの主コネクタ位置へ合わせる
-        if (_model != ComponentModel.ShvBusduct)
+        if (_model != ComponentModel.SHV)
         {
             AlignFamilyInstancePrimaryConnector(
                 familyInstance,
@@ -599,7 +599,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         }
 
         // SHV-UNITも押し出し長さ（Length2）を生成前に引き上げる
-        if (_model == ComponentModel.ShvBusduct)
+        if (_model == ComponentModel.SHV)
         {
             centralLength = ClampShvLength2ToAvoidManufacturingNg(familySymbol, centralLength);
         }
@@ -626,7 +626,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             useSecondaryAsPrimary: isPreviousVertical);
 
         // 8. 回転処理
-        var primaryConnectorDirectionForSymmetry = _model == ComponentModel.ShvBusduct
+        var primaryConnectorDirectionForSymmetry = _model == ComponentModel.SHV
             ? GetShvElbowPairSecondaryTargetDirection(previousJoiner, newestJoiner)
             : GetNewestJoinerSecondaryDirection(newestJoiner);
         _rotationService.RotateHLVL(
@@ -638,11 +638,11 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             primaryConnector,
             secondaryConnector,
             primaryConnectorDirectionForSymmetry,
-            applyAxisSnap: _model != ComponentModel.ShvBusduct,
+            applyAxisSnap: _model != ComponentModel.SHV,
             negateRollTarget: isPreviousVertical || isVerticalUnitType);
 
         // 8.2 SHV-UNIT: 始端・後端アーム長を回転後に最終確定する
-        if (_model == ComponentModel.ShvBusduct)
+        if (_model == ComponentModel.SHV)
         {
             // These defaults depend on direction. A vertical end derives from the height and a
             // horizontal one from the width. Joiner arm lengths replace them only when they are
@@ -927,7 +927,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         RoutingJoinerEntity newestJoiner,
         bool isVertical)
     {
-        if (_model != ComponentModel.ShvBusduct)
+        if (_model != ComponentModel.SHV)
         {
             return;
         }
@@ -958,7 +958,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         bool upstreamIsVertical,
         bool downstreamIsVertical)
     {
-        if (_model != ComponentModel.ShvBusduct)
+        if (_model != ComponentModel.SHV)
         {
             return;
         }
@@ -1026,7 +1026,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         RoutingJoinerEntity previousJoiner,
         RoutingJoinerEntity newestJoiner)
     {
-        if (_model != ComponentModel.ShvBusduct
+        if (_model != ComponentModel.SHV
             || !JoinerTypeEnumExtensions.IsElbow(previousJoiner.JoinerType)
             || !JoinerTypeEnumExtensions.IsElbow(newestJoiner.JoinerType))
         {
@@ -1230,7 +1230,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         var ratedVoltage = GetRatedVoltage(familyInstance);
 
         // SHV-UNITかEBD/SST_UNITか（モデルで判定）
-        if (model == ComponentModel.ShvBusduct)
+        if (model == ComponentModel.SHV)
         {
             // SHVユニットの場合は幅・高さとLengthパラメータを取得
             var width = GetRequiredWidthMm(familyInstance, "SHVユニット");

@@ -96,7 +96,7 @@ namespace ObteRo.Models.Routing.RouteCreateServices
         private BusductHdLengthRuleValueObject ResolveEbdLengthRule()
         {
             BusductModelInfoJsonStore store = new();
-            return store.GetRule(ComponentModel.EbdDuct);
+            return store.GetRule(ComponentModel.EBD);
         }
 
         /// <summary>

@@ -30,8 +30,8 @@ public sealed class BusductModelInfoJsonStore
         var key = model switch
         {
             ComponentModel.EBD => "E-BD",
-            ComponentModel.SSt => "SS-T",
-            ComponentModel.ShV => "SH-V",
+            ComponentModel.SST => "SS-T",
+            ComponentModel.SHV => "SH-V",
             _ => throw new InvalidOperationException($"長さ設定に未対応の型式です: {model}")
         };
 
