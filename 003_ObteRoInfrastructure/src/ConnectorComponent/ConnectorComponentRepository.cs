@@ -366,6 +366,26 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
                         primaryEntity, secondaryEntity, shape, typeName, wiringSystem, material,
                         ratedCurrent, ratedVoltage, familyInstance)),
 
+            // 実モデルの継手（SHV以外はEBD/SSTとして扱う）
+            ComponentShape.HLJ or ComponentShape.VLJ or ComponentShape.PJ or ComponentShape.JOINT =>
+                model == ComponentModel.SHV
+                    ? CreateShvJoinerEntity(elementId, ToJoinerType(shape), positionValue,
+                        primaryEntity, secondaryEntity, shape, typeName, wiringSystem, material,
+                        ratedCurrent, ratedVoltage, familyInstance)
+                    : new EbdSstRoutingJoinerEntity(elementId, ToJoinerType(shape), positionValue,
+                        primaryEntity, secondaryEntity, model, shape, typeName, wiringSystem,
+                        material, ratedCurrent, ratedVoltage),
+
+            // 実モデルのユニット（SHV以外はEBD/SSTとして扱う）
+            ComponentShape.HZU or ComponentShape.VZU or ComponentShape.HLVLUL or ComponentShape.HLVLUR =>
+                model == ComponentModel.SHV
+                    ? CreateShvUnitEntity(elementId, ToUnitType(shape), positionValue,
+                        primaryEntity, secondaryEntity, shape, typeName, wiringSystem, material,
+                        ratedCurrent, ratedVoltage, familyInstance)
+                    : new EbdSstRoutingUnitEntity(elementId, ToUnitType(shape), positionValue,
+                        primaryEntity, secondaryEntity, model, shape, typeName, wiringSystem,
+                        material, ratedCurrent, ratedVoltage),
+
             // ユニット（取り出しユニット・継手含む）
             ComponentShape.EbdToSstRoutingUnit =>
                 new EbdSstRoutingUnitEntity(
@@ -414,6 +434,22 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
             _ => null
         };
     }
+
+    private static JoinerTypeEnum ToJoinerType(ComponentShape shape) => shape switch
+    {
+        ComponentShape.HLJ => JoinerTypeEnum.HLJ,
+        ComponentShape.VLJ => JoinerTypeEnum.VLJ,
+        ComponentShape.PJ => JoinerTypeEnum.PJ,
+        _ => JoinerTypeEnum.Joint
+    };
+
+    private static UnitTypeEnum ToUnitType(ComponentShape shape) => shape switch
+    {
+        ComponentShape.HZU => UnitTypeEnum.HZU,
+        ComponentShape.VZU => UnitTypeEnum.VZU,
+        ComponentShape.HLVLUL => UnitTypeEnum.HLVLUL,
+        _ => UnitTypeEnum.HLVLUR
+    };
 
     /// <summary>
     /// TF継手を適切な継手タイプで作成

@@ -538,6 +538,7 @@ namespace ObteRo.Infrastructure.Joiner
                 JoinerTypeEnum.PJ => ComponentShape.PJ,
                 JoinerTypeEnum.Joint => ComponentShape.JOINT,
                 JoinerTypeEnum.Branch => ComponentShape.CrossJoiner,
+                JoinerTypeEnum.TF => ComponentShape.TF,
                 JoinerTypeEnum.ElbowJoiner => ComponentShape.ElbowJoiner,
                 JoinerTypeEnum.Elbow => _model == ComponentModel.SHV
                     ? ComponentShape.ShvLShape

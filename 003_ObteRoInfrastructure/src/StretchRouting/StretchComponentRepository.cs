@@ -461,7 +461,7 @@ namespace ObteRo.Infrastructure.StretchRouting
                     instanceIdObj,
                     primaryConnector,
                     secondaryConnector,
-                    ComponentShape.AssumeAsMainCompoTrunk, // EBD-SSTとSHVはダミー
+                    ComponentShapeReader.GetComponentShapeFromFamilyInstance(familyInstance),
                     name,
                     wiringSystem,
                     material,
@@ -480,7 +480,7 @@ namespace ObteRo.Infrastructure.StretchRouting
                     primaryConnector,
                     secondaryConnector,
                     componentModel,
-                    ComponentShape.AssumeAsMainCompoTrunk, // EBD-SSTとSHVはダミー
+                    ComponentShapeReader.GetComponentShapeFromFamilyInstance(familyInstance),
                     name,
                     wiringSystem,
                     material,

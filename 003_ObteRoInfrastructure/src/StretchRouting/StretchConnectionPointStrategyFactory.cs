@@ -9,7 +9,8 @@ namespace ObteRo.Infrastructure.StretchRouting
     public class StretchConnectionPointStrategyFactory : IStretchConnectionPointStrategyFactory
     {
         /// <summary>
-        /// Only TE, FT, PJ, HZ, VZ, LL, LL_H, Busduct, AssumeAsMainCompoTrunk and JB are handled;
+        /// Only TE, FT, PJ, JOINT, HZ, HZU, VZ, VZU, LL, LL_H, HLVLUL, HLVLUR, Busduct,
+        /// AssumeAsMainCompoTrunk and JB are handled;
         /// any other shape throws NotSupportedException.
         /// </summary>
         public IStretchConnectionPointStrategy GetUpstreamStrategy(
@@ -25,16 +26,21 @@ namespace ObteRo.Infrastructure.StretchRouting
                     => new StretchHLVLJoinerStrategy(),
 
                 ComponentShape.PJ
+                    or ComponentShape.JOINT
                     => new StretchPJStrategy(),
 
                 ComponentShape.HZ
+                    or ComponentShape.HZU
                     => new StretchHZStrategy(isUpstream: true),
 
                 ComponentShape.VZ
+                    or ComponentShape.VZU
                     => new StretchVZStrategy(isUpstream: true),
 
                 ComponentShape.LL
                     or ComponentShape.LL_H
+                    or ComponentShape.HLVLUL
+                    or ComponentShape.HLVLUR
                     => new StretchHLVLUnitStrategy(isUpstream: true),
 
                 ComponentShape.Busduct
@@ -60,16 +66,21 @@ namespace ObteRo.Infrastructure.StretchRouting
                     => new StretchHLVLJoinerStrategy(),
 
                 ComponentShape.PJ 
+                    or ComponentShape.JOINT
                     => new StretchPJStrategy(),
 
                 ComponentShape.HZ
+                    or ComponentShape.HZU
                     => new StretchHZStrategy(isUpstream: false),
 
                 ComponentShape.VZ
+                    or ComponentShape.VZU
                     => new StretchVZStrategy(isUpstream: false),
 
                 ComponentShape.LL
                     or ComponentShape.LL_H   
+                    or ComponentShape.HLVLUL
+                    or ComponentShape.HLVLUR
                     => new StretchHLVLUnitStrategy(isUpstream: false),
 
                 ComponentShape.Busduct

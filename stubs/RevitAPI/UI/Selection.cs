@@ -1,5 +1,7 @@
 // Stand-in for Revit's API, written from this project's callers (not from Autodesk's API): picking.
-// Host hook: Selection.QueuedPicks holds the user's next clicks.
+// Host hook: Selection.QueuedPicks holds the user's next clicks; Selection.LaterPicks holds clicks on
+// elements that only exist once the pick starts (e.g. guide lines a command draws), each worked out
+// from the document at pick time.
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
@@ -13,9 +15,9 @@ namespace Autodesk.Revit.UI.Selection
     }
 
     /// <summary>
-    /// Picks are answered from <see cref="QueuedPicks"/>, oldest first. A queued pick the filter refuses
+    /// Picks are answered from <see cref="QueuedPicks"/>, oldest first, then from <see cref="LaterPicks"/>. A queued pick the filter refuses
     /// (AllowElement, and for point, edge and face picks also AllowReference) is dropped, as Revit does
-    /// not let such a click select anything, and the next one is tried. When the queue runs out the pick
+    /// not let such a click select anything, and the next one is tried. When the queues run out the pick
     /// throws <see cref="Autodesk.Revit.Exceptions.OperationCanceledException"/>, as Esc does.
     /// PickObjects takes picks up to the next null entry (the Finish button) or the end of the queue.
     /// </summary>
@@ -28,6 +30,9 @@ namespace Autodesk.Revit.UI.Selection
 
         /// <summary>Host side: the next clicks; a null entry finishes a PickObjects.</summary>
         public Queue<Reference> QueuedPicks { get; } = new();
+
+        /// <summary>Host side: clicks worked out from the document when PickObject runs, taken once QueuedPicks is empty.</summary>
+        public Queue<Func<Document, Reference>> LaterPicks { get; } = new();
 
         public ICollection<ElementId> GetElementIds() => _selected.ToList();
         public void SetElementIds(ICollection<ElementId> elementIds) => _selected = elementIds.ToList();
@@ -47,9 +52,9 @@ namespace Autodesk.Revit.UI.Selection
 
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
-            while (QueuedPicks.Count > 0)
+            while (QueuedPicks.Count > 0 || LaterPicks.Count > 0)
             {
-                var pick = QueuedPicks.Dequeue();
+                var pick = QueuedPicks.Count > 0 ? QueuedPicks.Dequeue() : LaterPicks.Dequeue()(_document);
                 if (pick != null && Allowed(pick, objectType, selectionFilter)) return pick;
             }
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();

@@ -54,6 +54,19 @@ internal static class RevitModel
         return symbol;
     }
 
+    /// <summary>A joiner type of shape <paramref name="shape"/> at its origin: primary end facing -X, secondary end facing <paramref name="secondaryOut"/> (horizontal).</summary>
+    public static FamilySymbol JoinerSymbol(Document document, string shape, XYZ secondaryOut)
+    {
+        var symbol = Symbol(document, "E-BD_" + shape, "Joiner", shape);
+        symbol.AddInstanceConnector(Frame(XYZ.Zero, -1), true);
+        var end = Transform.Identity;
+        end.BasisX = XYZ.BasisZ;
+        end.BasisZ = secondaryOut;
+        end.BasisY = secondaryOut.CrossProduct(XYZ.BasisZ);
+        symbol.AddInstanceConnector(end, false);
+        return symbol;
+    }
+
     /// <summary>A run of <paramref name="symbol"/> from <paramref name="start"/> along +X.</summary>
     public static FamilyInstance Busduct(FamilySymbol symbol, XYZ start, double length)
     {
@@ -65,9 +78,34 @@ internal static class RevitModel
         return busduct;
     }
 
+    /// <summary>The one element of type <typeparamref name="T"/> whose bounding box holds <paramref name="point"/> (for picks on elements a command draws).</summary>
+    public static T ElementAt<T>(Document document, XYZ point) where T : Element =>
+        new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().Single(e => e.get_BoundingBox(null) is { } box
+            && point.X >= box.Min.X && point.Y >= box.Min.Y && point.Z >= box.Min.Z && point.X <= box.Max.X && point.Y <= box.Max.Y && point.Z <= box.Max.Z);
+
+    /// <summary>Connects each part's last end (by connector id) to the next part's first end.</summary>
+    public static void Chain(params FamilyInstance[] parts)
+    {
+        using var transaction = new Transaction(parts[0].Document, "Connect");
+        transaction.Start();
+        for (int i = 0; i + 1 < parts.Length; i++)
+            End(parts[i], last: true).ConnectTo(End(parts[i + 1], last: false));
+        transaction.Commit();
+    }
+
+    private static Connector End(FamilyInstance part, bool last)
+    {
+        var ends = part.MEPModel.ConnectorManager.Connectors.Cast<Connector>().OrderBy(c => c.Id).ToList();
+        return last ? ends[^1] : ends[0];
+    }
+
     /// <summary>The document's family instances in creation order as "shape fromX-toX" (shape = family name after "E-BD_").</summary>
     public static string[] Route(Document document) =>
         Parts(document).Select(p => $"{p.Symbol.Family.Name[5..]} {Ends(p)[0].X:0.###}-{Ends(p)[^1].X:0.###}").ToArray();
+
+    /// <summary>As <see cref="Route"/> for routes that turn in plan: "shape fromX,fromY-toX,toY".</summary>
+    public static string[] PlanRoute(Document document) =>
+        Parts(document).Select(p => $"{p.Symbol.Family.Name[5..]} {Ends(p)[0].X:0.###},{Ends(p)[0].Y:0.###}-{Ends(p)[^1].X:0.###},{Ends(p)[^1].Y:0.###}").ToArray();
 
     /// <summary>Connectors of the document's family instances that are connected to nothing.</summary>
     public static int FreeEnds(Document document) =>
