@@ -55,12 +55,12 @@ namespace ObteRo.Domain.Routing
         {
             ArgumentNullException.ThrowIfNull(targetComponent);
 
-            // The end check differs from the start check: for non-SHV models, only M_Conduit and
-            // D_Conduit of type Duct require a joiner, and every other model never does.
+            // For EBD and SST only a component of type Duct requires a joiner; any other model
+            // never does.
             return targetComponent.Model switch
             {
-                ComponentModel.M_Conduit
-                    or ComponentModel.D_Conduit => targetComponent.Type == ComponentType.Duct,
+                ComponentModel.EBD
+                    or ComponentModel.SST => targetComponent.Type == ComponentType.Duct,
 
                 ComponentModel.SHV => targetComponent.Shape != ComponentShape.JOINT,
 
@@ -77,12 +77,12 @@ namespace ObteRo.Domain.Routing
         {
             ArgumentNullException.ThrowIfNull(targetComponent);
 
-            // Any model other than M_Conduit, D_Conduit or SHV throws. Callers should only ask for
-            // the type after ShouldInsertEndJoiner returns true.
+            // Any model other than EBD, SST or SHV throws. Callers should only ask for the type
+            // after ShouldInsertEndJoiner returns true.
             return targetComponent.Model switch
             {
-                ComponentModel.M_Conduit
-                    or ComponentModel.D_Conduit => JoinerTypeEnum.PJ,
+                ComponentModel.EBD
+                    or ComponentModel.SST => JoinerTypeEnum.PJ,
 
                 ComponentModel.SHV => JoinerTypeEnum.Joint,
 

@@ -15,9 +15,7 @@ public enum ComponentModel
     D_400BBW,
     D_600BBL,
     D_600BBW,
-    D_Conduit,
     DoubleSidedFivePipe,
-    M_Conduit,
     SRS,
     レース,
     // Same values under the names other parts use.

@@ -35,7 +35,7 @@ public class FillRouteTests
         Assert.True(InTransaction(doc, () => service.ExecuteFill(fillType, start, end, true)));
         InTransaction(doc, () => { service.ConnectComponents(end); return 0; });
 
-        Assert.Equal(new[] { "HD 0-10", "HD 20-30", "PJ 10-10", "HD 10-18.858", "PJ 18.858-18.858", "HD 18.858-20" }, RevitModel.Route(doc));
+        Assert.Equal(new[] { "HD 0-10", "HD 20-30", "PJ 10-10", "HD 10-18.858", "PJ 18.858-18.858", "HD 18.858-20", "PJ 20-20" }, RevitModel.Route(doc));
         Assert.Equal(2, RevitModel.FreeEnds(doc));
     }
 
