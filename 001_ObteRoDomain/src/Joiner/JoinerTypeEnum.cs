@@ -13,7 +13,6 @@ public enum JoinerTypeEnum
     二重継ぎ,
     三重継ぎ,
     JM,
-    Dummy,
     BuiltInElbowPlace,
     Branch,
     ElbowJoiner,

@@ -10,7 +10,6 @@ public enum ComponentModel
     SST,
     SHV,
     Undefined,
-    BusbarSystem,
     D_400BBL,
     D_400BBW,
     D_600BBL,

@@ -15,7 +15,6 @@ public enum ComponentType
     Coupling2,
     ElectricalDevice,
     InnerRootEnd,
-    InnerRootEndPart,
     OuterCornerEnd,
     SpecialStraight,
     Straight,

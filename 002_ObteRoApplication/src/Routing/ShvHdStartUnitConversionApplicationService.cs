@@ -98,7 +98,7 @@ public class ShvHdStartUnitConversionApplicationService
                 {
                     upstreamJointCandidate = connectedUpstreamJoiner;
                 }
-                else if (connectedUpstreamJoiner.JoinerType == JoinerTypeEnum.Dummy)
+                else if (connectedUpstreamJoiner.JoinerType == JoinerTypeEnum.Joint)
                 {
                     var resolvedUpstreamElbow = ResolveUpstreamElbowForJoint(
                         routeComponents,
@@ -114,7 +114,7 @@ public class ShvHdStartUnitConversionApplicationService
                     // The null-forgiving operator holds here because the pattern test above
                     // rejects a null JoinerType.
                     upstreamJointCandidate = resolvedUpstreamElbow!;
-                    // The dummy joint is remembered separately so that it is deleted and removed
+                    // The joint is remembered separately so that it is deleted and removed
                     // from the route together with the elbow that is merged.
                     upstreamOwnerCandidate = connectedUpstreamJoiner;
                 }
@@ -221,9 +221,9 @@ public class ShvHdStartUnitConversionApplicationService
         if (endpointConnected != null)
         {
             var endpointOwner = _busductApplicationService.FindByConnector(endpointConnected);
-            // Only cable-shaped ducts are stretched or trimmed to the unit's switch point. Other
+            // Only straight (HD) ducts are stretched or trimmed to the unit's switch point. Other
             // owners are reconnected without changing their length.
-            if (endpointOwner is RoutingBusductEntity cableBusduct && cableBusduct.Shape == ComponentShape.Cable &&
+            if (endpointOwner is RoutingBusductEntity cableBusduct && cableBusduct.Shape == ComponentShape.HD &&
                 endpointOwner != null)
             {
                 _busductApplicationService.AdjustLength(endpointOwner, unit.PrimaryConnector.Origin);

@@ -336,10 +336,10 @@ public class UnitConversionApplicationService
             if (oldPreviousConnector is not null)
             {
                 var precedingDuct = _busductService.FindByConnector(oldPreviousConnector);
-                // Only SRS shaped preceding busducts are shortened to the unit origin; other
+                // Only straight (HD) preceding busducts are shortened to the unit origin; other
                 // shapes are reconnected without a length change.
                 if (precedingDuct is RoutingBusductEntity precedingRouting
-                    && precedingRouting.Shape == ComponentShape.SRS)
+                    && precedingRouting.Shape == ComponentShape.HD)
                 {
                     _busductService.AdjustLength(precedingDuct, createdUnit.PrimaryConnector.Origin);
                 }

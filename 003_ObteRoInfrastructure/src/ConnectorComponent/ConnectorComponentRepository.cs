@@ -367,7 +367,8 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
                         ratedCurrent, ratedVoltage, familyInstance)),
 
             // 実モデルの継手（SHV以外はEBD/SSTとして扱う）
-            ComponentShape.HLJ or ComponentShape.VLJ or ComponentShape.PJ or ComponentShape.JOINT =>
+            ComponentShape.HLJ or ComponentShape.VLJ or ComponentShape.PJ or ComponentShape.JOINT
+                or ComponentShape.HL or ComponentShape.VL =>
                 model == ComponentModel.SHV
                     ? CreateShvJoinerEntity(elementId, ToJoinerType(shape), positionValue,
                         primaryEntity, secondaryEntity, shape, typeName, wiringSystem, material,
@@ -377,7 +378,8 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
                         material, ratedCurrent, ratedVoltage),
 
             // 実モデルのユニット（SHV以外はEBD/SSTとして扱う）
-            ComponentShape.HZU or ComponentShape.VZU or ComponentShape.HLVLUL or ComponentShape.HLVLUR =>
+            ComponentShape.HZU or ComponentShape.VZU or ComponentShape.HLVLUL or ComponentShape.HLVLUR
+                or ComponentShape.HZ or ComponentShape.VZ or ComponentShape.HLVLL or ComponentShape.HLVLR =>
                 model == ComponentModel.SHV
                     ? CreateShvUnitEntity(elementId, ToUnitType(shape), positionValue,
                         primaryEntity, secondaryEntity, shape, typeName, wiringSystem, material,
@@ -437,8 +439,8 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
 
     private static JoinerTypeEnum ToJoinerType(ComponentShape shape) => shape switch
     {
-        ComponentShape.HLJ => JoinerTypeEnum.HLJ,
-        ComponentShape.VLJ => JoinerTypeEnum.VLJ,
+        ComponentShape.HLJ or ComponentShape.HL => JoinerTypeEnum.HLJ,
+        ComponentShape.VLJ or ComponentShape.VL => JoinerTypeEnum.VLJ,
         ComponentShape.PJ => JoinerTypeEnum.PJ,
         _ => JoinerTypeEnum.Joint
     };
@@ -448,6 +450,10 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
         ComponentShape.HZU => UnitTypeEnum.HZU,
         ComponentShape.VZU => UnitTypeEnum.VZU,
         ComponentShape.HLVLUL => UnitTypeEnum.HLVLUL,
+        ComponentShape.HZ => UnitTypeEnum.HZ,
+        ComponentShape.VZ => UnitTypeEnum.VZ,
+        ComponentShape.HLVLL => UnitTypeEnum.HLVLL,
+        ComponentShape.HLVLR => UnitTypeEnum.HLVLR,
         _ => UnitTypeEnum.HLVLUR
     };
 

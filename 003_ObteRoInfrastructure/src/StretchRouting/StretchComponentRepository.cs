@@ -65,8 +65,8 @@ namespace ObteRo.Infrastructure.StretchRouting
                 if (connectedComponent != null
                     && IsSameDirectionConnector(connectedComponent.Shape))
                 {
-                    // Only PJ, HZ and VZ joins keep a duct in the current group; any other shape,
-                    // or no connected part at all, starts a new group with this duct.
+                    // Only PJ, JOINT, HZ(U) and VZ(U) joins keep a duct in the current group; any
+                    // other shape, or no connected part at all, starts a new group with this duct.
                     currentGroup.Add(duct);
                 }
                 else
@@ -300,7 +300,7 @@ namespace ObteRo.Infrastructure.StretchRouting
         /// </summary>
         private static bool IsPJ(ConnectorComponentEntityBase component)
         {
-            return component.Shape == ComponentShape.PJ;
+            return component.Shape is ComponentShape.PJ or ComponentShape.JOINT;
         }
 
         /// <summary>
@@ -311,8 +311,15 @@ namespace ObteRo.Infrastructure.StretchRouting
             return component.Shape switch
             {
                 ComponentShape.PJ
+                or ComponentShape.JOINT
                 or ComponentShape.HZ
                 or ComponentShape.VZ
+                or ComponentShape.HZU
+                or ComponentShape.VZU
+                or ComponentShape.HLVLUL
+                or ComponentShape.HLVLUR
+                or ComponentShape.HLVLL
+                or ComponentShape.HLVLR
                 or ComponentShape.LL
                 or ComponentShape.LL_H => true,
                 _ => false
@@ -498,7 +505,8 @@ namespace ObteRo.Infrastructure.StretchRouting
         {
             return shape switch
             {
-                ComponentShape.PJ or ComponentShape.HZ or ComponentShape.VZ => true,
+                ComponentShape.PJ or ComponentShape.JOINT or ComponentShape.HZ or ComponentShape.VZ
+                    or ComponentShape.HZU or ComponentShape.VZU => true,
                 _ => false
             };
         }

@@ -9,8 +9,8 @@ namespace ObteRo.Infrastructure.StretchRouting
     public class StretchConnectionPointStrategyFactory : IStretchConnectionPointStrategyFactory
     {
         /// <summary>
-        /// Only TE, FT, PJ, JOINT, HZ, HZU, VZ, VZU, LL, LL_H, HLVLUL, HLVLUR, Busduct,
-        /// AssumeAsMainCompoTrunk and JB are handled;
+        /// Only TE, FT, HL, VL, PJ, JOINT, HZ, HZU, VZ, VZU, LL, LL_H, HLVLUL, HLVLUR, HLVLL, HLVLR,
+        /// Busduct, AssumeAsMainCompoTrunk and JB are handled;
         /// any other shape throws NotSupportedException.
         /// </summary>
         public IStretchConnectionPointStrategy GetUpstreamStrategy(
@@ -23,6 +23,8 @@ namespace ObteRo.Infrastructure.StretchRouting
             {
                 ComponentShape.TE
                     or ComponentShape.FT
+                    or ComponentShape.HL
+                    or ComponentShape.VL
                     => new StretchHLVLJoinerStrategy(),
 
                 ComponentShape.PJ
@@ -41,6 +43,8 @@ namespace ObteRo.Infrastructure.StretchRouting
                     or ComponentShape.LL_H
                     or ComponentShape.HLVLUL
                     or ComponentShape.HLVLUR
+                    or ComponentShape.HLVLL
+                    or ComponentShape.HLVLR
                     => new StretchHLVLUnitStrategy(isUpstream: true),
 
                 ComponentShape.Busduct
@@ -63,6 +67,8 @@ namespace ObteRo.Infrastructure.StretchRouting
             {
                 ComponentShape.TE
                     or ComponentShape.FT
+                    or ComponentShape.HL
+                    or ComponentShape.VL
                     => new StretchHLVLJoinerStrategy(),
 
                 ComponentShape.PJ 
@@ -81,6 +87,8 @@ namespace ObteRo.Infrastructure.StretchRouting
                     or ComponentShape.LL_H   
                     or ComponentShape.HLVLUL
                     or ComponentShape.HLVLUR
+                    or ComponentShape.HLVLL
+                    or ComponentShape.HLVLR
                     => new StretchHLVLUnitStrategy(isUpstream: false),
 
                 ComponentShape.Busduct

@@ -113,16 +113,16 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
     private static void TransferComponentsToUpstream(List<ConnectorComponentEntityBase> betweenComponents, List<ConnectorComponentEntityBase> upstreamComponents)
     {
         // Takes components from the front of Between up to and including the first one that is not
-        // VF. If all are VF, Between is left empty.
+        // a PJ (JOINT for SHV). If all are, Between is left empty.
         while (betweenComponents.Count > 0)
         {
             var component = betweenComponents[0];
-            var hasVF = ((IRoutingComponent)component).Shape == ComponentShape.VF;
+            var hasPJ = ((IRoutingComponent)component).Shape is ComponentShape.PJ or ComponentShape.JOINT;
 
             upstreamComponents.Insert(0, component);
             betweenComponents.RemoveAt(0);
 
-            if (!hasVF)
+            if (!hasPJ)
             {
                 break;
             }
@@ -138,14 +138,14 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
         {
             var lastIndex = betweenComponents.Count - 1;
             var component = betweenComponents[lastIndex];
-            var hasVF = ((IRoutingComponent)component).Shape == ComponentShape.VF;
+            var hasPJ = ((IRoutingComponent)component).Shape is ComponentShape.PJ or ComponentShape.JOINT;
 
             // Each taken component goes to the front of downstream, so taking them from the back
             // keeps their original order.
             downstreamComponents.Insert(0, component);
             betweenComponents.RemoveAt(lastIndex);
 
-            if (!hasVF)
+            if (!hasPJ)
             {
                 break;
             }
@@ -154,7 +154,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
 
     /// <summary>
     /// Upstream 빌드: Components 순서 = [상류(시작점), 근접, ..., 원점]
-    /// 처리: 빌드 → Stretch 라인 위 VF 점 제거 → 첫 점 +Dir 이동 → 마지막 유닛 점 제거
+    /// 처리: 빌드 → Stretch 라인 위 PJ 점 제거 → 첫 점 +Dir 이동 → 마지막 유닛 점 제거
     /// </summary>
     private List<StretchConnectionPointValueObject> BuildUpstreamPoints(
         IReadOnlyList<ConnectorComponentEntityBase> components,
@@ -174,7 +174,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
             return result;
         }
 
-        // The stretch line runs from the first raw point to that point moved by direction. VF
+        // The stretch line runs from the first raw point to that point moved by direction. PJ
         // points lying strictly inside it are removed before the first point itself is moved.
         var startPoint = result[0].Position;
         var movedPoint = result[0].Position.Translate(direction);
@@ -196,7 +196,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
 
     /// <summary>
     /// Downstream 빌드: Components 순서 = [원점, 근접, ..., 하류(끝점)]
-    /// 처리: 빌드 → Stretch 라인 위 VF 점 제거 → 첫 점 +Dir 이동 → 마지막 유닛 점 제거
+    /// 처리: 빌드 → Stretch 라인 위 PJ 점 제거 → 첫 점 +Dir 이동 → 마지막 유닛 점 제거
     /// </summary>
     private List<StretchConnectionPointValueObject> BuildDownstreamPoints(
         IReadOnlyList<ConnectorComponentEntityBase> components,
@@ -232,7 +232,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
     }
 
     /// <summary>
-    /// Between 빌드: Components 순서 = [VF_upstream(index 0), ..., Joiner(마지막)]
+    /// Between 빌드: Components 순서 = [PJ_upstream(index 0), ..., Joiner(마지막)]
     /// 각 요소는 해당 shape의 Upstream 전략으로 점을 구한 뒤 +direction 이동하여 Between 구간 점으로 사용.
     /// </summary>
     private List<StretchConnectionPointValueObject> BuildBetweenPoints(
@@ -252,7 +252,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
     }
 
     /// <summary>
-    /// VF 컴포넌트의 유닛라인 점이 Stretch 라인 위에 있으면 제거
+    /// PJ(SHV는 JOINT) 컴포넌트의 유닛라인 점이 Stretch 라인 위에 있으면 제거
     /// </summary>
     private static void RemovePJPointsOnStretchLine(
         List<StretchConnectionPointValueObject> points,
@@ -260,7 +260,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
         PositionValueObject endPoint)
     {
         points.RemoveAll(p =>
-        p.Shape == ComponentShape.VF &&
+        p.Shape is ComponentShape.PJ or ComponentShape.JOINT &&
         IsPointOnSegment(startPoint, endPoint, p.Position));
     }
 

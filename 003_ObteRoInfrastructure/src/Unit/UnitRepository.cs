@@ -97,7 +97,8 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         {
             return CreateVZHZ(unitType, previousJoiner, newestJoiner, selectedPoint);
         }
-        else if (unitType == UnitTypeEnum.HL || unitType == UnitTypeEnum.VL || unitType == UnitTypeEnum.HLD || unitType == UnitTypeEnum.VLD)
+        else if (unitType == UnitTypeEnum.HL || unitType == UnitTypeEnum.VL || unitType == UnitTypeEnum.HLD || unitType == UnitTypeEnum.VLD
+            || unitType == UnitTypeEnum.HLVLUR || unitType == UnitTypeEnum.HLVLUL || unitType == UnitTypeEnum.HLVLR || unitType == UnitTypeEnum.HLVLL)
         {
             return CreateHLVL(unitType, previousJoiner, newestJoiner, selectedPoint);
         }
@@ -473,6 +474,10 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             case ComponentShape.Hsu: return UnitTypeEnum.HSU;
             case ComponentShape.Vld: return UnitTypeEnum.VLD;
             case ComponentShape.Hld: return UnitTypeEnum.HLD;
+            case ComponentShape.HLVLUR: return UnitTypeEnum.HLVLUR;
+            case ComponentShape.HLVLUL: return UnitTypeEnum.HLVLUL;
+            case ComponentShape.HLVLR: return UnitTypeEnum.HLVLR;
+            case ComponentShape.HLVLL: return UnitTypeEnum.HLVLL;
             default: return null;
         }
     }
@@ -593,7 +598,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
 
         // 5. HL/VLファミリインスタンスを生成
         // 押し出し長さが製造不可となる値より短くならないよう，生成前に引き上げる
-        if (_model == ComponentModel.BusbarSystem)
+        if (_model is ComponentModel.EBD or ComponentModel.SST)
         {
             centralLength = ClampLengthToAvoidManufacturingNg(familySymbol, centralLength);
         }
@@ -1320,6 +1325,10 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             UnitTypeEnum.HSU => ComponentShape.Hsu,
             UnitTypeEnum.VLD => ComponentShape.Vld,
             UnitTypeEnum.HLD => ComponentShape.Hld,
+            UnitTypeEnum.HLVLUR => ComponentShape.HLVLUR,
+            UnitTypeEnum.HLVLUL => ComponentShape.HLVLUL,
+            UnitTypeEnum.HLVLR => ComponentShape.HLVLR,
+            UnitTypeEnum.HLVLL => ComponentShape.HLVLL,
             _ => ComponentShape.Unknown
         };
     }

@@ -52,6 +52,34 @@ public class CircuitLayoutTests
         Assert.Equal(2, RevitModel.FreeEnds(doc));
     }
 
+    // A path that rises 1 ft (304.8 mm, short of the 430 mm an E-BD run needs between two
+    // elbows) and turns: the VLJ, the rise and the HLJ become one HLVLUR unit, whose rise is drawn
+    // out to the family's least (高さ / 2 + 35 mm = 385 mm), and the run goes on from its top.
+    [Fact]
+    public void LayoutTurnsAShortRiseIntoOneUnit()
+    {
+        var doc = new Document();
+        RevitModel.Host(doc);
+        RevitModel.BusductSymbol(doc);
+        RevitModel.JoinerSymbol(doc, "TF", XYZ.BasisX);
+        RevitModel.JoinerSymbol(doc, "VLJ", XYZ.BasisY);
+        RevitModel.JoinerSymbol(doc, "HLJ", XYZ.BasisZ, -XYZ.BasisX);
+        RevitModel.UnitSymbol(doc, "HLVLUR");
+        new ElectricalSystem(doc, "幹線1").CircuitPath.AddRange(new[] { XYZ.Zero, new XYZ(10, 0, 0), new XYZ(10, 0, 1), new XYZ(10, 8, 1) });
+        var service = CreateService();
+        var spec = service.GetAllSpecs()[0];
+        var wiring = spec.WiringSystems.Keys.First();
+        var material = spec.GetMaterialsForWiringSystem(wiring)[0];
+        var current = spec.GetRatedCurrentsForMaterial(wiring, material).Single(c => c.ToDisplayString() == "1000");
+
+        Assert.True(service.Execute(service.GetAllCircuits()[0].Id, spec.ModelType, false, wiring, material, current,
+            service.GetRatedVoltageOptions(spec.ModelType)[0], false));
+
+        Assert.Equal(new[] { "TF 0,0-0,0", "HD 0,0-10,0", "HLVLUR 10,0-10,0", "HD 10,0-10,8" }, RevitModel.PlanRoute(doc));
+        Assert.Equal(385 / 304.8, RevitModel.Ends(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Last())[^1].Z, 9);
+        Assert.Equal(2, RevitModel.FreeEnds(doc));
+    }
+
     private static CircuitLayoutApplicationService CreateService()
     {
         var doc = RevitApi.Doc;

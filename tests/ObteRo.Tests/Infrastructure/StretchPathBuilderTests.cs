@@ -46,12 +46,31 @@ public class StretchPathBuilderTests
         AssertPath(path.Points, P(0, 0, 0), P(10, upstreamJoinerY, 0), P(15, 5, 0), P(20, 5, 0), P(30, 0, 0));
     }
 
+    // The upstream run comes down the Y axis to the joiner at x=10; the drag (+5 along Y) passes
+    // over its PJ (JOINT on SHV) at y=2, which drops out instead of making the path turn back.
+    [Theory]
+    [InlineData(ComponentShape.PJ, ComponentShape.TE)]
+    [InlineData(ComponentShape.JOINT, ComponentShape.HL)]
+    public void PjTheDragPassesOverDropsOutOfThePath(ComponentShape joint, ComponentShape elbow)
+    {
+        var path = _builder.BuildPath(
+            new[] { Component(elbow, P(10, 0, 0)), Component(joint, P(10, 2, 0)), Component(ComponentShape.JB, P(10, 8, 0)) },
+            new[] { Component(ComponentShape.FT, P(20, 0, 0)), Component(ComponentShape.JB, P(30, 0, 0)) },
+            Drag);
+
+        AssertPath(path.Points, P(10, 8, 0), P(10, 5, 0), P(20, 5, 0), P(30, 0, 0));
+    }
+
     // An offset unit at x=10 (ends at (9,0,0) and (11,2,0)) is turned at the points where its
     // connector lines meet the line through its position, not at its connector origins.
     [Theory]
     [InlineData(ComponentShape.HZ, 0, 1, 0)]
     [InlineData(ComponentShape.LL, 0, 1, 0)]
     [InlineData(ComponentShape.VZ, 0, 0, 1)]
+    [InlineData(ComponentShape.HZU, 0, 1, 0)]
+    [InlineData(ComponentShape.VZU, 0, 0, 1)]
+    [InlineData(ComponentShape.HLVLUL, 0, 1, 0)]
+    [InlineData(ComponentShape.HLVLR, 0, 1, 0)]
     public void OffsetUnitTurnsAtItsConnectorLineIntersections(ComponentShape shape, double nx, double ny, double nz)
     {
         var normal = new DirectionValueObject(nx, ny, nz);

@@ -54,16 +54,37 @@ internal static class RevitModel
         return symbol;
     }
 
-    /// <summary>A joiner type of shape <paramref name="shape"/> at its origin: primary end facing -X, secondary end facing <paramref name="secondaryOut"/> (horizontal).</summary>
-    public static FamilySymbol JoinerSymbol(Document document, string shape, XYZ secondaryOut)
+    /// <summary>A joiner type of shape <paramref name="shape"/> at its origin: primary end facing -X, secondary end facing <paramref name="secondaryOut"/> (horizontal, or up with <paramref name="secondaryUp"/> -X).</summary>
+    public static FamilySymbol JoinerSymbol(Document document, string shape, XYZ secondaryOut, XYZ? secondaryUp = null)
     {
         var symbol = Symbol(document, "E-BD_" + shape, "Joiner", shape);
         symbol.AddInstanceConnector(Frame(XYZ.Zero, -1), true);
         var end = Transform.Identity;
-        end.BasisX = XYZ.BasisZ;
+        end.BasisX = secondaryUp ?? XYZ.BasisZ;
         end.BasisZ = secondaryOut;
-        end.BasisY = secondaryOut.CrossProduct(XYZ.BasisZ);
+        end.BasisY = secondaryOut.CrossProduct(end.BasisX);
         symbol.AddInstanceConnector(end, false);
+        return symbol;
+    }
+
+    /// <summary>A unit type of shape <paramref name="shape"/> (高さ 700 mm): primary end at its origin facing -X, secondary end Length2 up (local +Z) facing +Y.</summary>
+    public static FamilySymbol UnitSymbol(Document document, string shape)
+    {
+        var symbol = Symbol(document, "E-BD_" + shape, "Unit", shape);
+        symbol.AddParameter("高さ", 700 / 304.8, SpecTypeId.Length);
+        symbol.AddInstanceParameter("Length2", 1.0, SpecTypeId.Length);
+        var start = Frame(XYZ.Zero, -1);
+        start.BasisX = -XYZ.BasisY;
+        start.BasisY = XYZ.BasisZ;
+        symbol.AddInstanceConnector(start, true);
+        symbol.AddInstanceConnector(Transform.Identity, false).LocalFromOwner = owner =>
+        {
+            var end = Transform.CreateTranslation(new XYZ(0, 0, owner.LookupParameter("Length2").AsDouble()));
+            end.BasisX = -XYZ.BasisX;
+            end.BasisZ = XYZ.BasisY;
+            end.BasisY = XYZ.BasisZ;
+            return end;
+        };
         return symbol;
     }
 

@@ -328,7 +328,7 @@ public class InsertImageHandler : IExternalEventHandler
                                 continue;
                             }
 
-                            FamilySymbol familySymbol = FamilySymbolLoader.GetFamilySymbol(doc, _psViewModel.SelectedSpec.ModelType, ComponentType.InnerRootEndPart, ComponentShape.Default, _psViewModel.SelectedWiringMethod, _psViewModel.SelectedMaterial, _psViewModel.SelectedCurrentRating, _psViewModel.SelectedRatedVoltage);
+                            FamilySymbol familySymbol = FamilySymbolLoader.GetFamilySymbol(doc, _psViewModel.SelectedSpec.ModelType, ComponentType.Joiner, ComponentShape.TF, _psViewModel.SelectedWiringMethod, _psViewModel.SelectedMaterial, _psViewModel.SelectedCurrentRating, _psViewModel.SelectedRatedVoltage);
                             if (familySymbol == null)
                             {
                                 TaskDialog.Show("エラー", "該当ファミリがロードされていません : " + SelectFamily);
@@ -429,8 +429,8 @@ public class InsertImageHandler : IExternalEventHandler
                             }
 
                             // The TL type comes from the same spec lookup as TF, but with the
-                            // FurikaesenSon shape.
-                            FamilySymbol familySymbol2 = FamilySymbolLoader.GetFamilySymbol(doc, _tlViewModel.SelectedSpec.ModelType, ComponentType.InnerRootEndPart, ComponentShape.FurikaesenSon, _tlViewModel.SelectedWiringMethod, _tlViewModel.SelectedMaterial, _tlViewModel.SelectedCurrentRating, _tlViewModel.SelectedRatedVoltage);
+                            // TL shape.
+                            FamilySymbol familySymbol2 = FamilySymbolLoader.GetFamilySymbol(doc, _tlViewModel.SelectedSpec.ModelType, ComponentType.Joiner, ComponentShape.TL, _tlViewModel.SelectedWiringMethod, _tlViewModel.SelectedMaterial, _tlViewModel.SelectedCurrentRating, _tlViewModel.SelectedRatedVoltage);
                             if (familySymbol2 == null)
                             {
                                 TaskDialog.Show("エラー", "該当ファミリがロードされていません : " + SelectFamily);
@@ -731,7 +731,7 @@ public class InsertImageHandler : IExternalEventHandler
             bool typeMatch =
                 _filterDED.Contains(selectFamily)
                     ? type == ComponentType.InnerRootEnd || type == ComponentType.OuterCornerEnd
-                    : type == ComponentType.Straight;
+                    : type == ComponentType.Duct;
 
             if (!typeMatch)
                 return false;
