@@ -437,6 +437,7 @@ namespace ObteRo.Infrastructure.Joiner
         {
             ComponentShape.PJ => JoinerTypeEnum.PJ,
             ComponentShape.JOINT => JoinerTypeEnum.Joint,
+            ComponentShape.TF => JoinerTypeEnum.TF,
             ComponentShape.CrossJoiner => JoinerTypeEnum.Branch,
             ComponentShape.EbdSstTurnJoiner => JoinerTypeEnum.Elbow,
             ComponentShape.ShvLShape => JoinerTypeEnum.Elbow,
