@@ -18,7 +18,4 @@ public interface IConnectorRepository
 
     /// <summary>指定コネクタに接続されているコネクタを取得する。</summary>
     ConnectorEntity? GetConnectedConnector(ConnectorEntity connector);
-
-    /// <summary>プライマリコネクタを取得する。</summary>
-    ConnectorEntity? GetPrimaryConnector(ElementIdValueObject elementId);
 }

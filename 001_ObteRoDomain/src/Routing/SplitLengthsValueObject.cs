@@ -80,7 +80,7 @@ public sealed class SplitLengthsValueObject : IEquatable<SplitLengthsValueObject
         var remainingLength = totalLength;
         var current = start;
         var lengthsIndex = 0;
-        // Only the first piece is created with requiresSplit false.
+        // Only the first piece is created with requiresPJ false.
         var isStartSegment = true;
 
         while (true)

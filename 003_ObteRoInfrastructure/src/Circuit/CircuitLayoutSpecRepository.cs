@@ -73,7 +73,7 @@ public sealed class CircuitLayoutSpecRepository : ObteRo.Domain.Circuit.ICircuit
     /// </summary>
     private static ComponentModel ParseModelType(string modelTypeName)
     {
-        // The match ignores case, so "ebd" and "Ebd" both give Ebd. Two such keys each add a spec
+        // The match ignores case, so "ebd" and "Ebd" both give EBD. Two such keys each add a spec
         // for the same model.
         return modelTypeName.ToUpperInvariant() switch
         {

@@ -23,14 +23,14 @@ public class SeismicProjectParameterRepository : ISeismicProjectParameterReposit
     /// <summary>
     /// The seismic class is text; every other parameter is a number.
     /// </summary>
-    private static readonly (string Name, Guid Guid, bool IsText)[] SharedParameters =
+    private static readonly (string Name, Guid Guid, ForgeTypeId Type)[] SharedParameters =
     {
-        (SeismicClassParameterName, new Guid("1a73251d-3fa5-480c-a9b3-43698f6bd793"), true),
-        (RegionalCoefficientParameterName, new Guid("a667f312-26e3-40c8-ae9a-230c442c15fc"), false),
-        (StandardSeismicIntensityParameterName, new Guid("1f384085-756d-4c88-8ee2-8e084d1c08a7"), false),
-        (HorizontalSeismicIntensityParameterName, new Guid("3a4a980a-c802-4acf-b074-c188a2eb9015"), false),
-        (VerticalSeismicIntensityParameterName, new Guid("4977028c-e15c-4dcf-ad7f-1d00c8d713d7"), false),
-        (BusductMaxHangingSpanParameterName, new Guid("0a9a00f8-b3eb-42e8-9d43-17dabe144762"), false),
+        (SeismicClassParameterName, new Guid("1a73251d-3fa5-480c-a9b3-43698f6bd793"), SpecTypeId.String.Text),
+        (RegionalCoefficientParameterName, new Guid("a667f312-26e3-40c8-ae9a-230c442c15fc"), SpecTypeId.Number),
+        (StandardSeismicIntensityParameterName, new Guid("1f384085-756d-4c88-8ee2-8e084d1c08a7"), SpecTypeId.Number),
+        (HorizontalSeismicIntensityParameterName, new Guid("3a4a980a-c802-4acf-b074-c188a2eb9015"), SpecTypeId.Number),
+        (VerticalSeismicIntensityParameterName, new Guid("4977028c-e15c-4dcf-ad7f-1d00c8d713d7"), SpecTypeId.Number),
+        (BusductMaxHangingSpanParameterName, new Guid("0a9a00f8-b3eb-42e8-9d43-17dabe144762"), SpecTypeId.Number),
     };
 
     private readonly Document _document;
@@ -44,42 +44,7 @@ public class SeismicProjectParameterRepository : ISeismicProjectParameterReposit
 
     public void EnsureSharedParametersBound()
     {
-        var missingParameters = SharedParameters.Where(p => FindParameter(p.Name) is null).ToList();
-        if (missingParameters.Count == 0)
-        {
-            return;
-        }
-
-        // The definitions are created in a temporary shared parameter file, and the user's own
-        // file setting is restored afterwards.
-        var application = _document.Application;
-        var originalFileName = application.SharedParametersFilename;
-        var temporaryFileName = Path.GetTempFileName();
-        try
-        {
-            application.SharedParametersFilename = temporaryFileName;
-            var group = application.OpenSharedParameterFile().Groups.Create(SharedParameterGroupName);
-            var categories = application.Create.NewCategorySet();
-            categories.Insert(Category.GetCategory(_document, BuiltInCategory.OST_ProjectInformation));
-            var binding = application.Create.NewInstanceBinding(categories);
-
-            Modify("耐震共有パラメータを登録", () =>
-            {
-                foreach (var (name, guid, isText) in missingParameters)
-                {
-                    var options = new ExternalDefinitionCreationOptions(name, isText ? SpecTypeId.String.Text : SpecTypeId.Number)
-                    {
-                        GUID = guid
-                    };
-                    _document.ParameterBindings.Insert(group.Definitions.Create(options), binding);
-                }
-            });
-        }
-        finally
-        {
-            application.SharedParametersFilename = originalFileName;
-            File.Delete(temporaryFileName);
-        }
+        ProjectInformationParameters.BindMissing(_document, SharedParameterGroupName, "耐震共有パラメータを登録", SharedParameters);
     }
 
     /// <summary>
@@ -185,22 +150,9 @@ public class SeismicProjectParameterRepository : ISeismicProjectParameterReposit
         Modify("最大吊り支持間隔を更新", () => SetValue(BusductMaxHangingSpanParameterName, busductMaxHangingSpan.Value));
     }
 
-    /// <summary>
-    /// Runs inside the caller's transaction when one is open; otherwise in a transaction of its
-    /// own.
-    /// </summary>
     private void Modify(string transactionName, Action action)
     {
-        if (_document.IsModifiable)
-        {
-            action();
-            return;
-        }
-
-        using var transaction = new Transaction(_document, transactionName);
-        transaction.Start();
-        action();
-        transaction.Commit();
+        ProjectInformationParameters.Modify(_document, transactionName, action);
     }
 
     private Parameter? FindParameter(string name)

@@ -1,9 +1,6 @@
-using System.Diagnostics;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ObteRo.Application.Auth;
-using ObteRo.Infrastructure.Auth;
 
 namespace ObteRo.Commands;
 
@@ -11,17 +8,5 @@ namespace ObteRo.Commands;
 public class OpenPrivacyPolicyCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
-    {
-        var service = new AgreementUrlsApplicationService(new AgreementUrlsGateway());
-        // Task.Run moves the async fetch off the Revit UI context, as in OpenVideoManualCommand.
-        var urls = System.Threading.Tasks.Task.Run(() => service.GetAgreementUrlsAsync()).GetAwaiter().GetResult();
-
-        Process.Start(new ProcessStartInfo
-        {
-            FileName = urls.PrivacyPolicy,
-            UseShellExecute = true
-        });
-
-        return Result.Succeeded;
-    }
+        => TermsOfUseCommand.OpenAgreementUrl(urls => urls.PrivacyPolicy);
 }

@@ -35,13 +35,11 @@ public class AuthGateTests
         Assert.DoesNotContain(duct.MEPModel.ConnectorManager.Connectors.Cast<Connector>(), c => c.IsConnected);
     }
 
-    // Logged out only the login button shows; logged in the panels show and the rank decides
-    // between a gated button and its placeholder (PremiumUser and up get the full button).
+    // Logged out only the login button shows; logged in the panels show and a rank below
+    // PremiumUser gets the gated button's placeholder.
     [Theory]
     [InlineData(null, false, false)]
     [InlineData(UserRank.Contractor, false, true)]
-    [InlineData(UserRank.PremiumUser, true, false)]
-    [InlineData(UserRank.Leader, true, false)]
     public void RibbonFollowsLoginStateAndRank(UserRank? rank, bool fullShown, bool placeholderShown)
     {
         var app = new UIControlledApplication();

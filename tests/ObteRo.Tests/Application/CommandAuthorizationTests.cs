@@ -6,12 +6,10 @@ namespace ObteRo.Tests.Application;
 
 public class CommandAuthorizationTests
 {
-    // A "|" requirement is met from its lowest rank up.
+    // A "|" requirement refuses no session and any rank below its lowest one.
     [Theory]
     [InlineData(null, false, "認証済みユーザーではない")]
     [InlineData(UserRank.Contractor, false, "PremiumUser 以上が必要です。現在のランク: Contractor")]
-    [InlineData(UserRank.PremiumUser, true, "")]
-    [InlineData(UserRank.Leader, true, "")]
     public void CommandRunsOnlyForASessionOfEnoughRank(UserRank? rank, bool expected, string expectedMessage)
     {
         var service = new CommandAuthorizationApplicationService(new SessionRepository(

@@ -180,7 +180,6 @@ public class RoutingTests
             Pairs.TryGetValue(elementId.Value, out var pair) ? pair : null;
         public ConnectorEntity? GetConnectedConnector(ConnectorEntity connector) => _links.GetValueOrDefault(connector);
         public ConnectorEntity? GetNearestConnector(ElementIdValueObject elementId, PositionValueObject selectedPoint) => throw new NotSupportedException();
-        public ConnectorEntity? GetPrimaryConnector(ElementIdValueObject elementId) => throw new NotSupportedException();
     }
 
     private sealed class Ducts : IDuctRepository

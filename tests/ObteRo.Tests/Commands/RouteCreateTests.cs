@@ -1,17 +1,7 @@
 using Autodesk.Revit.DB;
-using ObteRo.Application.Busduct;
-using ObteRo.Application.ConnectorComponent;
 using ObteRo.Application.Routing;
-using ObteRo.Application.Unit;
-using ObteRo.Infrastructure.Busduct;
-using ObteRo.Infrastructure.Connector;
 using ObteRo.Infrastructure.Face;
 using ObteRo.Infrastructure.Guideline;
-using ObteRo.Infrastructure.Joiner;
-using ObteRo.Infrastructure.Routing;
-using ObteRo.Infrastructure.StructuralComponent;
-using ObteRo.Infrastructure.UncategorizedComponent;
-using ObteRo.Infrastructure.Unit;
 using ObteRo.Infrastructure.UnitOfWork;
 using ObteRo.Services.Routing.Settings;
 using ObteRo.Tests.TestSupport;
@@ -47,22 +37,7 @@ public class RouteCreateTests
     private static SurfaceCreateRouteApplicationService SurfaceService()
     {
         var doc = RevitApi.Doc;
-        var connectors = new ConnectorRepository(doc);
-        var shapes = new ComponentShapeReader(doc);
-        var ducts = new DuctRepository(doc, shapes, connectors);
-        var joiners = new JoinerRepository(doc, shapes, connectors);
-        var units = new UnitRepository(doc, shapes, connectors);
-        var routing = new RoutingComponentRepository(RevitApi.Uidoc, connectors, new ComponentModelReader(doc), new ComponentTypeReader(doc),
-            shapes, ducts, joiners, units, new UncategorizedComponentRepository(doc));
-        var connectorComponents = new ConnectorComponentApplicationService(joiners, units);
-        var busducts = new BusductApplicationService(ducts);
-        var unitConversion = new UnitConversionApplicationService(connectorComponents, busducts, connectors);
-        var hdStart = new ShvHdStartUnitConversionApplicationService(connectorComponents, busducts, connectors);
-        var coordination = new RoutingCoordinationApplicationService(connectorComponents, busducts, connectors, routing, unitConversion, hdStart,
-            new ShvElbowRouteApplicationService(connectorComponents, busducts, unitConversion, connectors, hdStart))
-        {
-            BusductHdLengthRuleResolver = new BusductModelInfoJsonStore().GetRule
-        };
+        var (coordination, routing, _) = RouteServiceGraph.Build(doc, RevitApi.Uidoc);
         return new SurfaceCreateRouteApplicationService(new RevitUnitOfWork(doc), new SurfaceCreateRouteGuidelinePort(doc),
             new SelectRoutingComponentApplicationService(routing), new ReferencePlaneSelector(RevitApi.Uidoc), coordination);
     }

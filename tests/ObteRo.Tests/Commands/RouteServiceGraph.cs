@@ -16,8 +16,8 @@ using ObteRo.Services.Routing.Settings;
 namespace ObteRo.Tests.Commands;
 
 /// <summary>
-/// The routing graph that CircuitLayoutV2View, CreateRouteV2ForGuideLineView and
-/// FillRouteV2Command each build alike: one connector repository and shape reader shared by every
+/// The routing graph that CircuitLayoutV2View, CreateRouteV2ForGuideLineView,
+/// CreateRouteV2ForSurfaceView and FillRouteV2Command each build alike: one connector repository and shape reader shared by every
 /// repository, the coordination service with the BusductModelInfo.json length rule.
 /// </summary>
 internal static class RouteServiceGraph

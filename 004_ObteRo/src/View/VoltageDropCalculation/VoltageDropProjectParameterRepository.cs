@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using Autodesk.Revit.DB;
+using ObteRo.Infrastructure.ProjectInfo;
 using ObteRo.Services.VoltageDropCalculation.Interfaces;
 
 namespace ObteRo.View.VoltageDropCalculation
@@ -24,32 +24,8 @@ namespace ObteRo.View.VoltageDropCalculation
 
         public void EnsureSharedParameterBound()
         {
-            if (FindParameter() != null) return;
-
-            // The definition is created in a temporary shared parameter file, and the user's own
-            // file setting is restored afterwards.
-            var application = _document.Application;
-            var originalFileName = application.SharedParametersFilename;
-            var temporaryFileName = Path.GetTempFileName();
-            try
-            {
-                application.SharedParametersFilename = temporaryFileName;
-                var group = application.OpenSharedParameterFile().Groups.Create(SharedParameterGroupName);
-                var categories = application.Create.NewCategorySet();
-                categories.Insert(Category.GetCategory(_document, BuiltInCategory.OST_ProjectInformation));
-                var binding = application.Create.NewInstanceBinding(categories);
-                var options = new ExternalDefinitionCreationOptions(FrequencyParameterName, SpecTypeId.Int.Integer)
-                {
-                    GUID = FrequencyParameterGuid
-                };
-
-                Modify("周波数共有パラメータを登録", () => _document.ParameterBindings.Insert(group.Definitions.Create(options), binding));
-            }
-            finally
-            {
-                application.SharedParametersFilename = originalFileName;
-                File.Delete(temporaryFileName);
-            }
+            ProjectInformationParameters.BindMissing(_document, SharedParameterGroupName, "周波数共有パラメータを登録",
+                [(FrequencyParameterName, FrequencyParameterGuid, SpecTypeId.Int.Integer)]);
         }
 
         /// <summary>
@@ -76,21 +52,9 @@ namespace ObteRo.View.VoltageDropCalculation
             Modify("周波数を更新", () => RequireParameter().Set(frequency));
         }
 
-        /// <summary>
-        /// 呼び出し元のトランザクションが開いていればその中で、無ければ自前のトランザクションで実行する。
-        /// </summary>
         private void Modify(string transactionName, Action action)
         {
-            if (_document.IsModifiable)
-            {
-                action();
-                return;
-            }
-
-            using var transaction = new Transaction(_document, transactionName);
-            transaction.Start();
-            action();
-            transaction.Commit();
+            ProjectInformationParameters.Modify(_document, transactionName, action);
         }
 
         private Parameter? FindParameter()
