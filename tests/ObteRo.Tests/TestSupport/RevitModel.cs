@@ -36,9 +36,9 @@ internal static class RevitModel
     }
 
     /// <summary>A straight run type (HD) whose two ends sit at ±Length1/2 on local X.</summary>
-    public static FamilySymbol BusductSymbol(Document document)
+    public static FamilySymbol BusductSymbol(Document document, string familyName = "E-BD_HD")
     {
-        var symbol = Symbol(document, "E-BD_HD", "Duct", "HD");
+        var symbol = Symbol(document, familyName, "Duct", "HD");
         symbol.AddInstanceParameter("Length1", 1.0, SpecTypeId.Length);
         End(symbol, -1, true);
         End(symbol, 1, false);
@@ -46,9 +46,9 @@ internal static class RevitModel
     }
 
     /// <summary>A joiner type (PJ) with two ends facing ∓X at its origin.</summary>
-    public static FamilySymbol JoinerSymbol(Document document)
+    public static FamilySymbol JoinerSymbol(Document document, string familyName = "E-BD_PJ")
     {
-        var symbol = Symbol(document, "E-BD_PJ", "Joiner", "PJ");
+        var symbol = Symbol(document, familyName, "Joiner", "PJ");
         symbol.AddInstanceConnector(Frame(XYZ.Zero, -1), true);
         symbol.AddInstanceConnector(Frame(XYZ.Zero, 1), false);
         return symbol;
