@@ -1206,7 +1206,7 @@ namespace ObteRo
         }
 
         /// <summary>
-        /// Reads element ids as integers at indexes 7 and 8 of pl. A shorter list, text that is not
+        /// Reads element ids as integers at indexes 0 and 1 of pl, as BDgetparam writes them. A shorter list, text that is not
         /// an integer or a missing parameter is swallowed. A failure after the first Set leaves
         /// that first value written.
         /// </summary>
@@ -1214,9 +1214,9 @@ namespace ObteRo
         {
             try
             {
-                ElementId btId = new ElementId(int.Parse(pl[7]));
+                ElementId btId = new ElementId(int.Parse(pl[0]));
                 e.get_Parameter(BuiltInParameter.RBS_CABLETRAY_RELATED_BOARD_TRANSITION_PARAM).Set(btId);
-                ElementId txtId = new ElementId(int.Parse(pl[8]));
+                ElementId txtId = new ElementId(int.Parse(pl[1]));
                 e.get_Parameter(BuiltInParameter.RBS_CABLETRAY_RELATED_RACEWAY_TRANSITION_PARAM).Set(txtId);
             }
             catch (Exception e2)

@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         OST_GenericModel = -2000001,
         OST_CableTray,
         OST_CableTrayFitting,
-        OST_ElectricalEquipment,
+        OST_ElectricalEquipment = -2001040,
         OST_ElectricalCircuit,
         OST_Floors,
         OST_Ceilings,
