@@ -75,6 +75,7 @@ namespace ObteRo.ViewModel
             PbTypeRatingsProvider = deps.PbTypeRatingsProvider;
             _parameterRepository = deps.ParameterRepository;
             _voltageDropCsvExportService = deps.VoltageDropCsvExportService;
+            DetailTable.CollectionChanged += DetailTable_CollectionChanged;
 
             // The stored frequency decides which impedance rows LoadSettings picks up.
             _parameterRepository.EnsureSharedParameterBound();
@@ -83,6 +84,19 @@ namespace ObteRo.ViewModel
 
             LoadSettings();
             InitializeAfRatings();
+
+            // The model's inputs are checked once before the window opens, in the order their
+            // data needs: TRs, then end parts (after LoadSettings has filled their spec tables),
+            // then loads. A check that throws keeps the window from opening.
+            TrDefinitionProvider.ShowTrValidationErrors();
+            var trDefinitions = TrDefinitionProvider.GetTrDefinitions();
+            TerminalPartProvider.ShowSystemNumberValidationErrors(trDefinitions);
+            TerminalPartProvider.ShowCableSizeValidationErrors(trDefinitions);
+            TerminalPartProvider.ValidatePowerFactor(trDefinitions);
+            LoadModels = LoadProvider.GetLoadDefinitions();
+            LoadProvider.ShowLoadValidationErrors();
+            LoadProvider.ValidateRoomName();
+            LoadProvider.ValidateDemandFactor();
         }
 
         #region プロパティ
@@ -679,9 +693,13 @@ namespace ObteRo.ViewModel
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"データ読み込み中にエラーが発生しました：\n{ex.Message}", "例外エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowLoadSettingsError(ex);
             }
         }
+
+        // Apart from LoadSettings, so that the view model opens where WPF is not loaded.
+        private static void ShowLoadSettingsError(Exception ex) =>
+            MessageBox.Show($"データ読み込み中にエラーが発生しました：\n{ex.Message}", "例外エラー", MessageBoxButton.OK, MessageBoxImage.Error);
 
         public void Initialize()
         {

@@ -2,15 +2,49 @@ using Autodesk.Revit.DB;
 using ObteRo.Models.VoltageDropCalculation;
 using ObteRo.OpeningFromButton.Utils;
 using ObteRo.Services.VoltageDropCalculation;
+using ObteRo.Tests.TestSupport;
+using ObteRo.View.VoltageDropCalculation;
+using ObteRo.ViewModel;
 using Xunit;
 using Phase = ObteRo.Models.VoltageDropCalculation.TerminalPartModel.PhaseType;
 
 namespace ObteRo.Tests.Addin;
 
+[Collection("RevitHost")]
 public class VoltageDropTests
 {
     private static readonly ElementId Column = new(7);
     private readonly Document _document = new();
+
+    // TR-1 (200 V) feeds system S1 of EBD 1000 A from a feed-in part 3 m away and 2.5 m up:
+    // FD 0.5 + 9.5 m to PJ-A (PB-A, 50 kVA at demand factor 80), 20 m more to PJ-B (PB-B,
+    // 30 kVA). Opened as the window opens it, each load's drop is √3 × I × L × (R cosθ + X sinθ)
+    // with the shipped 72 and 16 mΩ/km and the route in metres.
+    [Fact]
+    public void WindowOpensWithEachLoadsDropFromTheRoute()
+    {
+        var start = SystemS1("TR-1");
+        var viewModel = new VoltageDropCalculationViewModel(VoltageDropCalculationViewFactory.CreateDependencies(_document));
+        viewModel.Initialize();
+        viewModel.SelectedColumnIndex = 4 + viewModel.DynamicColumnNames.IndexOf(start.Id);
+
+        var rows = viewModel.DetailTable.Where(r => r.Load != null).OrderBy(r => r.LengthTotal).ToList();
+        double impedance = 72 * 0.8 + 16 * 0.6, currentA = 50000 / (1.732 * 200), currentB = 30000 / (1.732 * 200);
+        var dropA = 1.732 * (currentA + currentB) * 0.8 * 15.5 * impedance * 1e-6;
+        Assert.Equal(["PB-A", "PB-B"], rows.Select(r => r.LoadName));
+        Assert.Equal([15.5, 35.5], rows.Select(r => r.LengthTotal), new Tolerance());
+        Assert.Equal([dropA, dropA + 1.732 * currentB * 20 * impedance * 1e-6], rows.Select(r => r.VoltageDropTotal), new Tolerance());
+    }
+
+    // An unnamed TR is shown in its dialog, and the window does not open.
+    [Fact]
+    public void UnnamedTrIsRefusedBeforeTheWindowOpens()
+    {
+        SystemS1("");
+
+        Assert.Throws<InvalidOperationException>(() => new VoltageDropCalculationViewModel(VoltageDropCalculationViewFactory.CreateDependencies(_document)));
+        Assert.Equal("TRパラメータエラー", Assert.Single(Autodesk.Revit.UI.TaskDialog.Shown).Title);
+    }
 
     // The detail table of one system, built and computed in the view model's order: marked
     // loads at 10, 30 and 45 m drawing 10, 20 and 5 A on a three-phase busway (R 100, X 50,
@@ -176,6 +210,55 @@ public class VoltageDropTests
         var symbol = new FamilySymbol(new Family(_document, familyName, new Category(BuiltInCategory.OST_CableTrayFitting)), "type");
         foreach (var description in connectorDescriptions) symbol.AddInstanceConnector(Transform.Identity, false, description);
         return new FamilyInstance(symbol, Transform.Identity);
+    }
+
+    /// <summary>
+    /// The model of <see cref="WindowOpensWithEachLoadsDropFromTheRoute"/> on level 1F, with the
+    /// TR named <paramref name="trName"/>; returns the part S1 starts from.
+    /// </summary>
+    private FamilyInstance SystemS1(string trName)
+    {
+        RevitModel.Host(_document);
+        _ = new Level(_document, "1F", 0);
+        Place(Symbol("30300_受変電設備_前後面保守形_変圧器盤", BuiltInCategory.OST_ElectricalEquipment), 0, 0,
+            ("名称", trName), ("定格入力電圧", UnitUtils.ConvertToInternalUnits(200, UnitTypeId.Volts)));
+        var feedIn = Symbol("E-BD_FEJD", BuiltInCategory.OST_CableTrayFitting, ("型式", "EBD"), ("定格電流", "1000"), ("配電方式", "3φ3W"), ("材質", "Al"));
+        var run = Symbol("E-BD_HD", BuiltInCategory.OST_CableTrayFitting, ("タイプ", "DUCT"), ("形状", "HD"));
+        var pj = Symbol("E-BD_PJ", BuiltInCategory.OST_CableTrayFitting, ("タイプ", "JOINER"), ("形状", "PJ"));
+        var pb = Symbol("E-BD_PB", BuiltInCategory.OST_ElectricalEquipment);
+        foreach (var symbol in new[] { feedIn, run, pj }) symbol.AddInstanceConnector(Transform.Identity, true);
+        foreach (var symbol in new[] { run, pj }) symbol.AddInstanceConnector(Transform.CreateTranslation(XYZ.BasisX), false);
+        foreach (var symbol in new[] { pj, pb }) symbol.AddInstanceConnector(Transform.Identity, false, "PB");
+        (string, object)[] end = [("系統端点", 1), ("グループ", "TR-1"), ("系統No", "S1"), ("力率", 0.8)];
+        var route = new[]
+        {
+            Place(feedIn, 3, 2.5, [.. end, ("FD", 0.5 / 0.3048)]), Place(run, 4, 2.5, ("FD", 9.5 / 0.3048)), Place(pj, 13, 2.5),
+            Place(run, 14, 2.5, ("FD", 20 / 0.3048)), Place(pj, 33, 2.5), Place(run, 34, 2.5, ("FD", 5 / 0.3048)), Place(feedIn, 40, 2.5, end),
+        };
+        var pbA = Place(pb, 13, 1, ("盤名称", "PB-A"), ("接続先負荷容量", 50.0), ("kVA", 1), ("系統No", "S1"), ("部屋名", "EPS-1"), ("需要率", 80.0));
+        var pbB = Place(pb, 33, 1, ("盤名称", "PB-B"), ("接続先負荷容量", 30.0), ("kVA", 1), ("系統No", "S1"), ("部屋名", "EPS-1"), ("需要率", 100.0));
+        using var transaction = new Transaction(_document, "connect");
+        transaction.Start();
+        for (int i = 0; i + 1 < route.Length; i++) Connectors(route[i]).Last(c => c.Description != "PB").ConnectTo(Connectors(route[i + 1])[0]);
+        Connectors(route[2])[2].ConnectTo(Connectors(pbA)[0]);
+        Connectors(route[4])[2].ConnectTo(Connectors(pbB)[0]);
+        transaction.Commit();
+        return route[0];
+    }
+
+    private FamilySymbol Symbol(string familyName, BuiltInCategory category, params (string Name, string Value)[] typeParameters)
+    {
+        var symbol = new FamilySymbol(new Family(_document, familyName, new Category(category)), "type");
+        foreach (var (name, value) in typeParameters) symbol.AddParameter(name, value);
+        return symbol;
+    }
+
+    /// <summary>An instance <paramref name="x"/> m along and <paramref name="z"/> m up.</summary>
+    private static FamilyInstance Place(FamilySymbol symbol, double x, double z, params (string Name, object Value)[] parameters)
+    {
+        var instance = new FamilyInstance(symbol, Transform.CreateTranslation(new XYZ(x / 0.3048, 0, z / 0.3048)));
+        foreach (var (name, value) in parameters) instance.AddParameter(name, value);
+        return instance;
     }
 
     private static ComponentModel Component(FamilyInstance instance, bool isPj) => new(instance, 0, isPj, null!, null!, 0);

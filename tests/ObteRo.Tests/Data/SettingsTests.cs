@@ -74,8 +74,8 @@ public class SettingsTests
         Assert.Equal(x.Value, max.Value, 9);
     }
 
-    // A three-phase cable feed-in row on the 100 mm² × 2 cable of BusductCableSpec.json (R 0.18,
-    // X 0.086) at the default power factor of VoltageDropSettings.ini: 200 A over 50 m, shared by
+    // A three-phase cable feed-in row on the 100 mm² × 2 cable of BusductCableSpec.json (R 180,
+    // X 86 mΩ/km) at the default power factor of VoltageDropSettings.ini: 200 A over 50 m, shared by
     // the two cables.
     [Fact]
     public void VoltageDropOfACableRowComesFromTheEmbeddedCableSpec()
@@ -84,13 +84,13 @@ public class SettingsTests
         var cable = new BusductCableSpecJsonLoader().LoadBusductCableSpec().SizeToLabelMap.Single(c => c.Label == "100mm²x2");
         var doc = new Document();
         var terminal = new TerminalPartModel(null!, "1", "TR1", XYZ.Zero, new ElementId(1), null, true, null, powerFactor, 100, "SST", "1000",
-            0.072, 0.016, new FamilyInstance(RevitModel.BusductSymbol(doc), Transform.Identity), null, TerminalPartModel.PhaseType.Three,
+            72, 16, new FamilyInstance(RevitModel.BusductSymbol(doc), Transform.Identity), null, TerminalPartModel.PhaseType.Three,
             true, null, null, double.NaN, double.NaN);
         var row = new VoltageDropRowModel { TerminalPart = terminal, IsFeedInBox = true, SelectedCableEntry = cable, Length = 50, BusLoadCurrent = 200 };
 
         row.CalculateVoltageDrop();
 
-        Assert.Equal(1.732 * 200 * 50 * (0.18 * 0.9 + 0.086 * Math.Sqrt(1 - 0.81)) * 1e-6 / 2, row.VoltageDrop, 12);
+        Assert.Equal(1.732 * 200 * 50 * (180 * 0.9 + 86 * Math.Sqrt(1 - 0.81)) * 1e-6 / 2, row.VoltageDrop, 12);
     }
 
     private static string Read(string file)

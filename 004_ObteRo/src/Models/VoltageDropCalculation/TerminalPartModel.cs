@@ -50,10 +50,10 @@ namespace ObteRo.Models.VoltageDropCalculation
         /// <summary>バス規格(Size)</summary>
         public string? BusSize { get; set; }
 
-        /// <summary>抵抗値（Row mΩ/m）R値</summary>
+        /// <summary>抵抗値（Row mΩ/km）R値</summary>
         public double R { get; set; }
 
-        /// <summary>リアクタンス値（Row mΩ/m）X値</summary>
+        /// <summary>リアクタンス値（Row mΩ/km）X値</summary>
         public double X { get; set; }
 
         /// <summary>インスタンス</summary>
@@ -81,10 +81,10 @@ namespace ObteRo.Models.VoltageDropCalculation
         /// <summary>相</summary>
         public PhaseType Phase { get; private set; }
 
-        /// <summary>ケーブル[mΩ/m]R値</summary>
+        /// <summary>ケーブル[mΩ/km]R値</summary>
         public double CableR { get; set; }
 
-        /// <summary>ケーブル[mΩ/m]X値</summary>
+        /// <summary>ケーブル[mΩ/km]X値</summary>
         public double CableX { get; set; }
 
         /// <summary>ケーブルのラベル表記</summary>

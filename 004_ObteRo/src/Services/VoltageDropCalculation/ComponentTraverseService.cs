@@ -23,7 +23,7 @@ namespace ObteRo.Services.VoltageDropCalculation
             // 最初のノードは開始端子
             components.Add(new ComponentModel(
                 startTerminal.PrimaryConnector.Owner,
-                RevitUtilities.GetNumericParam(startTerminal.PrimaryConnector.Owner, "FD", null) ?? 0.0,
+                RevitUtilities.GetNumericParam(startTerminal.PrimaryConnector.Owner, "FD", UnitTypeId.Meters) ?? 0.0,
                 false,
                 startTerminal.PrimaryConnector,
                 null,

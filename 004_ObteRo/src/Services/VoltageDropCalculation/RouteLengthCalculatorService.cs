@@ -195,13 +195,12 @@ namespace ObteRo.Services.VoltageDropCalculation
             var xyzDef = startTerminal.TrDefinition?.Location;
             var familyName = startTerminal.FamilyInstance?.Symbol?.Family?.Name;
             // For E-BD_FEJS/E-BD_FEJD starts, the initial offset is the per-axis distance sum from
-            // the TR definition location, with Z scaled by 0.3048. The offset is also stored on
-            // the terminal.
+            // the TR definition location, in metres. The offset is also stored on the terminal.
             if (familyName != null && AddDistanceFamilyNames.Contains(familyName) && xyzLoc != null && xyzDef != null)
             {
-                accumulated = Math.Abs(xyzLoc.X - xyzDef.X)
+                accumulated = (Math.Abs(xyzLoc.X - xyzDef.X)
                             + Math.Abs(xyzLoc.Y - xyzDef.Y)
-                            + Math.Abs(xyzLoc.Z - xyzDef.Z) * 0.3048;
+                            + Math.Abs(xyzLoc.Z - xyzDef.Z)) * 0.3048;
                 startTerminal.SetLength(accumulated);
             }
 

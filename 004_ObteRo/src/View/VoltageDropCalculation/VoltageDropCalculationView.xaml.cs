@@ -440,67 +440,73 @@ namespace ObteRo.View.VoltageDropCalculation
 	internal static class VoltageDropCalculationViewFactory
 	{
 		/// <summary>
-		/// Returns null after showing the message when building the dependencies throws
-		/// InvalidOperationException. Any other exception propagates to the caller.
+		/// Returns null after showing the message when building the dependencies or the view
+		/// model's input checks throw InvalidOperationException. Any other exception propagates
+		/// to the caller.
 		/// </summary>
 		public static VoltageDropCalculationView TryCreate()
 		{
 			try
 			{
-				var doc = RevitApi.Doc;
-				var voltageDropSettingsIniLoader = new VoltageDropSettingsIniLoader();
-				var voltageDropSettings = voltageDropSettingsIniLoader.LoadIniFile();
-				var floorService = new FloorService(doc);
-				ITrDefinitionProvider trProvider = new TrDefinitionProvider(floorService);
-				ITerminalPartProvider termProvider = new TerminalPartProvider(voltageDropSettings, floorService);
-				IEpsDefinitionProvider epsProvider = new EpsDefinitionProvider(trProvider, termProvider);
-				IPbPjMappingService pbPjMapping = new PbPjMappingService();
-				var pbTypeRatingsProvider = new PbTypeRatingsProvider();
-				ILoadDefinitionProvider loadDefinitionProvider = new LoadDefinitionProvider(floorService, trProvider, termProvider, epsProvider, pbPjMapping, pbTypeRatingsProvider, voltageDropSettings);
-				IDetailTableCacheProvider detailCacheProvider = new DetailTableCacheProvider();
-				var footerProvider = new FooterDefinitionProvider();
-				IComponentTraverseService traverse = new ComponentTraverseService();
-				IRouteLengthCalculatorService routeLen = new RouteLengthCalculatorService(traverse, pbPjMapping, trProvider, termProvider);
-				IPluginJoinerProvider pluginJoiner = new PluginJoinerProvider(floorService);
-				IPbConnectionValidator pbConnValidator = new PbConnectionValidatorService(traverse, pluginJoiner, pbPjMapping, trProvider, termProvider);
-				IPbPjMappingBuilder pbMapBuilder = new PbPjMappingBuilder(pbPjMapping);
-				IPbCapacityAfOptimizationService pbCapOpt = new PbCapacityAfOptimizationService();
-
-				IBusSizeOptimizationService busOpt = new BusSizeOptimizationService();
-
-				IPbTypeApplyService pbTypeApply = new PbTypeApplyService(doc, pbTypeRatingsProvider);
-				IPbCreationService pbCreation = new PbCreationService(pbTypeApply);
-				IPbReconnectionService pbReconn = new PbReconnectionService(doc, pluginJoiner, pbPjMapping, pbCreation);
-				ITypeApplyService typeApply = new TypeApplyService(doc, traverse, termProvider, pbPjMapping);
-				IModelApplyService modelApply = new ModelApplyService(doc, trProvider, termProvider, loadDefinitionProvider, pbReconn, pbPjMapping, pbCreation, typeApply, pbTypeApply);
-
-				var diagramBuilder = new SystemDiagramBuilder(trProvider, epsProvider, loadDefinitionProvider, termProvider,
-					new FooterDefinitionProvider(), new FooterValueBuilder(trProvider, termProvider, detailCacheProvider), floorService);
-
-				IPjAvailabilityService pjAvailability = new PjAvailabilityService(trProvider, termProvider, traverse, pluginJoiner, pbPjMapping);
-				ILoadCsvReader loadCsvReader = new LoadCsvReader();
-				ILoadCsvWriter loadCsvWriter = new LoadCsvWriter();
-				IVoltageDropProjectParameterRepository vdRepo = new VoltageDropProjectParameterRepository(doc);
-				var csvExportService = new VoltageDropCsvExportService(
-					detailCacheProvider,
-					floorService,
-					routeLen,
-					new HeaderSettingsIniLoader(),
-					doc.ProjectInformation.Name);
-
-				var deps = new VoltageDropDependencies(
-					diagramBuilder, new OverlayHeaderService(), new DetailTableBuilder(new TrDefinition(), new TerminalPartModel()),
-					trProvider, floorService, loadDefinitionProvider, termProvider, detailCacheProvider, routeLen,
-					pbConnValidator, pbPjMapping, pluginJoiner, pbMapBuilder, pbCapOpt, busOpt,
-					modelApply, pbTypeApply, pjAvailability, loadCsvReader, loadCsvWriter, pbTypeRatingsProvider,
-					vdRepo, csvExportService);
-				return new VoltageDropCalculationView(deps);
+				return new VoltageDropCalculationView(CreateDependencies(RevitApi.Doc));
 			}
 			catch (System.InvalidOperationException ex)
 			{
 				System.Windows.MessageBox.Show(ex.Message, "エラー", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 				return null;
 			}
+		}
+
+		/// <summary>The window's services, wired over <paramref name="doc"/>.</summary>
+		internal static VoltageDropDependencies CreateDependencies(Autodesk.Revit.DB.Document doc)
+		{
+			var voltageDropSettingsIniLoader = new VoltageDropSettingsIniLoader();
+			var voltageDropSettings = voltageDropSettingsIniLoader.LoadIniFile();
+			var floorService = new FloorService(doc);
+			ITrDefinitionProvider trProvider = new TrDefinitionProvider(floorService);
+			ITerminalPartProvider termProvider = new TerminalPartProvider(voltageDropSettings, floorService);
+			IEpsDefinitionProvider epsProvider = new EpsDefinitionProvider(trProvider, termProvider);
+			IPbPjMappingService pbPjMapping = new PbPjMappingService();
+			var pbTypeRatingsProvider = new PbTypeRatingsProvider();
+			ILoadDefinitionProvider loadDefinitionProvider = new LoadDefinitionProvider(floorService, trProvider, termProvider, epsProvider, pbPjMapping, pbTypeRatingsProvider, voltageDropSettings);
+			IDetailTableCacheProvider detailCacheProvider = new DetailTableCacheProvider();
+			var footerProvider = new FooterDefinitionProvider();
+			IComponentTraverseService traverse = new ComponentTraverseService();
+			IRouteLengthCalculatorService routeLen = new RouteLengthCalculatorService(traverse, pbPjMapping, trProvider, termProvider);
+			IPluginJoinerProvider pluginJoiner = new PluginJoinerProvider(floorService);
+			IPbConnectionValidator pbConnValidator = new PbConnectionValidatorService(traverse, pluginJoiner, pbPjMapping, trProvider, termProvider);
+			IPbPjMappingBuilder pbMapBuilder = new PbPjMappingBuilder(pbPjMapping);
+			IPbCapacityAfOptimizationService pbCapOpt = new PbCapacityAfOptimizationService();
+
+			IBusSizeOptimizationService busOpt = new BusSizeOptimizationService();
+
+			IPbTypeApplyService pbTypeApply = new PbTypeApplyService(doc, pbTypeRatingsProvider);
+			IPbCreationService pbCreation = new PbCreationService(pbTypeApply);
+			IPbReconnectionService pbReconn = new PbReconnectionService(doc, pluginJoiner, pbPjMapping, pbCreation);
+			ITypeApplyService typeApply = new TypeApplyService(doc, traverse, termProvider, pbPjMapping);
+			IModelApplyService modelApply = new ModelApplyService(doc, trProvider, termProvider, loadDefinitionProvider, pbReconn, pbPjMapping, pbCreation, typeApply, pbTypeApply);
+
+			var diagramBuilder = new SystemDiagramBuilder(trProvider, epsProvider, loadDefinitionProvider, termProvider,
+				new FooterDefinitionProvider(), new FooterValueBuilder(trProvider, termProvider, detailCacheProvider), floorService);
+
+			IPjAvailabilityService pjAvailability = new PjAvailabilityService(trProvider, termProvider, traverse, pluginJoiner, pbPjMapping);
+			ILoadCsvReader loadCsvReader = new LoadCsvReader();
+			ILoadCsvWriter loadCsvWriter = new LoadCsvWriter();
+			IVoltageDropProjectParameterRepository vdRepo = new VoltageDropProjectParameterRepository(doc);
+			var csvExportService = new VoltageDropCsvExportService(
+				detailCacheProvider,
+				floorService,
+				routeLen,
+				new HeaderSettingsIniLoader(),
+				doc.ProjectInformation.Name);
+
+			var deps = new VoltageDropDependencies(
+				diagramBuilder, new OverlayHeaderService(), new DetailTableBuilder(new TrDefinition(), new TerminalPartModel()),
+				trProvider, floorService, loadDefinitionProvider, termProvider, detailCacheProvider, routeLen,
+				pbConnValidator, pbPjMapping, pluginJoiner, pbMapBuilder, pbCapOpt, busOpt,
+				modelApply, pbTypeApply, pjAvailability, loadCsvReader, loadCsvWriter, pbTypeRatingsProvider,
+				vdRepo, csvExportService);
+			return deps;
 		}
 	}
 }
