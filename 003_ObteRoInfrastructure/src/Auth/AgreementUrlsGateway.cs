@@ -29,7 +29,9 @@ namespace ObteRo.Infrastructure.Auth
 
             try
             {
-                var response = await SharedHttpClient.GetAsync(AgreementUrlsUrl, cancellationToken).ConfigureAwait(false);
+                // OBTERO_AGREEMENT_URLS_URL points the request at another server, such as the stand-in in stubs/AgreementUrls.
+                var url = Environment.GetEnvironmentVariable("OBTERO_AGREEMENT_URLS_URL") ?? AgreementUrlsUrl;
+                var response = await SharedHttpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
                     // Failures are not cached, so the next call will try the request again.
