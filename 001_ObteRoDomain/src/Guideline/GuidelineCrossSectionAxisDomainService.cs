@@ -28,7 +28,7 @@ public class GuidelineCrossSectionAxisDomainService
             var right = dir.CrossProduct(projectedSource);
             if (!right.IsZero())
             {
-                return (projectedSource, right.Normalize());
+                return (projectedSource.Normalize(), right.Normalize());
             }
         }
 
@@ -58,7 +58,7 @@ public class GuidelineCrossSectionAxisDomainService
 
         // Used when no reference is given or both options were degenerate.
         var fallback = dir.FindOrthogonalFallback();
-        var fallbackRight = fallback.CrossProduct(dir).Normalize();
+        var fallbackRight = dir.CrossProduct(fallback).Normalize();
 
         return (fallback, fallbackRight);
     }
