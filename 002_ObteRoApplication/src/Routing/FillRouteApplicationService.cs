@@ -73,6 +73,12 @@ public class FillRouteApplicationService
             return (false, "起点と終点の定格電流が異なります。\n同じ定格電流の部材を選択してください。");
         }
 
+        // 定格電圧を照合
+        if (startComponent.RatedVoltage != endComponent.RatedVoltage)
+        {
+            return (false, "起点と終点の定格電圧が異なります。\n同じ定格電圧の部材を選択してください。");
+        }
+
         return (true, null);
     }
 
