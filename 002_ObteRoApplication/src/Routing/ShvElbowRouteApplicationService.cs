@@ -570,7 +570,12 @@ public class ShvElbowRouteApplicationService
             {
                 // A segment that requires a PJ relies on an earlier busduct in this loop having
                 // been created.
-                var pjSource = lastBusduct!.SecondaryConnector;
+                if (lastBusduct == null)
+                {
+                    return false;
+                }
+
+                var pjSource = lastBusduct.SecondaryConnector;
                 var pjType = JoinerTypeDeterminationService.DetermineJoinerType(
                     pjSource,
                     segment.End,
