@@ -560,6 +560,9 @@ public class DuctRepository : IDuctRepository
 
         var model = ComponentModelReader.GetComponentModelFromFamilyInstance(familyInstance);
         var type = familyInstance.Symbol.Name;
+        var shape = _shapeReader.GetComponentShape(entityId);
+        if (shape == ComponentShape.Unknown)
+            shape = ComponentShape.Straight;
         // This is the same feet-to-millimetre conversion as in FindById, so both ways of building
         // an entity report length in the same unit.
         var length = connectors.Value.primary.Origin.DistanceTo(connectors.Value.secondary.Origin) * 304.8;
@@ -571,7 +574,7 @@ public class DuctRepository : IDuctRepository
             connectors.Value.primary,
             connectors.Value.secondary,
             model,
-            ComponentShape.Straight,
+            shape,
             type,
             wiringSystem,
             material,
