@@ -158,10 +158,13 @@ namespace ObteRo.Infrastructure.Connector
 
             // Revit SDK Connector Selection
             var validConnectors = GetValidConnectors(familyInstance);
-            // First throws InvalidOperationException when no valid connector is primary, so this
-            // method returns null only when the element is not a FamilyInstance.
-            // GetPrimaryConnector returns null in the same case instead.
-            var primaryConnector = validConnectors.First(c => c.GetMEPConnectorInfo().IsPrimary);
+            // The result is null when the element is not a FamilyInstance or when no valid
+            // connector is primary, as with GetPrimaryConnector.
+            var primaryConnector = validConnectors.FirstOrDefault(c => c.GetMEPConnectorInfo().IsPrimary);
+            if (primaryConnector == null)
+            {
+                return null;
+            }
             // When every valid connector is primary, or there is only one, the secondary falls
             // back to the primary, so both tuple items can describe the same connector.
             var secondaryConnector = validConnectors.FirstOrDefault(c => !c.GetMEPConnectorInfo().IsPrimary) ?? primaryConnector;
