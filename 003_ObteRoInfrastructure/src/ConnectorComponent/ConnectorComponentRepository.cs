@@ -95,10 +95,14 @@ public class ConnectorComponentRepository : IConnectorComponentRepository
         FamilyInstance? currentInstance = upstreamInstance;
 
         // This walks downstream only. If the downstream duct is never reached, the loop stops at
-        // the first break in the chain and returns the parts found so far, so a caller cannot tell
-        // a full path from a partial one by the result alone.
+        // the first break in the chain, or at the first duct reached a second time, and returns
+        // the parts found so far, so a caller cannot tell a full path from a partial one by the
+        // result alone.
+        var visitedIds = new HashSet<ElementId>();
         while (currentInstance is not null && currentInstance.Id != downstreamId)
         {
+            if (!visitedIds.Add(currentInstance.Id)) break;
+
             // This passes false to take the downstream (non-primary) connector of the current
             // duct, because the walk moves away from the upstream duct.
             var sourceConnector = GetSourceConnector(currentInstance, false);
