@@ -320,9 +320,9 @@ namespace ObteRo.Infrastructure.Joiner
 
             var position = GeometryConverter.ToPositionValueObject(((LocationPoint)familyInstance.Location).Point);
 
-            // The returned entity is not added to the cache, so a later cached lookup by the same
-            // id can still return the lengths from before the extension.
-            return (ShvRoutingJoinerEntity?)CreateEntityFromFamilyInstance(
+            // The returned entity replaces the cached entry, so a later cached lookup by the same
+            // id returns the extended lengths.
+            var updated = (ShvRoutingJoinerEntity)CreateEntityFromFamilyInstance(
                 familyInstance,
                 joiner.Id,
                 joiner.JoinerType,
@@ -330,6 +330,11 @@ namespace ObteRo.Infrastructure.Joiner
                 joiner.WiringSystem,
                 joiner.Material,
                 joiner.RatedCurrent);
+
+            _entities.RemoveAll(e => e.Id.Equals(joiner.Id));
+            _entities.Add(updated);
+
+            return updated;
         }
 
         // -------------------------------------------------------------------------
