@@ -251,7 +251,7 @@ public sealed class SeismicSupportSystemComponentCollector
         // the one facing the existing neighbour. The result stays null only when no such connector
         // exists.
         startConnector ??= GetAlternativeConnector(instance, endConnector);
-        endConnector ??= GetAlternativeConnector(instance, foundStartConnector);
+        endConnector ??= GetAlternativeConnector(instance, foundStartConnector ?? startConnector);
 
         return (startConnector is null ? null : GeometryConverter.ToPositionValueObject(startConnector.Origin),
                 endConnector is null ? null : GeometryConverter.ToPositionValueObject(endConnector.Origin));
