@@ -24,8 +24,8 @@ namespace ObteRo.Infrastructure.Support
             UIDocument uiDocument,
             Document document)
         {
-            ArgumentNullException.ThrowIfNull(uiDocument);
-            ArgumentNullException.ThrowIfNull(document);
+            System.ArgumentNullException.ThrowIfNull(uiDocument);
+            System.ArgumentNullException.ThrowIfNull(document);
             _uiDocument = uiDocument;
             _document = document;
         }
@@ -38,7 +38,7 @@ namespace ObteRo.Infrastructure.Support
                 IReadOnlyCollection<ElementIdValueObject>
                     scopeComponentIds)
         {
-            ArgumentNullException.ThrowIfNull(
+            System.ArgumentNullException.ThrowIfNull(
                 scopeComponentIds);
             // Ids that no longer resolve, or whose element has no bounding box, are skipped. The
             // list can therefore be shorter than the input, or empty.
