@@ -49,8 +49,8 @@ namespace ObteRo.Infrastructure.Support
                     return w2.AsDouble();
                 }
 
-                // In this fallback the bolt pitch is returned as the horizontal length, with no 40
-                // mm offset added back, unlike SetHangerHorizontalSteelLengthAuto.
+                // In this fallback the horizontal length is the bolt pitch plus the 40 mm offset
+                // that SetHangerHorizontalSteelLengthAuto subtracts.
                 Autodesk.Revit.DB.Parameter? w1 = instance.LookupParameter(HangerBoltPitch);
                 if (w1 == null || w1.StorageType != Autodesk.Revit.DB.StorageType.Double)
                 {
@@ -58,7 +58,7 @@ namespace ObteRo.Infrastructure.Support
                         "吊り支持材の横鋼材長さパラメータ「" + HangerBoltPitch + "」を取得できませんでした。");
                 }
 
-                return w1.AsDouble();
+                return w1.AsDouble() + Autodesk.Revit.DB.UnitUtils.ConvertToInternalUnits(40.0, Autodesk.Revit.DB.UnitTypeId.Millimeters);
             }
 
             if (operationType == SupportOperationTargetTypeEnum.SeismicCeilingSupport)
