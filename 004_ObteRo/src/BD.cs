@@ -395,8 +395,8 @@ namespace ObteRo
                     { "PT", samplept },
                     { "HZ", sampletz },
                     { "VZ", samplevz },
-                    { "HLVLL", samplehlvlr },
-                    { "HLVLR", samplehlvll }
+                    { "HLVLL", samplehlvll },
+                    { "HLVLR", samplehlvlr }
                 };
             }
             catch (Exception e)
@@ -1519,16 +1519,16 @@ namespace ObteRo
                             double d = ec1.CoordinateSystem.BasisY.Normalize().Z;
                             if (d == 1 || d == -1)
                             {
-                                newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).Set(ec1.Width);
-                                newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_OFFSET_PARAM).Set(ec1.Height);
+                                newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(ec1.Width);
+                                newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).Set(ec1.Height);
                             }
                             else
                             {
                                 d = ec1.CoordinateSystem.BasisX.Normalize().Z;
                                 if (d == 1 || d == -1)
                                 {
-                                    newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).Set(ec1.Height);
-                                    newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_OFFSET_PARAM).Set(ec1.Width);
+                                    newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(ec1.Height);
+                                    newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).Set(ec1.Width);
                                 }
                                 else
                                 {
@@ -1541,16 +1541,16 @@ namespace ObteRo
                                         d = ec1.Width * 304.8;
                                         if (d == 80 || d == 100 || d == 120)
                                         {
-                                            newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).Set(ec1.Width);
-                                            newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_OFFSET_PARAM).Set(ec1.Height);
+                                            newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(ec1.Width);
+                                            newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).Set(ec1.Height);
                                             var ang = ec1.CoordinateSystem.BasisY.AngleTo(XYZ.BasisY);
                                             Line l = Line.CreateBound(vec1, vec2);
                                             newCRT.Location.Rotate(l, ang);
                                         }
                                         else
                                         {
-                                            newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).Set(ec1.Height);
-                                            newCRT.get_Parameter(BuiltInParameter.RBS_CONDUIT_OFFSET_PARAM).Set(ec1.Width);
+                                            newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(ec1.Height);
+                                            newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).Set(ec1.Width);
                                             var ang = ec1.CoordinateSystem.BasisX.AngleTo(XYZ.BasisY);
                                             Line l = Line.CreateBound(vec1, vec2);
                                             newCRT.Location.Rotate(l, ang);
@@ -1638,6 +1638,7 @@ namespace ObteRo
                     if (con1 == null && con2 == null)
                     {
                         TaskDialog.Show("Catch!!!", "端部がコネクタに接続されていません");
+                        return;
                     }
                     foreach (FamilySymbol f in typeList)
                     {
@@ -1801,6 +1802,8 @@ namespace ObteRo
             double z2 = Math.Round(vec2.Z, 6);
             double[] forl = { x2, y2, z2 };
             List<Element> newbd = new List<Element>();
+            // The EBD set used by createBDbypointlist is loaded here too, before the transaction.
+            Getfamily(uidoc, "EBD", ec1.Name);
             // All parts, including those built by createBDbypointlist, are created in this one
             // transaction. An exception before Commit discards them when the using block disposes
             // the transaction.

@@ -182,8 +182,8 @@ namespace Autodesk.Revit.DB.Electrical
         private CableTray(Document document, ElementType type, XYZ start, XYZ end) : base(document, type?.Name, new Category(BuiltInCategory.OST_CableTray), Line.CreateBound(start, end))
         {
             _typeId = type?.Id ?? ElementId.InvalidElementId;
-            AddParameter(nameof(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM), 0.0, SpecTypeId.Length, BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM);
-            AddParameter(nameof(BuiltInParameter.RBS_CONDUIT_OFFSET_PARAM), 0.0, SpecTypeId.Length, BuiltInParameter.RBS_CONDUIT_OFFSET_PARAM);
+            AddParameter(nameof(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM), 0.0, SpecTypeId.Length, BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM);
+            AddParameter(nameof(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM), 0.0, SpecTypeId.Length, BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM);
             AddParameter(nameof(BuiltInParameter.RBS_CABLETRAY_RELATED_BOARD_TRANSITION_PARAM), ElementId.InvalidElementId, null, BuiltInParameter.RBS_CABLETRAY_RELATED_BOARD_TRANSITION_PARAM);
             AddParameter(nameof(BuiltInParameter.RBS_CABLETRAY_RELATED_RACEWAY_TRANSITION_PARAM), ElementId.InvalidElementId, null, BuiltInParameter.RBS_CABLETRAY_RELATED_RACEWAY_TRANSITION_PARAM);
         }
