@@ -95,6 +95,7 @@ namespace ObteRo.Commands
                                 // A null pick ends the command as Cancelled. EndCommand is only
                                 // called on the success path, so a cancelled run leaves only its
                                 // begin record.
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 return Result.Cancelled;
                             }
@@ -108,6 +109,7 @@ namespace ObteRo.Commands
                             endComponent = service.SelectRoutingComponent();
                             if (endComponent == null)
                             {
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 return Result.Cancelled;
                             }
@@ -119,6 +121,7 @@ namespace ObteRo.Commands
                             if (!isValid)
                             {
                                 TaskDialog.Show("エラー", errorMessage);
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 return Result.Failed;
                             }
@@ -151,6 +154,7 @@ namespace ObteRo.Commands
                             if (!service.ExecuteFill(fillType, startComponent, endComponent, isRouteAllocationEnabled))
                             {
                                 TaskDialog.Show("エラー", "ルート補完の実行に失敗しました。");
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 return Result.Failed;
                             }
