@@ -81,6 +81,7 @@ namespace ObteRo.Commands
                             // logs whatever was joined so far, which may be nothing.
                             if (joiner == null)
                             {
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 EndCommandWithJoinedComponents(sessionLogService, commandID, commonLogContext, joinedComponentPairs);
                                 return Result.Succeeded;
@@ -98,6 +99,7 @@ namespace ObteRo.Commands
                             {
                                 var jointTypeName = joiner.JoinerType == JoinerTypeEnum.Joint ? "JOINT" : "PJ";
                                 TaskDialog.Show("エラー", "選択した" + jointTypeName + "の両端に構成部材が接続されている必要があります。");
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 // An error on one joiner rolls back only this pass. The loop then
                                 // asks for another joiner instead of ending the command.
@@ -109,6 +111,7 @@ namespace ObteRo.Commands
                             if (!isValid)
                             {
                                 TaskDialog.Show("エラー", errorMessage);
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 continue;
                             }
@@ -130,6 +133,7 @@ namespace ObteRo.Commands
                             if (jointResult == null)
                             {
                                 TaskDialog.Show("エラー", "ルート結合の実行に失敗しました。");
+                                trans.RollBack();
                                 transactionGroup.RollBack();
                                 continue;
                             }

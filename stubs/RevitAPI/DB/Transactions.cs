@@ -119,8 +119,6 @@ namespace Autodesk.Revit.DB
         private TransactionStatus End(bool undo)
         {
             if (_status != TransactionStatus.Started) throw new InvalidOperationException("The transaction group has not been started.");
-            // Callers roll a group back from inside a started transaction (FillRouteV2Command, JointRouteV2Command); it goes back too.
-            if (undo) _document.OpenTransaction?.RollBack();
             if (_document.OpenTransaction != null) throw new InvalidOperationException("A transaction is still open in the group.");
             if (undo) _undo();
             return _status = undo ? TransactionStatus.RolledBack : TransactionStatus.Committed;
