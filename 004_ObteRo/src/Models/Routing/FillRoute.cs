@@ -459,8 +459,12 @@ internal class FillRoute
 			}
 		}
 
-		// This throws InvalidOperationException when neither axis gives a hit, and nothing in
-		// Execute catches it.
+		// When neither axis gives a hit, the route cannot be filled and nothing is created.
+		if (startConnectorCandidates.Count == 0)
+		{
+			TaskDialog.Show("Oops!", "補完できるルートが見つかりませんでした。");
+			return;
+		}
 		XYZ startConnectorPosition = SelectClosestPosition(originStart, startConnectorCandidates);
 
 		List<XYZ> endConnectorCandidates = new List<XYZ>();
@@ -483,6 +487,11 @@ internal class FillRoute
 			}
 		}
 
+		if (endConnectorCandidates.Count == 0)
+		{
+			TaskDialog.Show("Oops!", "補完できるルートが見つかりませんでした。");
+			return;
+		}
 		XYZ endConnectorPosition = SelectClosestPosition(originEnd, endConnectorCandidates);
 
 		busDuctConnectorFactory.CreateBusDuctAndPJ(startConnector.SecondaryConnector.Origin, startConnectorPosition, connectionPoints, null, isRouteAllocationEnabled);
