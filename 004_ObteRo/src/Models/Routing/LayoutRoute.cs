@@ -97,7 +97,7 @@ internal class LayoutRoute
             IList<XYZ> circuitPath = circuit.GetCircuitPath();
             // FirstCreatePJ reads index 2, so placement needs at least three path points.
             // Returning here rolls back this uncommitted transaction.
-            if (circuitPath == null || circuitPath.Count <= 1)
+            if (circuitPath == null || circuitPath.Count < 3)
             {
                 TaskDialog.Show("失敗", "有効な回路パスが取得できませんでした。");
                 return false;
