@@ -175,11 +175,11 @@ namespace ObteRo.Models.Routing.RouteCreateServices
             Document doc = uidoc.Document;
 
             // Returns the first connector of the first selected family instance that has an MEP
-            // model. Other selected elements and further connectors are ignored, and "first"
-            // follows the ConnectorManager's enumeration order.
+            // model with a connector manager. Other selected elements and further connectors are
+            // ignored, and "first" follows the ConnectorManager's enumeration order.
             foreach (var elemId in selection)
             {
-                if (doc.GetElement(elemId) is FamilyInstance fi && fi.MEPModel != null)
+                if (doc.GetElement(elemId) is FamilyInstance fi && fi.MEPModel?.ConnectorManager != null)
                 {
                     foreach (Connector conn in fi.MEPModel.ConnectorManager.Connectors)
                     {
