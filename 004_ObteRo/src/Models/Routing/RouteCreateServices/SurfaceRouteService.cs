@@ -214,6 +214,7 @@ internal class SurfaceRouteService
         }
         catch (Exception ex)
         {
+            RevertToSnapshot(snap);
             SafeClearGuides(doc);
             TaskDialog.Show("Error", ex.ToString());
             return false;
@@ -308,6 +309,7 @@ internal class SurfaceRouteService
                         // The rollback removes the joiner from the document. The outer commit then
                         // keeps only the guide-line clearing.
                         subT.RollBack();
+                        RevertToSnapshot(snap);
                         guidelineFactory.ClearGuideLines();
                         t.Commit();
                         return true;
@@ -440,6 +442,7 @@ internal class SurfaceRouteService
         }
         catch (Exception ex)
         {
+            RevertToSnapshot(snap);
             SafeClearGuides(doc);
             TaskDialog.Show("Error", ex.ToString());
             return false;
@@ -571,6 +574,7 @@ internal class SurfaceRouteService
                         TaskDialog.Show("交点なし", "ガイド方向と面が平行/背面のため、前方交点が求められません。");
                         guidelineFactory.ClearGuideLines();
                         sTrans.RollBack();
+                        RevertToSnapshot(snap);
                         t.Commit();
                         return true;
                     }
@@ -612,6 +616,7 @@ internal class SurfaceRouteService
                             TaskDialog.Show("注意", "入力長さにより作成方向が反転するため中断しました。戻り方向にならないよう長さを調整してください。");
                             guidelineFactory.ClearGuideLines();
                             sTrans.RollBack();
+                            RevertToSnapshot(snap);
                             t.Commit();
                             return true;
                         }
@@ -698,6 +703,7 @@ internal class SurfaceRouteService
         }
         catch (Exception ex)
         {
+            RevertToSnapshot(snap);
             SafeClearGuides(doc);
             TaskDialog.Show("Error", ex.ToString());
             return false;
