@@ -1336,7 +1336,7 @@ namespace ObteRo.Models.Routing.Stretch
                 // used. Either point lies on the plane, which is all TryComputeDestination needs.
                 planePoint = reference.ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_SURFACE
                     ? reference.GlobalPoint
-                    : selectedFace.Origin;
+                    : GetWorldTransform(element).OfPoint(selectedFace.Origin);
 
                 // 要素のトランスフォームを考慮して法線ベクトルをワールド座標系に変換し、主平面を分類する。
                 var worldTransform = GetWorldTransform(element);
@@ -1399,7 +1399,7 @@ namespace ObteRo.Models.Routing.Stretch
                 var face = pickedElement.GetGeometryObjectFromReference(selectedElement) as PlanarFace;
                 if (face == null) return false;
 
-                planePoint = face.Origin;
+                planePoint = GetWorldTransform(pickedElement).OfPoint(face.Origin);
 
                 // 要素のトランスフォームを考慮して法線ベクトルをワールド座標系に変換し、主平面を分類する。
                 var worldTransform = GetWorldTransform(pickedElement);
