@@ -82,7 +82,7 @@ namespace ObteRo.Models.Routing.Stretch
                 if (Math.Abs(a.DotProduct(b)) < vc.ColinearCosTol)
                     break;
             }
-            int f = Math.Max(0, cutStart);
+            int f = Math.Max(0, cutStart - 1);
 
             // 下流側で最初に折れる点まで進む
             // / Walk forward downstream to the nearest kink
