@@ -406,7 +406,7 @@ namespace ObteRo.Models.Routing.Stretch
                     && allConnectionPointsList.Count >= 2
                     && !getIsClickMode.Invoke())
                 {
-                    double lastTrim = getRouteLengthMm.Invoke();   // mm
+                    double lastTrim = getRouteLengthMm.Invoke() / 304.8;   // ft
                     if (lastTrim > 1e-9)
                     {
                         var lastPt = allConnectionPointsList[allConnectionPointsList.Count - 2];
