@@ -114,7 +114,15 @@ namespace ObteRo.Models.Routing.Stretch
             // on the first.
             XYZ closestPointDiff = (startPointDelta + (firstParamNormalized * firstSegmentVector)) - (secondParamNormalized * secondSegmentVector);
 
-            return Math.Sqrt(closestPointDiff.DotProduct(closestPointDiff));
+            double distance = Math.Sqrt(closestPointDiff.DotProduct(closestPointDiff));
+
+            // 端点から相手の線分までの距離とも比較し、最短距離を求める
+            distance = Math.Min(distance, DistPointToSeg(firstSegmentStart, secondSegmentStart, secondSegmentEnd));
+            distance = Math.Min(distance, DistPointToSeg(firstSegmentEnd, secondSegmentStart, secondSegmentEnd));
+            distance = Math.Min(distance, DistPointToSeg(secondSegmentStart, firstSegmentStart, firstSegmentEnd));
+            distance = Math.Min(distance, DistPointToSeg(secondSegmentEnd, firstSegmentStart, firstSegmentEnd));
+
+            return distance;
         }
 
         /// <summary>
