@@ -59,6 +59,10 @@ namespace ObteRo.Models.Routing.Stretch
             // Unlike BuildRawPoints, the order here is always intercept then start/end, whatever
             // _isUpstream is.
             var (first, second) = GetIntersections(point, connectorBase.PrimaryConnector, connectorBase.SecondaryConnector);
+            if (first == null || second == null)
+            {
+                return new List<(ConnectorBaseType type, XYZ point)>();
+            }
             XYZ intercept = first;
             XYZ startOrEnd = second;
 
