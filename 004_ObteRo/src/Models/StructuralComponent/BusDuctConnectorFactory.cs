@@ -96,8 +96,8 @@ namespace ObteRo.Models.StructuralComponent
                         var busduct = _busDuctFactory.BusDucts[_busDuctFactory.BusDucts.Count - 2];
                         var newBusductEndXYZ = _connectorFactory.Connectors[_connectorFactory.Connectors.Count - 1].PrimaryConnector.Origin;
                         
-                        if (busduct.PrimaryConnector == null) return; // コネクタ情報が取得できない場合は処理をスキップ
-                        busduct.AdjustLength(newBusductEndXYZ, busduct.PrimaryConnector);
+                        if (busduct.PrimaryConnector != null) // コネクタ情報が取得できない場合は処理をスキップ
+                            busduct.AdjustLength(newBusductEndXYZ, busduct.PrimaryConnector);
                     }
                 }
                 else
