@@ -144,7 +144,7 @@ namespace ObteRo.Models.StructuralComponent
             var selectedConnector = busductConnector;
             // The picked connector becomes End and Secondary, and the other becomes Start and
             // Primary, so the roles follow the pick rather than the family's IsPrimary flags.
-            var matching = allConnectors.FirstOrDefault(c => 
+            var matching = connectors.FirstOrDefault(c => 
                 c.Id != busductConnector.Id);
 
             if (matching == null)
