@@ -138,12 +138,20 @@ namespace ObteRo.Models.VoltageDropCalculation
             LoadName = loadName;
             PowerCapacity = powerCapacity;
             DemandFactor = demandFactor;
-            // Messages are cleared only for a valid new capacity. An invalid one keeps the old
-            // messages and adds none.
+            // Old messages are cleared on every edit. An invalid one, null included, records one
+            // message.
+            CapacityValidationMessages.Clear();
             if (capacity.HasValue && !double.IsNaN(capacity.Value) && capacity.Value > 0)
-                CapacityValidationMessages.Clear();   // ← 有効値ならメッセージ消去
-            // Stored as given, including null or NaN, unlike the constructor.
-            Capacity = capacity;
+            {
+                Capacity = capacity;
+            }
+            else
+            {
+                CapacityValidationMessages.Add(
+                    $"{loadName}（ElementId: {ElementId}） の負荷容量が不正です（未設定または0以下）");
+                // Stored as NaN, as in the constructor.
+                Capacity = double.NaN;
+            }
             CalculateDemandCapacity();
         }
         // Capacity と DemandFactor から DemandCapacity を計算
