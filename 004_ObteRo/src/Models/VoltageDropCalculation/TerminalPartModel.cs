@@ -15,7 +15,7 @@ namespace ObteRo.Models.VoltageDropCalculation
     /// 端末部に関する情報（名称、座標、系統番号等）を保持し、
     /// 抵抗値・リアクタンス値、電線サイズ情報の管理にも対応
     /// </summary>
-    public class TerminalPartModel
+    public class TerminalPartModel : INotifyPropertyChanged
     {
         /// <summary>端末部がどのフロアに属しているか</summary>
         public FloorModel Floor { get; private set; }
