@@ -9,7 +9,7 @@ namespace ObteRo.Models.VoltageDropCalculation
 {
     //使用者設定與狀態的data model
 
-    public class VoltageDropRowModel
+    public class VoltageDropRowModel : INotifyPropertyChanged
     {
         private CableModels.SizeToLabelMapEntry? _selectedCableEntry;    // 取得與設定選擇的導線型號與數量（在Revit中設定電纜大小及支數）
         private double _length = double.NaN; // 長度
