@@ -41,6 +41,11 @@ public sealed class NaturalComparer : IComparer<string>
                 // Leading zeros are lost, so "a07" and "a7" compare equal unless a later token
                 // differs.
                 int c = a.num.CompareTo(b.num);
+                if (c == 0)
+                {
+                    string ta = a.text.TrimStart('0'), tb = b.text.TrimStart('0');
+                    c = ta.Length != tb.Length ? ta.Length.CompareTo(tb.Length) : StringComparer.Ordinal.Compare(ta, tb);
+                }
                 if (c != 0) return c;
             }
             else if (!a.isNum && !b.isNum)
@@ -63,9 +68,12 @@ public sealed class NaturalComparer : IComparer<string>
         var list = new List<(bool, int, string)>();
         foreach (Match m in TokenRegex.Matches(input))
         {
-            // A digit run above int.MaxValue makes int.Parse throw OverflowException.
+            // A digit run above int.MaxValue keeps its digits in text and is compared by them.
             if (m.Groups[1].Success)
-                list.Add((true, int.Parse(m.Groups[1].Value), string.Empty));
+            {
+                string digits = m.Groups[1].Value;
+                list.Add(int.TryParse(digits, out int n) ? (true, n, string.Empty) : (true, int.MaxValue, digits));
+            }
             else
                 list.Add((false, 0, m.Groups[2].Value));
         }
