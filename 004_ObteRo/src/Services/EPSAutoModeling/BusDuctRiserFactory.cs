@@ -1217,7 +1217,8 @@ public sealed class BusDuctRiserFactory
     }
 
     /// <summary>
-    /// For each upper slab top strictly inside the run, the segment ending there must be at least
+    /// For each upper slab top strictly inside the run, the segment ending at the first PJ tier of
+    /// the upper floor (upper floor Z + bottom fixed length) must be at least
     /// top minimum + slab thickness + bottom fixed length. Example: normal top 350, slab 200, no
     /// column with two boxes on the upper floor: 350 + 200 + 1500 = 2050 mm. The reverse flag is
     /// read from the lower floor and the two-branch flag from the upper floor.
@@ -1270,7 +1271,7 @@ public sealed class BusDuctRiserFactory
                 : FloorBottomPjFixedLengthOtherwiseMm;
             var minimumTopLengthMm = topMinLengthMm + upperSlabThicknessMm + bottomFixedLengthMm;
             var boundaryZInternal = baseElevationInternal
-                                    + UnitUtils.ConvertToInternalUnits(upperSlabTopMm - context.BaseFloorZMm, UnitTypeId.Millimeters);
+                                    + UnitUtils.ConvertToInternalUnits(upperSlabBottom + bottomFixedLengthMm - context.BaseFloorZMm, UnitTypeId.Millimeters);
             var minimumTopSegmentLengthInternal = UnitUtils.ConvertToInternalUnits(minimumTopLengthMm, UnitTypeId.Millimeters);
             rules.Add(new SegmentMinimumLengthRule(boundaryZInternal, minimumTopSegmentLengthInternal, floorLabel));
         }
