@@ -20,9 +20,9 @@ public sealed class FloorSupportBracketInstanceParameterWriter
     private readonly IReadOnlyList<string> _springParameterNames = new[] { "スプリング", "SP支持", "SP", "スプリング床支持" };
     /// <summary>
     /// Substring tokens for the scan pass. Names such as スプリング床支持 and スプリング支持 contain スプリング, so
-    /// they are still reached. SP matches any name containing those two letters in any case.
+    /// they are still reached. A parameter named exactly SP is handled by the exact-name pass only.
     /// </summary>
-    private readonly IReadOnlyList<string> _springTokenNames = new[] { "スプリング", "SP支持", "SP" };
+    private readonly IReadOnlyList<string> _springTokenNames = new[] { "スプリング", "SP支持" };
 
     /// <summary>
     /// All switches are first reset to off silently, then only the requested kind is turned on, so
