@@ -184,6 +184,7 @@ namespace ObteRo.Services.EditRoute
                                 anchorDirection,
                                 startCon.CoordinateSystem.BasisY);
 
+                            doc.Regenerate();
                             // 回転でBasisXが動く可能性を加味し、XY向きを合わせる回転は
                             // 回転後のBasisXで実施する。
                             moverDirection = startCon.CoordinateSystem.BasisX;
