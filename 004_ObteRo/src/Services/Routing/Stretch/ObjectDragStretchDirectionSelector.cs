@@ -476,7 +476,7 @@ namespace ObteRo.Services.Routing.Stretch
             {
                 ExecuteTransaction("Update Object Drag Stretch Route Preview", () =>
                 {
-                    UpdateRoutePreviewCore(_createCommittedPreview);
+                    UpdateRoutePreviewCore(_createDragPreview);
                 });
             }
             catch (Exception)
