@@ -170,7 +170,7 @@ namespace ObteRo.Services.VoltageDropCalculation
                 if (inbound is not null)
                 {
                     var other = connectorList.First(c => c.Id != inbound.Id);
-                    return (closestConnector, other);
+                    return (inbound, other);
                 }
             }
             return (closestConnector, farthestConnector);
