@@ -188,10 +188,13 @@ namespace ObteRo.Services.VoltageDropCalculation
             if (!char.IsDigit(firstChar) && firstChar != '.') return double.NaN;
 
             // 例：1234.56 や 12.345 といった数値部をマッチ
-            Match matchedResult = Regex.Match(text, @"^(\d+(?:[.,]\d+)?)");
+            Match matchedResult = Regex.Match(text, @"^(([1-9]\d{0,2}(?:,\d{3})+(?![\d,])(?:\.\d+)?)|\d+(?:[.,]\d+)?)");
             if (!matchedResult.Success) return double.NaN;
 
-            if (!double.TryParse(matchedResult.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)) return double.NaN;
+            string numberText = matchedResult.Groups[2].Success
+                ? matchedResult.Groups[1].Value.Replace(",", string.Empty)
+                : matchedResult.Groups[1].Value.Replace(',', '.');
+            if (!double.TryParse(numberText, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)) return double.NaN;
             return value;
         }
         #endregion
