@@ -142,7 +142,7 @@ namespace ObteRo.Services.VoltageDropCalculation
             {
                 // The first pass accepts only a face whose normal points the same way as
                 // wantNormal.
-                if (face.FaceNormal.Normalize().DotProduct(wantNormal) >= 1.0)
+                if (face.FaceNormal.Normalize().IsAlmostEqualTo(wantNormal))
                     return face.Reference;
             }
 
@@ -152,7 +152,7 @@ namespace ObteRo.Services.VoltageDropCalculation
             foreach (var face in GetPlanarFaces(geom))
             {
                 var n = face.FaceNormal.Normalize();
-                if (Math.Abs(n.DotProduct(wantNormal)) < 1.0)
+                if (!(n.IsAlmostEqualTo(wantNormal) || n.IsAlmostEqualTo(wantNormal.Negate())))
                     continue;
 
                 double d = Math.Abs(n.DotProduct(pjCon.Origin - face.Origin));
