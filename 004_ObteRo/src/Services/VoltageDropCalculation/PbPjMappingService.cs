@@ -56,6 +56,8 @@ public class PbPjMappingService : IPbPjMappingService
         {
             _pjToPbMap.Remove(pjId);
         }
+
+        _pbToPjMap.Remove(pbId);
     }
 
     public bool HasPb(ElementId pjId)
@@ -76,6 +78,8 @@ public class PbPjMappingService : IPbPjMappingService
     public void Clear() 
     {
         _pjToPbMap.Clear();
+        _pbToPjMap.Clear();
+        _pbToSystemMap.Clear();
     }
 
     #endregion
