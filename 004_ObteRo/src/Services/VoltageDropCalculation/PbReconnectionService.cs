@@ -129,6 +129,7 @@ namespace ObteRo.Services.VoltageDropCalculation
             // The height shift runs first and MovePbToPj then snaps to the exact connector.
             // MovePbToPj also sets _pjConnector, which the check below reads.
             AdjustPbForHeightChange(pjInstance, pbInstance);
+            _doc.Regenerate();
             MovePbToPj(pbInstance, pjInstance);
 
             // Regenerate so connector origins reflect the moves before CanConnect measures the
