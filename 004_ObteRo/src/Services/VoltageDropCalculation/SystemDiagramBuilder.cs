@@ -232,7 +232,7 @@ namespace ObteRo.Services.VoltageDropCalculation
 
                             if (system.Floor == null)
                             {
-                                break;
+                                continue;
                             }
 
                             // FeedInElevation falls back to double.MinValue, which is never above
