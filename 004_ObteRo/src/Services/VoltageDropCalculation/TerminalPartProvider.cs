@@ -163,7 +163,7 @@ namespace ObteRo.Services.VoltageDropCalculation
 
                 // Only the first cable type registered for a wiring method is used. An unknown
                 // method gives an empty cable type.
-                if (WiringCableDict.ContainsKey(wiring))
+                if (wiring != null && WiringCableDict.ContainsKey(wiring))
                 {
                     cableType = WiringCableDict[wiring][0];
                 }
