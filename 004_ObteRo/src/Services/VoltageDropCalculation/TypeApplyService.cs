@@ -317,7 +317,6 @@ namespace ObteRo.Services.VoltageDropCalculation
 
                 var newConnector = GetAllConnectors(newFi).First();
                 var newZ = newConnector.CoordinateSystem.BasisZ.Normalize();
-                var newXConnector = newConnector.CoordinateSystem.BasisX.Normalize();
                 double angleZ = newZ.AngleTo(oldZ);
 
                 if (IsSstFejFamily(fi))
@@ -327,11 +326,13 @@ namespace ObteRo.Services.VoltageDropCalculation
                 else
                 {
                     AdjustZDirection(newFi, newZ, oldZ, loc, angleZ);
-                    AdjustRoll(newFi, newXConnector, oldX, oldZ, loc);
+                    _doc.Regenerate();
+                    AdjustRoll(newFi, GetAllConnectors(newFi).First().CoordinateSystem.BasisX.Normalize(), oldX, oldZ, loc);
                 }
 
                 // Rotating about the location point can shift the connector. This final move puts
                 // the nearest connector back on the old connector origin.
+                _doc.Regenerate();
                 AlignClosestConnectorToPoint(newFi, originalOrigin);
 
                 newTerminals.Add(newFi);
