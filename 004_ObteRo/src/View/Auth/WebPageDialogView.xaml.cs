@@ -65,19 +65,26 @@ public partial class WebPageDialogView : Window
       "QUAREFEN-ValmeLix",
       "WebView2");
 
-    var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
-    await webView.EnsureCoreWebView2Async(environment);
+    try
+    {
+      var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
+      await webView.EnsureCoreWebView2Async(environment);
 
-    // The Network domain is enabled first so the cache can be disabled, and the page is fetched
-    // fresh rather than from cache.
-    await webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Network.enable", "{}");
-    await webView.CoreWebView2.CallDevToolsProtocolMethodAsync(
-      "Network.setCacheDisabled",
-      "{\"cacheDisabled\":true}");
+      // The Network domain is enabled first so the cache can be disabled, and the page is fetched
+      // fresh rather than from cache.
+      await webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Network.enable", "{}");
+      await webView.CoreWebView2.CallDevToolsProtocolMethodAsync(
+        "Network.setCacheDisabled",
+        "{\"cacheDisabled\":true}");
 
-    // Subscribed before Navigate so the first completed navigation starts the timer.
-    webView.CoreWebView2.NavigationCompleted += (_, _) => _scrollCheckTimer.Start();
-    webView.CoreWebView2.Navigate(_url);
+      // Subscribed before Navigate so the first completed navigation starts the timer.
+      webView.CoreWebView2.NavigationCompleted += (_, _) => _scrollCheckTimer.Start();
+      webView.CoreWebView2.Navigate(_url);
+    }
+    catch (Exception)
+    {
+      // The page cannot be shown; OK stays disabled and the dialog is left through Cancel.
+    }
   }
 
   private async void ScrollCheckTimer_Tick(object sender, EventArgs e)
