@@ -215,10 +215,10 @@ namespace ObteRo.View.VoltageDropCalculation
             vLineFactory.SetValue(FrameworkElement.WidthProperty, 4.0);
             vLineFactory.SetValue(Shape.FillProperty, System.Windows.Media.Brushes.Black);
             vLineFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            vLineFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Stretch);
             // Height, Margin and StrokeThickness are left to the style so its trigger can change
             // them. Values set directly on a factory outrank style setters and triggers.
             var vLineStyle = new Style(typeof(Rectangle));
+            vLineStyle.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Stretch));
             vLineStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0)));
             // The two branches differ only in where the 11 margin goes: below the short line in
             // the bottom-most TR group, above it elsewhere.
