@@ -316,12 +316,13 @@ namespace ObteRo.ViewModel
             var missingFloors = new List<string>();
             var usedNames = new HashSet<string>(existing, StringComparer.OrdinalIgnoreCase);
 
-            var floorMap = FloorOptions.ToDictionary(f => FloorKey(f.FloorName), f => f);
+            var floorMap = FloorOptions.GroupBy(f => FloorKey(f.FloorName)).ToDictionary(g => g.Key, g => g.First());
 
             foreach (var record in records)
             {
                 // 4. 負荷名一致判定
                 var floor = ResolveFloor(record, floorMap, missingFloors, ref skipped);
+                if (floor == null && !string.IsNullOrEmpty(record.FloorName)) continue;
                 if (existing.Contains(record.LoadName))
                 {
                     // 5. 重複解決（Window 側でダイアログ表示して結果を逆引き）
