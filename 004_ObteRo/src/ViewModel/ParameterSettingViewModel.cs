@@ -213,6 +213,7 @@ namespace ObteRo.ViewModel
         private void UpdateOptionsForSpec(CircuitLayoutSpecValueObject? spec)
         {
             // The lists are cleared before the null check, so a null spec leaves them empty.
+            SelectedWiringMethod = null;
             WiringMethods.Clear();
             MaterialOptions.Clear();
             CurrentRatings.Clear();
@@ -285,6 +286,7 @@ namespace ObteRo.ViewModel
 
         private void UpdateMaterialsForWiring(WiringSystemValueObject? wiringMethod)
         {
+            SelectedMaterial = null;
             MaterialOptions.Clear();
             CurrentRatings.Clear();
 
@@ -307,6 +309,7 @@ namespace ObteRo.ViewModel
 
         private void UpdateCurrentsForMaterial(MaterialValueObject? material)
         {
+            SelectedCurrentRating = null;
             CurrentRatings.Clear();
 
             // Currents depend on the spec, the wiring method and the material together.
