@@ -130,6 +130,7 @@ namespace ObteRo.ViewModel
         {
             _toolMode = toolMode;
             ToolTitle = "ルート割付";
+            OnPropertyChanged(nameof(ContinuousSplitVisibility));
         }
 
         /// <summary>
