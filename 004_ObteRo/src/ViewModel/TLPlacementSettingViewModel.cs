@@ -283,6 +283,7 @@ public class TLPlacementSettingViewModel : INotifyPropertyChanged
 
     private void UpdateOptionsForSpec(CircuitLayoutSpecValueObject? spec)
     {
+        SelectedWiringMethod = null;
         WiringMethods.Clear();
         MaterialOptions.Clear();
         CurrentRatings.Clear();
@@ -361,6 +362,7 @@ public class TLPlacementSettingViewModel : INotifyPropertyChanged
 
     private void UpdateMaterialsForWiring(WiringSystemValueObject? wiringMethod)
     {
+        SelectedMaterial = null;
         MaterialOptions.Clear();
         CurrentRatings.Clear();
 
@@ -384,6 +386,7 @@ public class TLPlacementSettingViewModel : INotifyPropertyChanged
 
     private void UpdateCurrentsForMaterial(MaterialValueObject? material)
     {
+        SelectedCurrentRating = null;
         CurrentRatings.Clear();
 
         // Currents need the spec, the wiring method and the material together.
