@@ -476,10 +476,10 @@ namespace ObteRo.ViewModel
         {
             // The key must match the one built in BuildCableSpecDictionary: phase digit, then
             // spec, then size. For example, phase 3, spec "A" and size "400" give "3A400". A
-            // combination that was not loaded for the current frequency, or that is not Al, throws
-            // KeyNotFoundException.
+            // combination that was not loaded for the current frequency, or that is not Al, keeps
+            // the row's current resistance and reactance.
             var key = ((int)row.Phase).ToString() + row.BusductSpec + row.BusductSize;
-            return BusDuctDict[key];
+            return BusDuctDict.TryGetValue(key, out var value) ? value : (row.ResistanceValue, row.ReactanceValue);
         }
 
         public void OptimizePbCapacityAfButtonClick()
