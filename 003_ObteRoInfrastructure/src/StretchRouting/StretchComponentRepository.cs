@@ -336,15 +336,17 @@ namespace ObteRo.Infrastructure.StretchRouting
             var chain = new List<RoutingBusductEntity>();
 
             RoutingBusductEntity? currentDuct = duct;
+            var visitedIds = new HashSet<ElementIdValueObject> { duct.Id };
             while (currentDuct != null)
             {
                 var component = GetFirstConnectedComponent(currentDuct, isUpstream);
-                // Stops at a run end or at any non-busduct neighbour; a closed loop of ducts is
-                // not guarded here and would not end.
+                // Stops at a run end, at any non-busduct neighbour, or at a duct reached a second
+                // time in a closed loop of ducts.
                 if (component == null) break;
 
                 var nextDuct = GetConnectedDuctFromComponent(component, isUpstream);
                 if (nextDuct == null) break;
+                if (!visitedIds.Add(nextDuct.Id)) break;
 
                 chain.Add(nextDuct);
                 currentDuct = nextDuct;
