@@ -908,7 +908,12 @@ public class RoutingCoordinationApplicationService
         {
             if (segment.RequiresPJ)
             {
-                var previousConnector = previousBusduct!.SecondaryConnector;
+                if (previousBusduct == null)
+                {
+                    return false;
+                }
+
+                var previousConnector = previousBusduct.SecondaryConnector;
                 var joinerType = JoinerTypeDeterminationService.DetermineJoinerType(previousConnector, segment.End, _currentModel, effectiveKnownDirection);
                 var joiner = _connectorComponentApplicationService.CreateJoinerWithType(
                     previousConnector, previousConnector.Origin, segment.End, joinerType,
