@@ -40,7 +40,7 @@ public static class JointRouteDomainService
 
     /// <summary>
     /// コネクタ仕様情報の比較確認。
-    /// ジョイナへの適用（ジョイナのコネクタ→結合部材）は行わず、型式/配電方式/材質/定格電流の一致判定のみ行います。
+    /// ジョイナへの適用（ジョイナのコネクタ→結合部材）は行わず、型式/配電方式/材質/定格電流/定格電圧の一致判定のみ行います。
     /// </summary>
     public static (bool isValid, string? errorMessage) ValidateConnectorSpecifications(
         IRoutingComponent component1,
@@ -71,6 +71,12 @@ public static class JointRouteDomainService
         if (component1.RatedCurrent != component2.RatedCurrent)
         {
             return (false, "結合対象の定格電流が異なります。\n同じ定格電流のルートを選択してください。");
+        }
+
+        // 定格電圧が異なる場合
+        if (component1.RatedVoltage != component2.RatedVoltage)
+        {
+            return (false, "結合対象の定格電圧が異なります。\n同じ定格電圧のルートを選択してください。");
         }
 
         return (true, null);
