@@ -164,6 +164,47 @@ public class VoltageDropTests
         Assert.Equal(newStart.Id, service.GetSystemIdByPb(newPb));
     }
 
+    // A route heading back toward its TR: each part spans from the connector it is entered by to
+    // its other end, so a run whose ends are 1 ft apart is 1 ft long, not 0.
+    [Fact]
+    public void RouteHeadingBackToTheTrKeepsEachPartsLength()
+    {
+        var start = SystemS1("TR-1");
+        var terminal = new TerminalPartModel(new FloorModel(), "S1", "CEP", XYZ.Zero, start.Id,
+            new TrDefinition(new ElementId(1), "TR-1", "TR", "1F", 0, 200, new XYZ(500, 0, 0)), true, null, 0.8, 80,
+            "EBD", "1000", 100, 50, start, Connectors(start)[0], Phase.Three, false, null, "CV", 100, 2);
+
+        var components = new ComponentTraverseService().GetAllConnectedComponents(terminal);
+
+        Assert.Equal(1.0, components[1].Length, 9);
+    }
+
+    // Loads come in from CSV and the edit dialog: "1,500" is fifteen hundred, "0,125" keeps its
+    // decimal comma, and an edit to no capacity is flagged instead of counting as 0 kVA.
+    [Fact]
+    public void LoadCapacitiesAreReadAndEditedAsWritten()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, "負荷名称,フロア,負荷容量,単位,需要率\nA,1F,\"1,500\",kVA,80\nB,1F,\"0,125\",kVA,80\n");
+        var records = new LoadCsvReader().Read(path);
+        File.Delete(path);
+        var load = Load(Terminal(Phase.Three), 10, 50);
+
+        load.UpdateEditableProperties(new FloorModel(), "load", 0, LoadModel.PowerCapacityType.VoltAmpare, 100);
+
+        Assert.Equal([1500, 0.125], records.Select(r => r.Capacity!.Value));
+        Assert.True(double.IsNaN(load.DemandCapacity));
+        Assert.Single(load.CapacityValidationMessages);
+    }
+
+    // System numbers sort naturally, also with a digit run too long for an int.
+    [Fact]
+    public void LongSystemNumbersSortNaturally()
+    {
+        Assert.True(NaturalComparer.Instance.Compare("S20261216123000", "S2") > 0);
+        Assert.True(NaturalComparer.Instance.Compare("S2", "S10") < 0);
+    }
+
     private List<VoltageDropRowModel> Compute(TerminalPartModel terminal, List<SystemDiagramRowModel> mainRows)
     {
         var builder = new DetailTableBuilder(terminal.TrDefinition!, terminal);

@@ -24,6 +24,7 @@ public class RoutingTests
     [InlineData("wiring", "配線方式が異なります")]
     [InlineData("material", "材質が異なります")]
     [InlineData("current", "定格電流が異なります")]
+    [InlineData("voltage", "定格電圧が異なります")]
     [InlineData("", null)]
     public void FillNeedsMatchingEnds(string differs, string? expectedMessage)
     {
@@ -104,6 +105,7 @@ public class RoutingTests
     [InlineData(JoinerTypeEnum.HLJ, ComponentModel.EBD, "", "PJまたはJOINTのみ")]
     [InlineData(JoinerTypeEnum.PJ, ComponentModel.SST, "", "ジョイナの型式と結合対象のルートの型式が異なります")]
     [InlineData(JoinerTypeEnum.PJ, ComponentModel.EBD, "wiring", "配電方式が異なります")]
+    [InlineData(JoinerTypeEnum.PJ, ComponentModel.EBD, "voltage", "定格電圧が異なります")]
     [InlineData(JoinerTypeEnum.Joint, ComponentModel.EBD, "shape", "組み合わせでは結合できません")]
     public void JointRefusesUnmatchedJoinerOrRuns(JoinerTypeEnum type, ComponentModel joinerModel, string differs, string expectedMessage)
     {
@@ -155,7 +157,7 @@ public class RoutingTests
             new MaterialValueObject(differs == "material" ? "Cu-Fe" : "Al-Fe"),
             new RatedCurrentValueObject(differs == "current" ? "800" : "600"),
             (toX - fromX) * 304.8,
-            RatedVoltageValueObject.Default600V);
+            differs == "voltage" ? new RatedVoltageValueObject(RatedVoltageValueObject.V3600) : RatedVoltageValueObject.Default600V);
         _connectors.Pairs[id] = (duct.PrimaryConnector, duct.SecondaryConnector);
         _ducts.ByConnector[duct.PrimaryConnector] = duct;
         _ducts.ByConnector[duct.SecondaryConnector] = duct;

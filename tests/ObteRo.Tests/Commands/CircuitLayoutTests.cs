@@ -52,6 +52,21 @@ public class CircuitLayoutTests
         Assert.Equal(2, RevitModel.FreeEnds(doc));
     }
 
+    // The older layout pane's route refuses a path of two points with its dialog, as FirstCreatePJ
+    // needs a third.
+    [Fact]
+    public void LegacyLayoutRefusesAPathOfTwoPoints()
+    {
+        var doc = new Document();
+        RevitModel.Host(doc);
+        RevitModel.BusductSymbol(doc, "EBD_HD").AddParameter("配線方式", "3φ3W");
+        var circuit = new ElectricalSystem(doc, "幹線1");
+        circuit.CircuitPath.AddRange(new[] { XYZ.Zero, new XYZ(20, 0, 0) });
+
+        Assert.False(new ObteRo.Models.Routing.LayoutRoute().Execute(circuit, "EBD", "3φ3W", "Al-Fe", "1000", false));
+        Assert.Equal("有効な回路パスが取得できませんでした。", Assert.Single(Autodesk.Revit.UI.TaskDialog.Shown).MainInstruction);
+    }
+
     // A path that rises 1 ft (304.8 mm, short of the 430 mm an E-BD run needs between two
     // elbows) and turns: the VLJ, the rise and the HLJ become one HLVLUR unit, whose rise is drawn
     // out to the family's least (高さ / 2 + 35 mm = 385 mm), and the run goes on from its top.

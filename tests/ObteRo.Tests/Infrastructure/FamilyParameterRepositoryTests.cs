@@ -114,6 +114,21 @@ public class FamilyParameterRepositoryTests
     /// The routing jobs place a joiner from the type whose parameters match the structural values
     /// set from the UI, and read picked joiners back from their parameters.
     /// </summary>
+    // A part whose only primary connector is its plug-in box end has no end pair, as it has no
+    // primary end for GetPrimaryConnector.
+    [Fact]
+    public void PartWhosePrimaryIsItsPlugInBoxHasNoEndPair()
+    {
+        var document = new Document();
+        var symbol = new FamilySymbol(new Family(document, "E-BD_HD", new Category(BuiltInCategory.OST_CableTrayFitting)), "type");
+        symbol.AddInstanceConnector(Transform.Identity, true, "PB");
+        symbol.AddInstanceConnector(Transform.CreateTranslation(XYZ.BasisX), false);
+        symbol.AddInstanceConnector(Transform.CreateTranslation(-XYZ.BasisX), false);
+        var part = new FamilyInstance(symbol, Transform.Identity);
+
+        Assert.Null(new ConnectorRepository(document).GetPrimaryAndSecondaryConnectors(new ElementIdValueObject(part.Id.Value)));
+    }
+
     [Fact]
     public void JoinerIsPlacedFromTheMatchingTypeAndReadBack()
     {

@@ -62,10 +62,27 @@ public class StretchComponentRepositoryTests
         Assert.Equal(JoinerTypeEnum.HLJ, elbow.JoinerType);
     }
 
+    // A run that closes on itself and never meets the given downstream duct: the walk stops when
+    // it comes round, with the ring's two joiners.
+    [Fact]
+    public void WalkRoundAClosedRingEnds()
+    {
+        var duct = RevitModel.BusductSymbol(_doc);
+        var ring = new[] { RevitModel.Busduct(duct, new XYZ(100, 0, 0), 5), RevitModel.Busduct(duct, new XYZ(110, 0, 0), 5) };
+        RevitModel.Chain(ring[0], Part(RevitModel.JoinerSymbol(_doc), 107.5), ring[1], Part(RevitModel.JoinerSymbol(_doc), 117.5), ring[0]);
+
+        var walk = Task.Run(() => _repository.GetComponentsBetween(Duct(ring[0]), Duct(3)));
+
+        Assert.True(walk.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(2, walk.Result.Count);
+    }
+
     private FamilyInstance Part(FamilySymbol symbol, double x) => new(symbol, Transform.CreateTranslation(new XYZ(x, 0, 0)));
 
-    private RoutingBusductEntity Duct(int index) =>
+    private RoutingBusductEntity Duct(int index) => Duct(_ducts[index]);
+
+    private RoutingBusductEntity Duct(FamilyInstance instance) =>
         (RoutingBusductEntity)new DuctRepository(_doc, new ComponentShapeReader(_doc), new ConnectorRepository(_doc)).FindById(
-            new ElementIdValueObject(_ducts[index].Id.Value), 1, new WiringSystemValueObject("3φ3W"), new MaterialValueObject("Al-Fe"),
+            new ElementIdValueObject(instance.Id.Value), 1, new WiringSystemValueObject("3φ3W"), new MaterialValueObject("Al-Fe"),
             new RatedCurrentValueObject("1000"))!;
 }
