@@ -29,12 +29,12 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
 
         // Empty when no non-footer, non-atrium row has a floor label. The value is both passed to
         // the elevation calculator and stored in the context.
-        var topFloorLabel = rows
+        var baseFloorLabel = rows
             .LastOrDefault(row => !row.IsFooterRow && !row.IsAtrium && !string.IsNullOrWhiteSpace(row.Floor))
             ?.Floor?.Trim() ?? string.Empty;
         // Elevations are computed relative to this zero base.
-        var baseTopZMm = 0d;
-        var floorZMmByFloor = _floorElevationCalculator.ComputeFloorZMmByFloor(rows, topFloorLabel, baseTopZMm);
+        var baseFloorZMm = 0d;
+        var floorZMmByFloor = _floorElevationCalculator.ComputeFloorZMmByFloor(rows, baseFloorLabel, baseFloorZMm);
         var columnKeys = new List<string>();
         // The column order fixes the columnIndex carried by every request.
         columnKeys.AddRange(columns.Select(c => c.KeyName));
@@ -50,8 +50,8 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
         return new EpsAutoModelingModelingContext(
             epsName,
             pitchMm,
-            topFloorLabel,
-            baseTopZMm,
+            baseFloorLabel,
+            baseFloorZMm,
             columnKeys,
             floorZMmByFloor,
             slabLengthMmByFloor,
@@ -894,13 +894,12 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
     }
 
     /// <summary>
-    /// The baseTopZMm parameter receives the top floor's elevation, not the context-wide base.
     /// Every end kind starts at floor + 1000 when the top floor has no branch on this column.
     /// </summary>
     private double ResolveTopEndZMm(
         EpsAutoModelingBusDuctEndPartKind topEndKind,
         string topFloorLabel,
-        double baseTopZMm,
+        double topFloorZMm,
         int topFloorBranchCount,
         bool globalHas400AfOrMore)
     {
@@ -909,19 +908,19 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
         {
             if (topFloorBranchCount <= 0)
             {
-                return baseTopZMm + 1000d;
+                return topFloorZMm + 1000d;
             }
 
             if (topFloorBranchCount == 1)
             {
-                return baseTopZMm + 2000d;
+                return topFloorZMm + 2000d;
             }
 
             var spacing = globalHas400AfOrMore ? 1175d : 1000d;
             // Two or more branches stack above the floor: 1000 + spacing × (n − 1) + 500. With n =
             // 3 that is 3500, or 3850 when any branch anywhere is 400 AF or more. A single branch
             // jumps straight to 2000.
-            return baseTopZMm + 1000d + spacing * (topFloorBranchCount - 1) + 500d;
+            return topFloorZMm + 1000d + spacing * (topFloorBranchCount - 1) + 500d;
         }
 
         if (topEndKind == EpsAutoModelingBusDuctEndPartKind.Fejd
@@ -929,19 +928,19 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
         {
             if (topFloorBranchCount <= 0)
             {
-                return baseTopZMm + 1000d;
+                return topFloorZMm + 1000d;
             }
 
             if (topFloorBranchCount == 1)
             {
-                return baseTopZMm + 2000d;
+                return topFloorZMm + 2000d;
             }
 
             var spacing = globalHas400AfOrMore ? 1175d : 1000d;
-            return baseTopZMm + 1000d + spacing * (topFloorBranchCount - 1) + 500d;
+            return topFloorZMm + 1000d + spacing * (topFloorBranchCount - 1) + 500d;
         }
 
-        return baseTopZMm + 1000d;
+        return topFloorZMm + 1000d;
     }
 
     private double ResolveBottomEndZMm(
