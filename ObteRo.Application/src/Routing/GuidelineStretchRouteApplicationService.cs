@@ -10,6 +10,7 @@ using ObteRo.Domain.Instance;
 using ObteRo.Domain.Routing;
 using ObteRo.Domain.ConnectorComponent;
 using ObteRo.Domain.StretchRouting;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Application.Routing;
 
@@ -161,7 +162,7 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
         // RouteLengthMm is converted from millimetres to feet (304.8 mm per foot), so 1000 mm
         // gives about 3.28. Here the run length is applied along the guideline direction. With
         // UseDirectEndPoint, the projected click distance is used instead.
-        double endPointDistance = UseDirectEndPoint ? Math.Abs(clickPointDirectionComponent) : RouteLengthMm / 304.8;
+        double endPointDistance = UseDirectEndPoint ? Math.Abs(clickPointDirectionComponent) : RouteLengthMm / UnitConstants.MmPerFt;
 
         // クリックされた点への方向を計算
         return new DirectionValueObject(

@@ -8,6 +8,7 @@ using ObteRo.Domain.Joiner;
 using ObteRo.Domain.Routing;
 using ObteRo.Domain.StructuralComponent;
 using ObteRo.Domain.Unit;
+using ObteRo.Domain.Geometry;
 using IDuctEntity = ObteRo.Domain.Busduct.IDuctEntity;
 
 namespace ObteRo.Application.Routing;
@@ -127,7 +128,7 @@ public class ShvElbowRouteApplicationService
             SHVUnitConversionDomainService.ComputeElbowLegLengthMm(joinerType, sourceBusduct);
         // This converts millimetres to feet at 304.8 mm per foot. For example, a 609.6 mm leg
         // becomes 2.0 ft.
-        var elbLengthFeet = elbLengthMm / 304.8;
+        var elbLengthFeet = elbLengthMm / UnitConstants.MmPerFt;
         // The first elbow's source point is placed one leg length behind the previous point,
         // against the connector direction. The target 1 ft ahead only fixes the joiner's
         // direction, not its length.

@@ -10,6 +10,7 @@ using ObteRo.Domain.Instance;
 using ObteRo.Domain.Routing;
 using ObteRo.Domain.StretchRouting;
 using ObteRo.Domain.StructuralComponent;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Application.Routing;
 
@@ -621,7 +622,7 @@ public abstract class StretchRouteApplicationServiceBase
         }
 
         // mmをfeetに変換
-        double lengthFeet = lengthMm / 304.8;
+        double lengthFeet = lengthMm / UnitConstants.MmPerFt;
 
         // 正規化して指定された長さを掛ける
         double ratio = lengthFeet / magnitude;

@@ -10,6 +10,7 @@ using ObteRo.Domain.Face;
 using ObteRo.Domain.Instance;
 using ObteRo.Domain.Routing;
 using ObteRo.Domain.StretchRouting;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Application.Routing;
 
@@ -147,7 +148,7 @@ public class SurfaceStretchRouteApplicationService : StretchRouteApplicationServ
         {
             // RouteLengthMm is in millimetres, and lengths here are in feet, so it is divided by
             // 304.8 mm per foot.
-            var targetLengthInFeet = RouteLengthMm / 304.8;
+            var targetLengthInFeet = RouteLengthMm / UnitConstants.MmPerFt;
             // A zero offset or zero movement leaves nothing to split into short and long, so the
             // plain movement is returned.
             if (targetLengthInFeet > 1e-9 && movement.Magnitude() > 1e-9)
@@ -271,7 +272,7 @@ public class SurfaceStretchRouteApplicationService : StretchRouteApplicationServ
 
         if (!UseDirectEndPoint)
         {
-            var targetLengthInFeet = RouteLengthMm / 304.8;
+            var targetLengthInFeet = RouteLengthMm / UnitConstants.MmPerFt;
             if (targetLengthInFeet > 1e-9 && movement.Magnitude() > 1e-9)
             {
                 var orthogonalDirection = movement.Normalize();

@@ -8,6 +8,7 @@ using ObteRo.Domain.Joiner;
 using ObteRo.Domain.StructuralComponent;
 using ObteRo.Domain.Unit;
 using System.Diagnostics.CodeAnalysis;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Application.Unit;
 
@@ -438,7 +439,7 @@ public class UnitConversionApplicationService
         RoutingJoinerEntity previousJoiner,
         RoutingJoinerEntity newestJoiner)
     {
-        var tolerance = UnitEndpointMatchToleranceMm / 304.8;
+        var tolerance = UnitEndpointMatchToleranceMm / UnitConstants.MmPerFt;
         var previousTarget = previousJoiner.PrimaryConnector.Origin;
         var newestTarget = newestJoiner.SecondaryConnector.Origin;
         return HasUnitEndpointMapping(unit, previousTarget, newestTarget, tolerance);
@@ -467,7 +468,7 @@ public class UnitConversionApplicationService
         RoutingJoinerEntity previousJoiner,
         RoutingJoinerEntity newestJoiner)
     {
-        var tolerance = UnitEndpointMatchToleranceMm / 304.8;
+        var tolerance = UnitEndpointMatchToleranceMm / UnitConstants.MmPerFt;
         var previousTarget = previousJoiner.PrimaryConnector.Origin;
         var newestTarget = newestJoiner.SecondaryConnector.Origin;
         return unit.NormalizeConnectorOrder(previousTarget, newestTarget, tolerance);
@@ -497,7 +498,7 @@ public class UnitConversionApplicationService
         var downstreamConnector = downstreamSideJoiner.PrimaryConnector.Origin;
         // Positions are in feet; multiplying by 304.8 gives millimetres, so 0.5 ft becomes 152.4
         // mm.
-        return upstreamConnector.DistanceTo(downstreamConnector) * 304.8;
+        return upstreamConnector.DistanceTo(downstreamConnector) * UnitConstants.MmPerFt;
     }
 
     private RoutingBusductEntity? FindBusductBetweenJoiners(
@@ -508,7 +509,7 @@ public class UnitConversionApplicationService
         var downstreamConnector = downstreamSideJoiner.PrimaryConnector.Origin;
         // 1 mm expressed in feet, about 0.00328 ft, for matching busduct ends against joiner
         // connectors.
-        var tolerance = 1.0 / 304.8;
+        var tolerance = 1.0 / UnitConstants.MmPerFt;
 
         var busducts = _busductService.CreatedBusducts;
         // Newest busducts are checked first, and the first one matching in either direction wins.

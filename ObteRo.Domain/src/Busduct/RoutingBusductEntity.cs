@@ -2,6 +2,7 @@ using ObteRo.Domain.Connector;
 using ObteRo.Domain.Instance;
 using ObteRo.Domain.Routing;
 using ObteRo.Domain.StructuralComponent;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Domain.Busduct;
 
@@ -110,5 +111,5 @@ public abstract class RoutingBusductEntity
     /// <summary>
     /// 始点と終点のユークリッド距離をmm単位で返します。
     /// </summary>
-    public double GetLengthMm() => GetLength() * 304.8;
+    public double GetLengthMm() => GetLength() * UnitConstants.MmPerFt;
 }

@@ -1,5 +1,6 @@
 using System;
 using ObteRo.Domain.Instance;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Domain.Routing
 {
@@ -49,7 +50,7 @@ namespace ObteRo.Domain.Routing
             DirectionValueObject direction = startPoint.DirectionTo(clickPoint);
             // 304.8 mm is one foot, so the length is converted to the feet unit used by the
             // coordinates. For example, 609.6 mm becomes 2.0.
-            double extensionScale = routeLengthMm / 304.8;
+            double extensionScale = routeLengthMm / UnitConstants.MmPerFt;
 
             // 正規化済みベクトルへ指定長分だけ加算し、方向を保ったまま終点を作る
             return startPoint.MoveInDirection(direction, extensionScale);
@@ -114,7 +115,7 @@ namespace ObteRo.Domain.Routing
                 return CalculateByGuidelineDirection(startPoint, clickPoint, signedDirection);
             }
 
-            double extensionScale = routeLengthMm / 304.8;
+            double extensionScale = routeLengthMm / UnitConstants.MmPerFt;
 
             return startPoint.MoveInDirection(signedDirection, extensionScale);
         }

@@ -1,6 +1,7 @@
 using ObteRo.Domain.Instance;
 using ObteRo.Domain.Connector;
 using ObteRo.Domain.Face;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Domain.Routing;
 
@@ -75,7 +76,7 @@ public class ReferencePlaneEndPointDomainService
         }
 
         // オフセット値はmm単位で指定されている前提でフィートに変換する
-        var offsetFeet = offsetLengthMm / 304.8;
+        var offsetFeet = offsetLengthMm / UnitConstants.MmPerFt;
         // A zero or negative offset ignores the offset and returns the exact plane intersection as
         // the single candidate.
         if (offsetFeet <= 0)

@@ -1,5 +1,6 @@
 using ObteRo.Domain.Busduct;
 using ObteRo.Domain.Instance;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Domain.Routing;
 
@@ -33,7 +34,7 @@ public sealed class SplitLengthsValueObject : IEquatable<SplitLengthsValueObject
             .Where(s => !string.IsNullOrEmpty(s))
             .Select(double.Parse)
             .Where(mm => mm > 0.0)
-            .Select(mm => mm / 304.8); // ft に変換
+            .Select(mm => mm / UnitConstants.MmPerFt); // ft に変換
 
         list.AddRange(lengthsValue);
 

@@ -1,4 +1,5 @@
 using ObteRo.Domain.Instance;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Domain.StretchRouting;
 
@@ -34,7 +35,7 @@ public static class StretchDragThresholdRoundingDomainService
         }
 
         // mm から Revit 内部単位（フィート）へ変換
-        double thresholdFt = thresholdMm / 304.8;
+        double thresholdFt = thresholdMm / UnitConstants.MmPerFt;
 
         // Decisions read this unchanged copy so a vertex snapped earlier does not pull its
         // neighbour along in a chain.
@@ -119,7 +120,7 @@ public static class StretchDragThresholdRoundingDomainService
         }
 
         StretchAxis stretchAxis = stretchAxisOrNull.Value;
-        double thresholdFt = thresholdMm / 304.8;
+        double thresholdFt = thresholdMm / UnitConstants.MmPerFt;
 
         // 伸縮軸を優先し、続いて直交軸を試す。
         StretchAxis[] axisPriority =

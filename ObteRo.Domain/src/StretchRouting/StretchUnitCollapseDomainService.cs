@@ -29,7 +29,7 @@ public static class StretchUnitCollapseDomainService
         }
 
         // With the default 100 mm, a centre length up to about 0.328 ft counts as collapsible.
-        double thresholdFt = thresholdMm / 304.8;
+        double thresholdFt = thresholdMm / UnitConstants.MmPerFt;
         return GetCenterLength(shape, position, primaryConnector, secondaryConnector) <= thresholdFt;
     }
 

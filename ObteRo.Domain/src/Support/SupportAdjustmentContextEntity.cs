@@ -85,7 +85,7 @@ public sealed class SupportAdjustmentContextEntity
             targetBoundingBox,
             HorizontalSteelDirection,
             widthTolerance: 0.000001,
-            heightTolerance: 50.0 / 304.8);
+            heightTolerance: 50.0 / UnitConstants.MmPerFt);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed class SupportAdjustmentContextEntity
         var totalSpanLengthFeet =
             totalProjectionMaximum - totalProjectionMinimum;
 
-        return new LengthValueObject(totalSpanLengthFeet * 304.8 + 200.0);
+        return new LengthValueObject(totalSpanLengthFeet * UnitConstants.MmPerFt + 200.0);
     }
 
     /// <summary>

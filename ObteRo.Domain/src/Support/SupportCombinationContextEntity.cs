@@ -37,7 +37,7 @@ public sealed class SupportCombinationContextEntity
             other.HorizontalSteelBoundingBox,
             HorizontalSteelDirection,
             widthTolerance: 0.000001,
-            heightTolerance: 50.0 / 304.8);
+            heightTolerance: 50.0 / UnitConstants.MmPerFt);
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public sealed class SupportCombinationContextEntity
         var totalSpanLengthFeet =
             totalProjectionMaximum - totalProjectionMinimum;
 
-        return new LengthValueObject(totalSpanLengthFeet * 304.8 + 200.0);
+        return new LengthValueObject(totalSpanLengthFeet * UnitConstants.MmPerFt + 200.0);
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using ObteRo.Domain.Connector;
 using ObteRo.Domain.Instance;
 using ObteRo.Domain.Joiner;
 using ObteRo.Domain.StructuralComponent;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Domain.Unit;
 
@@ -343,7 +344,7 @@ public static class SHVUnitConversionDomainService
         var distanceFt = previousJoiner.Position.DistanceTo(newestJoiner.Position);
 
         // Feet to millimetres: 2 ft gives 609.6 mm.
-        return distanceFt * 304.8;
+        return distanceFt * UnitConstants.MmPerFt;
     }
 
     /// <summary>
@@ -382,7 +383,7 @@ public static class SHVUnitConversionDomainService
         if (terminalConnector == null) return elbow;
 
         // Feet converted to mm; 1.5 ft gives 457.2 mm.
-        var terminalLegMm = elbow.Position.DistanceTo(terminalConnector.Origin) * 304.8;
+        var terminalLegMm = elbow.Position.DistanceTo(terminalConnector.Origin) * UnitConstants.MmPerFt;
         // Only the terminal-side arm is replaced; the other arm keeps its existing length.
         var primaryLeg = terminalIsPrimary ? terminalLegMm : elbow.Length1Mm;
         var secondaryLeg = terminalIsPrimary ? elbow.Length2Mm : terminalLegMm;

@@ -14,6 +14,7 @@ using ObteRo.Infrastructure.Family;
 using ObteRo.Infrastructure.Geometry;
 using ObteRo.Infrastructure.Instance;
 using ObteRo.Infrastructure.StructuralComponent;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Infrastructure.Busduct;
 
@@ -499,7 +500,7 @@ public class DuctRepository : IDuctRepository
 
         // Connector origins are in Revit internal feet, and 304.8 converts them to millimetres.
         // Example: 10 ft apart gives 3048 mm.
-        var length = otherEntity.Origin.DistanceTo(selectedEntity.Origin) * 304.8;
+        var length = otherEntity.Origin.DistanceTo(selectedEntity.Origin) * UnitConstants.MmPerFt;
         var ratedVoltage = GetRatedVoltage(familyInstance);
 
         return CreateRoutingBusductEntity(
@@ -565,7 +566,7 @@ public class DuctRepository : IDuctRepository
             shape = ComponentShape.Straight;
         // This is the same feet-to-millimetre conversion as in FindById, so both ways of building
         // an entity report length in the same unit.
-        var length = connectors.Value.primary.Origin.DistanceTo(connectors.Value.secondary.Origin) * 304.8;
+        var length = connectors.Value.primary.Origin.DistanceTo(connectors.Value.secondary.Origin) * UnitConstants.MmPerFt;
         var ratedVoltage = GetRatedVoltage(familyInstance);
 
         return CreateRoutingBusductEntity(

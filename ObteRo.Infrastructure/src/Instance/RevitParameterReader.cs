@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Infrastructure.Instance;
 
@@ -92,7 +93,7 @@ if (parameter.StorageType != StorageType.Double)
 throw new InvalidOperationException($"パラメータ「{parameterName}」は長さとして取得できません。");
 }
 
-return parameter.AsDouble() * 304.8d;
+return parameter.AsDouble() * UnitConstants.MmPerFt;
 }
 
 public static IReadOnlyList<FamilyInstance> GetNestedFamilyInstances(FamilyInstance parentInstance)

@@ -11,6 +11,7 @@ using ObteRo.Infrastructure.Family;
 using ObteRo.Infrastructure.Geometry;
 using ObteRo.Infrastructure.Instance;
 using ObteRo.Infrastructure.StructuralComponent;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Infrastructure.Joiner
 {
@@ -313,7 +314,7 @@ namespace ObteRo.Infrastructure.Joiner
             var currentLength = parameter.AsDouble();
             // Revit keeps lengths internally in feet. At 304.8 mm per foot, adding 500 mm adds
             // about 1.64 ft to the current value.
-            var extendedLengthInFeet = currentLength + (additionalLengthMm / 304.8);
+            var extendedLengthInFeet = currentLength + (additionalLengthMm / UnitConstants.MmPerFt);
             parameter.Set(extendedLengthInFeet);
 
             _document.Regenerate();
@@ -590,7 +591,7 @@ namespace ObteRo.Infrastructure.Joiner
             }
 
             // 表示は mm、内部値は ft（1 mm = 1/304.8 ft）で設定する
-            var lengthInFeet = fixedLength / 304.8;
+            var lengthInFeet = fixedLength / UnitConstants.MmPerFt;
 
             // Length1/Length2 はインスタンスパラメータ（TypeパラメータではなくInstance Parameter）
             var lengthParams = new[] { "Length1", "Length2" };

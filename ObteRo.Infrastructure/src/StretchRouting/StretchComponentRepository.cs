@@ -10,6 +10,7 @@ using ObteRo.Infrastructure.StructuralComponent;
 using ObteRo.Infrastructure.Geometry;
 
 using Autodesk.Revit.DB;
+using ObteRo.Domain.Geometry;
 
 namespace ObteRo.Infrastructure.StretchRouting
 {
@@ -455,7 +456,7 @@ namespace ObteRo.Infrastructure.StretchRouting
 
             // Revit internal length is feet, so distance is scaled by 304.8; a 10 ft duct gives
             // 3048 mm.
-            var length = primaryConnector.Origin.DistanceTo(secondaryConnector.Origin) * 304.8; // フィート → mm
+            var length = primaryConnector.Origin.DistanceTo(secondaryConnector.Origin) * UnitConstants.MmPerFt; // フィート → mm
 
             // Only the SHV model needs width and height; both must be readable or construction
             // throws.

@@ -1155,7 +1155,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             !createdFamilyInstance.MEPModel.ConnectorManager.Connectors.Cast<Autodesk.Revit.DB.Connector>().Any())
         {
             // Example: 0.5 ft × 304.8 = 152.4 mm, reported as 152.4.
-            var lengthMm = length * 304.8;
+            var lengthMm = length * MillimetresPerFoot;
             throw new InvalidOperationException(
                 $"ファミリ「{familySymbol.Family.Name} : {familySymbol.Name}」の生成に失敗しました" +
                 $"（Length2={lengthMm:F1}mmでの押し出し形状が作成できず、要素が削除されたか、コネクタが1つも生成されませんでした）。" +
