@@ -12,6 +12,7 @@ using Autodesk.Revit.DB.Plumbing;
 using System.Collections;
 using System.Security.Permissions;
 using System.Runtime.ConstrainedExecution;
+using ObteRo.Utils;
 
 namespace ObteRo
 {
@@ -1431,7 +1432,7 @@ namespace ObteRo
                     line = Line.CreateBound(pos, pos + axis);
                     eHD.Location.Rotate(line, ang);
                 }
-                ids.Add((eHD.Id, "HD", (fwd - pos).GetLength() * 304.8, eHD));
+                ids.Add((eHD.Id, "HD", (fwd - pos).GetLength() * RevitUnitConstants.FeetToMillimeter, eHD));
                 if (i != 1)
                 {
                     // Only from the second segment on is there a corner to join. The first
@@ -1538,7 +1539,7 @@ namespace ObteRo
                                         // Width is held in feet internally; multiplying by 304.8
                                         // gives millimetres, which are compared exactly with 80,
                                         // 100 and 120.
-                                        d = ec1.Width * 304.8;
+                                        d = ec1.Width * RevitUnitConstants.FeetToMillimeter;
                                         if (d == 80 || d == 100 || d == 120)
                                         {
                                             newCRT.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(ec1.Width);

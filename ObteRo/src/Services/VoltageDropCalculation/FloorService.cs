@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using ObteRo.Models.VoltageDropCalculation;
 using ObteRo.Services.VoltageDropCalculation.Interfaces;
+using ObteRo.Utils;
 
 namespace ObteRo.Services.VoltageDropCalculation;
 
@@ -46,7 +47,7 @@ public class FloorService : IFloorService
             return 0.0;
         }
         // Elevations are in feet. Example: a 10 ft gap gives 10 × 304.8 = 3048 mm.
-        return (_floors[num + 1].Elevation - _floors[num].Elevation) * 304.8;
+        return (_floors[num + 1].Elevation - _floors[num].Elevation) * RevitUnitConstants.FeetToMillimeter;
     }
 
     public double GetRouteLengthM(FloorModel floor, bool trIsAbove)
@@ -59,8 +60,8 @@ public class FloorService : IFloorService
         {
             // Span from the lowest level up to this floor, or from this floor up to the top level
             // when the TR is above. Example: 32.8 ft × 0.3048 ≈ 10 m.
-            return (floor.Elevation - _floors[0].Elevation) * 0.3048;
+            return (floor.Elevation - _floors[0].Elevation) * RevitUnitConstants.FeetToMeter;
         }
-        return (_floors[^1].Elevation - floor.Elevation) * 0.3048;
+        return (_floors[^1].Elevation - floor.Elevation) * RevitUnitConstants.FeetToMeter;
     }
 }

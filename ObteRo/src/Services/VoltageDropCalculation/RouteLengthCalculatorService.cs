@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using ObteRo.Models.VoltageDropCalculation;
 using ObteRo.Services.VoltageDropCalculation.Interfaces;
+using ObteRo.Utils;
 
 namespace ObteRo.Services.VoltageDropCalculation
 {
@@ -200,7 +201,7 @@ namespace ObteRo.Services.VoltageDropCalculation
             {
                 accumulated = (Math.Abs(xyzLoc.X - xyzDef.X)
                             + Math.Abs(xyzLoc.Y - xyzDef.Y)
-                            + Math.Abs(xyzLoc.Z - xyzDef.Z)) * 0.3048;
+                            + Math.Abs(xyzLoc.Z - xyzDef.Z)) * RevitUnitConstants.FeetToMeter;
                 startTerminal.SetLength(accumulated);
             }
 

@@ -6,6 +6,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using ObteRo.Models.Guideline;
 using ObteRo.Models.StructuralComponent;
+using ObteRo.Utils;
 using static ObteRo.Utils.RevitApi;
 
 namespace ObteRo.Models.Routing.RouteCreateServices
@@ -231,7 +232,7 @@ namespace ObteRo.Models.Routing.RouteCreateServices
             XYZ dir = dirVec.Normalize();
 
             // mm -> feet
-            double lengthFeet = routeLengthMm / 304.8;
+            double lengthFeet = routeLengthMm / RevitUnitConstants.FeetToMillimeter;
             if (lengthFeet <= 1e-9)
                 throw new InvalidOperationException("長さが無効です。");
 

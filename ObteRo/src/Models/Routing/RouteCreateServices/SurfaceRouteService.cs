@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ObteRo.Models.Guideline;
 using ObteRo.Models.StructuralComponent;
+using ObteRo.Utils;
 using static ObteRo.Utils.RevitApi;
 
 namespace ObteRo.Models.Routing.RouteCreateServices;
@@ -124,7 +125,7 @@ internal class SurfaceRouteService
             else
             {
                 // 「入力長さ」モード：ユーザー入力を優先して候補点を生成
-                double lengthFt = routeLengthMm / 304.8; // mm → ft
+                double lengthFt = routeLengthMm / RevitUnitConstants.FeetToMillimeter; // mm → ft
 
                 var candidates = routeDirectionService.BuildCandidates(origin, axisF, distF, lengthFt);
                 if (candidates.Count == 0)
@@ -348,7 +349,7 @@ internal class SurfaceRouteService
                     else
                     {
                         // 入力長さモード：ユーザー入力を優先して候補点を生成
-                        double lengthFt = getRouteLengthMm() / 304.8; // mm → ft
+                        double lengthFt = getRouteLengthMm() / RevitUnitConstants.FeetToMillimeter; // mm → ft
 
                         var candidates = routeDirectionService.BuildCandidates(start_C, axisBound, distBound, lengthFt);
                         if (candidates.Count == 0)
@@ -607,7 +608,7 @@ internal class SurfaceRouteService
                     else
                     {
                         // 入力長さモード：ユーザー入力を優先して候補点を生成
-                        double lengthFt = getRouteLengthMm() / 304.8;
+                        double lengthFt = getRouteLengthMm() / RevitUnitConstants.FeetToMillimeter;
 
                         var candidates = routeDirectionService.BuildCandidates(origin_C, axisBound, distBound, lengthFt);
 

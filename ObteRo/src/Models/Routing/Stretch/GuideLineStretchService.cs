@@ -121,7 +121,7 @@ namespace ObteRo.Models.Routing.Stretch
 
                 // Revit internal lengths are in feet, at 304.8 mm per foot. For example, 1524 mm
                 // gives 5 ft.
-                distance = lengthMm.Value / 304.8;
+                distance = lengthMm.Value / RevitUnitConstants.FeetToMillimeter;
                 // A zero or negative typed length is rejected before any model change.
                 if (distance <= 0)
                 {
@@ -315,7 +315,7 @@ namespace ObteRo.Models.Routing.Stretch
                     return false;
                 }
 
-                double ft = lengthMm.Value / 304.8;
+                double ft = lengthMm.Value / RevitUnitConstants.FeetToMillimeter;
                 if (ft <= 0)
                 {
                     TaskDialog.Show("注意", "長さは正の値を指定してください。");
@@ -406,7 +406,7 @@ namespace ObteRo.Models.Routing.Stretch
                     && allConnectionPointsList.Count >= 2
                     && !getIsClickMode.Invoke())
                 {
-                    double lastTrim = getRouteLengthMm.Invoke() / 304.8;   // ft
+                    double lastTrim = getRouteLengthMm.Invoke() / RevitUnitConstants.FeetToMillimeter;   // ft
                     if (lastTrim > 1e-9)
                     {
                         var lastPt = allConnectionPointsList[allConnectionPointsList.Count - 2];

@@ -44,7 +44,7 @@ namespace ObteRo.Models.Routing.Stretch
             _parameters = new StretchParameters(
                 previewFocusTolFt: 1.0 / 25.4 * 10,
                 dupCleanupTolFt: 1.0 / 25.4 * 2.5,
-                deltaChangedTolFt: 2.0 / 304.8,
+                deltaChangedTolFt: 2.0 / RevitUnitConstants.FeetToMillimeter,
                 colinearCosTol: 0.999
             );
 
@@ -227,7 +227,7 @@ namespace ObteRo.Models.Routing.Stretch
                 {
                     // The route length is entered in millimetres and converted to feet (304.8 mm
                     // per foot); its sign is ignored and zero means no long variants.
-                    longOvershootFt = Math.Abs(W) / 304.8;
+                    longOvershootFt = Math.Abs(W) / RevitUnitConstants.FeetToMillimeter;
 
                     if (dest.GetLength() > 1e-9)
                     {
@@ -458,7 +458,7 @@ namespace ObteRo.Models.Routing.Stretch
                 var W = getRouteLengthMm();
                 if (Math.Abs(W) > 1e-9)
                 {
-                    longOvershootFt = Math.Abs(W) / 304.8;
+                    longOvershootFt = Math.Abs(W) / RevitUnitConstants.FeetToMillimeter;
 
                     if (dest.GetLength() > 1e-9)
                     {
