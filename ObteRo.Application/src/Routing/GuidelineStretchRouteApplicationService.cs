@@ -91,15 +91,15 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
         }
 
         // Direction値オブジェクトに変換して返却
-        var direction = UseDirectEndPoint
+        var resolvedEndPoint = UseDirectEndPoint
             ? endPoint
             : CalculateEndPointByLength(guidelineBasePoint, endPoint, RouteLengthMm);
         // The result is a vector from the base point to the end point, so its length carries the
         // run length as well as the direction.
         return new DirectionValueObject(
-            direction.X - guidelineBasePoint.X,
-            direction.Y - guidelineBasePoint.Y,
-            direction.Z - guidelineBasePoint.Z);
+            resolvedEndPoint.X - guidelineBasePoint.X,
+            resolvedEndPoint.Y - guidelineBasePoint.Y,
+            resolvedEndPoint.Z - guidelineBasePoint.Z);
     }
 
     /// <summary>
@@ -180,10 +180,10 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
         ConnectorComponentEntityBase downstreamComponent)
     {
         // 上流側構築物と下流側構築物の感知判断
-        var (upstreamAllowed, downstreamAllowed) = AxisCalculationService.CalculateAllowedAxes(upstreamComponent, downstreamComponent);
+        var (allowXAxis, allowYAxis) = AxisCalculationService.CalculateAllowedAxes(upstreamComponent, downstreamComponent);
 
         // 上流と下流の両方が制限される場合は、何も作成しない
-        if (!upstreamAllowed && !downstreamAllowed)
+        if (!allowXAxis && !allowYAxis)
         {
             return Array.Empty<GuidelineEntity>();
         }
@@ -204,7 +204,7 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
         var guidelines = new List<GuidelineEntity>();
 
         // 感知可能な軸に対してガイドラインを作成
-        if (upstreamAllowed)
+        if (allowXAxis)
         {
             // ローカルX軸方向のガイドラインを作成
             guidelines.Add(GuidelineService.CreateSymmetricGuideline(
@@ -213,10 +213,9 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
                 localZDirection));
         }
 
-        // The upstream permission controls the local X guideline and the downstream permission
-        // controls the local Y guideline. Both guidelines are built with local Z as the second
-        // axis.
-        if (downstreamAllowed)
+        // The X permission controls the local X guideline and the Y permission controls the
+        // local Y guideline. Both guidelines are built with local Z as the second axis.
+        if (allowYAxis)
         {
             // ローカルY軸方向のガイドラインを作成
             guidelines.Add(GuidelineService.CreateSymmetricGuideline(
@@ -243,10 +242,10 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
         }
 
         // 上流側構築物と下流側構築物の感知判断
-        var (upstreamAllowed, downstreamAllowed) = AxisCalculationService.CalculateAllowedAxes(upstreamComponent, downstreamComponent);
+        var (allowXAxis, allowYAxis) = AxisCalculationService.CalculateAllowedAxes(upstreamComponent, downstreamComponent);
 
         // 上流と下流の両方が制限される場合は、何も作成しない
-        if (!upstreamAllowed && !downstreamAllowed)
+        if (!allowXAxis && !allowYAxis)
         {
             return null;
         }
@@ -277,7 +276,7 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
             var localZDirection = localCoordinateSystem.ZDirection;
 
             // 感知可能な軸に対してガイドラインを作成
-            if (upstreamAllowed)
+            if (allowXAxis)
             {
                 // ローカルX軸方向のガイドラインを作成
                 var guideline = GuidelineService.CreateSymmetricGuideline(
@@ -289,7 +288,7 @@ public class GuidelineStretchRouteApplicationService : StretchRouteApplicationSe
                 guidelineMap[guideline] = (groupMidPoint, group);
             }
 
-            if (downstreamAllowed)
+            if (allowYAxis)
             {
                 // ローカルY軸方向のガイドラインを作成
                 var guideline = GuidelineService.CreateSymmetricGuideline(

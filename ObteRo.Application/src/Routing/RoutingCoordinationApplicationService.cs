@@ -264,11 +264,11 @@ public class RoutingCoordinationApplicationService
                     startBusduct,
                     leftLift,
                     endPoint,
-                    out var convertedUnit,
+                    out var hdOnlyDeleted,
                     startConnector,
                     lastLength))
             {
-                if (convertedUnit)
+                if (hdOnlyDeleted)
                 {
                     _routeComponents.Add(leftLift);
                     var createTrailingSegment = ShouldCreateTrailingBusductSegment(leftLift.SecondaryConnector, endPoint, effectiveKnownDirection);
@@ -537,11 +537,11 @@ public class RoutingCoordinationApplicationService
                     previousBusduct,
                     joiner,
                     endPoint,
-                    out var convertedUnit,
+                    out var hdOnlyDeleted,
                     sourceConnector,
                     lastLength))
             {
-                if (convertedUnit)
+                if (hdOnlyDeleted)
                 {
                     _routeComponents.Add(joiner);
                     // The appended joiner can sit on top of a JM left by the conversion. Merging
@@ -600,15 +600,15 @@ public class RoutingCoordinationApplicationService
             // After a regular unit conversion, the trailing segment starts at the unit's secondary
             // connector. The entry just added to the list is tried first, and the unit itself is
             // the fallback if that entry is not a RoutingUnitEntity.
-            var sourcePositionForTrailingSegment = convertedRegularUnit && _unitConversionService.LastCreatedUnit is not null
+            var sourceConnectorForTrailingSegment = convertedRegularUnit && _unitConversionService.LastCreatedUnit is not null
                 ? (_routeComponents[^1] as RoutingUnitEntity)?.SecondaryConnector ?? _unitConversionService.LastCreatedUnit.SecondaryConnector
                 : _routeComponents[^1].SelectedConnector;
-            var createTrailingRouteSegment = ShouldCreateTrailingBusductSegment(sourcePositionForTrailingSegment, endPoint, effectiveKnownDirection);
+            var createTrailingRouteSegment = ShouldCreateTrailingBusductSegment(sourceConnectorForTrailingSegment, endPoint, effectiveKnownDirection);
             if (!createTrailingRouteSegment)
             {
-                _connectionPoints[^1] = sourcePositionForTrailingSegment.Origin;
+                _connectionPoints[^1] = sourceConnectorForTrailingSegment.Origin;
             }
-            var placedTrailingRouteSegments = !createTrailingRouteSegment || PlaceBusductSegments(sourcePositionForTrailingSegment, endPoint, effectiveKnownDirection);
+            var placedTrailingRouteSegments = !createTrailingRouteSegment || PlaceBusductSegments(sourceConnectorForTrailingSegment, endPoint, effectiveKnownDirection);
             // The last busduct may stop short of the clicked point. When it ends more than 1 mm
             // away, the stored end point moves to where the busduct actually ends, so the next
             // route starts from a real connector position.

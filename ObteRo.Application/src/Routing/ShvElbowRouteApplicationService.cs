@@ -117,7 +117,7 @@ public class ShvElbowRouteApplicationService
             currentModel);
         // The explicit reference duct takes priority over the latest one. The 'as' cast gives null
         // for any non-SHV duct, and that null also ends in the exception below.
-        var sourceBusduct = (referenceBusduct ?? (RoutingBusductEntity?)_busductApplicationService.LatestBusduct)
+        var sourceBusduct = (referenceBusduct ?? _busductApplicationService.LatestBusduct)
                             as ShvRoutingBusductEntity;
         if (sourceBusduct == null)
         {
@@ -198,11 +198,11 @@ public class ShvElbowRouteApplicationService
                 referenceBusduct,
                 endJoiner,
                 endPoint,
-                out var rswitchHdDeleted,
+                out var hdStartDeletedOnRetry,
                 sourceConnector,
                 transitionHdLengthMm))
         {
-            if (rswitchHdDeleted)
+            if (hdStartDeletedOnRetry)
             {
                 CompleteElbowStartHdDeleteRoute(routeComponents, endPoint, isRouteAllocationEnabled, lengthRule);
             }

@@ -90,7 +90,7 @@ public class ShvHdStartUnitConversionApplicationService
             var upstreamJointCandidate = connectedUpstreamJoiner;
             RoutingJoinerEntity? upstreamOwnerCandidate = null;
 
-            // SHVの場合、start課題と同様に、継手間に挟まれた場合は、接続元のHDの継手が曲り管であればOK
+            // SHVの場合、継手間に挟まれていても、接続元のHDの継手が曲り管であればOK
             if (currentModel == ComponentModel.SHV)
             {
                 var jt = connectedUpstreamJoiner.JoinerType;

@@ -189,8 +189,8 @@ public abstract class StretchRouteApplicationServiceBase
     private void ExecuteSingleDuctStretch(RoutingBusductEntity ductEntity, IRoutingComponent firstComponent)
     {
         // 上流・下流コネクタ部材を取得
-        ConnectorComponentEntityBase upstreamComponent = ((IConnectorComponentRepository)StretchComponentRepository).GetFirstConnectedComponent(ductEntity, true);
-        ConnectorComponentEntityBase downstreamComponent = ((IConnectorComponentRepository)StretchComponentRepository).GetFirstConnectedComponent(ductEntity, false);
+        ConnectorComponentEntityBase upstreamComponent = StretchComponentRepository.GetFirstConnectedComponent(ductEntity, true);
+        ConnectorComponentEntityBase downstreamComponent = StretchComponentRepository.GetFirstConnectedComponent(ductEntity, false);
 
         // The stretch needs a fitting on both sides, because the rebuilt run is placed between
         // them.
@@ -308,9 +308,9 @@ public abstract class StretchRouteApplicationServiceBase
         // Ordering sets the direction: the upstream fitting comes from the first duct and the
         // downstream fitting from the last.
         ConnectorComponentEntityBase upstreamComponent =
-            ((IConnectorComponentRepository)StretchComponentRepository).GetFirstConnectedComponent(orderedDucts[0], true);
+            StretchComponentRepository.GetFirstConnectedComponent(orderedDucts[0], true);
         ConnectorComponentEntityBase downstreamComponent =
-            ((IConnectorComponentRepository)StretchComponentRepository).GetFirstConnectedComponent(orderedDucts[^1], false);
+            StretchComponentRepository.GetFirstConnectedComponent(orderedDucts[^1], false);
 
         if (upstreamComponent == null || downstreamComponent == null)
         {
@@ -471,7 +471,7 @@ public abstract class StretchRouteApplicationServiceBase
         }
 
         // 選択範囲内の部材を取得（順序保持）
-        IReadOnlyList<ConnectorComponentEntityBase> betweenConnectorComponents = ((IConnectorComponentRepository)StretchComponentRepository).GetComponentsBetween(firstDuct, lastDuct);
+        IReadOnlyList<ConnectorComponentEntityBase> betweenConnectorComponents = StretchComponentRepository.GetComponentsBetween(firstDuct, lastDuct);
 
         // 始点・終点バスダクトの軸平行判定
         bool isStartDuctParallel = firstDuct.GetAxisDirection().IsParallelTo(direction);
@@ -685,7 +685,7 @@ public abstract class StretchRouteApplicationServiceBase
             ComponentShape lastShape = lastComponent.Shape;
 
             if (lastComponent.Model == ComponentModel.レース ||
-                !StretchUnitCollapseDomainService.IsCollapsible(lastShape, lastComponent.Position, lastComponent.PrimaryConnector, lastComponent.SecondaryConnector, 100.0))
+                !StretchUnitCollapseDomainService.IsCollapsible(lastShape, lastComponent.Position, lastComponent.PrimaryConnector, lastComponent.SecondaryConnector, StretchUnitCollapseDomainService.DefaultThresholdMm))
             {
                 break;
             }
@@ -727,7 +727,7 @@ public abstract class StretchRouteApplicationServiceBase
 
         // The 100 mm step matches the threshold used when collapsing components.
         return StretchDragThresholdRoundingDomainService.RoundShortAxisOffsetAndStraighten(
-            pathPoints, direction, 100.0);
+            pathPoints, direction, StretchDragThresholdRoundingDomainService.DefaultThresholdMm);
     }
 
     /// <summary>
@@ -765,7 +765,7 @@ public abstract class StretchRouteApplicationServiceBase
             ConnectorComponentEntityBase component = upstreamPickConnectorComponents[i];
             if (!IsTerminalOrOtherShape(component.Shape))
             {
-                ((IConnectorComponentRepository)StretchComponentRepository).Delete(component);
+                StretchComponentRepository.Delete(component);
             }
         }
 
@@ -774,7 +774,7 @@ public abstract class StretchRouteApplicationServiceBase
             ConnectorComponentEntityBase component = downstreamPickConnectorComponents[i];
             if (!IsTerminalOrOtherShape(component.Shape))
             {
-                ((IConnectorComponentRepository)StretchComponentRepository).Delete(component);
+                StretchComponentRepository.Delete(component);
             }
         }
 
@@ -787,7 +787,7 @@ public abstract class StretchRouteApplicationServiceBase
             {
                 if (!IsTerminalOrOtherShape(component.Shape))
                 {
-                    ((IConnectorComponentRepository)StretchComponentRepository).Delete(component);
+                    StretchComponentRepository.Delete(component);
                 }
             }
         }

@@ -104,12 +104,12 @@ public class SurfaceStretchRouteApplicationService : StretchRouteApplicationServ
         // so "X" and "Y" here are the allowed axes, not world axes.
         var (allowXAxis, allowYAxis) = AxisCalculationService.CalculateAllowedAxes(upstreamComponent, downstreamComponent);
         var secondaryConnector = upstreamComponent.SecondaryConnector;
-        var secondaryZ = secondaryConnector.PlaneNormal;
-        var secondaryX = secondaryConnector.Direction.CrossProduct(secondaryZ);
+        var secondaryXAxis = secondaryConnector.PlaneNormal;
+        var secondaryYAxis = secondaryConnector.Direction.CrossProduct(secondaryXAxis);
 
         var candidateAxes = new List<DirectionValueObject>();
-        if (allowXAxis) candidateAxes.Add(secondaryZ);
-        if (allowYAxis) candidateAxes.Add(secondaryX);
+        if (allowXAxis) candidateAxes.Add(secondaryXAxis);
+        if (allowYAxis) candidateAxes.Add(secondaryYAxis);
 
         // Both axes being disallowed means the duct cannot stretch at all, so the user is told
         // before any plane is picked.
@@ -157,14 +157,14 @@ public class SurfaceStretchRouteApplicationService : StretchRouteApplicationServ
                 var plusMinusLength = movement.Magnitude();
                 if (_previewSourceSetter != null)
                 {
-                    var upstreamGuidelines = StretchComponentRepository
+                    var upstreamStretchComponents = StretchComponentRepository
                         .GetRequiredConnectorComponentsForStretch(ductEntity, true);
-                    var downstreamGuidelines = StretchComponentRepository
+                    var downstreamStretchComponents = StretchComponentRepository
                         .GetRequiredConnectorComponentsForStretch(ductEntity, false);
                     // The preview draws from the secondary connector of the last upstream
                     // component, so that list must not be empty here.
-                    _previewSourceSetter.SetSourceConnector(upstreamGuidelines[^1].SecondaryConnector);
-                    _previewSourceSetter.SetStretchContext(upstreamGuidelines, downstreamGuidelines);
+                    _previewSourceSetter.SetSourceConnector(upstreamStretchComponents[^1].SecondaryConnector);
+                    _previewSourceSetter.SetStretchContext(upstreamStretchComponents, downstreamStretchComponents);
                 }
 
                 var shortLen = plusMinusLength - targetLengthInFeet;
@@ -279,12 +279,12 @@ public class SurfaceStretchRouteApplicationService : StretchRouteApplicationServ
                 var plusMinusLength = movement.Magnitude();
                 if (_previewSourceSetter != null)
                 {
-                    var upstreamGuidelines = StretchComponentRepository
+                    var upstreamStretchComponents = StretchComponentRepository
                         .GetRequiredConnectorComponentsForStretch(firstDuct, true);
-                    var downstreamGuidelines = StretchComponentRepository
+                    var downstreamStretchComponents = StretchComponentRepository
                         .GetRequiredConnectorComponentsForStretch(lastDuct, false);
-                    _previewSourceSetter.SetSourceConnector(upstreamGuidelines[^1].SecondaryConnector);
-                    _previewSourceSetter.SetStretchContext(upstreamGuidelines, downstreamGuidelines);
+                    _previewSourceSetter.SetSourceConnector(upstreamStretchComponents[^1].SecondaryConnector);
+                    _previewSourceSetter.SetStretchContext(upstreamStretchComponents, downstreamStretchComponents);
                 }
 
                 var shortLen = plusMinusLength - targetLengthInFeet;

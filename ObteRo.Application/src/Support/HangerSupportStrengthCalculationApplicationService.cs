@@ -264,7 +264,7 @@ public sealed class HangerSupportStrengthCalculationApplicationService : ISuppor
         HorizontalMemberBendingStressValueObject bendingStress,
         SeismicBusductEntity busduct,
         VerticalSeismicCoefficientValueObject verticalSeismicCoefficient,
-        int maxWarningGradientStage = 19)
+        int maxWarningGradientStage = SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage)
     {
         ArgumentNullException.ThrowIfNull(supportElementId);
         ArgumentNullException.ThrowIfNull(bendingStress);
@@ -307,7 +307,7 @@ public sealed class HangerSupportStrengthCalculationApplicationService : ISuppor
         ElementIdValueObject supportElementId,
         HangingBoltTensileStressValueObject tensileStress,
         VerticalSeismicCoefficientValueObject verticalSeismicCoefficient,
-        int maxWarningGradientStage = 19)
+        int maxWarningGradientStage = SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage)
     {
         ArgumentNullException.ThrowIfNull(supportElementId);
         ArgumentNullException.ThrowIfNull(tensileStress);

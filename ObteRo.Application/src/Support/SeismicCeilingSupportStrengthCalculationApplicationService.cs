@@ -289,7 +289,7 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
         ElementIdValueObject supportElementId,
         HorizontalMemberBendingStressValueObject bendingStress,
         VerticalSeismicCoefficientValueObject verticalSeismicCoefficient,
-        int maxWarningGradientStage = 19)
+        int maxWarningGradientStage = SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage)
     {
         ArgumentNullException.ThrowIfNull(supportElementId);
         ArgumentNullException.ThrowIfNull(bendingStress);
@@ -323,7 +323,7 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
     public SupportStrengthDecisionValueObject JudgeVerticalMemberBendingStressForStrengthCalculation(
         ElementIdValueObject supportElementId,
         VerticalMemberBendingStressValueObject bendingStress,
-        int maxWarningGradientStage = 19)
+        int maxWarningGradientStage = SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage)
     {
         ArgumentNullException.ThrowIfNull(supportElementId);
         ArgumentNullException.ThrowIfNull(bendingStress);
@@ -385,11 +385,11 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
                 supportElementId,
                 bendingMoment);
 
-            return JudgeHorizontalMemberBendingStressForStrengthCalculation(supportElementId, bendingStress, verticalSeismicCoefficient, maxWarningGradientStage: 19);
+            return JudgeHorizontalMemberBendingStressForStrengthCalculation(supportElementId, bendingStress, verticalSeismicCoefficient, maxWarningGradientStage: SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage);
         }
         catch (ArgumentOutOfRangeException)
         {
-            return SupportStrengthDecisionValueObject.BuildInvalidDecision(maxWarningGradientStage: 19);
+            return SupportStrengthDecisionValueObject.BuildInvalidDecision(maxWarningGradientStage: SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage);
         }
     }
 
@@ -425,11 +425,11 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
                 supportElementId,
                 bendingMoment);
 
-            return JudgeVerticalMemberBendingStressForStrengthCalculation(supportElementId, bendingStress, maxWarningGradientStage: 19);
+            return JudgeVerticalMemberBendingStressForStrengthCalculation(supportElementId, bendingStress, maxWarningGradientStage: SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage);
         }
         catch (ArgumentOutOfRangeException)
         {
-            return SupportStrengthDecisionValueObject.BuildInvalidDecision(maxWarningGradientStage: 19);
+            return SupportStrengthDecisionValueObject.BuildInvalidDecision(maxWarningGradientStage: SupportStrengthDecisionValueObject.DefaultWarningMaxGradientStage);
         }
     }
     #endregion

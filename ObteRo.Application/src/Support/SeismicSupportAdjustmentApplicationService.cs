@@ -52,7 +52,7 @@ public sealed class SeismicSupportAdjustmentApplicationService
             .Components
             .Select(c => c.BoundingBox)
             .Where(bb => bb != null)
-            .Select(bb => (AxisAlignedBoundingBoxValueObject)bb!));
+            .Select(bb => bb!));
         IReadOnlyList<AxisAlignedBoundingBoxValueObject> connectedComponentBoundingBoxes = capturedBoundingBoxes;
 
         while (true)

@@ -105,11 +105,10 @@ public sealed class SeismicSupportCombinationApplicationService
             boundingBoxes.AddRange(firstSupport.CurrentSupportedComponentBoundingBoxes);
             boundingBoxes.AddRange(secondSupport.CurrentSupportedComponentBoundingBoxes);
 
-            var componentBoundingBoxes = boundingBoxes;
-            var combinedLength = firstSupport.CalculateCombinedLength(componentBoundingBoxes);
+            var combinedLength = firstSupport.CalculateCombinedLength(boundingBoxes);
             // The pitch comes from the combined length, so the length must be calculated first.
             var boltPitch = firstSupport.TryCalculateBoltPitch(combinedLength);
-            var centerPosition = firstSupport.CalculateNewCenterPosition(componentBoundingBoxes);
+            var centerPosition = firstSupport.CalculateNewCenterPosition(boundingBoxes);
 
             // The first support is kept and takes the new length, pitch and center. The second
             // support's id is passed as the one merged into it.
