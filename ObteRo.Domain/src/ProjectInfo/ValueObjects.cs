@@ -228,10 +228,9 @@ public sealed record SeismicProjectParameterDefaultsValueObject
         {
             if (busductMaxHangingSpanExceedsMax)
             {
-                // The 3 in this message is literal text and does not read the limit Validate uses.
                 throw new ArgumentOutOfRangeException(
                     nameof(busductMaxHangingSpan),
-                    $"バスダクトの最大吊り支持間隔は{3d:0.##}以下である必要があります。");
+                    $"バスダクトの最大吊り支持間隔は{ObteRo.Domain.Seismic.BusductMaxHangingSpanValueObject.MaxValue:0.##}以下である必要があります。");
             }
 
             throw new ArgumentOutOfRangeException(

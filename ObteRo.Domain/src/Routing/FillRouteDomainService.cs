@@ -252,11 +252,11 @@ namespace ObteRo.Domain.Routing
             bool isDir00Opposite = Math.Abs(d0.DotProduct(d1) + 1.0) < Tolerance;
 
             double dotProductValue = y0.DotProduct(y1);
-            bool isDir90Opposite = (1.0 - Math.Abs(dotProductValue)) < Tolerance;
+            bool areBasisYParallel = (1.0 - Math.Abs(dotProductValue)) < Tolerance;
 
             bool isDir01Aligned = v.DotProduct(d0) > Tolerance;
 
-            return isDir00Opposite && isDir90Opposite && isDir01Aligned;
+            return isDir00Opposite && areBasisYParallel && isDir01Aligned;
         }
 
         /// <summary>
@@ -276,15 +276,15 @@ namespace ObteRo.Domain.Routing
             DirectionValueObject y1 = CalculateBasisY(endConnector);
 
             DirectionValueObject v = CalculateDirectionVector(startConnector.Origin, endConnector.Origin);
-            DirectionValueObject vTwisted = CalculateDirectionVector(endConnector.Origin, startConnector.Origin);
+            DirectionValueObject endToStart = CalculateDirectionVector(endConnector.Origin, startConnector.Origin);
 
             // Twisted means perpendicular basis Y axes, with each origin lying ahead of the other
             // connector's direction.
-            bool isY00AndY10Same = Math.Abs(y0.DotProduct(y1)) < Tolerance;
+            bool areBasisYPerpendicular = Math.Abs(y0.DotProduct(y1)) < Tolerance;
             bool isDir01Aligned = v.DotProduct(d0) > Tolerance;
-            bool isDir11Aligned = vTwisted.DotProduct(d1) > Tolerance;
+            bool isDir11Aligned = endToStart.DotProduct(d1) > Tolerance;
 
-            return isY00AndY10Same && isDir01Aligned && isDir11Aligned;
+            return areBasisYPerpendicular && isDir01Aligned && isDir11Aligned;
         }
 
         // ---------------------------------------------------------------------
@@ -532,11 +532,11 @@ namespace ObteRo.Domain.Routing
                 return false;
             }
 
-            DirectionValueObject toTarget = CalculateDirectionVector(target, origin);
+            DirectionValueObject targetToOrigin = CalculateDirectionVector(target, origin);
             // The signed distance along direction at which the line meets the plane through target
             // with normal axis. The point is reached by moving along the negated direction, so the
-            // sign of scale follows toTarget = origin - target.
-            double scale = toTarget.DotProduct(axis) / dot;
+            // sign of scale follows targetToOrigin = origin - target.
+            double scale = targetToOrigin.DotProduct(axis) / dot;
 
             projection = origin.MoveInDirection(direction.Negate(), scale);
             return true;

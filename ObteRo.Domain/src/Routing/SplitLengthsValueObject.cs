@@ -126,7 +126,7 @@ public sealed class SplitLengthsValueObject : IEquatable<SplitLengthsValueObject
         // keeps measuring from start.
         var reversed = referencePosition != null && referencePosition.DistanceTo(end) < referencePosition.DistanceTo(start);
 
-        var segmentLengths = new List<double>();
+        var cutOffsets = new List<double>();
         double remaining = totalLength;
         double consumed = 0;
 
@@ -142,25 +142,25 @@ public sealed class SplitLengthsValueObject : IEquatable<SplitLengthsValueObject
             consumed += len;
             // Entries are cumulative distances from start. With total 10 and lengths 2 and 3:
             // normally 2 and 5; reversed 8 and 5, sorted to 5 and 8, giving pieces 5, 3, 2.
-            double actualLen = reversed ? totalLength - consumed : consumed;
-            segmentLengths.Add(actualLen);
+            double cutOffset = reversed ? totalLength - consumed : consumed;
+            cutOffsets.Add(cutOffset);
             remaining -= len;
         }
 
         if (reversed)
         {
             // 終点側から算出した位置を、起点からの順に並び替え
-            segmentLengths.Reverse();
+            cutOffsets.Reverse();
         }
 
         var results = new List<BusductSegmentValueObject>();
         var current = start;
         bool isStart = true;
 
-        foreach (var len in segmentLengths)
+        foreach (var offset in cutOffsets)
         {
             // This moves from start, not current, because each entry is an absolute distance.
-            var next = start.MoveInDirection(direction, len);
+            var next = start.MoveInDirection(direction, offset);
             results.Add(new BusductSegmentValueObject(current, next, requiresPJ: !isStart));
             current = next;
             isStart = false;

@@ -58,6 +58,6 @@ public sealed class HangerSupportEntity : SupportEntity
         this.HorizontalMemberLength = CalculateHorizontalMemberLength(layoutDirection, busductWidth, busductHeight);
         // The bolt pitch is the member length minus 40 mm. For example, a 400 mm member gives a
         // 360 mm pitch.
-        this.HangingBoltPitch = new(this.HorizontalMemberLength.Value - 40);
+        this.HangingBoltPitch = new(this.HorizontalMemberLength.Value - SupportConstants.HangerBoltPitchMarginMillimeters);
     }
 }

@@ -84,8 +84,8 @@ public sealed class SupportAdjustmentContextEntity
         return HorizontalSteelBoundingBox.IntersectsPerpendicularProjection(
             targetBoundingBox,
             HorizontalSteelDirection,
-            widthTolerance: 0.000001,
-            heightTolerance: 50.0 / UnitConstants.MmPerFt);
+            widthTolerance: UnitConstants.LengthTolerance,
+            heightTolerance: UnitConstants.HeightProximityToleranceFt);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed class SupportAdjustmentContextEntity
         var totalSpanLengthFeet =
             totalProjectionMaximum - totalProjectionMinimum;
 
-        return new LengthValueObject(totalSpanLengthFeet * UnitConstants.MmPerFt + 200.0);
+        return new LengthValueObject(totalSpanLengthFeet * UnitConstants.MmPerFt + SupportConstants.HorizontalMemberExtraLengthMillimeters);
     }
 
     /// <summary>

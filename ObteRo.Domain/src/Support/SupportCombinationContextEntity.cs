@@ -36,8 +36,8 @@ public sealed class SupportCombinationContextEntity
         return HorizontalSteelBoundingBox.IntersectsPerpendicularProjection(
             other.HorizontalSteelBoundingBox,
             HorizontalSteelDirection,
-            widthTolerance: 0.000001,
-            heightTolerance: 50.0 / UnitConstants.MmPerFt);
+            widthTolerance: UnitConstants.LengthTolerance,
+            heightTolerance: UnitConstants.HeightProximityToleranceFt);
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public sealed class SupportCombinationContextEntity
         var totalSpanLengthFeet =
             totalProjectionMaximum - totalProjectionMinimum;
 
-        return new LengthValueObject(totalSpanLengthFeet * UnitConstants.MmPerFt + 200.0);
+        return new LengthValueObject(totalSpanLengthFeet * UnitConstants.MmPerFt + SupportConstants.HorizontalMemberExtraLengthMillimeters);
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ public sealed class SupportCombinationContextEntity
             return null;
         }
 
-        return new LengthValueObject(horizontalSteelLength.Value - 40.0);
+        return new LengthValueObject(horizontalSteelLength.Value - SupportConstants.HangerBoltPitchMarginMillimeters);
     }
 
     private (double Minimum, double Maximum) GetLongitudinalProjectionRange(

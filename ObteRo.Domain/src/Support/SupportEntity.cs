@@ -164,8 +164,8 @@ public class SupportEntity : IEquatable<SupportEntity>
         // uses the height, vertical uses the width, e.g. height 150 gives 350.
         return layoutDirection.Value switch
         {
-            DirectionEnum.Horizontal => new LengthValueObject(busductHeight.Value + 200d),
-            DirectionEnum.Vertical => new LengthValueObject(busductWidth.Value + 200d),
+            DirectionEnum.Horizontal => new LengthValueObject(busductHeight.Value + SupportConstants.HorizontalMemberExtraLengthMillimeters),
+            DirectionEnum.Vertical => new LengthValueObject(busductWidth.Value + SupportConstants.HorizontalMemberExtraLengthMillimeters),
             _ => throw new InvalidOperationException($"未対応の配置方向です Direction={layoutDirection.Value}")
         };
     }

@@ -206,11 +206,11 @@ public sealed record SupportPlacementPreparationResultValueObject
     {
         for (var i = 0; i < components.Count; i++)
         {
-            var segmentStart = prefix[i];
-            var segmentEnd = prefix[i + 1];
+            var componentStart = prefix[i];
+            var componentEnd = prefix[i + 1];
             // An offset on a shared boundary matches the earlier component first, because the loop
             // runs in order.
-            if (offset < segmentStart - 1e-6 || offset > segmentEnd + 1e-6)
+            if (offset < componentStart - 1e-6 || offset > componentEnd + 1e-6)
             {
                 continue;
             }
@@ -219,8 +219,8 @@ public sealed record SupportPlacementPreparationResultValueObject
             // A zero-length component gives parameter 0, which is its start position. The clamp
             // keeps the parameter within 0..1 for offsets up to 1e-6 outside the component. For
             // example, a component over 2.0..5.0 with offset 3.5 gives parameter 0.5.
-            var localLength = Math.Max(0.0, segmentEnd - segmentStart);
-            var localOffset = Math.Clamp(offset - segmentStart, 0.0, localLength);
+            var localLength = Math.Max(0.0, componentEnd - componentStart);
+            var localOffset = Math.Clamp(offset - componentStart, 0.0, localLength);
             var parameter = localLength <= 1e-6 ? 0.0 : localOffset / localLength;
             var position = component.StartPosition.Interpolate(component.EndPosition, parameter);
 

@@ -70,9 +70,8 @@ public sealed record SupportPlacementSegmentValueObject
         offsets.Add(startPlacementPos);
         offsets.Add(endPlacementPos);
 
-        // Here 0.5 is twice EndPlacementInsetMeters, which leaves the span between the two end
-        // supports. Change both values together.
-        var remainingLength = length - 0.5;
+        // This leaves the span between the two end supports.
+        var remainingLength = length - 2 * EndPlacementInsetMeters;
         if (remainingLength <= 1e-6)
         {
             return offsets;

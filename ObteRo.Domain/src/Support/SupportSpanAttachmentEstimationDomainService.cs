@@ -44,7 +44,7 @@ public sealed class SupportSpanAttachmentEstimationDomainService
     {
         var supportBox = support.BoundingBox;
         var bestIndex = -1;
-        var bestIncludedInRenumberScope = false;
+        var bestIsInSupportSpanScope = false;
         var bestRatio = 0d;
         var bestLineDistance = double.PositiveInfinity;
         var bestVerticalDistance = double.PositiveInfinity;
@@ -98,7 +98,7 @@ public sealed class SupportSpanAttachmentEstimationDomainService
                 bestVerticalDistance = zGap;
                 // Vertical-layout components are always treated as in scope, even when their ID is
                 // not in the requested set.
-                bestIncludedInRenumberScope = supportSpanScope.Contains(component.ElementId) ||
+                bestIsInSupportSpanScope = supportSpanScope.Contains(component.ElementId) ||
                                               component.IsVerticalLayout;
             }
         }
@@ -110,7 +110,7 @@ public sealed class SupportSpanAttachmentEstimationDomainService
             return null;
         }
 
-        return new SupportSpanAttachmentValueObject(support, bestIndex, bestRatio, bestIncludedInRenumberScope);
+        return new SupportSpanAttachmentValueObject(support, bestIndex, bestRatio, bestIsInSupportSpanScope);
     }
 
     private static PositionValueObject ResolveSupportContactPoint(

@@ -32,8 +32,8 @@ public sealed class SupportSpanCalculationDomainService
         // per-component arrays line up by index.
         SupportSpanComponentMetricsValueObject metrics =
             new(filteredComponents, spanScopeSet);
-        (double strengthSpecial, double strengthStructure) = metrics.ResolveStrengthOffsets(strengthScopeSet);
-        (double supportSpecial, double supportStructure) = metrics.ResolveSupportSpanOffsets(spanScopeSet);
+        (double strengthStartOffset, double strengthEndOffset) = metrics.ResolveStrengthOffsets(strengthScopeSet);
+        (double supportSpanStartOffset, double supportSpanEndOffset) = metrics.ResolveSupportSpanOffsets(spanScopeSet);
 
         SupportSpanAttachmentCollectionValueObject attachmentCollection = new(
             _attachmentEstimationService.BuildAttachments(
@@ -48,10 +48,10 @@ public sealed class SupportSpanCalculationDomainService
             metrics.SupportSpanLengths,
             metrics.StrengthPrefix,
             metrics.SupportSpanPrefix,
-            strengthSpecial,
-            strengthStructure,
-            supportSpecial,
-            supportStructure,
+            strengthStartOffset,
+            strengthEndOffset,
+            supportSpanStartOffset,
+            supportSpanEndOffset,
             metrics.ComponentElementIds,
             metrics.ComponentIsVertical,
             metrics.ComponentFdLengths));
@@ -64,10 +64,10 @@ public sealed class SupportSpanCalculationDomainService
             metrics.SupportSpanLengths,
             metrics.StrengthPrefix,
             metrics.SupportSpanPrefix,
-            strengthSpecial,
-            strengthStructure,
-            supportSpecial,
-            supportStructure,
+            strengthStartOffset,
+            strengthEndOffset,
+            supportSpanStartOffset,
+            supportSpanEndOffset,
             metrics.ComponentElementIds,
             metrics.ComponentIsVertical,
             metrics.ComponentFdLengths));

@@ -9,7 +9,7 @@ namespace ObteRo.Domain.Support;
 /// </summary>
 public sealed class SupportStrengthColoringDomainService
 {
-    // Step4-2 で計算した全長サポート単位の水平/垂直負担支持間長を、
+    // SupportSpanCalculationDomainService で計算した全長サポート単位の水平/垂直負担支持間長を、
     // 色塗りリクエストの構成要素 Element ID 対象範囲で絞り込む。
     public IReadOnlyList<SupportSpanCalculationResultValueObject> SelectTargetSupportSpanResults(
         SeismicTargetScopeResultValueObject targetScopeResult,

@@ -359,10 +359,10 @@ public static class SHVUnitConversionDomainService
         ArgumentNullException.ThrowIfNull(elbow);
 
         // terminalShouldBePrimary != (elbow.primary.Index == jointSideConnectorIndex)
-        var orientationMatches = elbow.PrimaryConnector.Index == jointSideConnectorIndex;
+        var primaryIsJointSide = elbow.PrimaryConnector.Index == jointSideConnectorIndex;
         // Swaps when terminalShouldBePrimary equals whether the primary index is the joint side. A
         // primary on the joint side with terminalShouldBePrimary false keeps the elbow as is.
-        var oriented = orientationMatches != terminalShouldBePrimary
+        var oriented = primaryIsJointSide != terminalShouldBePrimary
             ? elbow : elbow.WithSwappedConnectors();
 
         return ApplyTerminalArmLength(oriented, terminalShouldBePrimary, terminalConnector);

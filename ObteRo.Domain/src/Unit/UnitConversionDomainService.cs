@@ -116,12 +116,12 @@ public static class UnitConversionDomainService
         bool? isLeftOppositePrecedingSegment = null;
         if (precedingBusduct != null)
         {
-            var precedingForward = previousJoiner.SecondaryConnector.Direction;
+            var previousJoinerForward = previousJoiner.SecondaryConnector.Direction;
             var precedingSequenceForward = precedingBusduct.PrimaryConnector.Origin.DirectionTo(precedingBusduct.SecondaryConnector.Origin);
 
             // A negative dot product means the preceding busduct runs from primary to secondary
             // against the previous joiner's secondary direction.
-            isLeftOppositePrecedingSegment = precedingSequenceForward.DotProduct(precedingForward) < 0;
+            isLeftOppositePrecedingSegment = precedingSequenceForward.DotProduct(previousJoinerForward) < 0;
 
             // 先行区間が直前継手の他端側接続子の向きと逆向きで、直前継手がHLJの場合のみ、左右の基準が反転する。
             if (isLeftOppositePrecedingSegment.Value && previousJoiner.JoinerType == JoinerTypeEnum.HLJ)
