@@ -93,7 +93,7 @@ public class DuctRepository : IDuctRepository
         // A zero-length run cannot be placed or oriented, because Normalize on a zero vector gives
         // no direction. Snapping can collapse the end onto the start, so this returns null
         // instead.
-        if (distance <= 1e-6)
+        if (distance <= GeometryHelper.LengthTolerance)
             return null;
 
         // 形状キーから ComponentShape を解析
@@ -138,7 +138,7 @@ public class DuctRepository : IDuctRepository
         {
             // This writes the integer value zero into the parameter named サービススペース, and only when
             // the family exposes it as writable.
-            serviceSpaceParam.Set(int.Parse(@"0"));
+            serviceSpaceParam.Set(0);
         }
 
         // The rotations above move the connectors, so the model is regenerated before the primary
@@ -175,7 +175,7 @@ public class DuctRepository : IDuctRepository
 
         var translation = startXyz - primaryOrigin;
         // Sub-tolerance offsets are skipped to avoid a needless move and regeneration.
-        if (translation.GetLength() <= 1e-6) return;
+        if (translation.GetLength() <= GeometryHelper.LengthTolerance) return;
 
         ElementTransformUtils.MoveElement(_document, familyInstance.Id, translation);
         _document.Regenerate();
@@ -205,7 +205,7 @@ public class DuctRepository : IDuctRepository
         );
 
         var distance = startXyz.DistanceTo(endXyz);
-        if (distance <= 1e-6)
+        if (distance <= GeometryHelper.LengthTolerance)
             return null;
 
         // 形状キーから ComponentShape を解析
@@ -343,7 +343,7 @@ public class DuctRepository : IDuctRepository
         if (primaryConnector != null)
         {
             var primaryMoveVector = oldStart - primaryConnector.Origin;
-            if (primaryMoveVector.GetLength() > 1e-6)
+            if (primaryMoveVector.GetLength() > GeometryHelper.LengthTolerance)
             {
                 ElementTransformUtils.MoveElement(
                     _document,
@@ -384,7 +384,7 @@ public class DuctRepository : IDuctRepository
         // Length1 is then reduced by the same distance.
         var moveVector = newEndPosition_XYZ - currentSecondaryOrigin;
         var lengthDelta = moveVector.GetLength();
-        if (lengthDelta < 1e-6)
+        if (lengthDelta < GeometryHelper.LengthTolerance)
             return;
 
         // 位置を移動
@@ -710,11 +710,11 @@ public class DuctRepository : IDuctRepository
         _document.Regenerate();
 
         // セカンダリコネクタの方向をチェックして逆向きなら180度回転
-        var primaryConnectors = _connectorRepository.GetPrimaryAndSecondaryConnectors(elementId);
+        var rotatedConnectors = _connectorRepository.GetPrimaryAndSecondaryConnectors(elementId);
 
         // If the rotation left the secondary connector facing against the run, the segment is
         // flipped end-for-end about an axis perpendicular to the run.
-        if (primaryConnectors != null && primaryConnectors.Value.secondary.Direction.ToXYZ().DotProduct(targetDirection) < 0)
+        if (rotatedConnectors != null && rotatedConnectors.Value.secondary.Direction.ToXYZ().DotProduct(targetDirection) < 0)
         {
 
             // 回転軸を計算（targetDirectionと垂直な軸を作る）
@@ -750,15 +750,15 @@ public class DuctRepository : IDuctRepository
         (ConnectorEntity PrimaryConnectorEntity, ConnectorEntity SecondaryConnectorEntity) connectors)
     {
         // セカンダリコネクタの方向が目標方向に向いていない場合に回転
-        var connectorBasisX = connectors.SecondaryConnectorEntity.Direction.ToXYZ();
+        var secondaryDirection = connectors.SecondaryConnectorEntity.Direction.ToXYZ();
         // AngleTo is unsigned, in the range 0 to π. The cross-product axis supplies the sense, so
         // rotating by a positive angle about it turns the connector toward the target.
-        var angle = connectorBasisX.AngleTo(targetDirection);
+        var angle = secondaryDirection.AngleTo(targetDirection);
 
         if (!GeometryHelper.IsAlmostEqualTo(angle, 0))
         {
             // 回転軸を計算（外積、または任意の垂直軸）
-            var rotationAxis = connectorBasisX.CrossProduct(targetDirection);
+            var rotationAxis = secondaryDirection.CrossProduct(targetDirection);
             XYZ normalizedAxis;
 
             // Parallel or antiparallel vectors give a zero cross product. A fixed perpendicular
@@ -767,7 +767,7 @@ public class DuctRepository : IDuctRepository
             {
                 // 平行な場合、任意の垂直軸を生成
                 normalizedAxis = XYZ.BasisZ;
-                if (connectorBasisX.IsAlmostEqualTo(XYZ.BasisZ) || connectorBasisX.IsAlmostEqualTo(-XYZ.BasisZ))
+                if (secondaryDirection.IsAlmostEqualTo(XYZ.BasisZ) || secondaryDirection.IsAlmostEqualTo(-XYZ.BasisZ))
                 {
                     normalizedAxis = XYZ.BasisY;
                 }
@@ -806,19 +806,19 @@ public class DuctRepository : IDuctRepository
         var axis = primaryCoordInfo.BasisZ.Normalize();
 
         // 各座標系のBasisXを、回転軸に垂直な平面に射影して角度を計算
-        var from = CalculateSignedAngleAroundAxis(
+        var signedAngle = CalculateSignedAngleAroundAxis(
             primaryCoordInfo.BasisX,
             sourceCoordInfo.BasisX,
             axis);
 
         // Near-zero angles are skipped, which avoids a rotation whose only effect would be noise.
-        if (Math.Abs(from) < 1e-6) return;   // 角度ゼロなら何もしない
+        if (Math.Abs(signedAngle) < 1e-6) return;   // 角度ゼロなら何もしない
 
         var rotationAxis = Line.CreateBound(
             primaryConnector.Origin,
             primaryConnector.Origin + axis);
 
-        familyInstance.Location.Rotate(rotationAxis, from);
+        familyInstance.Location.Rotate(rotationAxis, signedAngle);
     }
 
     /// <summary>

@@ -27,10 +27,9 @@ internal static class CeilingCandidateRepository
         // The map indexer throws KeyNotFoundException when CandidateKinds holds a kind with no
         // entry here, so each new kind needs a category.
         ceilingCandidateCategories.AddRange(CeilingValueObject.CandidateKinds.Select(kind => CeilingCandidateCategoryMap[kind]));
-        var ceilingCandidateBuiltInCategories = ceilingCandidateCategories;
         var result = new System.Collections.Generic.List<CeilingValueObject>();
         foreach (var element in new Autodesk.Revit.DB.FilteredElementCollector(document)
-            .WherePasses(new Autodesk.Revit.DB.ElementMulticategoryFilter(ceilingCandidateBuiltInCategories))
+            .WherePasses(new Autodesk.Revit.DB.ElementMulticategoryFilter(ceilingCandidateCategories))
             .WhereElementIsNotElementType())
         {
             var axisAlignedBoundingBox = ObteRo.Infrastructure.Geometry.ElementBoundingBoxHelper.TryGetAxisAlignedBoundingBox(element);

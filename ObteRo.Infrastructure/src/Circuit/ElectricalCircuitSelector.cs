@@ -150,7 +150,7 @@ public class ElectricalCircuitSelector : ObteRo.Domain.Circuit.IElectricalCircui
             var endPoint = GeometryConverter.ToXYZ(path[i + 1]);
             // Repeated or nearly equal points are skipped because Line.CreateBound rejects lines
             // that are too short.
-            if (startPoint.DistanceTo(endPoint) < 1e-6)
+            if (startPoint.DistanceTo(endPoint) < GeometryHelper.LengthTolerance)
             {
                 continue;
             }

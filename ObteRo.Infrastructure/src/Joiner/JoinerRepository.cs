@@ -101,10 +101,10 @@ namespace ObteRo.Infrastructure.Joiner
 
             // The parameter is set only when the family has it and it is writable; families
             // without it are left as they are.
-            var sizeIdParam = familyInstance.LookupParameter("サービススペース");
-            if (sizeIdParam is { IsReadOnly: false })
+            var serviceSpaceParam = familyInstance.LookupParameter("サービススペース");
+            if (serviceSpaceParam is { IsReadOnly: false })
             {
-                sizeIdParam.Set(int.Parse("0"));
+                serviceSpaceParam.Set(0);
             }
             _entities.Add(entity);
             return entity;

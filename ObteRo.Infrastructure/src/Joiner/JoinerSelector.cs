@@ -122,7 +122,7 @@ public class JoinerSelector : IJoinerSelector
                     material,
                     ratedCurrent);
 
-                if ((StructuralComponentEntityBase?)joinerEntity == null)
+                if (joinerEntity == null)
                 {
                     TaskDialog.Show("エラー", "ジョイナのエンティティを取得できませんでした。");
                     continue;

@@ -34,7 +34,7 @@ namespace ObteRo.Infrastructure.Routing
         }
 
         // =========================================================
-        // 既存メソッド（Highlight込み）
+        // 基準面選択（Highlight込み）
         // =========================================================
         public FaceValueObject? SelectBaseFace(
             IReadOnlyList<RoutingBusductEntity> ductEntities,
@@ -78,7 +78,7 @@ namespace ObteRo.Infrastructure.Routing
         }
 
         // =========================================================
-        // ★追加：外部からHighlight適用
+        // 外部からHighlight適用
         // =========================================================
         public void ApplyHighlight(IReadOnlyList<RoutingBusductEntity> ductEntities)
         {
@@ -112,7 +112,7 @@ namespace ObteRo.Infrastructure.Routing
         }
 
         // =========================================================
-        // ★追加：外部からHighlight解除
+        // 外部からHighlight解除
         // =========================================================
         public void RestoreHighlight()
         {

@@ -415,14 +415,14 @@ internal sealed class DisplayOnlyPreviewDirectShapeService
         // start and extruded by length so it ends at end.
         var side = normalized.CrossProduct(axis).Normalize();
 
-        var thicknessFt = UnitUtils.ConvertToInternalUnits(
+        var halfThicknessFt = UnitUtils.ConvertToInternalUnits(
             DisplayOnlyPreviewThicknessMm,
             UnitTypeId.Millimeters) / 2.0;
 
-        var p0 = start + (axis * thicknessFt) + (side * thicknessFt);
-        var p1 = start - (axis * thicknessFt) + (side * thicknessFt);
-        var p2 = start - (axis * thicknessFt) - (side * thicknessFt);
-        var p3 = start + (axis * thicknessFt) - (side * thicknessFt);
+        var p0 = start + (axis * halfThicknessFt) + (side * halfThicknessFt);
+        var p1 = start - (axis * halfThicknessFt) + (side * halfThicknessFt);
+        var p2 = start - (axis * halfThicknessFt) - (side * halfThicknessFt);
+        var p3 = start + (axis * halfThicknessFt) - (side * halfThicknessFt);
 
         var curveLoop = new CurveLoop();
         curveLoop.Append(Line.CreateBound(p0, p1));

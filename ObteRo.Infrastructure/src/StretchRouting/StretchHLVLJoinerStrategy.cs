@@ -23,7 +23,7 @@ public class StretchHLVLJoinerStrategy : IStretchConnectionPointStrategy
         ArgumentNullException.ThrowIfNull(component);
 
         var position = component.Position;
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
         rawPath.Add(new StretchConnectionPointValueObject(shape, position));
     }
 
@@ -33,7 +33,7 @@ public class StretchHLVLJoinerStrategy : IStretchConnectionPointStrategy
         ArgumentNullException.ThrowIfNull(direction);
 
         var position = component.Position;
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
         // The Between segment shifts by the whole stretch vector, so a Position of (1,2,3) with
         // direction (0,0,5) becomes (1,2,8).
         var movedPosition = new PositionValueObject(position.X + direction.X, position.Y + direction.Y, position.Z + direction.Z);

@@ -26,7 +26,7 @@ public class StretchHLVLUnitStrategy(bool isUpstream) : IStretchConnectionPointS
         var (intersection1, intersection2) = GetIntersections(component);
         var p1 = intersection1 ?? component.PrimaryConnector.Origin;
         var p2 = intersection2 ?? component.SecondaryConnector.Origin;
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
 
         // Upstream lists the secondary-side point before the primary one, and downstream does the
         // reverse. The builder later reverses the upstream list, so both sides end up running
@@ -51,7 +51,7 @@ public class StretchHLVLUnitStrategy(bool isUpstream) : IStretchConnectionPointS
         var (intersection1, intersection2) = GetIntersections(component);
         var p1 = intersection1 ?? component.PrimaryConnector.Origin;
         var p2 = intersection2 ?? component.SecondaryConnector.Origin;
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
 
         // Both points shift by the same vector, so the distance between them stays the same after
         // the stretch.
@@ -78,9 +78,8 @@ public class StretchHLVLUnitStrategy(bool isUpstream) : IStretchConnectionPointS
         var primaryLine = new LineValueObject(primaryConnector.Origin, primaryConnector.Direction);
         var intersection1 = intersectionService.GetIntersection(line, primaryLine);
 
-        var createdLine = new LineValueObject(position, planeNormal);
         var secondaryLine = new LineValueObject(secondaryConnector.Origin, secondaryConnector.Direction);
-        var intersection2 = intersectionService.GetIntersection(createdLine, secondaryLine);
+        var intersection2 = intersectionService.GetIntersection(line, secondaryLine);
 
         return (intersection1, intersection2);
     }

@@ -25,7 +25,7 @@ public class StretchHZStrategy(bool isUpstream) : IStretchConnectionPointStrateg
         var (intersection1, intersection2) = GetIntersections(component);
         var p1 = intersection1 ?? component.PrimaryConnector.Origin;
         var p2 = intersection2 ?? component.SecondaryConnector.Origin;
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
 
         // The order flips for upstream because BuildPath reverses the whole upstream list before
         // joining the segments.
@@ -49,7 +49,7 @@ public class StretchHZStrategy(bool isUpstream) : IStretchConnectionPointStrateg
         var (intersection1, intersection2) = GetIntersections(component);
         var p1 = intersection1 ?? component.PrimaryConnector.Origin;
         var p2 = intersection2 ?? component.SecondaryConnector.Origin;
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
 
         // Shifts both intersection points by the stretch vector, so the segment between them keeps
         // its length.

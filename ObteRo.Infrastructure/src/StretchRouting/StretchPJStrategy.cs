@@ -2,7 +2,6 @@ using ObteRo.Domain.StretchRouting;
 using ObteRo.Domain.ConnectorComponent;
 using ObteRo.Domain.Instance;
 using ObteRo.Domain.StructuralComponent;
-using IRoutingComponent = ObteRo.Domain.Routing.IRoutingComponent;
 
 namespace ObteRo.Infrastructure.StretchRouting;
 
@@ -29,7 +28,7 @@ public class StretchPJStrategy : IStretchConnectionPointStrategy
         // Only the fitting's own position is used; its connector origins play no part in the
         // points it adds.
         var startPoint = component.Position;
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
 
         if (isParallelMovement)
         {
@@ -77,7 +76,7 @@ public class StretchPJStrategy : IStretchConnectionPointStrategy
             position.Y + direction.Y,
             position.Z + direction.Z);
 
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
         return
         [
             new StretchConnectionPointValueObject(shape, startPoint)

@@ -117,7 +117,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
         while (betweenComponents.Count > 0)
         {
             var component = betweenComponents[0];
-            var hasPJ = ((IRoutingComponent)component).Shape is ComponentShape.PJ or ComponentShape.JOINT;
+            var hasPJ = component.Shape is ComponentShape.PJ or ComponentShape.JOINT;
 
             upstreamComponents.Insert(0, component);
             betweenComponents.RemoveAt(0);
@@ -138,7 +138,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
         {
             var lastIndex = betweenComponents.Count - 1;
             var component = betweenComponents[lastIndex];
-            var hasPJ = ((IRoutingComponent)component).Shape is ComponentShape.PJ or ComponentShape.JOINT;
+            var hasPJ = component.Shape is ComponentShape.PJ or ComponentShape.JOINT;
 
             // Each taken component goes to the front of downstream, so taking them from the back
             // keeps their original order.
@@ -165,7 +165,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
 
         foreach (var component in components)
         {
-            IStretchConnectionPointStrategy strategy = _strategyFactory.GetUpstreamStrategy(((IRoutingComponent)component).Shape);
+            IStretchConnectionPointStrategy strategy = _strategyFactory.GetUpstreamStrategy(component.Shape);
             strategy.BuildRawPoints(result, component, isParallelMovement);
         }
 
@@ -207,7 +207,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
 
         foreach (var component in components)
         {
-            IStretchConnectionPointStrategy strategy = _strategyFactory.GetDownstreamStrategy(((IRoutingComponent)component).Shape);
+            IStretchConnectionPointStrategy strategy = _strategyFactory.GetDownstreamStrategy(component.Shape);
             strategy.BuildRawPoints(result, component, isParallelMovement);
         }
 
@@ -244,7 +244,7 @@ public class StretchPathBuilder(IStretchConnectionPointStrategyFactory strategyF
         {
             // Between points always use the upstream strategy, even for components that came from
             // the downstream side.
-            List<StretchConnectionPointValueObject> betweenPoints = _strategyFactory.GetUpstreamStrategy(((IRoutingComponent)component).Shape).BuildBetweenPoints(component, direction);
+            List<StretchConnectionPointValueObject> betweenPoints = _strategyFactory.GetUpstreamStrategy(component.Shape).BuildBetweenPoints(component, direction);
             result.AddRange(betweenPoints);
         }
 

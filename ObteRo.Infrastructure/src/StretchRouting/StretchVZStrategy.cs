@@ -4,7 +4,6 @@ using ObteRo.Domain.StructuralComponent;
 using ObteRo.Domain.StretchRouting;
 using ObteRo.Domain.ConnectorComponent;
 using ObteRo.Domain.Routing;
-using IRoutingComponent = ObteRo.Domain.Routing.IRoutingComponent;
 
 namespace ObteRo.Infrastructure.StretchRouting;
 
@@ -43,7 +42,7 @@ public class StretchVZStrategy : IStretchConnectionPointStrategy
         var endPoint = intersectionSecondary ?? component.SecondaryConnector.Origin;
 
         // 上流/下流の判定から経路を生成
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
 
         // Upstream fittings are passed through against the connector order, so the secondary point
         // comes first to keep the path continuous.
@@ -80,7 +79,7 @@ public class StretchVZStrategy : IStretchConnectionPointStrategy
         var startPoint = intersectionPrimary ?? component.PrimaryConnector.Origin;
         var endPoint = intersectionSecondary ?? component.SecondaryConnector.Origin;
 
-        var shape = ((IRoutingComponent)component).Shape;
+        var shape = component.Shape;
 
         // 平行移動先の交点（方向ベクトルを適用）
         var newStartIntersection = new PositionValueObject(

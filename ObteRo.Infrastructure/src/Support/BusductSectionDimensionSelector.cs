@@ -84,13 +84,13 @@ public sealed class BusductSectionDimensionSelector : IBusductSectionDimensionSe
         Element component,
         XYZ clickedPoint)
     {
-        (XYZ lineOrigin, XYZ firstAxisVector) =
+        (XYZ connectorZAxis, XYZ firstAxisVector) =
             SupportOperationGeometryService.GetNearestConnectorAxes(component, clickedPoint);
 
         DirectionValueObject firstAxis = GeometryConverter.ToDirectionValueObject(firstAxisVector);
-        DirectionValueObject lineOriginValueObject = GeometryConverter.ToDirectionValueObject(lineOrigin);
+        DirectionValueObject connectorZAxisDirection = GeometryConverter.ToDirectionValueObject(connectorZAxis);
         // Operand order sets the sign of the second axis; swapping them reverses it.
-        DirectionValueObject secondAxis = lineOriginValueObject.CrossProduct(firstAxis);
+        DirectionValueObject secondAxis = connectorZAxisDirection.CrossProduct(firstAxis);
 
         return BusductLayoutDirectionValueObject.Determine(
             basisX: firstAxis,

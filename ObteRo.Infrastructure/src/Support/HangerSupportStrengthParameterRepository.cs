@@ -225,18 +225,18 @@ public sealed class HangerSupportStrengthParameterRepository : IHangerSupportStr
 
         FamilyInstance supportInstance = ResolveSupportInstance(supportElementId);
         // Chosen by Support_Btype, so this is the nested hanging-bolt instance.
-        FamilyInstance hangerInstance = SupportStrengthParameterResolver.ResolveSelectedNestedInstanceBySelector(
+        FamilyInstance hangingBoltInstance = SupportStrengthParameterResolver.ResolveSelectedNestedInstanceBySelector(
             supportInstance,
             HangingBoltTypeSelectorParameterName);
 
-        FamilySymbol hangerSymbol = hangerInstance.Symbol;
-        if (hangerSymbol is null)
+        FamilySymbol hangingBoltSymbol = hangingBoltInstance.Symbol;
+        if (hangingBoltSymbol is null)
         {
             throw new InvalidOperationException(
                 $"{HangingBoltTypeSelectorParameterName}に一致する子ファミリのタイプ情報を取得できませんでした。");
         }
 
-        BoltSpecValueObject boltSpec = ResolveHangingBoltSpecByRevitTypeName(hangerSymbol.Name);
+        BoltSpecValueObject boltSpec = ResolveHangingBoltSpecByRevitTypeName(hangingBoltSymbol.Name);
 
         // The display colour is always black when created here.
         return new HangingBoltEntity(

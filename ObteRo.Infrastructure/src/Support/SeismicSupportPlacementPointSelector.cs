@@ -33,11 +33,10 @@ public sealed class SeismicSupportPlacementPointSelector : ISupportComponentPick
         // selectable, and the user can only cancel.
         var selectableIds = new HashSet<ElementIdValueObject>(
             scopeComponents.Select(c => c.ElementId));
-        IReadOnlyCollection<ElementIdValueObject> selectable = selectableIds;
 
         try
         {
-            var selectionFilter = new SupportPlacementSelectionFilter(selectable);
+            var selectionFilter = new SupportPlacementSelectionFilter(selectableIds);
             Reference reference = _uiDocument.Selection.PickObject(
                 ObjectType.PointOnElement,
                 selectionFilter,

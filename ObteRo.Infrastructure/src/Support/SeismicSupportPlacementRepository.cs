@@ -52,13 +52,13 @@ public sealed class SeismicSupportPlacementRepository : ISupportPlacementReposit
             throw new ArgumentException("配置する支持材が指定されていません。", nameof(supports));
         }
 
-        (string hSteelSizeText, string threadedRodSizeText, FamilySymbol hSteelSymbol, FamilySymbol threadedRodSymbol) =
+        (string firstTypeSelectorParameterName, string secondTypeSelectorParameterName, FamilySymbol hSteelSymbol, FamilySymbol threadedRodSymbol) =
             _supportPartSymbolRepository.Get(selection);
         FamilySymbol supportParentSymbol = _supportParentFamilyRepository.Get(
             selection.SupportShape.ShapeCode,
             selection.SupportShape.OperationType,
-            hSteelSizeText,
-            threadedRodSizeText,
+            firstTypeSelectorParameterName,
+            secondTypeSelectorParameterName,
             hSteelSymbol,
             threadedRodSymbol);
 
@@ -101,8 +101,8 @@ public sealed class SeismicSupportPlacementRepository : ISupportPlacementReposit
                 // depend on the nested steel and rod types being in place.
                 _familyApplier.ApplyNestedFamilyTypes(
                 supportInstance,
-                    hSteelSizeText,
-                    threadedRodSizeText,
+                    firstTypeSelectorParameterName,
+                    secondTypeSelectorParameterName,
                     hSteelSymbol,
                     threadedRodSymbol);
                 ApplyOperationLengthParameters(supportInstance, support, selection.SupportShape.OperationType);

@@ -90,8 +90,8 @@ namespace ObteRo.Infrastructure.Support
                     currentOperationType,
                     newOperationType);
             (
-                string steelFamilyName,
-                string boltFamilyName,
+                string firstTypeSelectorParameterName,
+                string secondTypeSelectorParameterName,
                 FamilySymbol steelFamilySymbol,
                 FamilySymbol boltFamilySymbol
             ) =
@@ -103,8 +103,8 @@ namespace ObteRo.Infrastructure.Support
                 _supportParentFamilyRepository.Get(
                     selection.SupportShape.ShapeCode,
                     selection.SupportShape.OperationType,
-                    steelFamilyName,
-                    boltFamilyName,
+                    firstTypeSelectorParameterName,
+                    secondTypeSelectorParameterName,
                     steelFamilySymbol,
                     boltFamilySymbol);
             // Disposing a started transaction without Commit rolls it back, so an exception after
@@ -139,8 +139,8 @@ namespace ObteRo.Infrastructure.Support
                 }
                 _familyApplier.ApplyNestedFamilyTypes(
                     supportInstance,
-                    steelFamilyName,
-                    boltFamilyName,
+                    firstTypeSelectorParameterName,
+                    secondTypeSelectorParameterName,
                     steelFamilySymbol,
                     boltFamilySymbol);
                 // This is written after the type change, since the target parameter belongs to the

@@ -114,12 +114,11 @@ public sealed class SeismicSystemComponentTraversalRepository : ISeismicSystemCo
             return null;
         }
 
-        var fallbackConnectors = new List<Connector>();
+        var availableConnectors = new List<Connector>();
 
         // Every valid connector of the next element is a candidate for the exit side.
-        fallbackConnectors.AddRange(ConnectorRepository.GetValidConnectors(connectorManager.Connectors.Cast<Connector>()));
+        availableConnectors.AddRange(ConnectorRepository.GetValidConnectors(connectorManager.Connectors.Cast<Connector>()));
 
-        var availableConnectors = fallbackConnectors;
         if (availableConnectors.Count == 0)
         {
             return null;
@@ -171,10 +170,10 @@ public sealed class SeismicSystemComponentTraversalRepository : ISeismicSystemCo
 
         var componentType = ParseComponentType(instance);
 
-        var (firstConnectorDirection, secondConnectorDirection) = ConnectorRepository.GetLayoutConnectorVectors(instance);
+        var (layoutConnectorDirection, layoutConnectorPlaneNormal) = ConnectorRepository.GetLayoutConnectorVectors(instance);
         // Layout direction is None unless both layout connector vectors were found.
-        var layoutDirection = firstConnectorDirection is not null && secondConnectorDirection is not null
-            ? SeismicSystemComponentEntity.GetLayoutDirectionFromConnectors([firstConnectorDirection], [secondConnectorDirection])
+        var layoutDirection = layoutConnectorDirection is not null && layoutConnectorPlaneNormal is not null
+            ? SeismicSystemComponentEntity.GetLayoutDirectionFromConnectors([layoutConnectorDirection], [layoutConnectorPlaneNormal])
             : DirectionEnum.None;
         var isVerticalLayout = SeismicSystemComponentEntity.IsVerticalLayoutFromDirections(directions);
         var direction = SeismicSystemComponentEntity.GetDirection(directions);

@@ -562,7 +562,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
         {
             // The value is the integer 0, passed to the int overload of Parameter.Set. The
             // parameter is skipped silently when it is missing or read-only.
-            serviceSpaceParam.Set(int.Parse("0"));
+            serviceSpaceParam.Set(0);
         }
 
         // 7. エンティティを作成
@@ -689,8 +689,7 @@ public class UnitRepository : IShvUnitRepository, IUnitRepository
             useSecondaryAsPrimary: isPreviousVertical);
 
         // 9. エンティティを作成
-        var location = isPreviousVertical ? newestPosition : previousPosition;
-        var entity = CreateEntityFromFamilyInstance(familyInstance, unitType, location, swapConnectors: isPreviousVertical);
+        var entity = CreateEntityFromFamilyInstance(familyInstance, unitType, placementPosition, swapConnectors: isPreviousVertical);
         _entities.Add(entity);
 
         return entity;
