@@ -771,7 +771,7 @@ namespace ObteRo.Models.PhaseSequence
         }
 
         //色を変えるかどうかを見て色を保持
-        private bool IsColorSwitch(bool color, bool switchcolor, FamilyState curFs, FamilyState preFs, string connector, FamilyInstance braFi)
+        private bool IsColorSwitch(bool color, bool switchcolor, FamilyState curFs, FamilyState preFs, string prevFamName, FamilyInstance braFi)
         {
             //色は変わらない
             HashSet<string> lvdSet = new HashSet<string>
@@ -820,7 +820,7 @@ namespace ObteRo.Models.PhaseSequence
 
 
             //ファミリのタイプによって色替え
-            if (FamBranch.Contains(connector))
+            if (FamBranch.Contains(prevFamName))
             {
                 //次が水平垂直なら色が同じ
                 if ((preFs.direction == curFs.direction))
@@ -833,7 +833,7 @@ namespace ObteRo.Models.PhaseSequence
             // HLJ fittings. Only turns between a vertical and a horizontal direction are listed;
             // horizontal-to-horizontal turns and Up/Down reversals fall through to the standing
             // check below.
-            if (lvdSet.Contains(connector))
+            if (lvdSet.Contains(prevFamName))
             {
                 FamDirection pre = preFs.direction;
                 FamDirection cur = curFs.direction;
@@ -916,7 +916,7 @@ namespace ObteRo.Models.PhaseSequence
             // This block covers the VLJ fittings plus E-BD_VTU and SH-V_VT. E-BD_VTU is also in
             // FamBranch, but this block returns first, so the T-orientation rules never apply to
             // it.
-            if (lvsSet.Contains(connector))
+            if (lvsSet.Contains(prevFamName))
             {
                 FamDirection pre = preFs.direction;
                 FamDirection cur = curFs.direction;
@@ -995,7 +995,7 @@ namespace ObteRo.Models.PhaseSequence
 
             //---------------------------------------------
 
-            if (highSet.Contains(connector))
+            if (highSet.Contains(prevFamName))
             {
                 // HLVLUR-type fittings. Each previous direction has a guarded case followed by an
                 // unguarded one that catches the other standing state. The guarded label must come
@@ -1138,7 +1138,7 @@ namespace ObteRo.Models.PhaseSequence
                 return color;
             }
 
-            if (lowSet.Contains(connector))
+            if (lowSet.Contains(prevFamName))
             {
                 // HLVLUL-type fittings, with the same layout as the high set. Unmatched turns fall
                 // through to return color, which resets switchcolor to linecolor.
@@ -1281,7 +1281,7 @@ namespace ObteRo.Models.PhaseSequence
             }
 
             //分岐の点線設定なら
-            if (FamBranch.Contains(connector))
+            if (FamBranch.Contains(prevFamName))
             {
                 //特定のルールあり
                 // プロパティ取得
@@ -1291,7 +1291,7 @@ namespace ObteRo.Models.PhaseSequence
                 // FamBranch name, so it refers to that fitting here. Every name reaching this
                 // point is in one of the two rule sets, because E-BD_VTU returns earlier through
                 // lvsSet. Any orientation not listed falls through to return color.
-                if (tkRuleLeftRight.Contains(connector))
+                if (tkRuleLeftRight.Contains(prevFamName))
                 {
                     FamDirection pre = preFs.direction;
                     FamDirection cur = curFs.direction;
@@ -1698,7 +1698,7 @@ namespace ObteRo.Models.PhaseSequence
 
                 // These rules use the same orientation pairs as the left/right block above, with
                 // the sameColor test inverted in every case.
-                if (tkRuleUpDown.Contains(connector))
+                if (tkRuleUpDown.Contains(prevFamName))
                 {
                     FamDirection pre = preFs.direction;
                     FamDirection cur = curFs.direction;

@@ -222,14 +222,14 @@ internal class FillRoute
 
         // ベクトルデータから判定
         double cosTheta = directionStart.DotProduct(vectorStartToEnd.Normalize());
-        double deltaAngle = directionStart.DotProduct(directionEnd);
+        double directionDot = directionStart.DotProduct(directionEnd);
         // cos θ must be within 1E-6 of 1, so the end lies straight ahead on the start's Z axis.
         // The widest accepted angle is about sqrt(2E-6), roughly 0.0014 rad or 0.08°.
         bool isZDirectionCorrect = 1 - cosTheta < 1E-6;
         // This is true only when the Z directions point opposite ways (dot product near -1), so
         // the connectors face each other.
-        bool isParallel = deltaAngle + 1 < 1E-6;
-        return isZDirectionCorrect && isParallel;
+        bool isAntiParallel = directionDot + 1 < 1E-6;
+        return isZDirectionCorrect && isAntiParallel;
     }
 
     /// <summary>

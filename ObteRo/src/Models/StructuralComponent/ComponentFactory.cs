@@ -111,7 +111,7 @@ namespace ObteRo.Models.StructuralComponent
             // 作成元コネクタのOriginをPositionとして使用
             Point upperPosition;
             // Parts without a point location get the origin as their position.
-            if (((Element)upperComponentFI).Location is LocationPoint locationPoint)
+            if (upperComponentFI.Location is LocationPoint locationPoint)
             {
                 upperPosition = locationPoint.Point; // LocationPoint から座標を取得
             }
@@ -194,7 +194,7 @@ namespace ObteRo.Models.StructuralComponent
 
             // 作成元コネクタのOriginをPositionとして使用
             Point lowerPosition;
-            if (((Element)lowerComponentFI).Location is LocationPoint locationPoint)
+            if (lowerComponentFI.Location is LocationPoint locationPoint)
             {
                 lowerPosition = locationPoint.Point; // LocationPoint から座標を取得
             }
@@ -339,7 +339,7 @@ namespace ObteRo.Models.StructuralComponent
         /// </summary>
         private string GetConnectorType(FamilyInstance familyInstance)
         {
-            Parameter parameter = ((Element)familyInstance).LookupParameter("タイプ");
+            Parameter parameter = familyInstance.LookupParameter("タイプ");
             // An empty value counts as missing. The lookup is by name on the instance, so a type
             // parameter with the same name is not found.
             if (parameter == null || String.IsNullOrEmpty(parameter.AsString()))
@@ -355,7 +355,7 @@ namespace ObteRo.Models.StructuralComponent
         /// </summary>
         private string GetConnectorShape(FamilyInstance familyInstance)
         {
-            Parameter parameter = ((Element)familyInstance).LookupParameter("形状");
+            Parameter parameter = familyInstance.LookupParameter("形状");
             if (parameter == null || String.IsNullOrEmpty(parameter.AsString()))
             {
                 throw new InvalidOperationException("インスタンスパラメータの「形状」項目が設定されていません。");

@@ -91,10 +91,9 @@ namespace ObteRo.Models.StructuralComponent
             {
                 throw new ArgumentNullException("secondaryConnector", "コネクタの親要素が FamilyInstance ではありません。");
             }
+            // The fitting's own location point is used, not the point where the user clicked.
             var placementPoint = (familyInstance.Location as LocationPoint)?.Point
                 ?? throw new Exception("接続部材位置の取得に失敗しました。");
-            // The fitting's own location point is used, not the point where the user clicked.
-            var selectedPoint = placementPoint;
 
             var type = GetConnectorType(familyInstance);
             // PB connectors never take part in routing. First throws if the instance has no other
@@ -105,7 +104,7 @@ namespace ObteRo.Models.StructuralComponent
 
             var originCreator = _originCreators.FirstOrDefault(creator => creator.SupportsType(type))
                 ?? throw new InvalidOperationException("起点には接続部材（JOINER/UNIT/ACCESSORY）を選択してください。");
-            var origin = originCreator.Create(familyInstance, selectedPoint, primaryConnector, secondaryConnector);
+            var origin = originCreator.Create(familyInstance, placementPoint, primaryConnector, secondaryConnector);
             Connectors.Add(origin);
 
         }
@@ -122,7 +121,6 @@ namespace ObteRo.Models.StructuralComponent
             }
             var placementPoint = (familyInstance.Location as LocationPoint)?.Point
                 ?? throw new Exception("接続部材位置の取得に失敗しました。");
-            var selectedPoint = placementPoint;
             var type = GetConnectorType(familyInstance);
             var shape = GetConnectorShape(familyInstance);
             var primaryConnector = familyInstance.MEPModel.ConnectorManager.Connectors
@@ -133,15 +131,15 @@ namespace ObteRo.Models.StructuralComponent
 
             if (type == "JOINER")
             {
-                createdConnector = new Joiner(_joinerFactory.GetJoinerType(shape), selectedPoint, familyInstance, primaryConnector, secondaryConnector);
+                createdConnector = new Joiner(_joinerFactory.GetJoinerType(shape), placementPoint, familyInstance, primaryConnector, secondaryConnector);
             }
             else if (type == "UNIT")
             {
-                createdConnector = new Unit(_unitFactory.GetUnitType(shape), selectedPoint, familyInstance, primaryConnector, secondaryConnector);
+                createdConnector = new Unit(_unitFactory.GetUnitType(shape), placementPoint, familyInstance, primaryConnector, secondaryConnector);
             }
             else if (type == "ACCESSORY")
             {
-                createdConnector = new Accessory(selectedPoint, familyInstance, primaryConnector, secondaryConnector);
+                createdConnector = new Accessory(placementPoint, familyInstance, primaryConnector, secondaryConnector);
             }
             if (createdConnector == null)
             {
@@ -163,7 +161,6 @@ namespace ObteRo.Models.StructuralComponent
             }
             var placementPoint = (familyInstance.Location as LocationPoint)?.Point
                 ?? throw new Exception("接続部材位置の取得に失敗しました。");
-            var selectedPoint = placementPoint;
             var type = GetConnectorType(familyInstance);
             var shape = GetConnectorShape(familyInstance);
             var secondaryConnector = familyInstance.MEPModel.ConnectorManager.Connectors
@@ -174,15 +171,15 @@ namespace ObteRo.Models.StructuralComponent
 
             if (type == "JOINER")
             {
-                createdConnector = new Joiner(_joinerFactory.GetJoinerType(shape), selectedPoint, familyInstance, primaryConnector, secondaryConnector);
+                createdConnector = new Joiner(_joinerFactory.GetJoinerType(shape), placementPoint, familyInstance, primaryConnector, secondaryConnector);
             }
             else if (type == "UNIT")
             {
-                createdConnector = new Unit(_unitFactory.GetUnitType(shape), selectedPoint, familyInstance, primaryConnector, secondaryConnector);
+                createdConnector = new Unit(_unitFactory.GetUnitType(shape), placementPoint, familyInstance, primaryConnector, secondaryConnector);
             }
             else if (type == "ACCESSORY")
             {
-                createdConnector = new Accessory(selectedPoint, familyInstance, primaryConnector, secondaryConnector);
+                createdConnector = new Accessory(placementPoint, familyInstance, primaryConnector, secondaryConnector);
             }
             else if (type == "DUCT")
             {

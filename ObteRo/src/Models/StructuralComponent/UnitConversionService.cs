@@ -53,7 +53,7 @@ internal sealed class UnitConversionService : IUnitConversionService
             context.PreviousJoiner.JoinerType != Joiner.Type.VL)
             return false;
 
-        if (context.TargetBusduct.Start.DistanceTo(context.TargetBusduct.End) > 1.410761154855643)
+        if (context.TargetBusduct.Start.DistanceTo(context.TargetBusduct.End) > BusDuctFactory.UnitConversionMinLength)
             return false;
 
         var previousDir = context.PreviousJoiner.PrimaryConnector.CoordinateSystem.BasisZ.Normalize();
@@ -92,7 +92,7 @@ internal sealed class UnitConversionService : IUnitConversionService
         if (unit == null)
             return;
 
-        var unitSecondary = unit.PrimaryConnector;
+        var unitPrimary = unit.PrimaryConnector;
 
         // Registers the upstream busduct once; the id check prevents a duplicate entry.
         if (!_busDuctFactory.BusDucts.Any(b => b.FamilyInstance.Id == upstreamBusduct.FamilyInstance.Id))
@@ -100,7 +100,7 @@ internal sealed class UnitConversionService : IUnitConversionService
 
         // Stretches the upstream straight so its primary end meets the new unit's connector
         // origin.
-        upstreamBusduct.AdjustLength(unitSecondary.Origin, upstreamBusduct.PrimaryConnector);
+        upstreamBusduct.AdjustLength(unitPrimary.Origin, upstreamBusduct.PrimaryConnector);
         DeleteOldComponents(context);
     }
 

@@ -79,10 +79,7 @@ internal class UnitFactory
 
         var unit = new Unit(unitType, center, instance, primaryConnector, secondaryConnector);
 
-        var newestSelectedPoint = newestJoiner.Position;
-        var previousSelectedPoint = selectedPoint;
-
-        RotateVZHZ(unit, previousJoiner, newestSelectedPoint, previousSelectedPoint);
+        RotateVZHZ(unit, previousJoiner, newestJoiner.Position, selectedPoint);
 
         return unit;
     }

@@ -75,14 +75,14 @@ internal sealed class UpstreamConnectorResolver : IUpstreamConnectorResolver
     UnitConversionContext context,
     List<IBusductComponent> busducts)
     {
-        var size = context.PreviousJoiner.PrimaryConnector;
-        var origin = size.Origin;
-        var axis = size.CoordinateSystem.BasisZ.Normalize();
+        var joinerPrimary = context.PreviousJoiner.PrimaryConnector;
+        var origin = joinerPrimary.Origin;
+        var axis = joinerPrimary.CoordinateSystem.BasisZ.Normalize();
 
         // Considers busduct ends within 0.1 internal units of the previous joiner's primary,
         // excluding the target busduct, the joiner and PB connectors. The best axis alignment
         // wins, and distance breaks ties.
-        var candidates = busducts
+        var best = busducts
             .Where(d => d.FamilyInstance.Id != context.TargetBusduct.FamilyInstance.Id)
             .SelectMany(d => new[] { d.PrimaryConnector, d.SecondaryConnector })
             .Where(x =>
@@ -103,6 +103,6 @@ internal sealed class UpstreamConnectorResolver : IUpstreamConnectorResolver
             .ThenBy(x => x.Dist)
             .FirstOrDefault();
 
-        return candidates?.Conn;
+        return best?.Conn;
     }
 }

@@ -389,18 +389,17 @@ namespace ObteRo.Models.VoltageDropCalculation
             }
         }
 
-        public bool HasValidDemandFactor
+        public bool HasInvalidDemandFactor
         {
             get
             {
-                // This is true when the current demand factor fails either model's check, so true
-                // means invalid.
+                // This is true when the current demand factor fails either model's check.
                 return (Load != null && !LoadModel.IsValidDemandFactor(DemandFactor)) ||
                        (TerminalPart != null && !TerminalPartModel.IsValidDemandFactor(DemandFactor));
             }
         }
 
-        public bool HasValidPowerFactor
+        public bool HasInvalidPowerFactor
         {
             get
             {
@@ -556,16 +555,15 @@ namespace ObteRo.Models.VoltageDropCalculation
             // 二、情境 1：馬克圖（mark）優先計算累積負載
             // 取得當前可見且非 FeedIn 行所符合條件的資料
 
-            var markRowsTemp = new List<(VoltageDropRowModel row, bool visibleMark, bool visibleFeedIn)>();
+            var markRows = new List<(VoltageDropRowModel row, bool visibleMark, bool visibleFeedIn)>(); // markRows 是顯示表格資料的來源
 
             // 計算條件：可見且非 FeedIn
-            markRowsTemp.AddRange(analyzedRows.Where(x => x.visibleMark && !x.visibleFeedIn && !double.IsNaN(x.row.LengthTotal)));
+            markRows.AddRange(analyzedRows.Where(x => x.visibleMark && !x.visibleFeedIn && !double.IsNaN(x.row.LengthTotal)));
 
-            var markRows = markRowsTemp; // markRows 是顯示表格資料的來源
             // The shortest LengthTotal among mark rows marks the row nearest the main breaker. Its
             // cumulative current is the sum over every mark row, and feed-in rows receive that
             // sum.
-            var mainBreakerLoad = markRows.Count > 0
+            var mainBreakerLengthTotal = markRows.Count > 0
                 ? markRows.Min(x => x.row.LengthTotal)
                 : double.NaN;
 
@@ -616,7 +614,7 @@ namespace ObteRo.Models.VoltageDropCalculation
 
                 row.LoadCurrentTotal = capacitySum;
 
-                if (currentLength == mainBreakerLoad)
+                if (currentLength == mainBreakerLengthTotal)
                 {
                     prevMarkCapacity = capacitySum; // 回傳主開關的 Busway
                 }

@@ -279,7 +279,7 @@ namespace ObteRo.View.VoltageDropCalculation
 				return;
 			}
 
-			if (!rowModel.HasValidDemandFactor)
+			if (!rowModel.HasInvalidDemandFactor)
 			{
 				// null は入力欠如として許容
 				rowModel.ResetOriginalDemandFactor();
@@ -322,7 +322,7 @@ namespace ObteRo.View.VoltageDropCalculation
 				return;
 			}
 
-			if (!rowModel.HasValidPowerFactor)
+			if (!rowModel.HasInvalidPowerFactor)
 			{
 				// null は入力欠如として許容
 				rowModel.ResetOriginalPowerFactor();

@@ -285,7 +285,7 @@ internal class SurfaceRouteService
                 // If snapping yields null, the raw hit point is used. Otherwise the length is kept
                 // and only the direction is snapped. For example, last point (0,0,0) and hit
                 // (10,1,0) give a length of about 10.05, and snapping to X gives (10.05,0,0).
-                XYZ axisXt = snappedXt is null ? hitPoint : lastPointXt + snappedXt * lenXt;
+                XYZ endPointXt = snappedXt is null ? hitPoint : lastPointXt + snappedXt * lenXt;
 
                 using (var subT = new SubTransaction(doc))
                 {
@@ -293,8 +293,8 @@ internal class SurfaceRouteService
 
                     // The joiner is created inside subT so it can be removed again if the plane
                     // distance fails or the user presses Esc.
-                    connectorFactory.CreateJoiner(lastPointXt, axisXt, busductConnector);
-                    busDuctConnectorFactory.ConvertUnit(axisXt);
+                    connectorFactory.CreateJoiner(lastPointXt, endPointXt, busductConnector);
+                    busDuctConnectorFactory.ConvertUnit(endPointXt);
 
                     // 次ターゲットコネクタ直前の方向を求める
                     var currJoiner = connectorFactory.Connectors[^1];
@@ -340,7 +340,7 @@ internal class SurfaceRouteService
 
                         // This runs after the busduct is created because it inspects the last two
                         // joiners in the connector list.
-                        ConvertUnitAfterCommit(axisXt);
+                        ConvertUnitAfterCommit(endPointXt);
 
                             guidelineFactory.ClearGuideLines();
                             t.Commit();
@@ -426,7 +426,7 @@ internal class SurfaceRouteService
                             );
 
                             doc.Regenerate();
-                            ConvertUnitAfterCommit(axisXt);
+                            ConvertUnitAfterCommit(endPointXt);
                             SafeClearGuides(doc);
                             t.Commit();
                             return true;
@@ -552,14 +552,14 @@ internal class SurfaceRouteService
                 // The threshold here is 0.6 rather than the 0.95 used for the joiner snap in
                 // CreateBusductRoute.
                 XYZ? snappedXt = connectorAxisService.SnapDirectionToPrincipalAxes(lenXt > 1e-9 ? vXt / lenXt : vXt, bt_xform.BasisX, bt_xform.BasisY, bt_xform.BasisZ, 0.6);
-                XYZ axisXt = snappedXt is null ? hitPoint : lastPointXt + snappedXt * lenXt;
+                XYZ endPointXt = snappedXt is null ? hitPoint : lastPointXt + snappedXt * lenXt;
 
                 using (var sTrans = new SubTransaction(doc))
                 {
                     sTrans.Start();
 
-                    connectorFactory.CreateJoiner(lastPointXt, axisXt, busductConnector);
-                    busDuctConnectorFactory.ConvertUnit(axisXt); // ジョイナー作成後の最後のコネクタ
+                    connectorFactory.CreateJoiner(lastPointXt, endPointXt, busductConnector);
+                    busDuctConnectorFactory.ConvertUnit(endPointXt); // ジョイナー作成後の最後のコネクタ
 
                     // 次ターゲットコネクタ直前の方向を求める
                     var currJoiner = connectorFactory.Connectors[^1];
@@ -599,7 +599,7 @@ internal class SurfaceRouteService
                             getIsRouteAllocationEnabled()
                         );
                         doc.Regenerate();
-                        ConvertUnitAfterCommit(axisXt);
+                        ConvertUnitAfterCommit(endPointXt);
 
                         guidelineFactory.ClearGuideLines();
                         t.Commit();
@@ -683,7 +683,7 @@ internal class SurfaceRouteService
                             );
 
                             doc.Regenerate();
-                            ConvertUnitAfterCommit(axisXt);
+                            ConvertUnitAfterCommit(endPointXt);
                         }
 
                         guidelineFactory.ClearGuideLines();

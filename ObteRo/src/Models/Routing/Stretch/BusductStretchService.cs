@@ -396,9 +396,7 @@ namespace ObteRo.Models.Routing.Stretch
 
             foreach (var selectedId in selectedBusducts.Select(b => b.FamilyInstance.Id.ToString()))
             {
-                var selectedBusductId = selectedId;
-
-                selectedBusductIds.Add(selectedBusductId);
+                selectedBusductIds.Add(selectedId);
             }
 
             // baseBusducts をスライディングウィンドウでスキャンして、一致チェック
@@ -410,23 +408,22 @@ namespace ObteRo.Models.Routing.Stretch
             // selected busduct.
             for (int i = 0; i <= baseBusducts.Count - selectedCount; i++)
             {
-                var candidateIds = new List<BusDuct>();
+                var candidateBusducts = new List<BusDuct>();
 
-                candidateIds.AddRange(baseBusducts.Skip(i).Take(selectedCount));
+                candidateBusducts.AddRange(baseBusducts.Skip(i).Take(selectedCount));
 
                 // 現在のウィンドウのIDセットを作成（順番不問）
                 var candidateBusductIds = new HashSet<string>();
 
-                foreach (var candidateId in candidateIds.Select(b => b.FamilyInstance.Id.ToString()))
+                foreach (var candidateId in candidateBusducts.Select(b => b.FamilyInstance.Id.ToString()))
                 {
-                    var busductId = candidateId;
-                    candidateBusductIds.Add(busductId);
+                    candidateBusductIds.Add(candidateId);
                 }
 
                 // IDのセットが完全一致するか判定
                 if (selectedBusductIds.SetEquals(candidateBusductIds))
                 {
-                    return candidateIds; // 一致したインスタンス群
+                    return candidateBusducts; // 一致したインスタンス群
                 }
             }
 

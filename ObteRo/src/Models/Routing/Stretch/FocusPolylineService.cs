@@ -13,11 +13,11 @@ namespace ObteRo.Models.Routing.Stretch
     /// </summary>
     internal class FocusPolylineService
     {
-        private readonly StretchParameters vc;
+        private readonly StretchParameters _parameters;
 
         public FocusPolylineService(StretchParameters param)
         {
-            vc = param;
+            _parameters = param;
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace ObteRo.Models.Routing.Stretch
             int firstChanged = 0;
             for (; firstChanged < n; firstChanged++)
             {
-                if (movedPath[firstChanged].DistanceTo(baselinePath[firstChanged]) >= vc.DeltaChangedTolFt)
+                if (movedPath[firstChanged].DistanceTo(baselinePath[firstChanged]) >= _parameters.DeltaChangedTolFt)
                     break;
             }
 
@@ -53,7 +53,7 @@ namespace ObteRo.Models.Routing.Stretch
             int lastChanged = n - 1;
             for (; lastChanged >= 0; lastChanged--)
             {
-                if (movedPath[lastChanged].DistanceTo(baselinePath[lastChanged]) >= vc.DeltaChangedTolFt)
+                if (movedPath[lastChanged].DistanceTo(baselinePath[lastChanged]) >= _parameters.DeltaChangedTolFt)
                     break;
             }
 
@@ -79,7 +79,7 @@ namespace ObteRo.Models.Routing.Stretch
             {
                 var a = (PointAtClamped(cutStart) - PointAtClamped(cutStart - 1)).Normalize();
                 var b = (PointAtClamped(cutStart + 1) - PointAtClamped(cutStart)).Normalize();
-                if (Math.Abs(a.DotProduct(b)) < vc.ColinearCosTol)
+                if (Math.Abs(a.DotProduct(b)) < _parameters.ColinearCosTol)
                     break;
             }
             int f = Math.Max(0, cutStart - 1);
@@ -93,7 +93,7 @@ namespace ObteRo.Models.Routing.Stretch
             {
                 var a = (PointAtClamped(cutEnd) - PointAtClamped(cutEnd - 1)).Normalize();
                 var b = (PointAtClamped(cutEnd + 1) - PointAtClamped(cutEnd)).Normalize();
-                if (Math.Abs(a.DotProduct(b)) < vc.ColinearCosTol)
+                if (Math.Abs(a.DotProduct(b)) < _parameters.ColinearCosTol)
                     break;
             }
             int l = Math.Min(movedPath.Count - 1, cutEnd + 1);

@@ -23,18 +23,18 @@ namespace ObteRo.Models.Routing.Stretch
     /// </summary>
     internal class GuideLineStretchService
     {
-        private readonly BusductStretchService ve;
-        private readonly BusDuctFactory vf;
-        private readonly ConnectorFactory vg;
+        private readonly BusductStretchService _core;
+        private readonly BusDuctFactory _busDuctFactory;
+        private readonly ConnectorFactory _connectorFactory;
 
         public GuideLineStretchService(
             BusductStretchService core,
             BusDuctFactory busDuctFactory,
             ConnectorFactory connectorFactory)
         {
-            ve = core;
-            vf = busDuctFactory;
-            vg = connectorFactory;
+            _core = core;
+            _busDuctFactory = busDuctFactory;
+            _connectorFactory = connectorFactory;
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace ObteRo.Models.Routing.Stretch
 
             // ガイドライン軌道の生成
             // / Generate guideline trajectory
-            if (!ve.CreateGuideLineSingleBusduct(selectedBusduct, upstreamConnectorBase, downstreamConnectorBase))
+            if (!_core.CreateGuideLineSingleBusduct(selectedBusduct, upstreamConnectorBase, downstreamConnectorBase))
             {
                 // The guideline could not be built for this busduct, so the stretch stops before
                 // anything is picked.
@@ -80,7 +80,7 @@ namespace ObteRo.Models.Routing.Stretch
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
-                ve.TryClearGuideLines();
+                _core.TryClearGuideLines();
                 return false;
             }
 
@@ -98,7 +98,7 @@ namespace ObteRo.Models.Routing.Stretch
             if (direction.IsZeroLength())
             {
                 TaskDialog.Show("注意", "ストレッチ方向が取得できませんでした。別の位置をクリックしてください。");
-                ve.TryClearGuideLines();
+                _core.TryClearGuideLines();
                 return false;
             }
 
@@ -115,7 +115,7 @@ namespace ObteRo.Models.Routing.Stretch
                 if (lengthMm == null)
                 {
                     TaskDialog.Show("注意", "長さが未入力です。");
-                    ve.TryClearGuideLines();
+                    _core.TryClearGuideLines();
                     return false;
                 }
 
@@ -126,7 +126,7 @@ namespace ObteRo.Models.Routing.Stretch
                 if (distance <= 0)
                 {
                     TaskDialog.Show("注意", "長さは正の値を指定してください。");
-                    ve.TryClearGuideLines();
+                    _core.TryClearGuideLines();
                     return false;
                 }
             }
@@ -135,27 +135,27 @@ namespace ObteRo.Models.Routing.Stretch
 
             // 生成されたガイドラインの削除
             // / Delete created guidelines
-            ve.TryClearGuideLines();
+            _core.TryClearGuideLines();
 
             // 接点の計算
             // / Calculate connection points
             var upstreamConnectorBases =
-            ve.GetPickConnectorBases(upstreamAllConnectorBases);
+            _core.GetPickConnectorBases(upstreamAllConnectorBases);
 
             var downstreamConnectorBases =
-            ve.GetPickConnectorBases(downstreamAllConnectorBases);
+            _core.GetPickConnectorBases(downstreamAllConnectorBases);
 
             // Each side needs at least two picked connector bases, and the last of each is read
             // below.
             if (upstreamConnectorBases.Count < 2 || downstreamConnectorBases.Count < 2)
             {
                 TaskDialog.Show("注意", "ストレッチに必要な接続部材が不足しています。");
-                ve.TryClearGuideLines();
+                _core.TryClearGuideLines();
                 return false;
             }
 
             var (upstreamAllConnectionPoints, downstreamAllConnectionPoints)
-            = ve.GetConnectionPoints(upstreamConnectorBases, downstreamConnectorBases, stretchVector);
+            = _core.GetConnectionPoints(upstreamConnectorBases, downstreamConnectorBases, stretchVector);
 
             // The route is the upstream points in reverse order followed by the downstream points.
             // Changing either order changes the path given to CreateComponentFromStretchPath.
@@ -173,8 +173,8 @@ namespace ObteRo.Models.Routing.Stretch
 
             // These connectors become the two ends of the new route. They must be set before
             // components are created in the transaction.
-            vg.SetFirstSelectedConnector(upstreamConnectorBases[^1].SecondaryConnector);
-            vg.SetFinalSelectedConnector(downstreamConnectorBases[^1].PrimaryConnector);
+            _connectorFactory.SetFirstSelectedConnector(upstreamConnectorBases[^1].SecondaryConnector);
+            _connectorFactory.SetFinalSelectedConnector(downstreamConnectorBases[^1].PrimaryConnector);
 
             // バスダクトの生成・部品の削除
             // / Create busduct and delete parts
@@ -184,9 +184,9 @@ namespace ObteRo.Models.Routing.Stretch
                 // Disposing a started but uncommitted Transaction rolls it back.
                 tran.Start();
                 // The new route is built before the old parts are deleted.
-                ve.CreateComponentFromStretchPath(allConnectionPointsList);
-                ve.DeleteComponents(upstreamConnectorBases, downstreamConnectorBases);
-                vf.Delete(selectedBusduct);
+                _core.CreateComponentFromStretchPath(allConnectionPointsList);
+                _core.DeleteComponents(upstreamConnectorBases, downstreamConnectorBases);
+                _busDuctFactory.Delete(selectedBusduct);
                 tran.Commit();
             }
 
@@ -227,7 +227,7 @@ namespace ObteRo.Models.Routing.Stretch
             foreach (var group in groupedBusducts)
             {
                 var (isCreateGuideLineSuccess, guideLines)
-                   = ve.CreateGuideLineMultipleBusducts(group, upstreamConnectorBase, downstreamConnectorBase);
+                   = _core.CreateGuideLineMultipleBusducts(group, upstreamConnectorBase, downstreamConnectorBase);
 
                 if (!isCreateGuideLineSuccess)
                 {
@@ -247,7 +247,7 @@ namespace ObteRo.Models.Routing.Stretch
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
-                ve.TryClearGuideLines();
+                _core.TryClearGuideLines();
                 return false;
             }
 
@@ -271,7 +271,7 @@ namespace ObteRo.Models.Routing.Stretch
             if (targetBusductGroup == null)
             {
                 TaskDialog.Show("エラー", "選択したガイドラインに対応するバスダクトが見つかりません。");
-                ve.TryClearGuideLines();
+                _core.TryClearGuideLines();
                 return false;
             }
 
@@ -282,7 +282,7 @@ namespace ObteRo.Models.Routing.Stretch
 
             // 方向ベクトルの計算
             // / Calculate direction vector
-            var midPoint = ve.CaluculateBusductsMidPoint(targetBusductGroup);
+            var midPoint = _core.CaluculateBusductsMidPoint(targetBusductGroup);
             var clickPoint = new XYZ(
                 selectedRef.GlobalPoint.X,
                 selectedRef.GlobalPoint.Y,
@@ -295,7 +295,7 @@ namespace ObteRo.Models.Routing.Stretch
             if (clickLength <= 1e-9)
             {
                 TaskDialog.Show("注意", "ストレッチ方向が取得できませんでした。別の位置をクリックしてください。");
-                ve.TryClearGuideLines();
+                _core.TryClearGuideLines();
                 return false;
             }
 
@@ -311,7 +311,7 @@ namespace ObteRo.Models.Routing.Stretch
                 if (lengthMm == null)
                 {
                     TaskDialog.Show("注意", "長さが未入力です。");
-                    ve.TryClearGuideLines();
+                    _core.TryClearGuideLines();
                     return false;
                 }
 
@@ -319,7 +319,7 @@ namespace ObteRo.Models.Routing.Stretch
                 if (ft <= 0)
                 {
                     TaskDialog.Show("注意", "長さは正の値を指定してください。");
-                    ve.TryClearGuideLines();
+                    _core.TryClearGuideLines();
                     return false;
                 }
 
@@ -330,7 +330,7 @@ namespace ObteRo.Models.Routing.Stretch
 
             // 生成されたガイドラインの削除
             // / Delete created guidelines
-            ve.TryClearGuideLines();
+            _core.TryClearGuideLines();
 
             // 直線部スキップ判定は、グループの両端バスダクトの向きで行う
             // / Linear segment skip judgment is made based on group's end busduct directions
@@ -340,25 +340,25 @@ namespace ObteRo.Models.Routing.Stretch
             // 接点の計算
             // / Calculate connection points
             var upstreamConnectorBases =
-            ve.GetPickConnectorBases(upstreamAllConnectorBases);
+            _core.GetPickConnectorBases(upstreamAllConnectorBases);
 
             var downstreamConnectorBases =
-            ve.GetPickConnectorBases(downstreamAllConnectorBases);
+            _core.GetPickConnectorBases(downstreamAllConnectorBases);
 
             if (upstreamConnectorBases.Count < 2 || downstreamConnectorBases.Count < 2)
             {
                 TaskDialog.Show("注意", "ストレッチに必要な接続部材が不足しています。");
-                ve.TryClearGuideLines();
+                _core.TryClearGuideLines();
                 return false;
             }
 
             // These are the connectors lying between the first and last selected busducts. The
             // same list is deleted inside the transaction below.
             var targetConnectorBases
-            = ve.GetConnectorBasesBetween(upstreamFirstBusduct, downstreamLastBusduct);
+            = _core.GetConnectorBasesBetween(upstreamFirstBusduct, downstreamLastBusduct);
 
             var (upstreamAllConnectionPoints, downstreamAllConnectionPoints)
-            = ve.GetConnectionPoints(upstreamConnectorBases, downstreamConnectorBases, stretchVector,
+            = _core.GetConnectionPoints(upstreamConnectorBases, downstreamConnectorBases, stretchVector,
                 targetConnectorBases, isUpstreamLinearSkip, isDownstreamLinearSkip);
 
             // ターゲットコネクタから上流側接続点までの線分を計算(直進できない可能性があるため)
@@ -393,8 +393,8 @@ namespace ObteRo.Models.Routing.Stretch
 
             // バスダクトの生成・部品の削除
             // / Create busduct and delete parts
-            vg.SetFirstSelectedConnector(upstreamConnectorBases[^1].SecondaryConnector);
-            vg.SetFinalSelectedConnector(downstreamConnectorBases[^1].PrimaryConnector);
+            _connectorFactory.SetFirstSelectedConnector(upstreamConnectorBases[^1].SecondaryConnector);
+            _connectorFactory.SetFinalSelectedConnector(downstreamConnectorBases[^1].PrimaryConnector);
 
             using (var tran = new Transaction(RevitApi.Doc, "StretchHD"))
             {
@@ -420,24 +420,24 @@ namespace ObteRo.Models.Routing.Stretch
 
                 if (allConnectionPointsList == null) { return false; }
 
-                ve.CreateComponentFromStretchPath(allConnectionPointsList);
+                _core.CreateComponentFromStretchPath(allConnectionPointsList);
 
                 // 上下流の部品を削除する
                 // / Delete upstream and downstream parts
-                ve.DeleteComponents(upstreamConnectorBases, downstreamConnectorBases);
+                _core.DeleteComponents(upstreamConnectorBases, downstreamConnectorBases);
 
                 // 引き伸ばしたバスダクトを削除する
                 // / Delete stretched busducts
                 foreach (var selectedBusduct in selectedBusducts)
                 {
-                    vf.Delete(selectedBusduct);
+                    _busDuctFactory.Delete(selectedBusduct);
                 }
 
                 // 間のコネクタ部品を削除する
                 // / Delete connector parts in between
                 foreach (var connector in targetConnectorBases)
                 {
-                    vg.Delete(connector);
+                    _connectorFactory.Delete(connector);
                 }
 
                 tran.Commit();

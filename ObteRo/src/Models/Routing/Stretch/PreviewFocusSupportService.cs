@@ -12,18 +12,18 @@ namespace ObteRo.Models.Routing.Stretch
     /// </summary>
     internal class PreviewFocusSupportService
     {
-        private readonly BusDuctFactory vh;
-        private readonly ConnectorFactory vi;
-        private readonly StretchGeometry vj;
+        private readonly BusDuctFactory _busDuctFactory;
+        private readonly ConnectorFactory _connectorFactory;
+        private readonly StretchGeometry _geometryService;
 
         public PreviewFocusSupportService(
             BusDuctFactory busDuctFactory,
             ConnectorFactory connectorFactory,
             StretchGeometry geom)
         {
-            vh = busDuctFactory;
-            vi = connectorFactory;
-            vj = geom;
+            _busDuctFactory = busDuctFactory;
+            _connectorFactory = connectorFactory;
+            _geometryService = geom;
         }
 
         /// <summary>
@@ -38,12 +38,12 @@ namespace ObteRo.Models.Routing.Stretch
                 return true;
             }
 
-            var rep = vj.GetRepPoint(familyInstance);
+            var rep = _geometryService.GetRepPoint(familyInstance);
             // A part is near when its representative point lies within tolerance of any segment,
             // and the first hit returns.
             for (int i = 0; i < polyline.Count - 1; i++)
             {
-                if (vj.DistPointToSeg(rep, polyline[i], polyline[i + 1]) <= toleranceFeet)
+                if (_geometryService.DistPointToSeg(rep, polyline[i], polyline[i + 1]) <= toleranceFeet)
                 {
                     return true;
                 }
@@ -70,7 +70,7 @@ namespace ObteRo.Models.Routing.Stretch
             {
                 for (int i = 0; i < focusPolyline.Count - 1; i++)
                 {
-                    double dist = vj.MinDistanceLineToSegment(line, focusPolyline[i], focusPolyline[i + 1]);
+                    double dist = _geometryService.MinDistanceLineToSegment(line, focusPolyline[i], focusPolyline[i + 1]);
                     if (dist <= toleranceFeet)
                     {
                         return true;
@@ -117,7 +117,7 @@ namespace ObteRo.Models.Routing.Stretch
             // would return true for every part here.
             if (polyline == null || polyline.Count < 2) return deletables;
 
-            foreach (var connectorBase in vi.Connectors)
+            foreach (var connectorBase in _connectorFactory.Connectors)
             {
                 var familyInstance = connectorBase.FamilyInstance;
                 if (familyInstance != null && !protectIds.Contains(familyInstance.Id) && IntersectsFocusCorridor(familyInstance, polyline, tolFt))
@@ -126,7 +126,7 @@ namespace ObteRo.Models.Routing.Stretch
                 }
             }
 
-            foreach (var busDuctComponent in vh.BusDucts)
+            foreach (var busDuctComponent in _busDuctFactory.BusDucts)
             {
                 var familyInstance = busDuctComponent.FamilyInstance;
                 if (familyInstance != null && !protectIds.Contains(familyInstance.Id) && IntersectsFocusCorridor(familyInstance, polyline, tolFt))

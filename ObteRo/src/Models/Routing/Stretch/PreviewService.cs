@@ -15,11 +15,11 @@ namespace ObteRo.Models.Routing.Stretch
     /// </summary>
     internal class PreviewService
     {
-        private readonly BusductStretchService vk;
-        private readonly BusDuctFactory vl;
-        private readonly ConnectorFactory vn;
-        private readonly PreviewFocusSupportService vo;
-        private readonly StretchParameters vp;
+        private readonly BusductStretchService _core;
+        private readonly BusDuctFactory _busDuctFactory;
+        private readonly ConnectorFactory _connectorFactory;
+        private readonly PreviewFocusSupportService _corridorService;
+        private readonly StretchParameters _parameters;
 
         public PreviewService(
             BusductStretchService core,
@@ -28,11 +28,11 @@ namespace ObteRo.Models.Routing.Stretch
             PreviewFocusSupportService corridor,
             StretchParameters param)
         {
-            vk = core;
-            vl = busDuctFactory;
-            vn = connectorFactory;
-            vo = corridor;
-            vp = param;
+            _core = core;
+            _busDuctFactory = busDuctFactory;
+            _connectorFactory = connectorFactory;
+            _corridorService = corridor;
+            _parameters = param;
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace ObteRo.Models.Routing.Stretch
         {
             // New parts are appended to the factory lists, so entries from the cursor indices
             // onward are the ones this call created.
-            vk.CreateComponentFromStretchPath(stretchPath);
+            _core.CreateComponentFromStretchPath(stretchPath);
 
             // Regenerate brings the new instances' locations up to date before the corridor test
             // and grouping.
@@ -55,16 +55,16 @@ namespace ObteRo.Models.Routing.Stretch
 
             var createdElementIds = new HashSet<ElementId>();
 
-            for (int i = cursorConnBefore; i < vn.Connectors.Count; i++)
+            for (int i = cursorConnBefore; i < _connectorFactory.Connectors.Count; i++)
             {
-                var connectorBase = vn.Connectors[i];
+                var connectorBase = _connectorFactory.Connectors[i];
                 var familyInstance = connectorBase.FamilyInstance;
                 if (familyInstance != null) createdElementIds.Add(familyInstance.Id);
             }
 
-            for (int i = cursorBusBefore; i < vl.BusDucts.Count; i++)
+            for (int i = cursorBusBefore; i < _busDuctFactory.BusDucts.Count; i++)
             {
-                var busDuctComponent = vl.BusDucts[i];
+                var busDuctComponent = _busDuctFactory.BusDucts[i];
                 var familyInstance = busDuctComponent.FamilyInstance;
                 if (familyInstance != null) createdElementIds.Add(familyInstance.Id);
             }
@@ -76,7 +76,7 @@ namespace ObteRo.Models.Routing.Stretch
                 foreach (var id in createdElementIds)
                 {
                     var familyInstance = doc.GetElement(id) as FamilyInstance;
-                    if (familyInstance != null && !vo.IntersectsFocusCorridor(familyInstance, focusPolyline, vp.PreviewFocusTolFt))
+                    if (familyInstance != null && !_corridorService.IntersectsFocusCorridor(familyInstance, focusPolyline, _parameters.PreviewFocusTolFt))
                     {
                         removeCandidates.Add(id);
                     }
@@ -110,8 +110,8 @@ namespace ObteRo.Models.Routing.Stretch
 
             // Rolling back the SubTransaction undoes the document but not these in-memory lists.
             // The counts are saved so the lists can be trimmed back.
-            int cursorConnBefore = vn.Connectors.Count;
-            int cursorBusBefore = vl.BusDucts.Count;
+            int cursorConnBefore = _connectorFactory.Connectors.Count;
+            int cursorBusBefore = _busDuctFactory.BusDucts.Count;
 
             ElementId gidShort = null;
             ElementId gidLong = null;
@@ -126,8 +126,8 @@ namespace ObteRo.Models.Routing.Stretch
                 {
                     // Trimming drops the short preview's entries so the long group collects only
                     // the long path's parts. The short preview's elements remain in the document.
-                    this.RestoreCursor(vn.Connectors, cursorConnBefore);
-                    this.RestoreCursor(vl.BusDucts, cursorBusBefore);
+                    this.RestoreCursor(_connectorFactory.Connectors, cursorConnBefore);
+                    this.RestoreCursor(_busDuctFactory.BusDucts, cursorBusBefore);
                     (_, gidLong) = CreatePreviewGroupForPath(doc, pathLong, cursorConnBefore, cursorBusBefore, focusLong ?? pathLong);
                 }
 
@@ -142,8 +142,8 @@ namespace ObteRo.Models.Routing.Stretch
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     subTran.RollBack();
-                    this.RestoreCursor(vn.Connectors, cursorConnBefore);
-                    this.RestoreCursor(vl.BusDucts, cursorBusBefore);
+                    this.RestoreCursor(_connectorFactory.Connectors, cursorConnBefore);
+                    this.RestoreCursor(_busDuctFactory.BusDucts, cursorBusBefore);
                     return false;
                 }
 
@@ -156,8 +156,8 @@ namespace ObteRo.Models.Routing.Stretch
                 // Both previews are discarded. Only the chosen path is returned for the caller to
                 // build.
                 subTran.RollBack();
-                this.RestoreCursor(vn.Connectors, cursorConnBefore);
-                this.RestoreCursor(vl.BusDucts, cursorBusBefore);
+                this.RestoreCursor(_connectorFactory.Connectors, cursorConnBefore);
+                this.RestoreCursor(_busDuctFactory.BusDucts, cursorBusBefore);
 
                 pickedPath = isChosenLong && pathLong != null ? pathLong : pathShort;
                 return true;
