@@ -174,12 +174,11 @@ internal sealed class BusDuctRiserConnectorService
         if (mepModel == null) return;
 
         var connectorSet = mepModel.ConnectorManager.Connectors;
-        var tempList = new List<Connector>();
+        var connectors = new List<Connector>();
         foreach (Connector connector in connectorSet)
         {
-            tempList.Add(connector);
+            connectors.Add(connector);
         }
-        var connectors = tempList;
         if (connectors.Count == 0) return;
 
         XYZ currentDir;

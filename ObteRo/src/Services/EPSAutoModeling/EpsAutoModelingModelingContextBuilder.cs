@@ -131,7 +131,7 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
     {
         var requests = new List<EpsAutoModelingBranchBoxPlacementRequest>();
         string? currentFloorLabel = null;
-        var branchColumnCountOnFloor = 0;
+        var branchRowCountOnFloor = 0;
 
         for (var rowIndex = 0; rowIndex < rows.Count; rowIndex++)
         {
@@ -139,7 +139,7 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
             if (row.IsFooterRow)
             {
                 currentFloorLabel = null;
-                branchColumnCountOnFloor = 0;
+                branchRowCountOnFloor = 0;
                 continue;
             }
 
@@ -154,14 +154,14 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
             if (!string.Equals(floorLabel.Trim(), currentFloorLabel, StringComparison.OrdinalIgnoreCase))
             {
                 currentFloorLabel = floorLabel.Trim();
-                branchColumnCountOnFloor = 0;
+                branchRowCountOnFloor = 0;
             }
 
             // Branch order counts rows, not cells. Every branch column on one row shares the same
             // order, and the counter advances only after a row that produced at least one box. For
             // example, a row with branches in columns 0 and 2 gets order 1 for both, and the next
             // branching row on the same floor gets order 2.
-            var branchOrder = branchColumnCountOnFloor + 1;
+            var branchOrder = branchRowCountOnFloor + 1;
             var hasBranchOnRow = false;
 
             for (var columnIndex = 0; columnIndex < columns.Count; columnIndex++)
@@ -199,7 +199,7 @@ public sealed class EpsAutoModelingModelingContextBuilder : IEpsAutoModelingMode
 
             if (hasBranchOnRow)
             {
-                branchColumnCountOnFloor = branchOrder;
+                branchRowCountOnFloor = branchOrder;
             }
         }
 

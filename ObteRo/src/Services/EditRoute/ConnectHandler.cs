@@ -125,11 +125,11 @@ namespace ObteRo.Services.EditRoute
                         string fname = (elem1 as FamilyInstance)?.Symbol.Name;
 
                         // 1つ目の部材に接続済みの要素。2つ目の選択フィルタに渡す。
-                        ICollection<ElementId> mobileElementIds = ConnectedElementNetworkCollector.CollectConnectedElementIds(bd, elem1);
+                        ICollection<ElementId> anchorNetworkElementIds = ConnectedElementNetworkCollector.CollectConnectedElementIds(bd, elem1);
 
                         Reference pickedRef2 = uidoc.Selection.PickObject(
                             ObjectType.Element,
-                            new ConnectSelectionFilter(bd, fname, mobileElementIds, elem1),
+                            new ConnectSelectionFilter(bd, fname, anchorNetworkElementIds, elem1),
                             "どこに繋げますか？（同じタイプ名かつ未接続のコネクタを持つ部材のみ選択できます）");
                         elem2 = uidoc.Document.GetElement(pickedRef2);
                         XYZ ptsel2 = pickedRef2.GlobalPoint;

@@ -398,8 +398,8 @@ namespace ObteRo.Services.EditRoute
                 UV center = new UV(
                     (bb.Min.U + bb.Max.U) / 2,
                     (bb.Min.V + bb.Max.V) / 2);
-                XYZ worldPt = face.Evaluate(center);
-                XYZ localPt = inst.GetTransform().OfPoint(worldPt);
+                XYZ facePoint = face.Evaluate(center);
+                XYZ worldPt = inst.GetTransform().OfPoint(facePoint);
 
                 // Internal units are feet, so 5 mm becomes about 0.0164 ft.
                 double tolMm = 5.0; // ± 5 mm Tolerance
@@ -412,7 +412,7 @@ namespace ObteRo.Services.EditRoute
                         continue;
                     }
 
-                    if (conn.Origin.DistanceTo(localPt) < tolFeet)
+                    if (conn.Origin.DistanceTo(worldPt) < tolFeet)
                     {
                         return true;
                     }

@@ -216,7 +216,7 @@ public class InsertImageHandler : IExternalEventHandler
                         // Anything outside this one category must be a family instance with a free
                         // connector. Inside it, only TF and TL place anything, and other families
                         // commit an empty pass.
-                        if (element.Category.Id.Value != -2001040)
+                        if (element.Category.Id.Value != (long)BuiltInCategory.OST_ElectricalEquipment)
                         {
                             familyInstance = element as FamilyInstance ?? throw new Exception("");
                             ConnectorSet cons = BD.GetCons(element, false);
@@ -928,36 +928,36 @@ public class InsertImageHandler : IExternalEventHandler
         {
             insertedComponents.Add((replacedFamilyName, replacedTypeName));
         }
-        bool flag = IsVertical(basisX);
-        bool flag2 = IsXAxisAligned(instPicked);
-        bool flag3 = IsStanding(instPicked, flag);
+        bool isVertical = IsVertical(basisX);
+        bool isXAxisAligned = IsXAxisAligned(instPicked);
+        bool isStanding = IsStanding(instPicked, isVertical);
 
         // 指定角度だけZ軸で回転（初期位置）
-        double num = XYZ.BasisX.AngleOnPlaneTo(basisX, XYZ.BasisZ);
-        // num is the plan angle from world X to the old unit's X axis, from 0 to 2π. The Z turn is
+        double planAngle = XYZ.BasisX.AngleOnPlaneTo(basisX, XYZ.BasisZ);
+        // planAngle runs from world X to the old unit's X axis, from 0 to 2π. The Z turn is
         // skipped only for vertical units whose angle lies within 0.01 rad of π/2 or 3π/2.
-        double num2 = 0.01;
-        if ((Math.Abs(num - Math.PI / 2) < num2 ||
-             Math.Abs(num - 4.71238898038469) < num2) &&
-            flag)
+        double angleTolerance = 0.01;
+        if ((Math.Abs(planAngle - Math.PI / 2) < angleTolerance ||
+             Math.Abs(planAngle - 4.71238898038469) < angleTolerance) &&
+            isVertical)
         {
         }
         else
         {
             Line axis =
                 Line.CreateUnbound(xyz, XYZ.BasisZ);
-            ElementTransformUtils.RotateElement(doc, familyInstance3.Id, axis, num);
+            ElementTransformUtils.RotateElement(doc, familyInstance3.Id, axis, planAngle);
         }
 
         // Horizontal units that are not standing are laid over by π/2. The turn is about world X
         // when X-aligned and about world Y otherwise. All axes pass through the placement point,
         // not the instance axes.
-        if (flag3 || flag)
+        if (isStanding || isVertical)
         {
         }
         else
         {
-            if (flag2)
+            if (isXAxisAligned)
             {
                 Line axis2 =
                     Line.CreateUnbound(xyz, XYZ.BasisX);
@@ -973,12 +973,12 @@ public class InsertImageHandler : IExternalEventHandler
 
         // Vertical units are stood up by π/2 about world Y, plus π/2 about world Z when standing.
         // The same sequence is repeated for joints below and in the split.
-        if (flag)
+        if (isVertical)
         {
             Line axis4 =
                 Line.CreateUnbound(xyz, XYZ.BasisY);
             ElementTransformUtils.RotateElement(doc, familyInstance3.Id, axis4, Math.PI / 2.0);
-            if (flag3)
+            if (isStanding)
             {
                 axis4 =
                     Line.CreateUnbound(xyz, XYZ.BasisZ);
@@ -1097,24 +1097,24 @@ public class InsertImageHandler : IExternalEventHandler
                     FamilyInstance familyInstance = uidoc.Document.Create.NewFamilyInstance(origin, symbol, level, structuralType);
                     familyInstance.UpdateInstanceParam("サービススペース", "0");
                     uidoc.Document.Regenerate();
-                    if ((Math.Abs(num - Math.PI / 2) < num2 ||
-                         Math.Abs(num - 4.71238898038469) < num2) &&
-                        flag)
+                    if ((Math.Abs(planAngle - Math.PI / 2) < angleTolerance ||
+                         Math.Abs(planAngle - 4.71238898038469) < angleTolerance) &&
+                        isVertical)
                     {
                     }
                     else
                     {
                         Line axis5 =
                             Line.CreateUnbound(origin, XYZ.BasisZ);
-                        ElementTransformUtils.RotateElement(doc, familyInstance.Id, axis5, num);
+                        ElementTransformUtils.RotateElement(doc, familyInstance.Id, axis5, planAngle);
                     }
 
-                    if (flag3 || flag)
+                    if (isStanding || isVertical)
                     {
                     }
                     else
                     {
-                        if (flag2)
+                        if (isXAxisAligned)
                         {
                             Line axis6 =
                                 Line.CreateUnbound(origin, XYZ.BasisX);
@@ -1130,13 +1130,13 @@ public class InsertImageHandler : IExternalEventHandler
                         }
                     }
 
-                    if (flag)
+                    if (isVertical)
                     {
                         Line axis8 =
                             Line.CreateUnbound(origin, XYZ.BasisY);
                         ElementTransformUtils.RotateElement(doc, familyInstance.Id, axis8,
                             Math.PI / 2.0);
-                        if (flag3)
+                        if (isStanding)
                         {
                             axis8 =
                                 Line.CreateUnbound(origin, XYZ.BasisZ);
@@ -1236,9 +1236,9 @@ public class InsertImageHandler : IExternalEventHandler
         XYZ basisY = transform.BasisY;
         XYZ basisZ = transform.BasisZ;
         Level level = doc.GetElement(familyInstance.LevelId) as Level;
-        bool flag = IsVertical(basisX);
-        bool flag2 = IsXAxisAligned(familyInstance);
-        bool flag3 = IsStanding(familyInstance, flag);
+        bool isVertical = IsVertical(basisX);
+        bool isXAxisAligned = IsXAxisAligned(familyInstance);
+        bool isStanding = IsStanding(familyInstance, isVertical);
 
         double originLength = familyInstance.LookupParameter("Length1").AsDouble();
 
@@ -1322,32 +1322,32 @@ public class InsertImageHandler : IExternalEventHandler
         joint.UpdateInstanceParam("サービススペース", "0");
 
         // 指定角度だけZ軸で回転（初期位置）
-        double num = XYZ.BasisX.AngleOnPlaneTo(basisX, XYZ.BasisZ);
-        double num2 = 0.01;
-        if ((Math.Abs(num - Math.PI / 2) < num2 ||
-             Math.Abs(num - 4.71238898038469) < num2) &&
-            flag)
+        double planAngle = XYZ.BasisX.AngleOnPlaneTo(basisX, XYZ.BasisZ);
+        double angleTolerance = 0.01;
+        if ((Math.Abs(planAngle - Math.PI / 2) < angleTolerance ||
+             Math.Abs(planAngle - 4.71238898038469) < angleTolerance) &&
+            isVertical)
         {
         }
         else
         {
             Line axis =
                 Line.CreateUnbound(originDuct1, XYZ.BasisZ);
-            ElementTransformUtils.RotateElement(doc, ductA.Id, axis, num);
+            ElementTransformUtils.RotateElement(doc, ductA.Id, axis, planAngle);
             Line axis4 =
                 Line.CreateUnbound(originDuct2, XYZ.BasisZ);
-            ElementTransformUtils.RotateElement(doc, ductB.Id, axis4, num);
+            ElementTransformUtils.RotateElement(doc, ductB.Id, axis4, planAngle);
             Line axis8 =
                 Line.CreateUnbound(xyzjoint, XYZ.BasisZ);
-            ElementTransformUtils.RotateElement(doc, joint.Id, axis8, num);
+            ElementTransformUtils.RotateElement(doc, joint.Id, axis8, planAngle);
         }
 
-        if (flag3 || flag)
+        if (isStanding || isVertical)
         {
         }
         else
         {
-            if (flag2)
+            if (isXAxisAligned)
             {
                 Line axis2 =
                     Line.CreateUnbound(originDuct1, XYZ.BasisX);
@@ -1377,7 +1377,7 @@ public class InsertImageHandler : IExternalEventHandler
             }
         }
 
-        if (flag)
+        if (isVertical)
         {
             Line axis7 =
                 Line.CreateUnbound(originDuct1, XYZ.BasisY);
@@ -1391,7 +1391,7 @@ public class InsertImageHandler : IExternalEventHandler
                 Line.CreateUnbound(xyzjoint, XYZ.BasisY);
             ElementTransformUtils.RotateElement(doc, joint.Id, axis12,
                 Math.PI / 2.0);
-            if (flag3)
+            if (isStanding)
             {
                 axis7 =
                     Line.CreateUnbound(originDuct1, XYZ.BasisZ);
@@ -1481,7 +1481,7 @@ public class InsertImageHandler : IExternalEventHandler
     {
         // This set is compared with the family name, as is the FEJ set below.
         HashSet<string> keepChangeDirFamilys = new HashSet<string> { "E-BD_VTU", "SH-V_VT" };
-        HashSet<string> keepChangeDirTypes = new HashSet<string>
+        HashSet<string> keepChangeDirFejFamilies = new HashSet<string>
         {
             "E-BD_FEJD", "E-BD_FEJS", "SS-T_FEJD", "SS-T_FEJS"
         };
@@ -1517,19 +1517,19 @@ public class InsertImageHandler : IExternalEventHandler
         // Every turn below is about a world axis through the location point, by π or π/2.
         XYZ xyz = (instPicked.Location as LocationPoint).Point;
         XYZ basisX = instPicked.GetTransform().BasisX;
-        bool flag = IsVertical(basisX);
-        bool flag2 = IsXAxisAligned(instPicked);
-        bool flag3 = IsStanding(instPicked, flag);
+        bool isVertical = IsVertical(basisX);
+        bool isXAxisAligned = IsXAxisAligned(instPicked);
+        bool isStanding = IsStanding(instPicked, isVertical);
         string name = instPicked.Symbol.Family.Name;
         if (keepChangeDirFamilys.Contains(name))
         {
-            if (!flag && !flag3)
+            if (!isVertical && !isStanding)
             {
                 Line axis1 =
                     Line.CreateUnbound(xyz, XYZ.BasisZ);
                 ElementTransformUtils.RotateElement(doc, instPicked.Id, axis1, Math.PI);
             }
-            else if (flag && flag3 || !flag && !flag2)
+            else if (isVertical && isStanding || !isVertical && !isXAxisAligned)
             {
                 Line axis2 =
                     Line.CreateUnbound(xyz, XYZ.BasisX);
@@ -1542,19 +1542,19 @@ public class InsertImageHandler : IExternalEventHandler
                 ElementTransformUtils.RotateElement(doc, instPicked.Id, axis3, Math.PI);
             }
         }
-        else if (keepChangeDirTypes.Contains(name))
+        else if (keepChangeDirFejFamilies.Contains(name))
         {
             // FEJ rotation depends on the model. SST has no case for vertical standing or vertical
             // X-aligned units, and SHV none at all, so those stay put.
             if (_selectModel == ComponentModel.EBD)
             {
-                if (flag)
+                if (isVertical)
                 {
                     Line axis4 =
                         Line.CreateUnbound(xyz, XYZ.BasisZ);
                     ElementTransformUtils.RotateElement(doc, instPicked.Id, axis4, Math.PI);
                 }
-                else if (flag2)
+                else if (isXAxisAligned)
                 {
                     Line axis5 = Line.CreateUnbound(xyz, XYZ.BasisX);
                     ElementTransformUtils.RotateElement(doc, instPicked.Id, axis5, Math.PI);
@@ -1568,19 +1568,19 @@ public class InsertImageHandler : IExternalEventHandler
             }
             else if (_selectModel == ComponentModel.SST)
             {
-                if (!flag)
+                if (!isVertical)
                 {
                     Line axis7 =
                         Line.CreateUnbound(xyz, XYZ.BasisZ);
                     ElementTransformUtils.RotateElement(doc, instPicked.Id, axis7, Math.PI);
                 }
-                else if (flag2 && !flag3)
+                else if (isXAxisAligned && !isStanding)
                 {
                     Line axis8 =
                         Line.CreateUnbound(xyz, XYZ.BasisX);
                     ElementTransformUtils.RotateElement(doc, instPicked.Id, axis8, Math.PI);
                 }
-                else if (!flag2 && flag3)
+                else if (!isXAxisAligned && isStanding)
                 {
                     Line axis9 = Line.CreateUnbound(xyz, XYZ.BasisY);
                     ElementTransformUtils.RotateElement(doc, instPicked.Id, axis9, Math.PI);
@@ -1590,19 +1590,19 @@ public class InsertImageHandler : IExternalEventHandler
         else if (_familyTF.Equals(name))
         {
             // TF ends turn a quarter per pick instead of a half.
-            if (!flag && flag3)
+            if (!isVertical && isStanding)
             {
                 Line axis10 =
                     Line.CreateUnbound(xyz, XYZ.BasisZ);
                 ElementTransformUtils.RotateElement(doc, instPicked.Id, axis10, Math.PI / 2.0);
             }
-            else if (!flag && !flag3 && flag2 || flag && !flag2 && flag3)
+            else if (!isVertical && !isStanding && isXAxisAligned || isVertical && !isXAxisAligned && isStanding)
             {
                 Line axis11 =
                     Line.CreateUnbound(xyz, XYZ.BasisY);
                 ElementTransformUtils.RotateElement(doc, instPicked.Id, axis11, Math.PI / 2.0);
             }
-            else if (!flag && !flag3 && !flag2 || flag && flag2 && !flag3)
+            else if (!isVertical && !isStanding && !isXAxisAligned || isVertical && isXAxisAligned && !isStanding)
             {
                 Line axis12 =
                     Line.CreateUnbound(xyz, XYZ.BasisX);
@@ -1615,13 +1615,13 @@ public class InsertImageHandler : IExternalEventHandler
             // unit alternate between two kinds of 180° turn.
             if (rotateCnt % 2 != 0)
             {
-                if (!flag && !flag3)
+                if (!isVertical && !isStanding)
                 {
                     Line axis13 =
                         Line.CreateUnbound(xyz, XYZ.BasisZ);
                     ElementTransformUtils.RotateElement(doc, instPicked.Id, axis13, Math.PI);
                 }
-                else if (flag && flag3 || !flag && !flag2)
+                else if (isVertical && isStanding || !isVertical && !isXAxisAligned)
                 {
                     Line axis14 =
                         Line.CreateUnbound(xyz, XYZ.BasisX);
@@ -1634,13 +1634,13 @@ public class InsertImageHandler : IExternalEventHandler
                     ElementTransformUtils.RotateElement(doc, instPicked.Id, axis15, Math.PI);
                 }
             }
-            else if (flag || flag3)
+            else if (isVertical || isStanding)
             {
                 Line axis16 =
                     Line.CreateUnbound(xyz, XYZ.BasisZ);
                 ElementTransformUtils.RotateElement(doc, instPicked.Id, axis16, Math.PI);
             }
-            else if (flag2)
+            else if (isXAxisAligned)
             {
                 Line axis17 =
                     Line.CreateUnbound(xyz, XYZ.BasisX);
@@ -1731,7 +1731,7 @@ public class InsertImageHandler : IExternalEventHandler
     private FamilySymbol GetOrLoadFamilySymbolEx(Document document, string familyName, string typeName)
     {
         // E-BD_NHTUはAl導体・3Wのみ配置可能
-        HashSet<string> keepChangeDirFamilys = new HashSet<string> { "E-BD_NHTU" };
+        HashSet<string> nhtuFamilies = new HashSet<string> { "E-BD_NHTU" };
 
         // SH-V_HTは定格電流2500A以下の場合のみ配置可能
         HashSet<string> typeDoesNotExistMessageSHVTypes = new HashSet<string> { "SH-V_HT" };
@@ -1748,7 +1748,7 @@ public class InsertImageHandler : IExternalEventHandler
                 throw new Exception(typeDoesNotExistMessageFEJ);
             }
             // E-BD_NHTUはAl導体・3Wのみ配置可能
-            else if (keepChangeDirFamilys.Contains(familyName))
+            else if (nhtuFamilies.Contains(familyName))
             {
                 throw new Exception(typeDoesNotExistMessageNHTU);
             }

@@ -27,38 +27,35 @@ public class EpsDefinitionProvider : IEpsDefinitionProvider
     /// </summary>
     public List<ParentColumnGroup> GetEpsGroups(List<LoadModel> loadModels)
     {
-        var list = new List<TerminalPartModel>();
+        var systemModels = new List<TerminalPartModel>();
         // The element-id tiebreak makes the order fully deterministic. Without it, parts with
         // equal TR name and system number would keep whatever order the provider returned.
-        list.AddRange(from p in ((IEnumerable<TerminalPartModel>)_terminalPartProvider.GetStartTerminalPartsOnly(_trProvider.GetTrDefinitions())).Where((TerminalPartModel p) => p.ElementId != null && !string.IsNullOrWhiteSpace(p.SystemNumber))
-            .OrderBy((Func<TerminalPartModel, string>)((TerminalPartModel p) => p.TrDefinition?.TrName ?? string.Empty), NaturalComparer.Instance).ThenBy((Func<TerminalPartModel, string>)((TerminalPartModel p) => p.SystemNumber), NaturalComparer.Instance)
-            .ThenBy((Func<TerminalPartModel, string>)((TerminalPartModel p) => p.ElementId.ToString()), StringComparer.Ordinal)
+        systemModels.AddRange(from p in _terminalPartProvider.GetStartTerminalPartsOnly(_trProvider.GetTrDefinitions()).Where((TerminalPartModel p) => p.ElementId != null && !string.IsNullOrWhiteSpace(p.SystemNumber))
+            .OrderBy((TerminalPartModel p) => p.TrDefinition?.TrName ?? string.Empty, NaturalComparer.Instance).ThenBy((TerminalPartModel p) => p.SystemNumber, NaturalComparer.Instance)
+            .ThenBy((TerminalPartModel p) => p.ElementId.ToString(), StringComparer.Ordinal)
             select p);
-        List<TerminalPartModel> systemModels = list;
         // Two start parts with the same system number make ToDictionary throw.
         Dictionary<string, ElementId> sysNumToElementId = systemModels.ToDictionary((TerminalPartModel p) => p.SystemNumber, (TerminalPartModel p) => p.ElementId);
-        List<IGrouping<string, LoadModel>> list2 = new List<IGrouping<string, LoadModel>>();
+        List<IGrouping<string, LoadModel>> roomGroups = new List<IGrouping<string, LoadModel>>();
         // Loads lacking a system number or a room name are left out of every group.
-        list2.AddRange(loadModels
+        roomGroups.AddRange(loadModels
             .Where((LoadModel l) => !string.IsNullOrWhiteSpace(l.TerminalPart?.SystemNumber) && !string.IsNullOrWhiteSpace(l.TerminalPart?.Eps?.RoomName))
             .GroupBy((LoadModel l) => l.TerminalPart.Eps.RoomName, StringComparer.Ordinal)
             .OrderBy((IGrouping<string, LoadModel> g) => g.Key, NaturalComparer.Instance));
-        List<IGrouping<string, LoadModel>> list3 = list2;
-        List<ParentColumnGroup> list4 = new List<ParentColumnGroup>(list3.Count);
-        foreach (IGrouping<string, LoadModel> item in list3)
+        List<ParentColumnGroup> groups = new List<ParentColumnGroup>(roomGroups.Count);
+        foreach (IGrouping<string, LoadModel> item in roomGroups)
         {
             string key = item.Key;
-            List<ElementId> list5 = new List<ElementId>();
+            List<ElementId> systemIds = new List<ElementId>();
             // System numbers with no start part are skipped. DistinctBy keeps the first id, so a
             // system fed by many loads in one room is listed once.
-            list5.AddRange(item.Select((LoadModel l) => l.TerminalPart.SystemNumber)
+            systemIds.AddRange(item.Select((LoadModel l) => l.TerminalPart.SystemNumber)
                 .Where(sysNumToElementId.ContainsKey)
                 .OrderBy((string sysNum) => sysNum, NaturalComparer.Instance)
                 .Select((string sysNum) => sysNumToElementId[sysNum]).DistinctBy((ElementId eid) => eid));
-            List<ElementId> list6 = list5;
-            list4.Add(new ParentColumnGroup(key, null, list6));
+            groups.Add(new ParentColumnGroup(key, null, systemIds));
         }
-        return list4;
+        return groups;
     }
 
     public EpsModel CreateEpsModel(string roomName)

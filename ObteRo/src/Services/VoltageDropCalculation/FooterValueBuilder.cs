@@ -26,13 +26,13 @@ public class FooterValueBuilder : IFooterValueBuilder
     {
         // Every getter re-reads the start terminal parts. An unmatched system id yields a null
         // cell.
-        object? current = ((IEnumerable<TerminalPartModel>)_terminalPartProvider.GetStartTerminalPartsOnly(_trDefinitionProvider.GetTrDefinitions())).FirstOrDefault((TerminalPartModel t) => t.ElementId == system)?.BusSpec;
+        object? current = _terminalPartProvider.GetStartTerminalPartsOnly(_trDefinitionProvider.GetTrDefinitions()).FirstOrDefault((TerminalPartModel t) => t.ElementId == system)?.BusSpec;
         return new FooterCellModel(current);
     }
 
     public FooterCellModel GetBusductSize(ElementId system)
     {
-        TerminalPartModel terminalPartModel = ((IEnumerable<TerminalPartModel>)_terminalPartProvider.GetStartTerminalPartsOnly(_trDefinitionProvider.GetTrDefinitions())).FirstOrDefault((TerminalPartModel t) => t.ElementId == system);
+        TerminalPartModel terminalPartModel = _terminalPartProvider.GetStartTerminalPartsOnly(_trDefinitionProvider.GetTrDefinitions()).FirstOrDefault((TerminalPartModel t) => t.ElementId == system);
         if (terminalPartModel == null)
         {
             return new FooterCellModel(null);
@@ -63,7 +63,7 @@ public class FooterValueBuilder : IFooterValueBuilder
 
     public FooterCellModel GetMaterial(ElementId system)
     {
-        return new FooterCellModel(((IEnumerable<TerminalPartModel>)_terminalPartProvider.GetStartTerminalPartsOnly(_trDefinitionProvider.GetTrDefinitions())).FirstOrDefault((TerminalPartModel t) => t.ElementId == system)?.Material);
+        return new FooterCellModel(_terminalPartProvider.GetStartTerminalPartsOnly(_trDefinitionProvider.GetTrDefinitions()).FirstOrDefault((TerminalPartModel t) => t.ElementId == system)?.Material);
     }
 
     public FooterCellModel GetMaxVoltageDropRate(ElementId system)
@@ -94,8 +94,7 @@ public class FooterValueBuilder : IFooterValueBuilder
         }
         else
         {
-            double? num2 = voltageDropRowModel.LengthTotal;
-            num = num2;
+            num = voltageDropRowModel.LengthTotal;
         }
         return new FooterCellModel(num);
     }
@@ -111,17 +110,16 @@ public class FooterValueBuilder : IFooterValueBuilder
     /// </summary>
     private double CalcTotalLoadCapacity(ElementId system, List<LoadModel> loads, List<SystemDiagramRowModel> mainRows)
     {
-        List<LoadModel> list = new List<LoadModel>();
-        list.AddRange(mainRows
+        List<LoadModel> markedLoads = new List<LoadModel>();
+        markedLoads.AddRange(mainRows
             .Where((SystemDiagramRowModel row) => row.Cells.TryGetValue(system.ToString(), out SystemDiagramCellModel value) && value.IsMarkVisible && row.Load != null)
             .Select((SystemDiagramRowModel row) => row.Load)
             .Distinct());
-        List<LoadModel> list2 = list;
-        if (list2.Count == 0)
+        if (markedLoads.Count == 0)
         {
             return 0.0;
         }
-        return list2.Where((LoadModel load) => loads.Contains(load)).Sum(delegate (LoadModel load)
+        return markedLoads.Where((LoadModel load) => loads.Contains(load)).Sum(delegate (LoadModel load)
         {
             // A null or NaN capacity, or a NaN demand factor, contributes 0.
             double num = load.Capacity.GetValueOrDefault();

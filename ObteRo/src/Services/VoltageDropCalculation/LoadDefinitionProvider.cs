@@ -126,8 +126,8 @@ namespace ObteRo.Services.VoltageDropCalculation
 
             foreach (var instance in instances)
             {
-                string rawFloorName = RevitUtilities.GetStringParam(instance, "盤名称");
-                string floorName = string.IsNullOrWhiteSpace(rawFloorName) ? DefaultName : rawFloorName;
+                string rawLoadName = RevitUtilities.GetStringParam(instance, "盤名称");
+                string loadName = string.IsNullOrWhiteSpace(rawLoadName) ? DefaultName : rawLoadName;
 
                 double? rawCapacity = RevitUtilities.GetNumericParam(instance, "接続先負荷容量");
                 double capacity = rawCapacity.GetValueOrDefault(double.NaN);
@@ -196,31 +196,31 @@ namespace ObteRo.Services.VoltageDropCalculation
                 // 分岐ブレーカ容量
                 // マスタ定格に存在する値かを調べる（無い場合は警告＆空白に変換）
                 double? rawBranchCapacity = RevitUtilities.GetDoubleParamType(instance, "AF");
-                double load_capacity = rawBranchCapacity.GetValueOrDefault(double.NaN);
+                double branchCapacityAf = rawBranchCapacity.GetValueOrDefault(double.NaN);
 
                 // AF counts as valid only if it equals a master rating exactly. With ratings {50,
                 // 100}, AF 75 becomes NaN for display and gets a warning, while AF 0 or a missing
                 // AF is kept as is with no warning.
-                bool exists = !double.IsNaN(load_capacity) && load_capacity > 0 && validRatingValues.Contains(load_capacity);
+                bool exists = !double.IsNaN(branchCapacityAf) && branchCapacityAf > 0 && validRatingValues.Contains(branchCapacityAf);
 
                 // 無い値なら表示は空白にしつつ、警告文のmodel.PbCapacityAfValidationMessagesにデータを詰める
-                double afValue = (!double.IsNaN(load_capacity) && load_capacity > 0 && !exists)
+                double afValue = (!double.IsNaN(branchCapacityAf) && branchCapacityAf > 0 && !exists)
                     ? double.NaN
-                    : load_capacity;
+                    : branchCapacityAf;
 
                 // When no floor is found below, a blank-named floor at the PB's own elevation is
                 // used so the load always has a floor. The index is the position in model order,
                 // starting at 0.
-                var load = new LoadModel(tempId++, instance.Id, floorModel ?? new FloorModel{ FloorName = "", Elevation = pb_connectorElevation}, floorName, capacity, pb_connectorElevation, double.NaN, resolvedDemandFactor, matchingStart, LoadModel.ConvertToCapacityType(loadUnitType), afValue);
+                var load = new LoadModel(tempId++, instance.Id, floorModel ?? new FloorModel{ FloorName = "", Elevation = pb_connectorElevation}, loadName, capacity, pb_connectorElevation, double.NaN, resolvedDemandFactor, matchingStart, LoadModel.ConvertToCapacityType(loadUnitType), afValue);
 
                 if (isDemandFactorInvalid)
                 {
                     load.DemandFactorValidationMessages.Add($"ElementId: {instance.Id}" + $"需要率: {(double.IsNaN(demandFactor) ? "未設定" : demandFactor.ToString("F0"))}）");
                 }
 
-                if (!double.IsNaN(load_capacity) && load_capacity > 0 && !exists)
+                if (!double.IsNaN(branchCapacityAf) && branchCapacityAf > 0 && !exists)
                 {
-                    load.PbCapacityAfValidationMessages.Add($"{floorName}" + $"（ElementId: {instance.Id}）" + $" の分岐容量（AF）" + $" {load_capacity} はマスタ定格に存在しません。表示値は空白にします。");
+                    load.PbCapacityAfValidationMessages.Add($"{loadName}" + $"（ElementId: {instance.Id}）" + $" の分岐容量（AF）" + $" {branchCapacityAf} はマスタ定格に存在しません。表示値は空白にします。");
                 }
 
                 // Current is computed only when the start part has a TR definition. Otherwise no
@@ -249,7 +249,7 @@ namespace ObteRo.Services.VoltageDropCalculation
         {
             // Demand factor messages are left out here because ValidateDemandFactor shows them in
             // their own dialog. Nothing is shown before the loads are cached.
-            var errorMessages = _cachedLoads?.SelectMany(load => load.CapacityValidationMessages.Concat((load as LoadModel)!.PbCapacityAfValidationMessages)).ToList();
+            var errorMessages = _cachedLoads?.SelectMany(load => load.CapacityValidationMessages.Concat(load.PbCapacityAfValidationMessages)).ToList();
             if (errorMessages is not null && errorMessages.Count > 0)
             {
                 var fullMessage = string.Join("\n", errorMessages);

@@ -14,7 +14,7 @@ namespace ObteRo.Services.VoltageDropCalculation
     {
         private readonly IComponentTraverseService _componentTraverseService;
         private readonly IPluginJoinerProvider _pluginJoinerProvider;
-        private readonly IPbPjMappingService _powerPjMappingService;
+        private readonly IPbPjMappingService _pbPjMappingService;
         private readonly ITrDefinitionProvider _trDefinitionProvider;
         private readonly ITerminalPartProvider _terminalPartProvider;
 
@@ -27,7 +27,7 @@ namespace ObteRo.Services.VoltageDropCalculation
         {
             _componentTraverseService = componentTraverseService;
             _pluginJoinerProvider = pluginJoinerProvider;
-            _powerPjMappingService = pbPjMappingService;
+            _pbPjMappingService = pbPjMappingService;
             _trDefinitionProvider = trDefinitionProvider;
             _terminalPartProvider = terminalPartProvider;
         }
@@ -91,7 +91,7 @@ namespace ObteRo.Services.VoltageDropCalculation
             foreach (var pj in pjsOnSameFloor)
             {
                 // The first free PJ in traversal order wins. HasPb reads only the PJ→PB entries.
-                if (!_powerPjMappingService.HasPb(pj.ElementId))
+                if (!_pbPjMappingService.HasPb(pj.ElementId))
                 {
                     return PbConnectionValidationResult.Success(pj);
                 }
@@ -107,13 +107,13 @@ namespace ObteRo.Services.VoltageDropCalculation
         /// </summary>
         public bool TryApplyPbConnection(LoadModel pb, ElementId targetSystemId)
         {
-            ElementId? oldPjId = _powerPjMappingService.GetPjByPb(pb.ElementId!);
-            ElementId? oldSystemId = _powerPjMappingService.GetSystemIdByPb(pb.ElementId!);
+            ElementId? oldPjId = _pbPjMappingService.GetPjByPb(pb.ElementId!);
+            ElementId? oldSystemId = _pbPjMappingService.GetSystemIdByPb(pb.ElementId!);
 
             // The PB's mappings are removed before validating so that its current PJ counts as
             // free again. Moving within the same system can therefore pick that same PJ.
-            _powerPjMappingService.RemoveMappingByPb(pb.ElementId!);
-            _powerPjMappingService.RemoveSystemMapping(pb.ElementId!);
+            _pbPjMappingService.RemoveMappingByPb(pb.ElementId!);
+            _pbPjMappingService.RemoveSystemMapping(pb.ElementId!);
 
             var result = ValidatePbAssignment(pb, targetSystemId);
 
@@ -127,16 +127,16 @@ namespace ObteRo.Services.VoltageDropCalculation
 
                 // The earlier mappings are restored, so a rejected move leaves the PB where it
                 // was.
-                if (oldPjId != null) _powerPjMappingService.SetMapping(oldPjId, pb.ElementId!);
-                if (oldSystemId != null) _powerPjMappingService.SetSystemMapping(pb.ElementId!, oldSystemId);
+                if (oldPjId != null) _pbPjMappingService.SetMapping(oldPjId, pb.ElementId!);
+                if (oldSystemId != null) _pbPjMappingService.SetSystemMapping(pb.ElementId!, oldSystemId);
 
                 return false;
             }
 
             if (result.AvailablePj != null)
             {
-                _powerPjMappingService.SetMapping(result.AvailablePj.ElementId!, pb.ElementId!);
-                _powerPjMappingService.SetSystemMapping(pb.ElementId!, targetSystemId);
+                _pbPjMappingService.SetMapping(result.AvailablePj.ElementId!, pb.ElementId!);
+                _pbPjMappingService.SetSystemMapping(pb.ElementId!, targetSystemId);
             }
 
             return true;

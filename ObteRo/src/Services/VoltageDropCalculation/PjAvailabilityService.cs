@@ -40,10 +40,9 @@ namespace ObteRo.Services.VoltageDropCalculation
             IEnumerable<double> floorElevations)
         {
             // Duplicate elevations collapse here.
-            var floorsHashSet   = new HashSet<double>();
+            var allFloors       = new HashSet<double>();
             foreach (var e in floorElevations)
-                floorsHashSet.Add(e);
-            var allFloors       = floorsHashSet;
+                allFloors.Add(e);
 
             var result          = new Dictionary<ElementId, HashSet<double>>();
             var trDefinitions   = _trDefinitionProvider.GetTrDefinitions();
@@ -54,11 +53,10 @@ namespace ObteRo.Services.VoltageDropCalculation
                 var systemId    = startTerminal.ElementId;
                 var components  = _componentTraverseService.GetAllConnectedComponents(startTerminal);
                 var pjModels    = _pluginJoinerProvider.CreatePjModelFromComponents(components);
-                var floorsHs    = new HashSet<double>();
+                var pjFloors    = new HashSet<double>();
                 // PJs whose floor has no elevation are left out.
                 foreach (var e in from pj in pjModels where pj.Floor?.Elevation != null select pj.Floor!.Elevation)
-                    floorsHs.Add(e);
-                var pjFloors    = floorsHs;
+                    pjFloors.Add(e);
 
                 foreach (var floor in allFloors)
                 {

@@ -52,7 +52,7 @@ namespace ObteRo.Services.VoltageDropCalculation
         {
             // ① ケーブル起点の場合は startTerminal.RouteLength を初期値とする
             double totalLength = (startTerminal.IsCable && !double.IsNaN(startTerminal.RouteLength))
-                ? (double)startTerminal.RouteLength!
+                ? startTerminal.RouteLength
                 : 0.0;
 
             // ② 起点から接続コンポーネントをトラバース

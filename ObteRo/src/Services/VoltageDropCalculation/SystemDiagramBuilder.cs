@@ -109,15 +109,14 @@ namespace ObteRo.Services.VoltageDropCalculation
                 // ① TR に関連するすべての系統番号を集める
                 var trSystems = new List<TerminalPartModel>();
                 trSystems.AddRange(startParts.Where(p => p.TrDefinition == tr && !string.IsNullOrEmpty(p.SystemNumber)));
-                var sorted = trSystems;
-                var systemsUsedByTr = sorted.Select(p => p.SystemNumber).Distinct();
+                var systemsUsedByTr = trSystems.Select(p => p.SystemNumber).Distinct();
 
                 // Eleを取得
                 var systemElevations = new List<double>();
 
                 foreach (var system in systemsUsedByTr)
                 {
-                    var parts = sorted.Where(p => p.SystemNumber == system);
+                    var parts = trSystems.Where(p => p.SystemNumber == system);
                     // A system's elevation comes from its start part. If that part has no
                     // location, the highest located part of the system is used instead, and a
                     // system with no located part adds nothing.
@@ -660,12 +659,10 @@ namespace ObteRo.Services.VoltageDropCalculation
         {
             var footerRowDefs = _footerProvider.GetFooterRowNames();
 
-            var startTerminalParts = new List<ElementId>();
-            startTerminalParts.AddRange(_terminalPartProvider.GetStartTerminalPartsOnly(_trProvider.GetTrDefinitions())
+            var systems = new List<ElementId>();
+            systems.AddRange(_terminalPartProvider.GetStartTerminalPartsOnly(_trProvider.GetTrDefinitions())
             .Select(p => p.ElementId)
             .Distinct());
-
-            var systems = startTerminalParts;
 
             var trGroups = BuildTrGroups();
 
@@ -694,20 +691,20 @@ namespace ObteRo.Services.VoltageDropCalculation
                 }
                 else
                 {
-                    foreach (var tr in systems)
+                    foreach (var systemId in systems)
                     {
-                        if (tr != null)
+                        if (systemId != null)
                         {
                             // Unknown row names get a cell with a null value.
-                            footer.FooterCells[tr.ToString()] = footerRow switch
+                            footer.FooterCells[systemId.ToString()] = footerRow switch
                             {
-                                FooterRowName.BusductSpec => _footerValueProvider.GetBusductSpec(tr),
-                                FooterRowName.BusductSize => _footerValueProvider.GetBusductSize(tr),
-                                FooterRowName.Material => _footerValueProvider.GetMaterial(tr),
-                                FooterRowName.MaxVoltageDrop => _footerValueProvider.GetMaxVoltageDropRate(tr),
-                                FooterRowName.MaxVoltageDropLength => _footerValueProvider.GetMaxVoltageDropLength(tr),
+                                FooterRowName.BusductSpec => _footerValueProvider.GetBusductSpec(systemId),
+                                FooterRowName.BusductSize => _footerValueProvider.GetBusductSize(systemId),
+                                FooterRowName.Material => _footerValueProvider.GetMaterial(systemId),
+                                FooterRowName.MaxVoltageDrop => _footerValueProvider.GetMaxVoltageDropRate(systemId),
+                                FooterRowName.MaxVoltageDropLength => _footerValueProvider.GetMaxVoltageDropLength(systemId),
                                 FooterRowName.SystemLoadCapacity =>
-                                new FooterCellModel(systemLoadCache.TryGetValue(tr, out var v) ? v : 0),
+                                new FooterCellModel(systemLoadCache.TryGetValue(systemId, out var v) ? v : 0),
                                 _ => new FooterCellModel(null)
                             };
                         }
@@ -747,9 +744,7 @@ namespace ObteRo.Services.VoltageDropCalculation
                 // 系統ごとに直接代入
                 foreach (var systemId in groupSystems)
                 {
-                    var terminalPart = systemId;
-
-                    footer.FooterCells[terminalPart.ToString()] = new FooterCellModel(trTotalCapacity);
+                    footer.FooterCells[systemId.ToString()] = new FooterCellModel(trTotalCapacity);
                 }
 
             }

@@ -474,16 +474,16 @@ namespace ObteRo.Services.VoltageDropCalculation
         /// </summary>
         private void ConnectWithBestMatch(FamilyInstance fa, FamilyInstance fb)
         {
-            var paConnectors = GetNonPbConnectors(fa);
-            var pbConnectors = GetNonPbConnectors(fb);
-            paConnectors = paConnectors.Where(c => !c.IsConnected).ToList();
-            pbConnectors = pbConnectors.Where(c => !c.IsConnected).ToList();
+            var connectorsA = GetNonPbConnectors(fa);
+            var connectorsB = GetNonPbConnectors(fb);
+            connectorsA = connectorsA.Where(c => !c.IsConnected).ToList();
+            connectorsB = connectorsB.Where(c => !c.IsConnected).ToList();
 
             var distanceMapping = new List<(Connector, Connector, double)>();
 
-            foreach (var ca in paConnectors)
+            foreach (var ca in connectorsA)
             {
-                foreach (var cb in pbConnectors)
+                foreach (var cb in connectorsB)
                 {
                     if (ca.Domain != cb.Domain || ca.ConnectorType != cb.ConnectorType)
                         continue;
@@ -520,10 +520,9 @@ namespace ObteRo.Services.VoltageDropCalculation
 
         private void DisconnectOtherConnections(Connector main, Connector except)
         {
-            var fixedList = new List<Connector>();
+            var refs = new List<Connector>();
             // The refs are copied first so AllRefs is not enumerated while it is being changed.
-            fixedList.AddRange(main.AllRefs.Cast<Connector>().Where(r => (r.Owner?.Id != except.Owner?.Id)));
-            var refs = fixedList;
+            refs.AddRange(main.AllRefs.Cast<Connector>().Where(r => (r.Owner?.Id != except.Owner?.Id)));
             foreach (var r in refs)
             {
                 main.DisconnectFrom(r);

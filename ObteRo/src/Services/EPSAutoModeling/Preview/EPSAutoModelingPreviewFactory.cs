@@ -603,12 +603,11 @@ public sealed class EPSAutoModelingPreviewFactory
         // 上下Levelが見つからない／同一の場合は、レベル一覧から下端・上端で決定（暫定仕様: 最下端～最上端）
         if (bottom is null || top is null || bottom.Id == top.Id)
         {
-            var levels = new List<Level>();
-            levels.AddRange(new FilteredElementCollector(_doc!)
+            var orderedLevels = new List<Level>();
+            orderedLevels.AddRange(new FilteredElementCollector(_doc!)
                 .OfClass(typeof(Level))
                 .Cast<Level>()
                 .OrderBy(l => l.Elevation));
-            var orderedLevels = levels;
 
             if (orderedLevels.Count >= 2)
             {
@@ -649,7 +648,6 @@ public sealed class EPSAutoModelingPreviewFactory
 
         var orderedFloors = new List<KeyValuePair<string, double>>();
         orderedFloors.AddRange(context.FloorZMmByFloor.OrderBy(kv => kv.Value));
-        var orderedFloorsList = orderedFloors;
         var baseRangesByFloor = BuildShaftRangeBySpan(context);
 
         if (baseRangesByFloor.Count == 0)
@@ -663,8 +661,7 @@ public sealed class EPSAutoModelingPreviewFactory
             .OfClass(typeof(Level))
             .Cast<Level>()
             .OrderBy(level => level.Elevation));
-        var orderedLevelsList = orderedLevels;
-        var levelByName = orderedLevelsList
+        var levelByName = orderedLevels
             .GroupBy(level => level.Name, StringComparer.OrdinalIgnoreCase)
             .Select(group => group.First())
             .ToDictionary(level => level.Name, level => level, StringComparer.OrdinalIgnoreCase);
@@ -676,19 +673,19 @@ public sealed class EPSAutoModelingPreviewFactory
             .GroupBy(x => x.Level!.Name, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First().Floor)
             .ToDictionary(floor => (_doc!.GetElement(floor.LevelId) as Level)!.Name, floor => floor, StringComparer.OrdinalIgnoreCase);
-        var supportSteelZInternalByFloor = ComputeSupportSteelZInternalByFloor(context, orderedLevelsList);
+        var supportSteelZInternalByFloor = ComputeSupportSteelZInternalByFloor(context, orderedLevels);
         var shaftFactory = new ShaftFactory(_doc!);
-        _ = ResolveBaseFloorElevationInternal(context.BaseFloorLabel, orderedLevelsList);
+        _ = ResolveBaseFloorElevationInternal(context.BaseFloorLabel, orderedLevels);
         var rotationAngleRad = ToRotationAngleRad(rotationStep);
         _ = Transform.CreateRotation(XYZ.BasisZ, rotationAngleRad);
 
         var floorIndex = 0;
         // Consecutive floor spans with equal column ranges are merged into one opening. For floors
         // 1F,2F,3F,4F with ranges 0–2, 0–2 and 0–1, this gives one opening 1F–3F and one 3F–4F.
-        while (floorIndex < orderedFloorsList.Count - 1)
+        while (floorIndex < orderedFloors.Count - 1)
         {
-            var bottomFloor = orderedFloorsList[floorIndex].Key;
-            var topFloor = orderedFloorsList[floorIndex + 1].Key;
+            var bottomFloor = orderedFloors[floorIndex].Key;
+            var topFloor = orderedFloors[floorIndex + 1].Key;
             // A pair of adjacent floors with no entry in the span table gets no opening.
             if (!baseRangesByFloor.TryGetValue((bottomFloor, topFloor), out var baseRange))
             {
@@ -698,10 +695,10 @@ public sealed class EPSAutoModelingPreviewFactory
 
             var spanEndFloorIndex = floorIndex;
             // The bound keeps index spanEndFloorIndex+2 inside the list.
-            while (spanEndFloorIndex + 1 < orderedFloorsList.Count - 1)
+            while (spanEndFloorIndex + 1 < orderedFloors.Count - 1)
             {
-                var nextFloorA = orderedFloorsList[spanEndFloorIndex + 1].Key;
-                var nextFloorB = orderedFloorsList[spanEndFloorIndex + 2].Key;
+                var nextFloorA = orderedFloors[spanEndFloorIndex + 1].Key;
+                var nextFloorB = orderedFloors[spanEndFloorIndex + 2].Key;
                 if (!baseRangesByFloor.TryGetValue((nextFloorA, nextFloorB), out var nextRange) ||
                     !Equals(baseRange, nextRange))
                 {
@@ -711,7 +708,7 @@ public sealed class EPSAutoModelingPreviewFactory
                 spanEndFloorIndex++;
             }
 
-            topFloor = orderedFloorsList[spanEndFloorIndex + 1].Key;
+            topFloor = orderedFloors[spanEndFloorIndex + 1].Key;
 
             // A span is skipped with a warning unless both end labels have an entry built from
             // FloorZMmByFloor.
@@ -986,12 +983,11 @@ public sealed class EPSAutoModelingPreviewFactory
         // プレビュー面生成位置を中心に配置する
         var swap = (rotationStep % 2) == 1;
 
-        // These hold full extents and are halved below.
-        var halfShaftWidth = UnitUtils.ConvertToInternalUnits(swap ? depthMm : widthMm, UnitTypeId.Millimeters);
-        var halfShaftDepth = UnitUtils.ConvertToInternalUnits(swap ? widthMm : depthMm, UnitTypeId.Millimeters);
+        var shaftWidth = UnitUtils.ConvertToInternalUnits(swap ? depthMm : widthMm, UnitTypeId.Millimeters);
+        var shaftDepth = UnitUtils.ConvertToInternalUnits(swap ? widthMm : depthMm, UnitTypeId.Millimeters);
 
-        minXY = new XYZ(centerXY.X - (halfShaftWidth / 2), centerXY.Y - (halfShaftDepth / 2), 0);
-        maxXY = new XYZ(centerXY.X + (halfShaftWidth / 2), centerXY.Y + (halfShaftDepth / 2), 0);
+        minXY = new XYZ(centerXY.X - (shaftWidth / 2), centerXY.Y - (shaftDepth / 2), 0);
+        maxXY = new XYZ(centerXY.X + (shaftWidth / 2), centerXY.Y + (shaftDepth / 2), 0);
     }
 
     private void Cleanup()
@@ -1021,13 +1017,12 @@ public sealed class EPSAutoModelingPreviewFactory
 
         var uniqueWarnings = new List<string>();
         uniqueWarnings.AddRange(warnings.Where(m => !string.IsNullOrWhiteSpace(m)).Distinct());
-        var uniqueWarningsList = uniqueWarnings;
-        if (uniqueWarningsList.Count == 0)
+        if (uniqueWarnings.Count == 0)
         {
             return;
         }
 
-        var message = string.Join("\n", uniqueWarningsList);
+        var message = string.Join("\n", uniqueWarnings);
         _notify?.Invoke(new EpsAutoModelingNotification(
             EpsAutoModelingNotificationLevel.Warning,
             "EPSオートモデリング",
@@ -1043,12 +1038,11 @@ public sealed class EPSAutoModelingPreviewFactory
 
         if (bottom is null || top is null || bottom.Id == top.Id)
         {
-            var levels = new List<Level>();
-            levels.AddRange(new FilteredElementCollector(_doc!)
+            var orderedLevels = new List<Level>();
+            orderedLevels.AddRange(new FilteredElementCollector(_doc!)
                 .OfClass(typeof(Level))
                 .Cast<Level>()
                 .OrderBy(l => l.Elevation));
-            var orderedLevels = levels;
 
             if (orderedLevels.Count >= 2)
             {
@@ -1172,12 +1166,11 @@ public sealed class EPSAutoModelingPreviewFactory
     /// </summary>
     private double GetGlobalLowestLevelZ(Document doc)
     {
-        var levels = new List<Level>();
-        levels.AddRange(new FilteredElementCollector(doc)
+        var orderedLevels = new List<Level>();
+        orderedLevels.AddRange(new FilteredElementCollector(doc)
             .OfClass(typeof(Level))
             .Cast<Level>()
             .OrderBy(l => l.Elevation));
-        var orderedLevels = levels;
 
         if (orderedLevels.Count < 1)
         {
@@ -1190,12 +1183,11 @@ public sealed class EPSAutoModelingPreviewFactory
 
     private double GetGlobalHighestLevelZ(Document doc)
     {
-        var levels = new List<Level>();
-        levels.AddRange(new FilteredElementCollector(doc)
+        var orderedLevels = new List<Level>();
+        orderedLevels.AddRange(new FilteredElementCollector(doc)
             .OfClass(typeof(Level))
             .Cast<Level>()
             .OrderBy(l => l.Elevation));
-        var orderedLevels = levels;
 
         if (orderedLevels.Count < 1)
         {
