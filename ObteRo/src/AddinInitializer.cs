@@ -148,7 +148,7 @@ namespace ObteRo
             // When no UIApplication is available, the user name is logged as an empty string.
             CommonLogContextValueObject context = CommonLogContextFactory.Create(application.ControlledApplication.VersionNumber, Utils.RevitApi.Uiapp?.Application.Username ?? string.Empty);
             RecordShutdownInfo(sessionLogService, context);
-            _ = ((ISessionLogRepository)logRepository).GetAll();
+            _ = logRepository.GetAll();
             try
             {
                 // Waits at most 3 seconds. Together with the 5-second sign-out, shutdown can be

@@ -588,9 +588,9 @@ namespace ObteRo
             {
                 ConnectorSet cons = GetCons(elem, true);
                 ElementSet refs = new ElementSet();
-                foreach (Connector family in cons)
+                foreach (Connector connector in cons)
                 {
-                    foreach (Connector c in family.AllRefs)
+                    foreach (Connector c in connector.AllRefs)
                     {
                         refs.Insert(c.Owner);
                     }
@@ -602,9 +602,9 @@ namespace ObteRo
             {
                 ConnectorSet connectorSet = (elem as CableTray).ConnectorManager.Connectors;
                 ElementSet refs = new ElementSet();
-                foreach (Connector family in connectorSet)
+                foreach (Connector connector in connectorSet)
                 {
-                    foreach (Connector c in family.AllRefs)
+                    foreach (Connector c in connector.AllRefs)
                     {
                         refs.Insert(c.Owner);
                     }
@@ -616,9 +616,9 @@ namespace ObteRo
             {
                 ConnectorSet connectorSet = (elem as FabricationPart).ConnectorManager.Connectors;
                 ElementSet refs = new ElementSet();
-                foreach (Connector family in connectorSet)
+                foreach (Connector connector in connectorSet)
                 {
-                    foreach (Connector c in family.AllRefs)
+                    foreach (Connector c in connector.AllRefs)
                     {
                         refs.Insert(c.Owner);
                     }
@@ -630,9 +630,9 @@ namespace ObteRo
             {
                 ConnectorSet connectorSet = (elem as ElectricalSystem).ConnectorManager.Connectors;
                 ElementSet refs = new ElementSet();
-                foreach (Connector family in connectorSet)
+                foreach (Connector connector in connectorSet)
                 {
-                    foreach (Connector c in family.AllRefs)
+                    foreach (Connector c in connector.AllRefs)
                     {
                         refs.Insert(c.Owner);
                     }
@@ -643,9 +643,9 @@ namespace ObteRo
             {
                 ConnectorSet connectorSet = (elem as FamilyInstance).MEPModel.ConnectorManager.Connectors;
                 ElementSet refs = new ElementSet();
-                foreach (Connector family in connectorSet)
+                foreach (Connector connector in connectorSet)
                 {
-                    foreach (Connector c in family.AllRefs)
+                    foreach (Connector c in connector.AllRefs)
                     {
                         refs.Insert(c.Owner);
                     }
@@ -806,7 +806,7 @@ namespace ObteRo
         {
             double leng_max = 0;
             double leng = leng_max;
-            Connector near_connector = null;
+            Connector far_connector = null;
             foreach (Connector c in cons)
             {
                 if (c.Description != "PB")
@@ -815,12 +815,12 @@ namespace ObteRo
                     if (leng > leng_max)
                     {
                         leng_max = leng;
-                        near_connector = c;
+                        far_connector = c;
                     }
                 }
 
             }
-            return near_connector;
+            return far_connector;
         }
 
         /// <summary>

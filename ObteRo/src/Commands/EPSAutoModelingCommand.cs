@@ -25,10 +25,10 @@ namespace ObteRo.Commands
         /// </summary>
         protected override Autodesk.Revit.UI.Result ExecuteAuthorized(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
         {
-            var uiDoc = commandData.Application;
+            var uiapp = commandData.Application;
             // With no active document there is nothing to pick floors from, so the command cancels
             // before any group is started.
-            if (uiDoc.ActiveUIDocument == null) return Autodesk.Revit.UI.Result.Cancelled;
+            if (uiapp.ActiveUIDocument == null) return Autodesk.Revit.UI.Result.Cancelled;
 
             var doc = RevitApi.Doc;
 
@@ -36,9 +36,9 @@ namespace ObteRo.Commands
             {
                 transGroup.Start();
 
-                IEpsAutoModelingAmbiguousFloorSelector selector = new EPSAutoModelingAmbiguousFloorSelector(RevitApi.Doc, uiDoc.ActiveUIDocument);
+                IEpsAutoModelingAmbiguousFloorSelector selector = new EPSAutoModelingAmbiguousFloorSelector(RevitApi.Doc, uiapp.ActiveUIDocument);
                 IEpsAutoModelingFloorService floorService = new EpsAutoModelingFloorService(RevitApi.Doc, selector);
-                IEpsAutoModelingModelingService modelingService = new EpsAutoModelingModelingService(new RevitExternalEventDispatcher(), uiDoc);
+                IEpsAutoModelingModelingService modelingService = new EpsAutoModelingModelingService(new RevitExternalEventDispatcher(), uiapp);
                 IEpsAutoModelingModelingContextBuilder contextBuilder = new EpsAutoModelingModelingContextBuilder();
                 EPSAutoModelingCellVisualService cellVisualService = new EPSAutoModelingCellVisualService();
                 EPSAutoModelingColumnLayoutService columnLayoutService = new EPSAutoModelingColumnLayoutService();

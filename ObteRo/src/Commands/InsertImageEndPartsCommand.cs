@@ -38,8 +38,6 @@ namespace ObteRo.Commands
                     return Result.Failed;
                 }
 
-                var doc = uiDoc.Document;
-
                 try
                 {
                     // The pane performs the insertion after the command returns. Here only the

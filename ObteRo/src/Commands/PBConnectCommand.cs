@@ -40,7 +40,6 @@ namespace ObteRo.Commands
                     TaskDialog.Show("Error", "アクティブなドキュメントがありません。");
                     return Result.Failed;
                 }
-                Document doc = uidoc.Document;
 
                 // PB接続を開く
                 try

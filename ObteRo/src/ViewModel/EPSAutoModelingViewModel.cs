@@ -594,11 +594,10 @@ namespace ObteRo.ViewModel
         {
             List<EPSAutoModelingRowModel> detailRows = new List<EPSAutoModelingRowModel>();
             detailRows.AddRange(Rows.Where((EPSAutoModelingRowModel row) => !row.IsFooterRow));
-            List<EPSAutoModelingRowModel> currentRows = detailRows;
-            for (int rowIndex = 0; rowIndex < currentRows.Count; rowIndex++)
+            for (int rowIndex = 0; rowIndex < detailRows.Count; rowIndex++)
             {
-                EPSAutoModelingRowModel row = currentRows[rowIndex];
-                bool nextRowSameFloor = rowIndex + 1 < currentRows.Count && string.Equals(row.Floor, currentRows[rowIndex + 1].Floor, StringComparison.Ordinal);
+                EPSAutoModelingRowModel row = detailRows[rowIndex];
+                bool nextRowSameFloor = rowIndex + 1 < detailRows.Count && string.Equals(row.Floor, detailRows[rowIndex + 1].Floor, StringComparison.Ordinal);
                 row.SetFloorGroupDisplayState(hasNextSameFloor: nextRowSameFloor, showFixedColumnValues: !nextRowSameFloor);
             }
         }
@@ -798,15 +797,10 @@ namespace ObteRo.ViewModel
                 {
                     continue;
                 }
-                (string feederType, string capacity, string demandFactor, string supportFittings, string cableFeedInWireSize) detailValues = row.GetDetailValues(selectedColumnKey);
-                string item = detailValues.feederType;
-                string item2 = detailValues.capacity;
-                string item3 = detailValues.demandFactor;
-                string item4 = detailValues.supportFittings;
-                string item5 = detailValues.cableFeedInWireSize;
-                if (!string.IsNullOrWhiteSpace(item) && !feederTypeOptions.Contains(item, StringComparer.Ordinal))
+                var (feederType, capacity, demandFactor, supportFittings, cableFeedInWireSize) = row.GetDetailValues(selectedColumnKey);
+                if (!string.IsNullOrWhiteSpace(feederType) && !feederTypeOptions.Contains(feederType, StringComparer.Ordinal))
                 {
-                    row.SetDetailValues(selectedColumnKey, fallbackFeederType, item2, item3, item4, item5);
+                    row.SetDetailValues(selectedColumnKey, fallbackFeederType, capacity, demandFactor, supportFittings, cableFeedInWireSize);
                     row.SetSelectedDetailColumnKey(selectedColumnKey);
                     _rowUpdateService.ApplyRowDetailValues(row, selectedColumnKey, Rows);
                 }
@@ -909,20 +903,18 @@ namespace ObteRo.ViewModel
             List<string> warnings = new List<string>();
             List<EPSAutoModelingRowModel> detailRows = new List<EPSAutoModelingRowModel>();
             detailRows.AddRange(Rows.Where((EPSAutoModelingRowModel row) => !row.IsFooterRow));
-            List<EPSAutoModelingRowModel> configuredDetailRows = detailRows;
             foreach (EPSAutoModelingColumnModel column in BuildVisibleColumnsSnapshot())
             {
                 List<(EPSAutoModelingRowModel Row, string FeederType)> configuredRows = new List<(EPSAutoModelingRowModel, string)>();
-                configuredRows.AddRange((from item in configuredDetailRows.Select((EPSAutoModelingRowModel row) => (Row: row, FeederType: row.GetDetailValues(column.KeyName).FeederType))
+                configuredRows.AddRange((from item in detailRows.Select((EPSAutoModelingRowModel row) => (Row: row, FeederType: row.GetDetailValues(column.KeyName).FeederType))
                                          where EPSAutoModelingFeederType.IsConfigured(item.FeederType)
                                          select item));
-                List<(EPSAutoModelingRowModel Row, string FeederType)> configured = configuredRows;
-                if (configured.Count == 0)
+                if (configuredRows.Count == 0)
                 {
                     continue;
                 }
-                string topFeeder = configured[0].FeederType;
-                string bottomFeeder = configured[configured.Count - 1].FeederType;
+                string topFeeder = configuredRows[0].FeederType;
+                string bottomFeeder = configuredRows[configuredRows.Count - 1].FeederType;
                 string columnDisplayName = ResolveColumnDisplayName(column);
                 if (string.Equals(topFeeder, "エンド(上端)", StringComparison.Ordinal) && string.Equals(bottomFeeder, "エンド(下端)", StringComparison.Ordinal))
                 {
@@ -1006,22 +998,19 @@ namespace ObteRo.ViewModel
         {
             List<EPSAutoModelingRowModel> detailRows = new List<EPSAutoModelingRowModel>();
             detailRows.AddRange(Rows.Where((EPSAutoModelingRowModel row) => !row.IsFooterRow));
-            List<EPSAutoModelingRowModel> allDetailRows = detailRows;
             foreach (EPSAutoModelingColumnModel column in BuildVisibleColumnsSnapshot())
             {
-                List<(EPSAutoModelingRowModel Row, string FeederType)> configuredRows = new List<(EPSAutoModelingRowModel, string)>();
                 List<(EPSAutoModelingRowModel Row, string FeederType)> upperEndRows = new List<(EPSAutoModelingRowModel, string)>();
                 List<(EPSAutoModelingRowModel Row, string FeederType)> lowerEndRows = new List<(EPSAutoModelingRowModel, string)>();
                 List<(EPSAutoModelingRowModel Row, string FeederType)> values = new List<(EPSAutoModelingRowModel, string)>();
-                values.AddRange((from item in allDetailRows.Select((EPSAutoModelingRowModel row) => (Row: row, FeederType: row.GetDetailValues(column.KeyName).FeederType))
+                values.AddRange((from item in detailRows.Select((EPSAutoModelingRowModel row) => (Row: row, FeederType: row.GetDetailValues(column.KeyName).FeederType))
                                  where EPSAutoModelingFeederType.IsConfigured(item.FeederType)
                                  select item));
-                List<(EPSAutoModelingRowModel Row, string FeederType)> list = values;
-                if (list.Count == 0)
+                if (values.Count == 0)
                 {
                     continue;
                 }
-                foreach ((EPSAutoModelingRowModel Row, string FeederType) item in list)
+                foreach ((EPSAutoModelingRowModel Row, string FeederType) item in values)
                 {
                     if (EPSAutoModelingFeederType.IsUpperEndType(item.FeederType))
                     {
@@ -1041,25 +1030,25 @@ namespace ObteRo.ViewModel
                 {
                     return "系統「" + columnDisplayName + "」に下端用のフィーダが複数設定されています。下端用は1つだけにしてください。";
                 }
-                // IndexOf compares row references. Both rows come from allDetailRows, so the
+                // IndexOf compares row references. Both rows come from detailRows, so the
                 // indices are found; the >= 0 check only guards the loop.
-                int upperConfiguredIndex = allDetailRows.IndexOf(list[0].Row);
-                int lowerConfiguredIndex = allDetailRows.IndexOf(list[list.Count - 1].Row);
+                int upperConfiguredIndex = detailRows.IndexOf(values[0].Row);
+                int lowerConfiguredIndex = detailRows.IndexOf(values[values.Count - 1].Row);
                 if (upperConfiguredIndex >= 0 && lowerConfiguredIndex >= 0)
                 {
                     for (int rowIndex = upperConfiguredIndex + 1; rowIndex < lowerConfiguredIndex; rowIndex++)
                     {
-                        if (!EPSAutoModelingFeederType.IsConfigured(allDetailRows[rowIndex].GetDetailValues(column.KeyName).FeederType))
+                        if (!EPSAutoModelingFeederType.IsConfigured(detailRows[rowIndex].GetDetailValues(column.KeyName).FeederType))
                         {
-                            return $"系統「{columnDisplayName}」は、設定済み区間の途中に未設定のフロアがあります。フロア {allDetailRows[rowIndex].Floor} のフィーダを設定してください。";
+                            return $"系統「{columnDisplayName}」は、設定済み区間の途中に未設定のフロアがあります。フロア {detailRows[rowIndex].Floor} のフィーダを設定してください。";
                         }
                     }
                 }
-                if (upperEndRows.Count == 1 && allDetailRows.IndexOf(upperEndRows[0].Row) != upperConfiguredIndex)
+                if (upperEndRows.Count == 1 && detailRows.IndexOf(upperEndRows[0].Row) != upperConfiguredIndex)
                 {
                     return $"系統「{columnDisplayName}」の上端用フィーダ「{upperEndRows[0].FeederType}」が最上側の設定位置にありません。";
                 }
-                if (lowerEndRows.Count == 1 && allDetailRows.IndexOf(lowerEndRows[0].Row) != lowerConfiguredIndex)
+                if (lowerEndRows.Count == 1 && detailRows.IndexOf(lowerEndRows[0].Row) != lowerConfiguredIndex)
                 {
                     return $"系統「{columnDisplayName}」の下端用フィーダ「{lowerEndRows[0].FeederType}」が最下側の設定位置にありません。";
                 }
@@ -1077,7 +1066,6 @@ namespace ObteRo.ViewModel
         {
             List<EPSAutoModelingRowModel> detailRows = new List<EPSAutoModelingRowModel>();
             detailRows.AddRange(Rows.Where((EPSAutoModelingRowModel row) => !row.IsFooterRow));
-            List<EPSAutoModelingRowModel> configuredDetailRows = detailRows;
             List<EPSAutoModelingColumnModel> visibleColumns = BuildVisibleColumnsSnapshot();
             bool hasConfiguredForward = false;
             bool hasConfiguredReverse = false;
@@ -1085,7 +1073,7 @@ namespace ObteRo.ViewModel
             {
                 bool hasForwardBranch = false;
                 bool hasReverseBranch = false;
-                foreach (EPSAutoModelingRowModel row in configuredDetailRows)
+                foreach (EPSAutoModelingRowModel row in detailRows)
                 {
                     string feederType = row.GetDetailValues(column.KeyName).FeederType;
                     if (string.Equals(feederType, "分岐(正接続)", StringComparison.Ordinal))
@@ -1121,10 +1109,9 @@ namespace ObteRo.ViewModel
         {
             List<EPSAutoModelingRowModel> detailRows = new List<EPSAutoModelingRowModel>();
             detailRows.AddRange(Rows.Where((EPSAutoModelingRowModel row) => !row.IsFooterRow));
-            List<EPSAutoModelingRowModel> configuredDetailRows = detailRows;
             foreach (EPSAutoModelingColumnModel column in BuildVisibleColumnsSnapshot())
             {
-                foreach (System.Linq.IGrouping<string, EPSAutoModelingRowModel> floorGroup in configuredDetailRows.GroupBy((EPSAutoModelingRowModel row) => row.Floor, StringComparer.Ordinal))
+                foreach (System.Linq.IGrouping<string, EPSAutoModelingRowModel> floorGroup in detailRows.GroupBy((EPSAutoModelingRowModel row) => row.Floor, StringComparer.Ordinal))
                 {
                     bool hasLowerCableFeedIn = false;
                     bool hasBranch = false;
@@ -1163,13 +1150,12 @@ namespace ObteRo.ViewModel
             }
             List<string> violationTargets = new List<string>();
             violationTargets.AddRange(_floorHeightViolations.Select((EpsAutoModelingFloorHeightViolation violation) => $"フロア「{violation.FloorLabel}」の系統「{ResolveColumnDisplayName(violation.ColumnKey)}」"));
-            List<string> normalizedTargets = violationTargets;
             // A single violation is reported in one sentence; two or more become a bulleted list.
-            if (normalizedTargets.Count == 1)
+            if (violationTargets.Count == 1)
             {
-                return normalizedTargets[0] + "について階高を上回る高さが必要になっています。";
+                return violationTargets[0] + "について階高を上回る高さが必要になっています。";
             }
-            return "以下について階高を上回る高さが必要になっています。" + Environment.NewLine + string.Join(Environment.NewLine, normalizedTargets.Select((string target) => "・" + target));
+            return "以下について階高を上回る高さが必要になっています。" + Environment.NewLine + string.Join(Environment.NewLine, violationTargets.Select((string target) => "・" + target));
         }
 
         private static string ResolveColumnDisplayName(EPSAutoModelingColumnModel column)
@@ -1248,15 +1234,13 @@ namespace ObteRo.ViewModel
             int visibleCount = Math.Clamp(_selectionService.VisibleSystemCount, 0, Columns.Count);
             List<EPSAutoModelingColumnModel> visibleColumns = new List<EPSAutoModelingColumnModel>();
             visibleColumns.AddRange(Columns.Take(visibleCount));
-            List<EPSAutoModelingColumnModel> columnsToModel = visibleColumns;
             List<EPSAutoModelingColumnModel> configuredColumns = new List<EPSAutoModelingColumnModel>();
-            configuredColumns.AddRange(columnsToModel.Where((EPSAutoModelingColumnModel column) => HasConfiguredModelingContent(column.KeyName)));
-            List<EPSAutoModelingColumnModel> configured = configuredColumns;
-            if (configured.Count <= 0)
+            configuredColumns.AddRange(visibleColumns.Where((EPSAutoModelingColumnModel column) => HasConfiguredModelingContent(column.KeyName)));
+            if (configuredColumns.Count <= 0)
             {
-                return columnsToModel;
+                return visibleColumns;
             }
-            return configured;
+            return configuredColumns;
         }
 
         /// <summary>

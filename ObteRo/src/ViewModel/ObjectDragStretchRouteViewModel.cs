@@ -286,18 +286,18 @@ namespace ObteRo.ViewModel
             _sessionLogService.RecordPendingBeginOnError(_currentSessionID, _currentContext);
             // Example: (A,T1) and (B,T2) give "A, B" and "T1, T2". With no components, both values
             // are null.
-            var elementNameText = _stretchedComponents.Count > 0
+            var familyNames = _stretchedComponents.Count > 0
                 ? string.Join(", ", _stretchedComponents.Select(c => c.FamilyName))
                 : null;
-            var workInfo = _stretchedComponents.Count > 0
+            var typeNames = _stretchedComponents.Count > 0
                 ? string.Join(", ", _stretchedComponents.Select(c => c.TypeName))
                 : null;
             _sessionLogService.EndCommand(
                 _currentSessionID,
                 CommandName,
                 _currentContext,
-                elementNameText,
-                workInfo);
+                familyNames,
+                typeNames);
         }
 
         private void SendErrorLog(Exception ex)

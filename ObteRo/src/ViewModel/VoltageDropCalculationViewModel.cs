@@ -1582,16 +1582,16 @@ namespace ObteRo.ViewModel
         {
             var candidateRows = new List<SystemDiagramRowModel>();
             candidateRows.AddRange(MainRows.Where(r => !r.IsFooterRow && !r.IsTrRow && !r.IsFeedInRow));
-            var floorById = new HashSet<double>();
+            var floorElevations = new HashSet<double>();
             // Elevations are compared as exact double values. A floor is unavailable for a system
             // only if the service returns exactly the same elevation.
             foreach (var e in candidateRows.Select(r => r.Floor?.Elevation).Where(e => e != null).Select(e => e!.Value))
             {
-                floorById.Add(e);
+                floorElevations.Add(e);
             }
             // Only elevations of ordinary load rows are sent. TR, feed-in and footer rows are left
             // out.
-            var unavailableBySystem = PjAvailabilityService.GetUnavailableFloorsBySystem(floorById);
+            var unavailableBySystem = PjAvailabilityService.GetUnavailableFloorsBySystem(floorElevations);
 
             foreach (var row in candidateRows)
             {

@@ -76,12 +76,12 @@ namespace ObteRo.View.StretchRoute
 
             var stretchRouteCreator = new ObteRo.Infrastructure.StretchRouting.StretchRouteCreator(
                 busductApp, connectorComponentApp, routingCoordinationApp);
-            var appContentService = new ObteRo.Infrastructure.Notification.NotificationService();
+            var notificationService = new ObteRo.Infrastructure.Notification.NotificationService();
 
             return new ObteRo.Application.Routing.GuidelineStretchRouteApplicationService(
                 uow, guidelineApp, routingComponentRepo, routingCoordinationApp,
                 busductApp, connectorComponentApp, pointSelector, pathBuilder,
-                stretchComponentRepo, stretchRouteCreator, ductRepo, connectorRepo, appContentService);
+                stretchComponentRepo, stretchRouteCreator, ductRepo, connectorRepo, notificationService);
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace ObteRo.View.StretchRoute
             InitializeComponent();
             _toolMode = toolMode;
             // 各リポジトリのインスタンス作成
-            var (stretchService, selectionSelector) = CreateStretchService(toolMode);
+            var (stretchService, _) = CreateStretchService(toolMode);
 
             // DockablePane共通設定（経路配分チェックボックス）用のストア
             _dockablePaneCommonSettingsStore = new Services.Routing.Settings.DockablePaneCommonSettingsJsonStore();

@@ -170,14 +170,12 @@ namespace ObteRo.View.VoltageDropCalculation
 		{
 			while (child != null)
 			{
-				DependencyObject parent = child;
-
-				if (parent is T typedParent)
+				if (child is T)
 				{
 					break;
 				}
 
-				child = VisualTreeHelper.GetParent(parent);
+				child = VisualTreeHelper.GetParent(child);
 			}
 
 			return child as T;

@@ -214,11 +214,11 @@ namespace ObteRo.ViewModel.SeismicCheck
                 new SupportSpanComponentColorRepository(ObteRo.Utils.RevitApi.Doc),
                 new RevitUnitOfWork(ObteRo.Utils.RevitApi.Doc));
             _busductSectionDimensionSelector = new BusductSectionDimensionSelector(ObteRo.Utils.RevitApi.Doc);
-            var freePlacementRepository = new SeismicSupportPlacementPointSelector(
+            var freePlacementPickSelector = new SeismicSupportPlacementPointSelector(
                 ObteRo.Utils.RevitApi.Uidoc);
             ISupportRepository supportRepository = new SupportRepository(supportPlacementRepository);
             _supportFreePlacementService = new SeismicSupportFreePlacementApplicationService(
-                freePlacementRepository,
+                freePlacementPickSelector,
                 supportRepository,
                 _busductSectionDimensionSelector,
                 _supportVerticalSteelAdjustmentService);

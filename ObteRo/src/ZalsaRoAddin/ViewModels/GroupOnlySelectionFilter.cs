@@ -9,15 +9,15 @@ namespace ZalsaRoAddin.ViewModels;
 /// </summary>
 sealed class GroupOnlySelectionFilter : ISelectionFilter
 {
-    private readonly ElementId px;
-    private readonly ElementId py;
+    private readonly ElementId _shortGroupId;
+    private readonly ElementId _longGroupId;
     /// <summary>
     /// A null or invalid second id restricts picking to the first group alone.
     /// </summary>
     public GroupOnlySelectionFilter(ElementId groupShortId, ElementId groupLongId)
     {
-        px = groupShortId;
-        py = groupLongId;
+        _shortGroupId = groupShortId;
+        _longGroupId = groupLongId;
     }
     public bool AllowElement(Element elem)
     {
@@ -25,10 +25,10 @@ sealed class GroupOnlySelectionFilter : ISelectionFilter
         if (g == null) return false;
 
         // 1) Model(단축) 그룹만 허용
-        if (g.Id == px) return true;
+        if (g.Id == _shortGroupId) return true;
 
         // 2) 두 번째 그룹이 유효하면 함께 허용
-        if (py != null && py != ElementId.InvalidElementId && g.Id == py) return true;
+        if (_longGroupId != null && _longGroupId != ElementId.InvalidElementId && g.Id == _longGroupId) return true;
 
         return false;
     }

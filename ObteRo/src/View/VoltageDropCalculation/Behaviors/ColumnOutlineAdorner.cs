@@ -19,7 +19,7 @@ namespace ObteRo.View.VoltageDropCalculation.Behaviors
         /// single repaint.
         /// </summary>
         private static readonly TimeSpan RepaintDebounceInterval =
-            TimeSpan.FromSeconds(1.0 / 60.0);
+            TimeSpan.FromSeconds(1.0 / TargetFps);
 
         private readonly DataGrid _grid;
         private Pen _pen;
