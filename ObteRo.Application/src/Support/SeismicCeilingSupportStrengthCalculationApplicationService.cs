@@ -100,11 +100,13 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
     /// <param name="busduct">対象ブスダクト</param>
     /// <param name="horizontalSupportSpan">吊り具横方向支持間隔</param>
     /// <param name="verticalSeismicCoefficient">対象物の架設高さを考慮した鉛直地震力スペクトル設計震度</param>
+    /// <param name="additionalSystemsLoad">付帯設備荷重（オプション。付帯設備がない場合はnullを入力）</param>
     public HorizontalMemberSeismicLoadValueObject CalculateHorizontalMemberSeismicLoadForStrengthCalculation(
         ElementIdValueObject supportElementId,
         SeismicBusductEntity busduct,
         HorizontalSupportSpanForStrengthCalculationValueObject horizontalSupportSpan,
-        VerticalSeismicCoefficientValueObject verticalSeismicCoefficient)
+        VerticalSeismicCoefficientValueObject verticalSeismicCoefficient,
+        AdditionalSystemsLoadValueObject? additionalSystemsLoad = null)
     {
 
         ArgumentNullException.ThrowIfNull(supportElementId);
@@ -112,9 +114,7 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
         ArgumentNullException.ThrowIfNull(horizontalSupportSpan);
         ArgumentNullException.ThrowIfNull(verticalSeismicCoefficient);
 
-        // Additional systems load is passed as null here even when one exists, so this seismic
-        // load is based on busduct and horizontal steel weight only.
-        StaticLoadValueObject staticLoad = CalculateHorizontalMemberStaticLoadForStrengthCalculation(supportElementId, busduct, horizontalSupportSpan, null);
+        StaticLoadValueObject staticLoad = CalculateHorizontalMemberStaticLoadForStrengthCalculation(supportElementId, busduct, horizontalSupportSpan, additionalSystemsLoad);
 
         return new HorizontalMemberSeismicLoadValueObject(verticalSeismicCoefficient, staticLoad);
     }
@@ -364,8 +364,7 @@ public sealed class SeismicCeilingSupportStrengthCalculationApplicationService :
 
         try
         {
-            // Unlike the public seismic load method, this path builds the seismic load from a
-            // static load that includes additional systems load.
+            // The seismic load is built from a static load that includes additional systems load.
             StaticLoadValueObject staticLoad = CalculateHorizontalMemberStaticLoadForStrengthCalculation(
                 supportElementId,
                 busduct,

@@ -32,6 +32,20 @@ public class SupportStrengthTests
         Assert.Equal((second, secondStage), (vertical.Status, vertical.GradientStage));
     }
 
+    // The public horizontal seismic load step counts the additional systems load (10 kgf/m over
+    // the 2.5 m span), as the colouring path does: Po = 0.6 * (52 + 25) = 46.2.
+    [Fact]
+    public void HorizontalSeismicLoadCountsAdditionalSystems()
+    {
+        var span = HorizontalSupportSpanForStrengthCalculationValueObject.CreateFromNeighbors(4, 2, 7, 10);
+        var additional = new AdditionalSystemsLoadValueObject(new UnitWeightValueObject(10), span, SeismicSupportSpanForStrengthCalculationValueObject.CreateFromNeighbors(1, null, 5, 10));
+
+        var load = new SeismicCeilingSupportStrengthCalculationApplicationService(new CeilingRepository(0.5)).CalculateHorizontalMemberSeismicLoadForStrengthCalculation(
+            new ElementIdValueObject(1), SupportSpanTests.Busduct(unitWeight: 20), span, new VerticalSeismicCoefficientValueObject(0.6), additional);
+
+        Assert.Equal(46.2, load.Value, 9);
+    }
+
     // A member input the load chain rejects (zero-length horizontal steel) grades both ceiling
     // members as invalid instead of failing the support.
     [Fact]
