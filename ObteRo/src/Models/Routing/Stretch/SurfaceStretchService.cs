@@ -325,7 +325,7 @@ namespace ObteRo.Models.Routing.Stretch
                 var fi2 = selectedBusduct.FamilyInstance;
                 // The busduct may already have been removed by the corridor delete, so the factory
                 // is asked to delete it only if it still exists.
-                if (fi2 != null && RevitApi.Doc.GetElement(fi2.Id) != null)
+                if (fi2 != null && fi2.IsValidObject)
                 {
                     _busDuctFactory.Delete(selectedBusduct);
                 }
@@ -641,7 +641,7 @@ namespace ObteRo.Models.Routing.Stretch
                     var fi = item.FamilyInstance;
                     // Only elements that survived the earlier deletes are removed through the
                     // factory.
-                    if (fi != null && RevitApi.Doc.GetElement(fi.Id) != null)
+                    if (fi != null && fi.IsValidObject)
                     {
                         _busDuctFactory.Delete(item);
                     }
@@ -656,7 +656,7 @@ namespace ObteRo.Models.Routing.Stretch
                     }
 
                     var fi = item.FamilyInstance;
-                    if (fi != null && RevitApi.Doc.GetElement(fi.Id) != null)
+                    if (fi != null && fi.IsValidObject)
                     {
                         _connectorFactory.Delete(item);
                     }
